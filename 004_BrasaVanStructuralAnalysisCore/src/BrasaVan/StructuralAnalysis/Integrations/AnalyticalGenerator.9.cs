@@ -1,0 +1,6 @@
+namespace BrasaVan.StructuralAnalysis.Integrations
+{
+    public partial class AnalyticalGenerator
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System.ComponentModel;
+
+namespace BrasaVan.WPF.ViewModels
+{
+    public partial class DashboardViewModel : INotifyPropertyChanged
+    {
+    }
+}
