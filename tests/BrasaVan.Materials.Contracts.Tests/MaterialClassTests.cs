@@ -1,0 +1,22 @@
+using BrasaVan.Materials.Contracts;
+using Xunit;
+
+public class MaterialClassTests
+{
+    [Theory]
+    [InlineData("  concrete ", "Concrete")]
+    [InlineData("Concrete, Cast-in-Place", "Concrete")]
+    [InlineData("Glass fibre insulation", "Insulation")]
+    [InlineData("Aluminized Steel - Painted", "Aluminized Steel - Painted")]
+    [InlineData("", "Other")]
+    [InlineData(" Gypsum ", "Gypsum")]
+    public void Normalize_maps_labels_to_the_canon(string label, string expected)
+        => Assert.Equal(expected, MaterialClass.Normalize(label));
+
+    [Fact]
+    public void IsKnown_accepts_canon_tokens_only()
+    {
+        Assert.True(MaterialClass.IsKnown("steel"));
+        Assert.False(MaterialClass.IsKnown("Gypsum"));
+    }
+}
