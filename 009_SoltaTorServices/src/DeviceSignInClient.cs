@@ -46,7 +46,7 @@ namespace SoltaTor.Services
         /// The factories keep Session set only on success and Message only on failure.
         /// </summary>
         public static DeviceSignInResult Succeeded(AccountSession session) =>
-            new DeviceSignInResult { Outcome = DeviceSignInOutcome.Succeeded, Session = session };
+            new DeviceSignInResult { Outcome = DeviceSignInOutcome.Approved, Session = session };
 
         public static DeviceSignInResult Failed(DeviceSignInOutcome outcome, string message) =>
             new DeviceSignInResult { Outcome = outcome, Message = message };

@@ -11,5 +11,6 @@ if (string.IsNullOrEmpty(builder.Configuration["urls"]))
 var app = builder.Build();
 
 AccountRoutes.Map(app);
+AiRoutes.Map(app);
 
 app.Run();

@@ -7,27 +7,6 @@ using BrasaVan.StructuralAnalysis.Core.Models;
 
 namespace BrasaVan.StructuralAnalysis.Core.Geometry
 {
-    /// <summary>Nearest main-component candidate for a disconnected node.</summary>
-    /// <param name="DistM">3D distance in metres.</param>
-    public sealed record NearestSegmentInfo(
-        int MemberId,
-        int SegmentNodeA,
-        double DistM,
-        double? HorizontalDistM = null,
-        double? VerticalDistM = null,
-        double? SegmentParamT = null);
-
-    /// <summary>Per-node residual diagnostics.</summary>
-    public sealed record ResidualNodeDetail(
-        int NodeId,
-        double X,
-        double Y,
-        double Z,
-        IReadOnlyList<int> AdjacentMemberIds,
-        IReadOnlyList<string> Categories,
-        NearestSegmentInfo? NearestSegment,
-        bool HasMainComponentSegments);
-
     /// <summary>
     /// Residual total, axis-distance buckets and per-category counts.
     /// </summary>

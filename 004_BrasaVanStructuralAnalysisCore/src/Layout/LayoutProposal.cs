@@ -71,9 +71,9 @@ public sealed class LayoutProposal
             }).ToList(),
             Findings = ModelReadiness.Check(model, null),
             DroppedExistingColumns = result.DroppedExistingColumns
-                .Select(d => new DroppedColumn { Tag = d.Tag, Reason = d.Reason }).ToList(),
+                .Select(d => new DroppedColumn { Tag = d.Member, Reason = d.What }).ToList(),
             DroppedExistingBeams = result.DroppedExistingBeams
-                .Select(d => new DroppedColumn { Tag = d.Tag, Reason = d.Reason }).ToList(),
+                .Select(d => new DroppedColumn { Tag = d.Member, Reason = d.What }).ToList(),
             ExistingBeams = new ExistingBeamsInfo
             {
                 Read = result.ExistingBeamReport.Read,
@@ -99,9 +99,9 @@ public sealed class LayoutProposal
                 MergedInto = f.TypeName ?? "", LevelZ = f.TopZ,
             })).ToList();
         // A split-level model is reported as "headline" even when off-level counts are also
-        // nonzero. "warning" needs at least one of NeedingFix or PhysicalSpill to be nonzero.
+        // nonzero. "warning" needs at least one of the off-level floor and wall counts to be nonzero.
         proposal.SplitLevelTier = ModelReadiness.IsSplitLevel(model) ? "headline"
-            : (ModelReadiness.OffLevelCounts(model) is var oq && (oq.NeedingFix != 0 || oq.PhysicalSpill != 0) ? "warning" : "none");
+            : (ModelReadiness.OffLevelCounts(model) is var oq && (oq.floors != 0 || oq.walls != 0) ? "warning" : "none");
         proposal.Labels = BuildLabels(model, engine);
         // Wall-bearing labels come after the general labels, so the general sizing lines always
         // lead.

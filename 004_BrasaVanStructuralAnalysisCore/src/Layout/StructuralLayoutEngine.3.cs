@@ -12,7 +12,7 @@ public sealed partial class StructuralLayoutEngine {
         public (double Z, string Name)? FoundationLevel { get; private set; }
 
         /// <summary>The smallest and the largest column spacing of this run.</summary>
-        public (double, double) Spacing {
+        public (double Min, double Max) Spacing {
             // The order is (smallest, largest), the same order the constructor reads the pair in.
             get => (_minColumnSpacing, _maxColumnSpacing);
         }

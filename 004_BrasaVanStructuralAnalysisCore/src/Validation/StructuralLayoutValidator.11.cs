@@ -226,7 +226,7 @@ public static partial class StructuralLayoutValidator
         public bool AlongX;
         public double Line;
         public double Z;
-        public List<(PlacedMember, double, double)> Items = new List<(PlacedMember, double, double)>();
+        public List<(PlacedMember member, double lo, double hi)> Items = new List<(PlacedMember, double, double)>();
     }
 
     // A window or door in a wall: its centre, width and kind, optional

@@ -25,6 +25,12 @@ public static partial class StructuralLayoutValidator
         /// added and the reported height their top. One entry is an ordinary floor.
         /// </summary>
         public List<MergedLayer> Merged { get => buo; init => buo = value; }
+
+        private string? buk = TypeName;
+        private bool bul = IsRoof;
+        private double? bum = ThicknessM;
+        private bool? bun = Structural;
+        private List<MergedLayer> buo = Merged;
     }
 
     /// <summary>

@@ -152,9 +152,9 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
                 considered = true;
                 if (InsideWithHoles(s.Outline, s.Holes)) return true;
             }
-            // Floor footprints carry their level in Y, not Z.
+            // Floor footprints carry their level in TopZ.
             foreach (var s in (floors ?? new List<FloorFootprint>()).Where(f =>
-                         Math.Abs(f.Y - z) <= 0.3
+                         Math.Abs(f.TopZ - z) <= 0.3
                          && DistToPoly(p, f.Outline) <= reach))
             {
                 considered = true;

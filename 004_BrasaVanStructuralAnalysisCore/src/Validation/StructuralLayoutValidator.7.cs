@@ -176,6 +176,20 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             return new HeadroomShort(cSoffit - worst, worst, new PlanBox(
                 hits.Min(h => h.X) - gap, hits.Min(h => h.Y) - gap,
                 hits.Max(h => h.X) + gap, hits.Max(h => h.Y) + gap));
+
+            // Samples the outline on a 0.2 m grid and keeps the surface height of every point the
+            // slab covers above it.
+            void ask(List<Vec3> outline, Func<double, double, double> surfaceZ)
+            {
+                const double step = 0.2;
+                for (double x = outline.Min(p => p.X) + step / 2; x < outline.Max(p => p.X); x += step)
+                    for (double y = outline.Min(p => p.Y) + step / 2; y < outline.Max(p => p.Y); y += step)
+                    {
+                        if (!PointInPolygon(x, y, outline) || !SlabCovers(slab, x, y)) continue;
+                        double z = surfaceZ(x, y);
+                        if (!double.IsNaN(z)) hits.Add((x, y, z));
+                    }
+            }
         }
         private static double RunSurfaceZ(StairRun run, double x, double y)
         {
@@ -223,9 +237,9 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
         }
 
         // 洞口多边形的内凹角（转向与洞整体绕向相反的顶点），返回 (角点, 前一点, 后一点)。
-        internal static List<(Vec3 A, Vec3 B, Vec3 P)> OpeningInnerCorners(System.Collections.Generic.IReadOnlyList<Vec3> hole)
+        internal static List<(Vec3 Corner, Vec3 H, Vec3 W)> OpeningInnerCorners(System.Collections.Generic.IReadOnlyList<Vec3> hole)
         {
-            var acute = new List<(Vec3 A, Vec3 B, Vec3 P)>();
+            var acute = new List<(Vec3 Corner, Vec3 H, Vec3 W)>();
             double hornOutSign = SignedArea(hole);
             for (int h = 0; h < hole.Count; h++)
             {
@@ -268,8 +282,8 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
                 Math.Abs(Math.Abs(m.Start.X - edge) - Math.Abs(m.End.X - edge)) >= 0.1).ToList();
             // Only structural members whose ends lie within 0.2 m of each other in plan count as
             // columns.
-            var colM = (columns ?? new List<PlacedMember>()).Where(m => m.Start != null && m.End != null && PlacedMember.DistXY(m.Start, m.End) <= 0.2 &&
-                m.Category == PlacedMemberCategory.Structural).ToList();
+            var colM = (columns ?? new List<PlacedMember>()).Where(m => m.Start != null && m.End != null && Dist2(m.Start, m.End) <= 0.2 &&
+                m.Type == PlacedMemberType.Column).ToList();
             int N = 5;
             for (int i = 0; i < N; i++)
             {

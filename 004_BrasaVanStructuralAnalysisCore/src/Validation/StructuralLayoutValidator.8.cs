@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrasaVan.StructuralAnalysis.Core.Models;
-using BrasaVan.StructuralAnalysis.Core.Structure;
 using BrasaVan.StructuralAnalysis.Core.Validation.Checks;
 
 namespace BrasaVan.StructuralAnalysis.Core.Validation

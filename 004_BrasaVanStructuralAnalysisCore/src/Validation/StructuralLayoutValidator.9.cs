@@ -54,7 +54,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             return side != 0 && Math.Abs(OffsetFromWall(c, f) - StairSideTarget(c, f, side)) <= 0.02;
         }
 
-        internal static bool ColumnCarriesBeamEnd(PlacedMember c, Vec3 pt, double tolM)
+        internal static bool ColumnCarriesBeamEnd(PlacedMember c, Vec3 pt, double tolM = DefaultToleranceM)
         {
             if (c.Start == null) return false;
             double bottom = c.End == null ? c.Start.Z : Math.Min(c.Start.Z, c.End.Z);
@@ -66,12 +66,12 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             return Dist2(pt, c.Start) - ColumnHalfExtent(c, pt.X - c.Start.X, pt.Y - c.Start.Y) <= tolM;
         }
 
-        internal static bool WallCarriesBeamEnd(WallLine w, Vec3 pt, double tolM) =>
+        internal static bool WallCarriesBeamEnd(WallLine w, Vec3 pt, double tolM = DefaultToleranceM) =>
             (w.IsStructural || (w.CarriedBeamEnds != null && w.CarriedBeamEnds.Any(e => Dist2(e, pt) <= w.ThicknessM)))
             && WallReachesUpTo(w, pt.Z)
             && DistanceToSegment(pt, w.A, w.B) <= w.ThicknessM * 0.5 + tolM;
 
-        internal static bool BeamCarriesBeamEnd(PlacedMember other, PlacedMember beam, Vec3 pt, double tolM)
+        internal static bool BeamCarriesBeamEnd(PlacedMember other, PlacedMember beam, Vec3 pt, double tolM = DefaultToleranceM)
         {
             if (ReferenceEquals(other, beam) || other.Start == null || other.End == null) return false;
             // Beams whose mid-height is more than 1.0 from the end are on another level.
@@ -79,14 +79,14 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             return DistanceToSegment(pt, other.Start, other.End) <= tolM;
         }
 
-        internal static bool EndOnVerticalSupport(Vec3 pt, IEnumerable<PlacedMember> columns, IReadOnlyList<WallLine> walls, double tolM) =>
+        internal static bool EndOnVerticalSupport(Vec3 pt, IEnumerable<PlacedMember> columns, IReadOnlyList<WallLine> walls, double tolM = DefaultToleranceM) =>
             columns.Any(c => c.Type == PlacedMemberType.Column && ColumnCarriesBeamEnd(c, pt, tolM))
             || (walls != null && walls.Any(w => WallCarriesBeamEnd(w, pt, tolM)));
 
         /// <summary>
         /// Checked in order: column or wall first, then another beam, then a cantilever root.
         /// </summary>
-        internal static bool EndSupported(PlacedMember beam, Vec3 pt, IEnumerable<PlacedMember> beams, IEnumerable<PlacedMember> columns, IReadOnlyList<WallLine> walls, double tolM) =>
+        internal static bool EndSupported(PlacedMember beam, Vec3 pt, IEnumerable<PlacedMember> beams, IEnumerable<PlacedMember> columns, IReadOnlyList<WallLine> walls, double tolM = DefaultToleranceM) =>
             EndOnVerticalSupport(pt, columns, walls, tolM)
             || beams.Any(o => BeamCarriesBeamEnd(o, beam, pt, tolM))
             || CantileverTip(beam, pt, columns, walls, tolM);

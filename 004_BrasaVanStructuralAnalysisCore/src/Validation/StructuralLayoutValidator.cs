@@ -107,8 +107,6 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
 
         public const double SlabEdgeSupportToleranceM = 0.5;
 
-        public const double FloorLevelToleranceM = 0.30000099999999996;
-
         internal const double SlabBeamLevelToleranceM = 0.3;
 
         public const double FloorOpeningEdgeTolM = 0.03;
@@ -116,8 +114,6 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
         public const double BeamInFloorOpeningM = 0.1;
 
         private const double FloorOpeningSampleM = 0.05;
-
-        public const double StairHeadroomM = 2.1;
 
         public const double LandingAtSlabLevelM = 0.3;
 
@@ -489,7 +485,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
         /// cantilever segment, L/12 when at least two segments are not cantilevers, L/10 otherwise,
         /// rounded up to 0.05 m and never below the minimum.
         /// </summary>
-        internal static (double depthM, double worstSpanM, string rule, bool continuous, List<double> spans)
+        internal static (double Required, double GoverningSpan, string Rule, bool Continuous, List<double> Spans)
             RequiredBeamDepth(PlacedMember b, IEnumerable<PlacedMember> columns,
                 IEnumerable<PlacedMember> beams = null, IReadOnlyList<WallLine> walls = null)
         {
@@ -510,10 +506,10 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
                 {
                     supportSignalKnown
                         ? CarriesAsPrimary(b, b.Start, cols, walls, DefaultToleranceM)
-                        : ColumnCarriesBeamEnd(cols, b.Start, DefaultToleranceM),
+                        : cols.Any(c => ColumnCarriesBeamEnd(c, b.Start, DefaultToleranceM)),
                     supportSignalKnown
                         ? CarriesAsPrimary(b, b.End, cols, walls, DefaultToleranceM)
-                        : ColumnCarriesBeamEnd(cols, b.End, DefaultToleranceM),
+                        : cols.Any(c => ColumnCarriesBeamEnd(c, b.End, DefaultToleranceM)),
                 }
                 .ToList();
             var pieceCantilever = new bool[spans.Count];

@@ -7,6 +7,8 @@ namespace BrasaVan.Sustainability.Contracts.Domain
     {
         Default,
         Database,
-        UserOverride
+        UserOverride,
+        /// <summary>No saved provenance: shown as Unknown, never as a database match.</summary>
+        Unknown
     }
 }

@@ -158,11 +158,11 @@ public class StructuralEfficiencyConfig
             // Guards a collapsed band. The half-width comparison below would otherwise always be
             // false.
             if (span <= 0.0) return CapacityUtilizationGrade.Optimal;
-            // With defaults the midpoint is 0.9: 0.85 grades SeasonalCost and 0.9 or 0.95 grades
-            // RecommendedCost.
+            // With defaults the midpoint is 0.9: 0.85 grades ApproachingOptimal and 0.9 or 0.95 grades
+            // Optimal.
             return capacityRatio - minR < span * 0.5
-                ? CapacityUtilizationGrade.SeasonalCost       // lower half of the optimal band
-                : CapacityUtilizationGrade.RecommendedCost;   // upper half of the optimal band
+                ? CapacityUtilizationGrade.ApproachingOptimal // lower half of the optimal band
+                : CapacityUtilizationGrade.Optimal;           // upper half of the optimal band
         }
 
         // Below the optimal band: four grades by the fraction of minR reached.

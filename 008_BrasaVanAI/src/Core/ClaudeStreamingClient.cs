@@ -44,17 +44,17 @@ namespace BrasaVan.AI.Core
         private readonly HttpClient _http;
         private readonly string _model;
 
-        public ClaudeStreamingClient(string brasaVanApiKey, string model = ModelSonnet, string proxyBaseUrl = DefaultProxyBaseUrl)
+        public ClaudeStreamingClient(string apiKey, string model = ModelSonnet, string baseUrl = DefaultProxyBaseUrl)
         {
             _model = model;
             _http = new HttpClient(new ApiSessionHandler())
             {
-                BaseAddress = new Uri(proxyBaseUrl),
+                BaseAddress = new Uri(baseUrl),
                 Timeout = TimeSpan.FromMinutes(5)
             };
             // With no key, no X-API-Key header is sent at all.
-            if (!string.IsNullOrEmpty(brasaVanApiKey))
-                _http.DefaultRequestHeaders.Add("X-API-Key", brasaVanApiKey);
+            if (!string.IsNullOrEmpty(apiKey))
+                _http.DefaultRequestHeaders.Add("X-API-Key", apiKey);
         }
 
         /// <summary>

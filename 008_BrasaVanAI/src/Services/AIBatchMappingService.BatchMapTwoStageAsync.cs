@@ -147,7 +147,7 @@ namespace BrasaVan.AI.Services
                             },
                             epd,
                             carbonEpds ?? chunkEpds,
-                            ref refereeReason);
+                            out refereeReason);
                         // When the referee returns null, the mapping keeps the name Claude echoed.
                         m.MaterialDataName = chosen?.Name ?? s2.Name;
                         // The database this mapping was produced against;

@@ -233,7 +233,7 @@ Return ONLY a JSON array with no additional text.";
                                 },
                                 epd,
                                 epds,
-                                ref refereeReason) ?? epd;
+                                out refereeReason) ?? epd;
                             // The referee can swap in another record from the chunk pool. When the
                             // referee returns null, Claude's pick is kept, and the name follows
                             // whichever record wins.

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
-using BrasaVan.Materials.Contracts.Gbxml;
 using BrasaVan.Sustainability.Contracts.Domain;
 using BrasaVan.Sustainability.Services;
 

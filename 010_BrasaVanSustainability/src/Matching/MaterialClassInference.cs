@@ -160,7 +160,7 @@ namespace BrasaVan.Sustainability.Matching
         /// "Metal", "Steel" and "Aluminium" are one family for this purpose; "Concrete" and
         /// "Masonry" are not.
         /// </summary>
-        private static string Family(string materialClass)
+        internal static string Family(string materialClass)
         {
             // A class outside these groups is its own family, trimmed and lowercased, so
             // "Concrete" and "Masonry" never agree.

@@ -143,7 +143,7 @@ namespace BrasaVan.Sustainability.Matching
         private static bool CarriesProduct(string typeName)
         {
             var attrs = MaterialAttributeParser.Parse(typeName);
-            if (attrs.Forms != MaterialForm.None || attrs.ConcreteGrade != null ||
+            if (attrs.Forms != ProductForm.None || attrs.ConcreteGrade != null ||
                 attrs.SteelGrade != null || attrs.TimberClass != null || attrs.SteelForm != SteelForm.None)
             {
                 return true;

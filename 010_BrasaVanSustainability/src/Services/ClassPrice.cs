@@ -46,10 +46,10 @@ namespace BrasaVan.Sustainability.Services
         {
             switch (unit)
             {
-                case ClassPriceUnit.Kg: return "per kg";
-                case ClassPriceUnit.Tonne: return "per tonne";
-                case ClassPriceUnit.M3: return "per m³";
-                // M2 and any value not listed above read as per m².
+                case ClassPriceUnit.PerKilogram: return "per kg";
+                case ClassPriceUnit.PerTonne: return "per tonne";
+                case ClassPriceUnit.PerCubicMetre: return "per m³";
+                // PerSquareMetre and any value not listed above read as per m².
                 default: return "per m²";
             }
         }
@@ -73,16 +73,16 @@ namespace BrasaVan.Sustainability.Services
             if (!(priceEur > 0)) return ClassPriceConversion.Lacks("volume");
             switch (unit)
             {
-                case ClassPriceUnit.M3:
+                case ClassPriceUnit.PerCubicMetre:
                     return ClassPriceConversion.Of(priceEur);
-                case ClassPriceUnit.Kg:
+                case ClassPriceUnit.PerKilogram:
                     // A kg price times kg/m³ gives €/m³: 0.80 €/kg × 2400 = 1920 €/m³.
                     return density > 0 ? ClassPriceConversion.Of(priceEur * density) : ClassPriceConversion.Lacks("density");
-                case ClassPriceUnit.Tonne:
+                case ClassPriceUnit.PerTonne:
                     // For a tonne price: 120 €/t × 2400 kg/m³ / 1000 = 288 €/m³.
                     return density > 0 ? ClassPriceConversion.Of(priceEur * density / 1000.0) : ClassPriceConversion.Lacks("density");
             }
-            // This is reached for M2 and any other unit, and density is not used. 30 €/m² × 10 m²
+            // This is reached for PerSquareMetre and any other unit, and density is not used. 30 €/m² × 10 m²
             // / 0.5 m³ = 600 €/m³.
             if (!(volumeM3 > 0)) return ClassPriceConversion.Lacks("volume");
             return areaM2 > 0 ? ClassPriceConversion.Of(priceEur * areaM2 / volumeM3) : ClassPriceConversion.Lacks("area");

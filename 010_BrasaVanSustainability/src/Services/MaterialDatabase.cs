@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrasaVan.Sustainability.Contracts.Domain;
-using BrasaVan.Sustainability.Contracts.Services;
 
 namespace BrasaVan.Sustainability.Services
 {

@@ -36,6 +36,8 @@ namespace BrasaVan.Sustainability.Services
 
         /// <summary>Join classification levels into the hierarchy used in log prefixes,
         /// e.g. "DANB / Betonbau / C.1.1.Betonsichtelement". Null when there are no parts.</summary>
+        internal static string Path(params string[] parts) => Path((IEnumerable<string>)parts);
+
         internal static string Path(IEnumerable<string> parts)
         {
             // Blanks are dropped and case-insensitive repeats removed, keeping the first spelling

@@ -781,9 +781,9 @@ namespace BrasaVan.AI.UI.ViewModels
             _pendingTool = null;
 
             IRevitAICommand command = null;
-            // Prepare fills command by ref, with the tool input and the last analysis, before
-            // anything is triggered. A false return therefore triggers nothing on the Revit side.
-            if (!_dispatcher.Prepare(req.Name, req.Input, _lastResult, ref command))
+            // Prepare hands back the command, prepared with the tool input and the last analysis,
+            // before anything is triggered. A false return therefore triggers nothing on the Revit side.
+            if (!_dispatcher.Prepare(req.Name, req.Input, _lastResult, out command))
                 return JsonConvert.SerializeObject(new { error = "Unknown command: " + req.Name, success = false });
 
             // Trigger is awaited first. Done is then asked for the completion task with
@@ -1101,6 +1101,28 @@ namespace BrasaVan.AI.UI.ViewModels
             ReporterEmail = string.IsNullOrWhiteSpace(email) ? null : email.Trim();
             ReporterName = string.IsNullOrWhiteSpace(name) ? null : name.Trim();
         }
+
+        /// <summary>
+        /// Called when the panel opens: a reporter without a name takes the logged-in user's
+        /// display name, so the reporter card is filled before the survey has run.
+        /// </summary>
+        public void EnsureReporterIdentity()
+        {
+            if (ReporterName == null)
+                SetReporterIdentity(ReporterEmail, UserDisplayName);
+        }
+
+        private int _selectedTab;
+        /// <summary>The panel's tab: 0 the messages, 1 the bug report form.</summary>
+        public int SelectedTab
+        {
+            get => _selectedTab;
+            set { _selectedTab = value; OnPropertyChanged(); }
+        }
+
+        private ICommand _showMessagesCommand;
+        public ICommand ShowMessagesCommand =>
+            _showMessagesCommand ??= new RelayCommand(_ => SelectedTab = 0, null);
 
         private AttachedTicketFile _ticketScreenshot;
         public bool HasTicketScreenshot => _ticketScreenshot != null;

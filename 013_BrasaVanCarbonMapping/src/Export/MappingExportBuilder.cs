@@ -24,9 +24,9 @@ namespace BrasaVan.CarbonMapping.Export
         {
             switch (kind)
             {
-                case MappingStatusKind.Database: return StatusDatabase;
+                case MappingStatusKind.Verified: return StatusDatabase;
                 case MappingStatusKind.Override: return StatusOverride;
-                case MappingStatusKind.Estimate: return StatusEstimate;
+                case MappingStatusKind.ClassAverage: return StatusEstimate;
                 default: return StatusNoMatch;
             }
         }
@@ -273,8 +273,8 @@ namespace BrasaVan.CarbonMapping.Export
             {
                 case MappingStatusKind.Override: return r.SourceBadgeText ?? string.Empty;
                 // An estimate names its material class when it has one.
-                case MappingStatusKind.Estimate: return string.IsNullOrWhiteSpace(r.MaterialClass) ? StatusEstimate : "Class estimate (" + r.MaterialClass + ")";
-                case MappingStatusKind.NoMatch: return r.CarbonState == MappingState.Unknown ? "Unknown" : "Not mapped yet";
+                case MappingStatusKind.ClassAverage: return string.IsNullOrWhiteSpace(r.MaterialClass) ? StatusEstimate : "Class estimate (" + r.MaterialClass + ")";
+                case MappingStatusKind.Unmapped: return r.CarbonState == MappingState.Unknown ? "Unknown" : "Not mapped yet";
                 default: return CarbonSourceName(r);
             }
         }
@@ -294,8 +294,8 @@ namespace BrasaVan.CarbonMapping.Export
 
         private static string EstimateText(IMappingRow r)
         {
-            bool carbon = r.CarbonState == MappingState.Estimate;
-            bool cost = r.CostState == MappingState.Estimate;
+            bool carbon = r.CarbonState == MappingState.ClassEstimate;
+            bool cost = r.CostState == MappingState.ClassEstimate;
             if (carbon && cost) return "Carbon and cost";
             if (carbon) return "Carbon";
             if (cost) return "Cost";

@@ -51,7 +51,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
             {
                 case AutoMapState.NotRun: return StateNotRun;
                 case AutoMapState.Unmapped: return StateUnmapped;
-                case AutoMapState.Check: return StateCheck;
+                case AutoMapState.NeedsReview: return StateCheck;
                 default: return StateMapped;
             }
         }
@@ -111,11 +111,11 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 else if (isBilingual && !isUser)
                 {
                     // A match with a review note the user has not confirmed yet.
-                    state = AutoMapState.Check;
+                    state = AutoMapState.NeedsReview;
                 }
                 else if (mappedNowKeys != null && mappedNowKeys.Contains(row.MappingKey))
                 {
-                    state = AutoMapState.Mapped;
+                    state = AutoMapState.HighConfidence;
                 }
                 else
                 {
@@ -154,7 +154,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 TotalTypes = rows.Count,
                 UserChosen = chosen,
                 Attempted = attempted,
-                MappedNow = review.Count(x => x.State == AutoMapState.Mapped),
+                MappedNow = review.Count(x => x.State == AutoMapState.HighConfidence),
                 Unmapped = review.Count(x => x.State == AutoMapState.Unmapped || x.State == AutoMapState.NotRun),
                 ServiceUnavailable = review.Any(x => x.State == AutoMapState.NotRun),
                 SkippedReason = skippedReason,

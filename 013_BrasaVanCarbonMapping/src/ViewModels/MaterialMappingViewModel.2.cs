@@ -320,8 +320,8 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 switch (MappingStatusGroup.Of(row))
                 {
                     case MappingStatusKind.Override: ov++; break;
-                    case MappingStatusKind.Estimate: est++; break;
-                    case MappingStatusKind.Database: db++; break;
+                    case MappingStatusKind.ClassAverage: est++; break;
+                    case MappingStatusKind.Verified: db++; break;
                     default: none++; break;
                 }
             }

@@ -294,16 +294,15 @@ namespace BrasaVan.CarbonMapping.ViewModels { public partial class MaterialMappi
                 // rows checked. The cost refresh below guards with row?.FamilyName.
                 dvm.Applied = () =>
                 {
-                    MaterialMappingSelection.ApplyDualSourceToRow(row,
-                        dvm.PickedCost, dvm.PickedCarbon);
+                    new bv { zd = (this, row), dvm = dvm, activeDbName = activeDbName }.ApplyBrowserSelection();
                     // The cost selection is a RECOMMENDATION only: the per-class cost
                     // table (Library tab) is the source of truth for unit prices.
                     // Refresh the class default from the library and re-stamp the
                     // type's stored cost, exactly as a Library-tab edit does.
                     try
                     {
-                        CostProductRow pickedCost = dvm.PickedCost;
-                        if (pickedCost != null && pickedCost.IsUnitCost
+                        CostProductRow pickedCost = dvm.AppliedCost;
+                        if (pickedCost != null && pickedCost.PriceEurM3 > 0
                             && !string.IsNullOrWhiteSpace(row?.FamilyName))
                         {
                             ClassCostAssignment hit =
@@ -318,21 +317,20 @@ namespace BrasaVan.CarbonMapping.ViewModels { public partial class MaterialMappi
                                 // The picked unit value is converted by the price index to its
                                 // latest basis before being stored as the type cost.
                                 double priceEurBasis = BrasaVan.Sustainability.Pricing.EurostatConstructionPriceIndex
-                                    .ConvertPrice(pickedCost.UnitValueEur,
-                                        priceBasis: pickedCost.PriceBasis,
+                                    .ConvertPrice(pickedCost.PriceEurM3,
                                         valueYear: 2024,
                                         book: book,
                                         latest: BrasaVan.Sustainability.Pricing.EurostatConstructionPriceIndex.PriceBasisLatest);
                                 BrasaVan.Sustainability.Services.TypeCostPricer.SetTypeCostFromEur(
                                     row.FamilyName,
                                     priceEurBasis,
-                                    pickedCost.Unit ?? hit.Item.Unit,
+                                    hit.Item.Unit,
                                     pickedCost.Name ?? hit.Item.Name,
                                     source: pickedCost.Source ?? "Eurostat Europe construction cost, number & index (ESTAT sts_copi_a) Q1 2026",
                                     refreshLibrary: true);
                                 // Rebuilt after the type cost is stamped, so the row's evidence
                                 // reflects the new price.
-                                row.RebuildCostEvidenceLines();
+                                row.RefreshAll();
                                 DortaRex.Instance.Info("[Pricing] The cost library remains the active source for class '"
                                     + row.FamilyName + "' — applied the recommended unit cost only to the '"
                                     + pickedCost.Name + "' material and re-stamped the type default.");

@@ -293,7 +293,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.Checks
                 foreach (var run in StructuralLayoutValidator.RegionEdges(
                              StructuralLayoutValidator.StairOpeningRegion(corners, info, slabs), elevZ))
                 {
-                    Vec3 a = run.From, c = run.To;
+                    Vec3 a = run.A, c = run.B;
                     string side = run.Side;
                     // An edge reaching outside the building is an open landing, so don't flag it.
                     if (StructuralLayoutValidator.StairCornerIsOutside(a, outlines) || StructuralLayoutValidator.StairCornerIsOutside(c, outlines)) continue;

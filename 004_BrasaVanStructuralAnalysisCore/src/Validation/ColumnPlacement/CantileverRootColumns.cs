@@ -94,7 +94,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
         private static (double nx, double ny, double overhang)? BackLineAt(CantileverRegion region, Vec3 corner)
         {
             // The back line is the region's back edge passing through the corner.
-            List<(Vec3 a, Vec3 b)> back = region.BackEdges.Where(e => StructuralLayoutValidator.DistanceToSegment(corner, e.a, e.b) <= 0.05).ToList();
+            List<(Vec3 a, Vec3 b)> back = region.BackEdges.Where(e => StructuralLayoutValidator.DistanceToSegment(corner, e.A, e.B) <= 0.05).ToList();
             if (back.Count == 0) return null;
             // Only the first back edge through the corner is used. Its end farther from the corner
             // gives the direction.

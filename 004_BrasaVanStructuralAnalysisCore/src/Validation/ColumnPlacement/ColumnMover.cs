@@ -37,7 +37,7 @@ internal static class ColumnMover
         }
         
         public static bool TryPlace(PlacementContext ctx, PlacedMember c, double nx, double ny, double nw, double nd,
-            bool apply, bool guardCorners = true, bool keepLines = false)
+            bool apply = true, bool guardCorners = true, bool keepLines = false)
         {
             double oldX = c.Start.X, oldY = c.Start.Y;
             if (guardCorners && PlacementRules.LeavesCorner(ctx, c, nx, ny)) return false;

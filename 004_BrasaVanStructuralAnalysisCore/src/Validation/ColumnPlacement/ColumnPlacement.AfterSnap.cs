@@ -236,7 +236,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
             // is refused and one at 0.70 is allowed.
             if (StructuralLayoutValidator.FractionInsideWalls(probe, walls) < StructuralLayoutValidator.FractionInsideWalls(c, walls) - 0.10) return false;
             // The test uses c's own size and rotation at the target point.
-            if (ctx.Ops.Any(p => StructuralLayoutValidator.ColumnConflictsWithOpening(c, tx, ty, p.op, p.wall))) return false;
+            if (ctx.Ops.Any(p => StructuralLayoutValidator.ColumnConflictsWithOpening(c, tx, ty, p.Op, p.Host))) return false;
             if (ColumnQueries.Columns(all).Any(o => !ReferenceEquals(o, c) && PlacementCommon.SameStorey(o, c) && PlacementCommon.Overlap(c, tx, ty, o))) return false;
             if (!PlacementCommon.Inside(tx, ty, ctx.Outlines)) return false;
             if (PlacementRules.Crowding(ctx, c, probe) > PlacementRules.Crowding(ctx, c, c)) return false; // would land nearer a wall/opening/slab end than where it is
@@ -250,7 +250,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
         {
             var check = new OpeningCheck
             {
-                WindowsChecked = ctx.Ops.Count(p => p.op.Kind == "window"),
+                WindowsChecked = ctx.Ops.Count(p => p.Op.Kind == "window"),
                 OpeningsChecked = ctx.Ops.Count,
                 ColumnsChecked = ColumnQueries.Columns(ctx.Members).Count
             };
@@ -259,10 +259,10 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
             // adds 2. Locked columns are reported too, marked as already in the model.
             foreach (var c in ColumnQueries.Columns(ctx.Members))
                 foreach (var p in ctx.Ops)
-                    if (StructuralLayoutValidator.ColumnConflictsWithOpening(c, c.Start.X, c.Start.Y, p.op, p.wall))
+                    if (StructuralLayoutValidator.ColumnConflictsWithOpening(c, c.Start.X, c.Start.Y, p.Op, p.Host))
                     {
                         check.ConflictsRemaining++;
-                        check.Remaining.Add($"{PlacementCommon.Tag(c)} / {p.op.Kind} at ({PlacementCommon.R(p.op.Centre.X)}, {PlacementCommon.R(p.op.Centre.Y)})" + (locked(c) ? " (already in the model)" : ""));
+                        check.Remaining.Add($"{PlacementCommon.Tag(c)} / {p.Op.Kind} at ({PlacementCommon.R(p.Op.Centre.X)}, {PlacementCommon.R(p.Op.Centre.Y)})" + (locked(c) ? " (already in the model)" : ""));
                     }
             return check;
         }

@@ -48,7 +48,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
         {
             var actions = new List<ColumnPlacementResolver.Action>();
             if (members is null) return actions;
-            var ctx = PlacementContext.Create(members, walls, realFloorOutlines, openings, minSpacingM, enforceSpacing: true);
+            var ctx = PlacementContext.Create(members, walls, realFloorOutlines, openings, minSpacingM, withCorners: true);
             // With no outline there is nothing to fit against, so no column is touched.
             if (ctx.Outlines.Count == 0) return actions;
             var locked = PlacementCommon.LockedBy(keep);
@@ -65,7 +65,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
                 {
                     // Commits the spot; unlike the trial placement inside InsideSpot, this call
                     // enforces spacing.
-                    ColumnMover.TryPlace(ctx, m, p.X, p.Y, p.W, p.D, enforceSpacing: true, turnKeepIntent: true, requireContact: false);
+                    ColumnMover.TryPlace(ctx, m, p.X, p.Y, p.W, p.D, apply: true, guardCorners: true, keepLines: false);
                     // A changed width or depth means the spot swapped them.
                     var turned = Math.Abs(p.W - m.WidthM) > 1e-6 || Math.Abs(p.D - m.DepthM) > 1e-6;
                     actions.Add(new ColumnPlacementResolver.Action
@@ -131,7 +131,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
             bool whole(double nx, double ny, double w, double d)
                 => StructuralLayoutValidator.FootprintOutsideM(c, nx, ny, w, d, ctx.Outlines, ctx.Walls) <= ShiftStepM
                    && PlacementRules.SpotOk(ctx, c, nx, ny, w, d, inWall)
-                   && ColumnMover.TryPlace(ctx, c, nx, ny, w, d, enforceSpacing: false, turnKeepIntent: true, requireContact: false);
+                   && ColumnMover.TryPlace(ctx, c, nx, ny, w, d, apply: false, guardCorners: true, keepLines: false);
 
             // A non-square column is first tried turned where it stands, with zero move, so a turn
             // alone beats any shift.

@@ -37,7 +37,7 @@ internal static class FinalAlignment
         // Storey repetition runs before the context used by both steps is created.
         log.AddRange(StoreyRepetition.Run(members, walls, realFloorOutlines, openings, stairs,
                                           stairInfo, minSpacingM, keep, floors, localTops));
-        var ctx = PlacementContext.Create(members, walls, realFloorOutlines, openings, minSpacingM, force: true);
+        var ctx = PlacementContext.Create(members, walls, realFloorOutlines, openings, minSpacingM, withCorners: true);
 
         foreach (double level in PlacementCommon.Levels(ColumnQueries.Columns(members)
             .Where(c => c.End != null).Select(ColumnQueries.Bottom)))
@@ -110,8 +110,8 @@ internal static class FinalAlignment
             bool exact = dev <= 0.02;                          // ground column layouts are nearly identical — taken literally when it fits
             double x = exact ? l.Start.X : probe.Start.X, y = exact ? l.Start.Y : probe.Start.Y;
             if (StructuralLayoutValidator.FootprintOutsideM(c, x, y, w, d, ctx.Outlines, walls) > 0.01) continue;  // inside the real floor, never outside it
-            if (!PlacementRules.SpotOk(ctx, c, x, y, w, d, force: true)) continue;     // in the wall, flush, clear of openings, not into another column
-            if (!ColumnMover.TryPlace(ctx, c, x, y, w, d, moveBeams: false)) continue; // collision-free (beam & column)
+            if (!PlacementRules.SpotOk(ctx, c, x, y, w, d, requireWall: true)) continue;     // in the wall, flush, clear of openings, not into another column
+            if (!ColumnMover.TryPlace(ctx, c, x, y, w, d, apply: false)) continue; // collision-free (beam & column)
             double h = StructuralLayoutValidator.HiddenShare(c, x, y, w, d, walls);
             bool same = Math.Abs(w - l.WidthM) < 1e-6 && Math.Abs(d - l.DepthM) < 1e-6;
             var cand = new Copy(x, y, w, d, h, same, exact);
@@ -137,8 +137,8 @@ internal static class FinalAlignment
             && Math.Abs(Math.Min(o.Start.Z, o.End.Z) - cTop) <= 0.3
             && StructuralLayoutValidator.Dist2(o.Start, c.Start) <= 0.3
             && StructuralLayoutValidator.Dist2(o.Start, spot) > 0.3
-            && (!PlacementRules.SpotOk(ctx, o, bs.X, bs.Y, bs.W, bs.D, force: true)
-                || !ColumnMover.TryPlace(ctx, o, bs.X, bs.Y, bs.W, bs.D, moveBeams: false)));
+            && (!PlacementRules.SpotOk(ctx, o, bs.X, bs.Y, bs.W, bs.D, requireWall: true)
+                || !ColumnMover.TryPlace(ctx, o, bs.X, bs.Y, bs.W, bs.D, apply: false)));
     }
 
     // 2. Every rectangular column's long side hides in its walls. A column already fully hidden stays; otherwise it
@@ -171,8 +171,8 @@ internal static class FinalAlignment
         var cand = new List<(double x, double y, double along)> { (probe.Start.X, probe.Start.Y, 0) };
         // Along-wall stops are added only when the turned probe meets an opening, and only those
         // within 1.0 m.
-        if (ctx.Ops.Any(p => StructuralLayoutValidator.ColumnConflictsWithOpening(probe, probe.Start.X, probe.Start.Y, p.op, p.w)))
-            cand.AddRange(OpeningClearance.AlongWallStops(ctx, probe, probe.Start.X, probe.Start.Y).Where(s => s.reach <= 1.0));
+        if (ctx.Ops.Any(p => StructuralLayoutValidator.ColumnConflictsWithOpening(probe, probe.Start.X, probe.Start.Y, p.Op, p.Host)))
+            cand.AddRange(OpeningClearance.AlongWallStops(ctx, probe, probe.Start.X, probe.Start.Y).Where(s => s.Dist <= 1.0));
         // Candidates are tried in list order, with the own spot first. The first one that passes
         // every check is applied and ends the method.
         foreach (var (x, y, along) in cand)
@@ -187,7 +187,7 @@ internal static class FinalAlignment
             var stack = ColumnMover.StackToCarry(ctx, c, x, y, probe.WidthM, probe.DepthM, locked, stairs, stairInfo, openings);
             if (stack is null) continue;                                           // a stacked column can't lift the new footprint's part
             if (StructuralLayoutValidator.FootprintOutsideM(c, x, y, probe.WidthM, probe.DepthM, ctx.Outlines, walls) > 0.01) continue;
-            if (!PlacementRules.SpotOk(ctx, c, x, y, probe.WidthM, probe.DepthM, force: true)) continue;
+            if (!PlacementRules.SpotOk(ctx, c, x, y, probe.WidthM, probe.DepthM, requireWall: true)) continue;
             if (!ColumnMover.TryPlace(ctx, c, x, y, probe.WidthM, probe.DepthM)) continue;
             // Columns stacked on this one are moved to the same spot so the load path stays
             // vertical.

@@ -19,7 +19,7 @@ internal static class FinalFlush
         var log = new List<ColumnPlacementResolver.Action>();
         if (members is null || walls is null || walls.Count == 0) return log;
         var locked = PlacementCommon.LockedBy(keep);
-        var ctx = PlacementContext.Create(members, walls, realFloorOutlines, openings, minSpacingM, force: true);
+        var ctx = PlacementContext.Create(members, walls, realFloorOutlines, openings, minSpacingM, withCorners: true);
 
         // Reflush runs first, so the stair shift measures its offset from the reset wall position.
         WallFitting.Reflush(ctx, locked, log, stairs, stairInfo, openings);   // post dropped on the real floor → back in its wall
@@ -51,7 +51,7 @@ internal static class FinalFlush
                 // Shifts of 2 cm or less are skipped.
                 if (Math.Abs(delta) <= 0.02) continue;
                 double x = c.Start.X + (delta * f.NX), y = c.Start.Y + (delta * f.NY);
-                if (!PlacementRules.SpotOk(ctx, c, x, y, c.WidthM, c.DepthM, force: true)) continue;
+                if (!PlacementRules.SpotOk(ctx, c, x, y, c.WidthM, c.DepthM, requireWall: true)) continue;
                 if (!ColumnMover.TryPlace(ctx, c, x, y, c.WidthM, c.DepthM)) continue; // the part no longer fits under the beams
                 log.Add(new() { Member = PlacementCommon.Tag(c),
                     What = $"shifted {PlacementCommon.R(Math.Abs(delta))} m across its wall so the part wider than the wall projects into the stair opening, not into the room" });

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrasaVan.StructuralAnalysis.Core.Models;
-using static BrasaVan.StructuralAnalysis.Core.Validation.PlacementCommon;
+using static BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement.PlacementCommon;
 using static BrasaVan.StructuralAnalysis.Core.Validation.StructuralLayoutValidator;
 
 namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement;
@@ -35,7 +35,7 @@ internal static class OpeningClearance
             // The position where the column stood, read before any move. Describe and the
             // distances in Options are measured from it.
             double x0 = c.Start.X, y0 = c.Start.Y;
-            var blockers = ops.Where(p => ColumnConflictsWithOpening(c, x0, y0, p.Opening, p.Host)).ToList();
+            var blockers = ops.Where(p => ColumnConflictsWithOpening(c, x0, y0, p.Op, p.Host)).ToList();
             if (blockers.Count == 0) continue;
             // 1. Move to the best spot whose footprint is clear of every opening: along the walls it stands on or against,
             //    or turned through 90°. See Pick for how the spots are ranked.
@@ -48,10 +48,10 @@ internal static class OpeningClearance
             // yields the default with every field zero.
             if (pick.W > 0 && pick.Turned)
             {
-                ColumnMover.TryPlace(ctx, c, pick.X, pick.Y, pick.W, pick.D, pinTags: true, onWall: false);
+                ColumnMover.TryPlace(ctx, c, pick.X, pick.Y, pick.W, pick.D, apply: true, guardCorners: false);
                 log.Add(new ColumnPlacementResolver.Action
                 {
-                    Member = Tag(c),
+                    Member = PlacementCommon.Tag(c),
                     What = "turned 90°" + (pick.Dist > 0.01 ? $" and moved {R(pick.Dist)} m along its wall" : " where it stands") + $", clear of {where} and of every other opening",
                 });
                 continue;
@@ -59,7 +59,7 @@ internal static class OpeningClearance
             if (pick.W > 0)
             {
                 ColumnMover.Move(c, pick.X - x0, pick.Y - y0, beams);
-                log.Add(new ColumnPlacementResolver.Action { Member = Tag(c), What = $"moved {R(pick.Dist)} m along its wall, clear of {where} and of every other opening" });
+                log.Add(new ColumnPlacementResolver.Action { Member = PlacementCommon.Tag(c), What = $"moved {R(pick.Dist)} m along its wall, clear of {where} and of every other opening" });
                 continue;
             }
             // 2. No clear spot. If the column is essential, it is kept where it is and flagged for review;
@@ -68,11 +68,11 @@ internal static class OpeningClearance
             if (essential != null)
             {
                 c.Reason = $"{c.Reason} (kept for review: it stands in {where}, no position clear of it within {MaxOpeningSearchM} m, and {essential})";
-                log.Add(new ColumnPlacementResolver.Action { Member = Tag(c), What = $"kept where it stands although it intersects {where}: no position within {MaxOpeningSearchM} m along its walls is clear of every opening, and it cannot be removed — {essential} — flagged for review" });
+                log.Add(new ColumnPlacementResolver.Action { Member = PlacementCommon.Tag(c), What = $"kept where it stands although it intersects {where}: no position within {MaxOpeningSearchM} m along its walls is clear of every opening, and it cannot be removed — {essential} — flagged for review" });
                 continue;
             }
             members.Remove(c);
-            log.Add(new ColumnPlacementResolver.Action { Member = Tag(c), What = $"removed: it intersected {where} and no position within {MaxOpeningSearchM} m along its walls is clear of every opening — a column never stands in a door or window, or in the way of one; it is not needed for the perimeter, a building corner, a column above it or the span" });
+            log.Add(new ColumnPlacementResolver.Action { Member = PlacementCommon.Tag(c), What = $"removed: it intersected {where} and no position within {MaxOpeningSearchM} m along its walls is clear of every opening — a column never stands in a door or window, or in the way of one; it is not needed for the perimeter, a building corner, a column above it or the span" });
         }
     }
 
@@ -123,11 +123,11 @@ internal static class OpeningClearance
         bool CrossesNewAligned(Option k)
         {
             var probe = ColumnQueries.Probe(c, k.X, k.Y, k.W, k.D);
-            return ctx.Ops.All(o => !ColumnConflictsWithOpening(probe, k.X, k.Y, o.Opening, o.Host))
+            return ctx.Ops.All(o => !ColumnConflictsWithOpening(probe, k.X, k.Y, o.Op, o.Host))
                 && (!wasInWall || ColumnStandsInAWall(probe, walls, 0.05))
                 && Inside(k.X, k.Y, ctx.Outlines)
                 && !ColumnQueries.Columns(ctx.Members).Any(o => o != c && SameStorey(o, c) && Overlap(probe, k.X, k.Y, o))
-                && (!k.Turned || ColumnMover.TryPlace(ctx, c, k.X, k.Y, k.W, k.D, pinTags: false, onWall: false));
+                && (!k.Turned || ColumnMover.TryPlace(ctx, c, k.X, k.Y, k.W, k.D, apply: false, guardCorners: false));
         }
         var ordered = options.OrderBy(k => k.Dist).ToList();
         // Of the clear spots, one that still reaches every corner the column holds comes first, then one whose footprint

@@ -252,7 +252,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
             IReadOnlyList<List<Vec3>> realFloorOutlines,
             IReadOnlyList<WallOpening> openings,
             double minSpacingM,
-            bool withCorners)
+            bool withCorners = true)
         {
             // Computed once and shared by Outlines and the wall frames.
             var outlines = OutlinesOf(members, realFloorOutlines);

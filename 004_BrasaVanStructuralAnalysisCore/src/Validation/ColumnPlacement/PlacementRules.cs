@@ -15,7 +15,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
         {
             var p = ColumnQueries.Probe(c, x, y, w, d);
             if (requireWall && !StructuralLayoutValidator.ColumnStandsInAWall(p, ctx.Walls, 0.05)) return false;
-            if (ctx.Ops.Any(o => StructuralLayoutValidator.ColumnConflictsWithOpening(p, x, y, o.Opening, o.Wall))) return false;
+            if (ctx.Ops.Any(o => StructuralLayoutValidator.ColumnConflictsWithOpening(p, x, y, o.Op, o.Host))) return false;
             if (!PlacementCommon.Inside(x, y, ctx.Outlines)) return false;
             if (ColumnQueries.Columns(ctx.Members)
                 .Any(o => !ReferenceEquals(o, c) && PlacementCommon.SameStorey(o, c) && PlacementCommon.Overlap(p, x, y, o))) return false;
@@ -78,10 +78,10 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
             var x = p.Start.X; var y = p.Start.Y;
             if (requireWall && !StructuralLayoutValidator.ColumnStandsInAWall(p, ctx.Walls, 0.05))
                 return "no wall of that storey stands there";
-            var op = ctx.Ops.FirstOrDefault(o => StructuralLayoutValidator.ColumnConflictsWithOpening(p, x, y, o.Opening, o.Wall));
+            var op = ctx.Ops.FirstOrDefault(o => StructuralLayoutValidator.ColumnConflictsWithOpening(p, x, y, o.Op, o.Host));
             // When nothing matches, FirstOrDefault gives the default element, whose Kind is null.
-            if (op.Opening.Kind != null)
-                return $"it would stand in a {op.Opening.Kind} at ({PlacementCommon.R(op.Opening.Centre.X)}, {PlacementCommon.R(op.Opening.Centre.Y)})";
+            if (op.Op.Kind != null)
+                return $"it would stand in a {op.Op.Kind} at ({PlacementCommon.R(op.Op.Centre.X)}, {PlacementCommon.R(op.Op.Centre.Y)})";
             if (!PlacementCommon.Inside(x, y, ctx.Outlines)) return "it would stand outside the building";
             if (PlacementCommon.InStairVoid(p, x, y, stairs, stairInfo, ctx.Members))
                 return PlacementRules.StairOpeningBlocker;

@@ -96,7 +96,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
                 {
                     int stair = StairOf(hole, slab.ElevationZ, stairs, stairInfo);
                     if (stair < 0) continue;                  // a ring with no stair in it is no stair opening
-                    foreach (var corner in StructuralLayoutValidator.OpeningInnerCorners(hole))
+                    foreach ((Vec3 Point, Vec3 OnXEdge, Vec3 OnYEdge) corner in StructuralLayoutValidator.OpeningInnerCorners(hole))
                     {
                         var cornerPt = new Vec3(corner.Point.X, corner.Point.Y, slab.ElevationZ);
                         // a wall below that meets the slab at this corner carries itself: the beams would be there anyway

@@ -87,7 +87,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
                         bool better = hn > gain + 1e-6 || (hn > gain - 1e-6 && nm < move - 1e-6);
                         if (!better) continue;
                         if (!PlacementRules.SpotOk(ctx, c, nx, ny, cw, cd, true)) continue;
-                        if (!ColumnMover.TryPlace(ctx, c, nx, ny, cw, cd, refit: false)) continue;
+                        if (!ColumnMover.TryPlace(ctx, c, nx, ny, cw, cd, apply: false)) continue;
                         fx = nx; fy = ny; gain = hn; move = nm;
                     }
                 }
@@ -127,7 +127,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
                 // Along-wall stops of at most 1 m are added only when the turned, flushed column
                 // runs into an opening.
                 if (ctx.Ops.Any(p => StructuralLayoutValidator.ColumnConflictsWithOpening(probe, probe.Start.X, probe.Start.Y, p.Item1, p.Item2)))
-                    spots.AddRange(OpeningClearance.AlongWallStops(ctx, probe, probe.Start.X, probe.Start.Y).Where(s => s.shift <= 1));  // §16c
+                    spots.AddRange(OpeningClearance.AlongWallStops(ctx, probe, probe.Start.X, probe.Start.Y).Where(s => s.Dist <= 1));  // §16c
                 foreach (var (x, y, shift) in spots)
                 {
                     double hidden = StructuralLayoutValidator.HiddenShare(c, x, y, probe.WidthM, probe.DepthM, walls);
@@ -161,7 +161,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
                 if (!PlacementRules.SpotOk(ctx, c, probe.Start.X, probe.Start.Y, c.WidthM, c.DepthM, wasStanding)) continue;
                 if (!ColumnMover.TryPlace(ctx, c, probe.Start.X, probe.Start.Y, c.WidthM, c.DepthM)) continue;
                 // The stacked members follow to the same spot and size, after the column itself.
-                foreach (var m in load) ColumnMover.TryPlace(ctx, m, probe.Start.X, probe.Start.Y, c.WidthM, c.DepthM, true, clear: false);  // §18b.14
+                foreach (var m in load) ColumnMover.TryPlace(ctx, m, probe.Start.X, probe.Start.Y, c.WidthM, c.DepthM, true, guardCorners: false);  // §18b.14
                 log.Add(new ColumnPlacementResolver.Action { Member = PlacementCommon.Tag(c),
                     What = $"shifted {PlacementCommon.R(delta)} m across its wall to sit flush with it again at its final position" });
             }

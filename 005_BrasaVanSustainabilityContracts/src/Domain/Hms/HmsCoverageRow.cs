@@ -1,22 +1,6 @@
 namespace BrasaVan.Sustainability.Contracts.Domain.Hms;
 
 
-/// <summary>EN 15978 coverage status of one life-cycle group or module.</summary>
-public enum HmsCoverageStatus
-{
-    /// <summary>Element data present.</summary>
-    DataPresent,
-
-    /// <summary>No matching data.</summary>
-    DataMissing,
-
-    /// <summary>Inputs missing — the stage is not modelled.</summary>
-    NotModelled,
-
-    /// <summary>Declared not applicable.</summary>
-    NotApplicable
-}
-
 /// <summary>
 /// One row of the coverage table: a life-cycle group (<c>BuildingPart</c>) split into
 /// per-module rows (<c>Label</c>).
@@ -34,17 +18,13 @@ public class HmsCoverageRow
     /// <summary>Module label, e.g. <c>A1-A3 Product</c>, <c>B4 Maintenance</c>.</summary>
     public string? Label { get; set; }
 
-    /// <summary>
-    /// NotModelled means inputs were missing, as opposed to DataMissing, where elements were
-    /// present but had no matching data.
-    /// </summary>
     public HmsCoverageStatus Status { get; set; }
 
     /// <summary>Number of elements covered by the row.</summary>
     public int ElementCount { get; set; }
 
     /// <summary>
-    /// Carbon covered by this row; not meaningful for the not-modelled and not-applicable statuses.
+    /// Carbon covered by this row; not meaningful for the missing and not-required statuses.
     /// </summary>
     public double KgCo2e { get; set; }
 }

@@ -25,7 +25,9 @@ namespace BrasaVan.Sustainability.Contracts.Domain.Hms
         Present,
         Defaulted,
         Missing,
-        NotRequired
+        NotRequired,
+        /// <summary>The building's total row, not a part of its own.</summary>
+        GrandTotal
     }
 
     public enum HmsHeatingSource

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using BrasaVan.StructuralAnalysis.Contracts;
 using BrasaVan.StructuralAnalysis.Core.Geometry;
 using BrasaVan.StructuralAnalysis.Core.Models;
 
@@ -53,14 +52,15 @@ namespace BrasaVan.StructuralAnalysis.Integrations
         internal static (int Material, int Missing, int Finish) ApplyMaterialFromMapping(PhysicalModel physical)
         {
             var assign = new MaterialAssigner(physical);
+            var state = new AssignState { assign = assign };
             var material = 0; var missing = 0; var finish = 0;
             foreach (var m in physical.LinearMembers.Values)
             {
                 if (!physical.Sections.TryGetValue(m.SectionId, out var section) ||
                     !physical.Materials.TryGetValue(section.MaterialId, out var sectionMaterial)) continue;
-                var known = ResolveClass(m.Mapping, sectionMaterial, m.ModelClass);
+                var known = ChooseStructuralClass(m.Mapping, sectionMaterial, m.ModelClass);
                 if (known == null) continue;
-                assign.Member(m, ClassMaterialId(m.Mapping, sectionMaterial, known.Value, ref assign));
+                assign.Member(m, AssignMaterial(m.Mapping, sectionMaterial, known.Value, ref state));
                 // Assignments whose class did not come from a mapping are counted as Missing.
                 if (known.Value.Item2 == "mapped") material++; else missing++;
             }
@@ -82,9 +82,9 @@ namespace BrasaVan.StructuralAnalysis.Integrations
                     // Finish counts only plates that were not already flagged.
                     continue;
                 }
-                var known = ResolveClass(mapping, sourceMaterial, null);
+                var known = ChooseStructuralClass(mapping, sourceMaterial, null);
                 if (known == null) continue;
-                p.MaterialId = ClassMaterialId(mapping, sourceMaterial, known.Value, ref assign);
+                p.MaterialId = AssignMaterial(mapping, sourceMaterial, known.Value, ref state);
                 material++;
             }
             return (material, missing, finish);
@@ -100,15 +100,16 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             // Keyed per source element, so a member and a plate sharing a key collapse into one
             // entry. The plate, written last, decides whether that entry counts as structural.
             var structural = new Dictionary<string, bool>();
+            var state = new PhysicalState { physical = physical };
             foreach (var m in physical.LinearMembers.Values)
-                structural[ElementKey(m.RevitElementId, m.SourceGuid)] = m.LoadBearing.GetValueOrDefault() || IsStructuralMaterial(m.MaterialId, m.SourceClass, physical);
+                structural[TwinIdOf(m.RevitElementId, m.SourceGuid)] = m.LoadBearing.GetValueOrDefault() || IsStructuralMaterial(m.MaterialId, m.SourceClass, ref state);
             foreach (var p in physical.PlateElements.Values)
-                structural[ElementKey(p.RevitElementId, p.SourceGuid)] = p.LoadBearing.GetValueOrDefault() || IsStructuralMaterial(p.MaterialId, p.StructuralClass, physical);
+                structural[TwinIdOf(p.RevitElementId, p.SourceGuid)] = p.LoadBearing.GetValueOrDefault() || IsStructuralMaterial(p.MaterialId, p.StructuralClass, ref state);
 
             // Only an explicit false counts here. An unknown flag is not treated as non-bearing.
             var nonBearing = new HashSet<string>(
-                physical.LinearMembers.Values.Where(m => m.LoadBearing == false).Select(m => ElementKey(m.RevitElementId, m.SourceGuid))
-                    .Concat(physical.PlateElements.Values.Where(p => p.LoadBearing == false).Select(p => ElementKey(p.RevitElementId, p.SourceGuid))));
+                physical.LinearMembers.Values.Where(m => m.LoadBearing == false).Select(m => TwinIdOf(m.RevitElementId, m.SourceGuid))
+                    .Concat(physical.PlateElements.Values.Where(p => p.LoadBearing == false).Select(p => TwinIdOf(p.RevitElementId, p.SourceGuid))));
             var kept = KeptNonBearingWalls(physical);
             // Null adds nothing.
             kept.UnionWith(alsoKeep ?? Enumerable.Empty<long>());
@@ -130,7 +131,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
                 physical.PlateElements.Remove(kv.Key);
                 // Every matching plate is removed, but a source element split into several plates
                 // is reported once.
-                if (reported.Add(ElementKey(p.RevitElementId, p.SourceGuid)))
+                if (reported.Add(TwinIdOf(p.RevitElementId, p.SourceGuid)))
                     rows.Add(new NotAssessedElement { RevitElementId = p.RevitElementId, SourceGuid = p.SourceGuid, Kind = "plate", Reason = reason });
             }
 
@@ -167,14 +168,14 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             // Plates are padded by half their thickness plus the snap radius. For example, 0.2
             // thick gives 0.1 + 0.05 = 0.15, the same pad as members.
             var boxes = physical.PlateElements.Values
-                .Select(p => (p.RevitElementId, PaddedBox(p.Vertices, p.Thickness / 2d + SnapRadius)))
+                .Select(p => (p.RevitElementId, BoundsOf(p.Vertices, p.Thickness / 2d + SnapRadius)))
                 .Concat(physical.LinearMembers.Values
-                    .Select(m => (m.RevitElementId, PaddedBox(new[] { m.StartPoint, m.EndPoint }, 0.15))))
+                    .Select(m => (m.RevitElementId, BoundsOf(new[] { m.StartPoint, m.EndPoint }, 0.15))))
                 .ToList();
             var lostBoxes = boxes.Where(b => lost.Contains(b.Item1)).Select(b => b.Item2).ToList();
             // Only walls touching a lost element are returned, not all non-bearing walls.
             return new HashSet<long>(boxes
-                .Where(b => walls.Contains(b.Item1) && lostBoxes.Any(l => BoxesOverlap(b.Item2, l)))
+                .Where(b => walls.Contains(b.Item1) && lostBoxes.Any(l => BoxOverlap(b.Item2, l)))
                 .Select(b => b.Item1));
         }
 

@@ -61,7 +61,7 @@ internal static class RecessedSteps
     /// Includes the closing edge. Edges under 0.5 m are dropped, so they are never reported as
     /// unframed.
     /// </summary>
-    internal static IEnumerable<(Vec3 a, Vec3 b)> Edges(PlacedMember panel) =>
+    internal static IEnumerable<(Vec3 A, Vec3 B)> Edges(PlacedMember panel) =>
         Enumerable.Range(0, panel.Outline.Count)
             .Select(i => (panel.Outline[i], panel.Outline[(i + 1) % panel.Outline.Count]))
             .Where(e => SlabCommon.Len(e.Item1, e.Item2) >= MinStepM);

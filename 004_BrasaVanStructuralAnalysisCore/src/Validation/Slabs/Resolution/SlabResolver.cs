@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using BrasaVan.StructuralAnalysis.Core.Models;
 using BrasaVan.StructuralAnalysis.Core.Validation.Checks;
-using BrasaVan.StructuralAnalysis.Core.Validation.Slabs.Matching;
-using BrasaVan.StructuralAnalysis.Core.Validation.Slabs.Boundary;
 using StructuralLayoutValidator = BrasaVan.StructuralAnalysis.Core.Validation.StructuralLayoutValidator;
 using static BrasaVan.StructuralAnalysis.Core.Validation.Slabs.SlabCommon;
-using static BrasaVan.StructuralAnalysis.Core.Validation.Slabs.PlanCells;
+using static BrasaVan.StructuralAnalysis.Core.Validation.PlanCells;
 using static BrasaVan.StructuralAnalysis.Core.Validation.StructuralLayoutValidator;
 
 namespace BrasaVan.StructuralAnalysis.Core.Validation.Slabs.Resolution;
@@ -137,7 +135,7 @@ public static class SlabResolver
                 members.Remove(slab);
                 log.Add(new Action
                 {
-                    Member = Tag(slab),
+                    Member = SlabCommon.Tag(slab),
                     What = $"not built again: the preview already has the slab of z = {R(slab.ElevationZ)} from an earlier batch",
                 });
             }
@@ -150,7 +148,7 @@ public static class SlabResolver
             slab.Reason = OnGradeReason;
             log.Add(new Action
             {
-                Member = Tag(slab),
+                Member = SlabCommon.Tag(slab),
                 What = $"slab on grade: the ground floor at z = {R(slab.ElevationZ)} rests on the fill — kept at its own level, no beams under it, not sized by span",
             });
         }
@@ -216,7 +214,7 @@ public static class SlabResolver
                 Suspend(slab);
                 log.Add(new Action
                 {
-                    Member = Tag(slab),
+                    Member = SlabCommon.Tag(slab),
                     What = $"suspended, not on grade: the storey below (z {R(lower.Max(f => f.TopZ))}) is under it" +
                            groundWhat,
                 });
@@ -240,7 +238,7 @@ public static class SlabResolver
             // all. Otherwise the original slab becomes the largest suspended piece.
             if (pieces.Count == 0 || pieces[0].onGrade) continue;
 
-            string t = Tag(slab);
+            string t = SlabCommon.Tag(slab);
             int sus = 0, grd = 0;
             for (int k = 0; k < pieces.Count; k++)
             {
@@ -349,7 +347,7 @@ public static class SlabResolver
             if (Math.Abs(slab.ThicknessM - target) < 1e-6) continue;
             log.Add(new Action
             {
-                Member = Tag(slab),
+                Member = SlabCommon.Tag(slab),
                 What = $"thickness {R(slab.ThicknessM * 1000)} → {R(target * 1000)} mm: slab on grade at z = {R(slab.ElevationZ)} — it rests on the fill, so it is not sized by span; " +
                        (floor?.ThicknessM is >= MinOnGradeThicknessM and <= MaxOnGradeThicknessM
                             ? "the Revit floor's own thickness"
@@ -383,7 +381,7 @@ public static class SlabResolver
         if (!SlabBoundary.TryRepairOutline(slab, log))
         {
             members.Remove(slab);
-            log.Add(new Action { Member = Tag(slab), What = "not built: its outline is not a valid closed region (too few points, no area, or crossing itself)" });
+            log.Add(new Action { Member = SlabCommon.Tag(slab), What = "not built: its outline is not a valid closed region (too few points, no area, or crossing itself)" });
             return;
         }
         slab.Holes = SlabBoundary.CleanHoles(slab, log);
@@ -413,7 +411,7 @@ public static class SlabResolver
         // Shifts of 1 mm or less are ignored so they don't fill the log; slabs more than 0.30 m
         // off any level are left in place.
         if (shift <= MinLevelShiftM || shift > MaxLevelSnapM + 1e-6) return;
-        log.Add(new Action { Member = Tag(slab), What = $"moved {R(shift)} m to its level, z = {R(nearest)}" });
+        log.Add(new Action { Member = SlabCommon.Tag(slab), What = $"moved {R(shift)} m to its level, z = {R(nearest)}" });
         slab.ElevationZ = nearest;
     }
 
@@ -437,7 +435,7 @@ public static class SlabResolver
             // The edge test must run before CutOut, which changes the outline it checks.
             bool edge = SlabBoundary.ReachesEdge(slab, new[] { opening });
             SlabBoundary.CutOut(slab, new[] { opening });
-            log.Add(new Action { Member = Tag(slab),
+            log.Add(new Action { Member = SlabCommon.Tag(slab),
                 What = $"opening cut for {vd.Kind} ({opening.Describe()}) — " + $"the slab now stops at it" + EdgeNote(edge) });
         }
     }
@@ -450,7 +448,7 @@ public static class SlabResolver
         bool edge = SlabBoundary.ReachesEdge(slab, loop);
         // Oriented as a hole (false), matching outlines oriented with true.
         slab.Holes.Add(SlabBoundary.Orient(loop, false));
-        log.Add(new Action { Member = Tag(slab),
+        log.Add(new Action { Member = SlabCommon.Tag(slab),
             What = $"opening cut for {vd.Kind} ({PlanBox.Of(vd.Corners).Describe()}) along its own slanted outline — " + $"the slab now stops at it" + (edge ? "; it reaches the slab's edge" : "") });
     }
 
@@ -462,7 +460,7 @@ public static class SlabResolver
 
         if (stair.FloorKeepsItOpen)
         {
-            log.Add(new Action { Member = Tag(slab),
+            log.Add(new Action { Member = SlabCommon.Tag(slab),
                 What = $"{vd.Kind}: the slab's own boundary already leaves " +
                        $"{Math.Round(stair.OpenShare * 100):0}% of the part the stair needs open " +
                        $"({StructuralLayoutValidator.DescribeRegion(stair.Need)}) — its opening kept as modelled, nothing more cut" });
@@ -472,7 +470,7 @@ public static class SlabResolver
         // Tested before cutting, for the same reason as in CutVoids.
         bool edge = SlabBoundary.ReachesEdge(slab, stair.Need);
         SlabBoundary.CutOut(slab, stair.Need);
-        log.Add(new Action { Member = Tag(slab),
+        log.Add(new Action { Member = SlabCommon.Tag(slab),
             What = $"opening cut for {vd.Kind} ({StructuralLayoutValidator.DescribeRegion(stair.Need)}" +
                    ((vd.Stair?.Runs is { Count: > 0 }) ? ": its flights and the landings below this level, not a landing at it" : "") +
                    $") — the slab now stops at it" + EdgeNote(edge) });

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrasaVan.StructuralAnalysis.Core.Models;
-using static BrasaVan.StructuralAnalysis.Core.Validation.Slabs.Thickness.StructuralLayoutValidator;
+using static BrasaVan.StructuralAnalysis.Core.Validation.StructuralLayoutValidator;
 
 namespace BrasaVan.StructuralAnalysis.Core.Validation.Slabs.Thickness
 {

@@ -1,0 +1,9 @@
+using SoltaTor.Models;
+
+namespace SoltaTor.Services.Interface
+{
+    public interface IFirebaseConfigService
+    {
+        UserInfo GetUserById(string id);
+    }
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+using SoltaTor.Models;
+
+namespace SoltaTor.Services.Interface
+{
+    public interface IGoogleTimeService
+    {
+        Task<TimeDate> GetGoogleDateNowAsync();
+    }
+}

@@ -1,0 +1,9 @@
+using SoltaTor.Models;
+
+namespace SoltaTor.Services.Interfaces
+{
+    public interface IAuthorizationService
+    {
+        AuthUser AuthenticateUser();
+    }
+}

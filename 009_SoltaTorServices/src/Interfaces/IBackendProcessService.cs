@@ -1,0 +1,7 @@
+namespace SoltaTor.Services.Interfaces
+{
+    public interface IBackendProcessService
+    {
+        bool StartBackendProcess();
+    }
+}

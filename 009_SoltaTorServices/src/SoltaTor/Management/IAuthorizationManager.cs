@@ -1,0 +1,9 @@
+using SoltaTor.Models;
+
+namespace SoltaTor.Management.Interfaces
+{
+    public interface IAuthorizationManager
+    {
+        AuthUser AuthorizeAndInitialize();
+    }
+}

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BrasaVan.Sustainability.Services;
+
+namespace BrasaVan.Sustainability.Pricing
+{
+    /// <summary>
+    /// Eurostat's construction cost index for new residential buildings, EU27 (sts_copi_a,
+    /// annual, 2021 = 100). Brings a price quoted in one year's terms to the latest year's.
+    /// </summary>
+    public static class EurostatConstructionPriceIndex
+    {
+        /// <summary>The latest year the index holds.</summary>
+        public const int PriceBasisLatest = 2024;
+
+        private static readonly Dictionary<int, double> Index = new Dictionary<int, double>
+        {
+            { 2020, 96.0 }, { 2021, 100.0 }, { 2022, 112.5 }, { 2023, 117.4 }, { 2024, 119.6 },
+        };
+
+        /// <summary>
+        /// A book value (an element outside the reported scope, or one that already exists) is
+        /// kept as recorded. Any other price is scaled by the index from its year to the latest;
+        /// a year the index does not hold leaves the price unchanged.
+        /// </summary>
+        public static double ConvertPrice(double value, int valueYear, bool book, int latest)
+        {
+            if (book || valueYear == latest) return value;
+            return Index.TryGetValue(valueYear, out var from) && Index.TryGetValue(latest, out var to)
+                ? value * to / from
+                : value;
+        }
+    }
+
+    /// <summary>A material class's line in the per-class cost table.</summary>
+    public sealed class ClassCostItem
+    {
+        public string MaterialClass { get; set; }
+        public string Name { get; set; }
+        public string Unit { get; set; }
+    }
+
+    /// <summary>The cost-table line a family's material class resolves to.</summary>
+    public sealed class ClassCostAssignment
+    {
+        public ClassCostItem Item { get; set; }
+    }
+
+    /// <summary>Finds the line of the per-class cost table (the Library tab) a family is priced by.</summary>
+    public static class ClassCostMatcher
+    {
+        /// <summary>
+        /// The family's name resolves to a material class; null when it names none or the
+        /// table has no line for it.
+        /// </summary>
+        public static ClassCostAssignment FindAssignment(string familyName)
+        {
+            string materialClass = MaterialClassLocalizer.Normalize(familyName);
+            if (string.IsNullOrWhiteSpace(materialClass)) return null;
+            var entry = TypeCostPricer.Library.GetAllCosts()
+                .FirstOrDefault(c => string.Equals(c.MaterialClass, materialClass, StringComparison.OrdinalIgnoreCase));
+            return entry == null ? null : new ClassCostAssignment
+            {
+                Item = new ClassCostItem { MaterialClass = entry.MaterialClass, Name = entry.Description ?? entry.MaterialClass, Unit = "m3" }
+            };
+        }
+    }
+}
+
+namespace BrasaVan.Sustainability.Services
+{
+    /// <summary>Stamps a type's class price in the per-class cost table, as a Library-tab edit does.</summary>
+    public static class TypeCostPricer
+    {
+        private static CostDataService _library;
+
+        /// <summary>The user's cost table, read from the saved cost settings on first use.</summary>
+        internal static CostDataService Library => _library ?? (_library = new CostDataService());
+
+        /// <summary>
+        /// Writes the price, in EUR per m³, on the class the family resolves to. With
+        /// refreshLibrary the table is read again first, so edits saved elsewhere are kept.
+        /// </summary>
+        public static void SetTypeCostFromEur(string familyName, double priceEur, string unit, string name,
+            string source = null, bool refreshLibrary = false)
+        {
+            if (refreshLibrary) _library = null;
+            var hit = Pricing.ClassCostMatcher.FindAssignment(familyName);
+            string materialClass = hit?.Item.MaterialClass ?? MaterialClassLocalizer.Normalize(familyName);
+            if (string.IsNullOrWhiteSpace(materialClass) || priceEur <= 0) return;
+            Library.SetCost(materialClass, priceEur);
+            DalmeZa.DortaRex.Instance.Info($"[Pricing] {materialClass}: {priceEur:F0} EUR/{unit} from '{name}' ({source})");
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Runtime.CompilerServices;
+
+namespace BrasaVan.AI.UI.Tests;
+
+/// <summary>
+/// Points the user's home (Documents on Linux) and the temp folder at a fresh folder for this
+/// run, so chat history, Zaki's memory and the HTML export are written there.
+/// </summary>
+internal static class TestHome
+{
+    internal static readonly string Root =
+        Path.Combine(Path.GetTempPath(), "BrasaVan.AI.UI.Tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("HOME", Root);
+        Environment.SetEnvironmentVariable("TMPDIR", Root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        };
+    }
+}
