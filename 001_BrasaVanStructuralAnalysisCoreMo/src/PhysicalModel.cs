@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace BrasaVan.StructuralAnalysis.Core.Models
 {
@@ -28,6 +29,11 @@ namespace BrasaVan.StructuralAnalysis.Core.Models
         public List<AnalyticalConnection> AnalyticalConnections { get; set; } = new List<AnalyticalConnection>();
         /// <summary>Strip/pad footings (top = extrados, bottom = bearing plane) for the soil-bearing check.</summary>
         public Dictionary<string, FoundationElement> Foundations { get; set; } = new Dictionary<string, FoundationElement>();
+
+        /// <summary>The floor plates that take the floor area loads (plates of category "Floor").</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public List<PlateElement> FloorLoadElements => PlateElements.Values
+            .Where(p => string.Equals(p.Category, "Floor", System.StringComparison.OrdinalIgnoreCase)).ToList();
     }
 
     /// <summary>

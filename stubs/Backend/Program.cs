@@ -11,6 +11,7 @@ if (string.IsNullOrEmpty(builder.Configuration["urls"]))
 var app = builder.Build();
 
 AccountRoutes.Map(app);
+StructuralRoutes.Map(app);
 AiRoutes.Map(app);
 
 app.Run();

@@ -179,7 +179,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
         }
 
         private static Dictionary<int, HashSet<int>> BuildAdjacency(SkyCivModel model)
-            => StructuralConnectivity.BuildAdjacency(model, includeRestrainedNodes: false);
+            => StructuralConnectivity.BuildAdjacency(model, includePlates: false);
 
         /// <summary>
         /// Iterative depth-first search, so large groups cannot overflow the call stack. Only nodes

@@ -36,10 +36,10 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
             if (columns.Count > 0)
             {
                 // Columns win unless walls outnumber them more than two to one. Example: 3 columns
-                // and 7 walls gives MixedFrameWall.
+                // and 7 walls gives Mixed.
                 grid.SupportMode = walls.Count > columns.Count * 2
-                                   ? SupportMode.MixedFrameWall
-                                   : SupportMode.Column;
+                                   ? SupportMode.Mixed
+                                   : SupportMode.Columned;
                 BuildColumnGrid(grid, columns, clusterToleranceM);
                 if (walls.Count > 0)
                     grid.Notes.Add(

@@ -59,7 +59,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
             systemSchema["description"] = "The structural slab system the user asked for (\"flat slab\" -> flat_slab, \"hollow block\" or \"ribbed\" -> hollow_block, \"waffle\" -> waffle_slab, \"hollowcore\" or \"precast plank\" -> hollowcore_plank, which needs layout_mode wall_bearing). Default when the user names none: solid_slab. It decides every slab thickness: "
                 + string.Join("; ", systems.Select(s => s.Key + " = " + s.Value.Name + ": " + s.Value.ThicknessEquation));
 
-            return ElementSelection.WithProperty(schema, includeNotes: false);
+            return ElementSelection.WithProperty(schema, previewRounds: false);
         }
 
         /// <summary>Absent means frame; the words are the user's, so anything else names the accepted ones.</summary>

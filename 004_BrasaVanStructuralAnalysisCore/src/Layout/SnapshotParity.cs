@@ -312,12 +312,12 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
             double to = Math.Max(end, otherEnd);
             // WallLine is a struct, so this is a copy; thickness and load-bearing come from a.
             WallLine merged = a;
-            merged.A = new Vec3(a.A.X + ux * from, a.A.Y + uy * from, a.A.Z);
-            merged.B = new Vec3(a.A.X + ux * to, a.A.Y + uy * to, a.B.Z);
+            merged = merged with { A = new Vec3(a.A.X + ux * from, a.A.Y + uy * from, a.A.Z) };
+            merged = merged with { B = new Vec3(a.A.X + ux * to, a.A.Y + uy * to, a.B.Z) };
             // HeightDiffers has already passed, so both values are NaN or neither is; NaN stays
             // NaN.
-            merged.BaseZM = double.IsNaN(a.BaseZM) ? a.BaseZM : Math.Min(a.BaseZM, b.BaseZM);
-            merged.TopZM = double.IsNaN(a.TopZM) ? a.TopZM : Math.Max(a.TopZM, b.TopZM);
+            merged = merged with { BaseZM = double.IsNaN(a.BaseZM) ? a.BaseZM : Math.Min(a.BaseZM, b.BaseZM) };
+            merged = merged with { TopZM = double.IsNaN(a.TopZM) ? a.TopZM : Math.Max(a.TopZM, b.TopZM) };
             return merged;
         }
 

@@ -124,7 +124,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
                         // The box is read, changed and stored back, which works whether PlanBox is
                         // a class or a struct.
                         var r = rects[idx];
-                        r.MaxY = _ys[j + 1];
+                        r = r with { MaxY = _ys[j + 1] };
                         rects[idx] = r;
                     }
                     else

@@ -546,6 +546,9 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             // becomes 0.40 m.
             if (depth < MinBeamDepthM - 1e-9) { depth = MinBeamDepthM; rule = $"minimum {F(MinBeamDepthM)} m ({rule} = {F(best)} m)"; }
             return (Math.Round(depth, 3), worst, rule, continuous, spans);
+
+            // A beam that sits in the band of a wall.
+            bool AlongWall(PlacedMember o) => walls != null && WallBeamSitsIn(o, walls) != null;
         }
 
         /// <summary>

@@ -104,7 +104,7 @@ namespace BrasaVan.AI.Services
                         MaterialClass = original.MaterialClass,
                         OriginalRevitMaterialName = original.OriginalRevitMaterialName,
                         MappedAt = DateTime.UtcNow,
-                        Source = MappingSource.AILocal
+                        Source = MappingSource.Database
                     };
 
                     if (s1 != null)

@@ -267,7 +267,7 @@ Return ONLY a JSON array with no additional text.";
                             EmbodiedCarbonKgCo2eM3 = carbon,
                             CarbonUnit = unit,
                             Density = density,
-                            Source = MappingSource.AILocal,
+                            Source = MappingSource.Database,
                             Confidence = confidence0,
                             CarbonConfidence = confidence0,
                             CarbonReasoning = reasoning,

@@ -87,7 +87,7 @@ namespace BrasaVan.Sustainability.Calculators
                 HeatFactorKgPerKwh = factors.Heat,
                 BuildingCategory = category.LabelEn,
                 EnergyClass = category.EnergyClass,
-                HeatingSource = cfg.HeatingSource == HmsHeatingSource.DistrictHeat ? "Hitaveita (district heat)" : "Rafhitun (electric heat)",
+                HeatingSource = cfg.HeatingSource == HmsHeatingSource.DistrictHeating ? "Hitaveita (district heat)" : "Rafhitun (electric heat)",
                 HeatingKwhPerM2 = profile?.HeatingKwhPerM2 ?? 0,
                 ElectricityKwhPerM2 = profile?.ElectricityKwhPerM2 ?? 0,
                 TechnicalSystemsKgPerM2 = category.TechnicalSystemsKgCo2ePerM2,
@@ -105,13 +105,13 @@ namespace BrasaVan.Sustainability.Calculators
             }
 
             var a13 = CalculateA1ToA3(elements, cfg, category, gfa, result);
-            AddStage(result, HmsStage.A1A3, "A1-A3", a13.CarbonKg, gfa, period, HmsStageBasis.ProjectData, a13.Note);
+            AddStage(result, HmsStage.A1A3, "A1-A3", a13.CarbonKg, gfa, period, HmsStageBasis.Measured, a13.Note);
 
             AddDefaultStage(result, HmsStage.A4, "A4", _data.StageDefaults.A4, gfa, period);
             AddDefaultStage(result, HmsStage.A5, "A5", _data.StageDefaults.A5, gfa, period);
 
             var b4 = CalculateB4(elements, cfg, period, result);
-            AddStage(result, HmsStage.B4, "B4", b4.CarbonKg, gfa, period, HmsStageBasis.ModelMaterialQuantities, b4.Note);
+            AddStage(result, HmsStage.B4, "B4", b4.CarbonKg, gfa, period, HmsStageBasis.Derived, b4.Note);
 
             var b6 = CalculateB6(ssdResult, cfg, category, gfa, period, result);
             AddStage(result, HmsStage.B6, "B6", b6.CarbonKg, gfa, period, b6.Basis, b6.Note);
@@ -179,9 +179,9 @@ namespace BrasaVan.Sustainability.Calculators
                 // The row carries no carbon and is kept out of the total.
                 result.Stages.Add(new HmsStageResult
                 {
-                    Stage = HmsStage.ModuleD,
+                    Stage = HmsStage.D,
                     Code = "D",
-                    Basis = HmsStageBasis.NotAssessed,
+                    Basis = HmsStageBasis.NotAvailable,
                     IsIncludedInTotal = false,
                     Note = note
                 });
@@ -202,8 +202,8 @@ namespace BrasaVan.Sustainability.Calculators
             // the total resting on a not-assessed basis, and a mandatory submission. A project
             // declared non-mandatory is never ready, however complete it is. Module D is not
             // assessed but is left out of the total, so it does not block readiness.
-            result.IsSubmissionReady = System.Linq.Enumerable.All(result.Coverage, c => c.Status != HmsCoverageStatus.MissingRequired)
-                                    && System.Linq.Enumerable.All(result.Stages, s => s.Basis != HmsStageBasis.NotAssessed || !s.IsIncludedInTotal)
+            result.IsSubmissionReady = System.Linq.Enumerable.All(result.Coverage, c => c.Status != HmsCoverageStatus.Missing)
+                                    && System.Linq.Enumerable.All(result.Stages, s => s.Basis != HmsStageBasis.NotAvailable || !s.IsIncludedInTotal)
                                     && cfg.IsSubmissionMandatory;
 
             // This stays last so that every warning and the readiness verdict are logged.
@@ -403,7 +403,7 @@ namespace BrasaVan.Sustainability.Calculators
             return new StageAmount
             {
                 CarbonKg = total,
-                Basis = HmsStageBasis.ProjectData,
+                Basis = HmsStageBasis.Measured,
                 Note = string.Join(". ", System.Linq.Enumerable.Where(parts, p => !string.IsNullOrWhiteSpace(p))) + "."
             };
         }
@@ -615,7 +615,7 @@ namespace BrasaVan.Sustainability.Calculators
                     " per layer.");
             }
 
-            return new StageAmount { CarbonKg = total, Basis = HmsStageBasis.ModelMaterialQuantities, Note = note };
+            return new StageAmount { CarbonKg = total, Basis = HmsStageBasis.Derived, Note = note };
         }
 
         private StageAmount CalculateB6(SSDResult ssd, HmsComplianceConfig cfg, HmsReferenceData.BuildingCategoryEntry category, double gfa, int period, HmsComplianceResult result)
@@ -627,7 +627,7 @@ namespace BrasaVan.Sustainability.Calculators
             if (profile == null)
             {
                 result.Warnings.Add("No HMS average energy row exists for this building category and heating source, so B6 is zero.");
-                return new StageAmount { CarbonKg = 0, Basis = HmsStageBasis.NotAssessed, Note = "No HMS energy profile available." };
+                return new StageAmount { CarbonKg = 0, Basis = HmsStageBasis.NotAvailable, Note = "No HMS energy profile available." };
             }
 
             // The carrier is taken from the HMS profile row, not from the configured heating
@@ -635,7 +635,7 @@ namespace BrasaVan.Sustainability.Calculators
             bool electricHeating = string.Equals(profile.HeatingCarrier, "electricity", System.StringComparison.OrdinalIgnoreCase);
             double heatFactor = electricHeating ? factors.Electricity : factors.Heat;
 
-            if (cfg.B6Basis == HmsB6Basis.HmsAverage)
+            if (cfg.B6Basis == HmsB6Basis.HmsAverages)
             {
                 double carbonPerM2 = profile.HeatingKwhPerM2 * heatFactor + profile.ElectricityKwhPerM2 * factors.Electricity;
                 // Energy per m2 per year is scaled to the whole building and period. For example,
@@ -643,10 +643,10 @@ namespace BrasaVan.Sustainability.Calculators
                 // m2 and 50 years is 80,000 kg.
                 double carbon = carbonPerM2 * gfa * period;
                 string note = $"HMS average annual energy for {category.LabelEn} on " +
-                              (cfg.HeatingSource == HmsHeatingSource.DistrictHeat ? "hitaveita (district heat)" : "rafhitun (electric heat)") + ": " +
+                              (cfg.HeatingSource == HmsHeatingSource.DistrictHeating ? "hitaveita (district heat)" : "rafhitun (electric heat)") + ": " +
                               $"{profile.HeatingKwhPerM2:N1} kWh/m2 heat and {profile.ElectricityKwhPerM2:N1} kWh/m2 electricity, " +
                               $"giving {carbonPerM2:N3} kgCO2e/m2/yr. Cooling is excluded, per HMS.";
-                return new StageAmount { CarbonKg = carbon, Basis = HmsStageBasis.HmsAreaAverage, Note = note };
+                return new StageAmount { CarbonKg = carbon, Basis = HmsStageBasis.HmsDefault, Note = note };
             }
 
             // With the project basis and no heating demand, B6 is zero and marked not assessed.
@@ -654,12 +654,12 @@ namespace BrasaVan.Sustainability.Calculators
             if (ssd.HeatingEnergy <= 0)
             {
                 result.Warnings.Add("B6 was set to use the project's computed energy, but the run produced no heating demand. Enable operational energy on the analysis, or switch B6 back to the HMS averages.");
-                return new StageAmount { CarbonKg = 0, Basis = HmsStageBasis.NotAssessed, Note = "No computed heating energy available." };
+                return new StageAmount { CarbonKg = 0, Basis = HmsStageBasis.NotAvailable, Note = "No computed heating energy available." };
             }
 
             // Project energy model. HMS accepts the project's own assumptions, so the
             // local heat-loss model stands in for the HMS empirical average.
-            double heatingKwh = cfg.HeatingSource == HmsHeatingSource.DistrictHeat
+            double heatingKwh = cfg.HeatingSource == HmsHeatingSource.DistrictHeating
                 ? ssd.HeatingEnergy * ssd.HeatingDivisor
                 : ssd.HeatingEnergy;
 
@@ -673,12 +673,12 @@ namespace BrasaVan.Sustainability.Calculators
             }
 
             string projectNote = $"Project heat-loss model: {heatingKwh:N0} kWh/yr " +
-                                 (cfg.HeatingSource == HmsHeatingSource.DistrictHeat ? (ssd.HeatingDivisor > 1 ? "delivered heat (heat-pump COP removed)" : "delivered heat") : "electric heating") + " " +
+                                 (cfg.HeatingSource == HmsHeatingSource.DistrictHeating ? (ssd.HeatingDivisor > 1 ? "delivered heat (heat-pump COP removed)" : "delivered heat") : "electric heating") + " " +
                                  $"plus {electricityKwh:N0} kWh/yr electricity from the HMS average, " +
                                  $"giving {annualCarbon / gfa:N3} kgCO2e/m2/yr. Cooling is excluded, per HMS.";
 
             // Cooling energy is never added, only reported as a warning.
-            return new StageAmount { CarbonKg = annualCarbon * period, Basis = HmsStageBasis.ProjectData, Note = projectNote };
+            return new StageAmount { CarbonKg = annualCarbon * period, Basis = HmsStageBasis.Measured, Note = projectNote };
         }
 
         private System.Collections.Generic.List<HmsCoverageRow> BuildCoverage(System.Collections.Generic.List<ElementData> elements, HmsComplianceConfig cfg, HmsComplianceResult result)
@@ -721,11 +721,11 @@ namespace BrasaVan.Sustainability.Calculators
                 // not applicable only when a storey count above zero was declared.
                 if (row.ElementCount > 0)
                 {
-                    row.Status = HmsCoverageStatus.Covered;
+                    row.Status = HmsCoverageStatus.Present;
                 }
                 else if (outOfRange)
                 {
-                    row.Status = HmsCoverageStatus.NotApplicable;
+                    row.Status = HmsCoverageStatus.NotRequired;
                 }
                 else if (part.TechnicalSystem && cfg.IncludeTechnicalSystemDefaults)
                 {
@@ -734,7 +734,7 @@ namespace BrasaVan.Sustainability.Calculators
                 else if (part.Required)
                 {
                     // Required but absent: named together with the categories that would cover it.
-                    row.Status = HmsCoverageStatus.MissingRequired;
+                    row.Status = HmsCoverageStatus.Missing;
                     // The warning names the categories that would cover the part, where any are
                     // configured.
                     string known = part.Categories != null && part.Categories.Count > 0
@@ -746,7 +746,7 @@ namespace BrasaVan.Sustainability.Calculators
                 }
                 else
                 {
-                    row.Status = HmsCoverageStatus.NotApplicable;
+                    row.Status = HmsCoverageStatus.NotRequired;
                 }
 
                 rows.Add(row);
@@ -832,7 +832,7 @@ namespace BrasaVan.Sustainability.Calculators
             // A missing default becomes a zero, not-assessed row plus a warning.
             if (stageDefault == null)
             {
-                result.Stages.Add(new HmsStageResult { Stage = stage, Code = code, Basis = HmsStageBasis.NotAssessed, Note = $"No HMS default is configured for {code}." });
+                result.Stages.Add(new HmsStageResult { Stage = stage, Code = code, Basis = HmsStageBasis.NotAvailable, Note = $"No HMS default is configured for {code}." });
                 result.Warnings.Add($"HMS reference values carry no default for module {code}; it is reported as zero.");
                 return;
             }
@@ -842,7 +842,7 @@ namespace BrasaVan.Sustainability.Calculators
             double carbonKg = stageDefault.KgCo2ePerM2 * gfa;
             string note = $"HMS Icelandic average, {stageDefault.KgCo2ePerM2.ToString("N2", System.Globalization.CultureInfo.InvariantCulture)} kgCO2e/m2 ({stageDefault.LabelEn}). " +
                           $"Already includes the +25% generic surcharge, so no further top-up is applied.";
-            AddStage(result, stage, code, carbonKg, gfa, period, HmsStageBasis.HmsAreaAverage, note);
+            AddStage(result, stage, code, carbonKg, gfa, period, HmsStageBasis.HmsDefault, note);
         }
 
         private void AddC4WithBiogenicReversal(HmsComplianceResult result, double biogenicReversalKgCo2e, double gfa, int period)
@@ -860,12 +860,12 @@ namespace BrasaVan.Sustainability.Calculators
             double carbonKg = baseCarbonKg + biogenicReversalKgCo2e;
             string note = $"HMS Icelandic average, {stageDefault.KgCo2ePerM2.ToString("N2", System.Globalization.CultureInfo.InvariantCulture)} kgCO2e/m2 ({stageDefault.LabelEn}). " +
                           $"Already includes the +25% generic surcharge, so no further top-up is applied.";
-            var basis = HmsStageBasis.HmsAreaAverage;
+            var basis = HmsStageBasis.HmsDefault;
             // Once a reversal is non-trivial, C4 is no longer a pure HMS average, so its basis
             // changes to model quantities.
             if (Math.Abs(biogenicReversalKgCo2e) > 0.001)
             {
-                basis = HmsStageBasis.ModelMaterialQuantities;
+                basis = HmsStageBasis.Derived;
                 note += $" Plus a +1(C) biogenic carbon reversal of {biogenicReversalKgCo2e:N0} kgCO2e " +
                     "(EN 15804+A2), the end-of-life mirror of the -1(A) credit applied to A1-A3, " +
                     $"covering {result.DataQuality.BiogenicDataCoveragePercent:N0}% of measured material by carbon share. " +
@@ -901,7 +901,7 @@ namespace BrasaVan.Sustainability.Calculators
 
             var missing = System.Linq.Enumerable.ToList(
                 System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Where(result.Coverage, c => c.Status == HmsCoverageStatus.MissingRequired),
+                    System.Linq.Enumerable.Where(result.Coverage, c => c.Status == HmsCoverageStatus.Missing),
                     c => c.Label));
 
             DalmeZa.DortaRex.Instance.Info(

@@ -172,7 +172,7 @@ namespace BrasaVan.Sustainability.Calculators
             return result;
         }
 
-        private static bool IsExternalElement(ElementData ed)
+        internal static bool IsExternalElement(ElementData ed)
         {
             // A null or empty SurfaceType is treated as not external. The "interior" match is
             // case-sensitive.
@@ -270,7 +270,7 @@ namespace BrasaVan.Sustainability.Calculators
             return climate.SolarWest;                                                        // W (225-315)
         }
 
-        private static double GetDefaultUValue(string? category)
+        internal static double GetDefaultUValue(string? category)
         {
             // Default U-values for common construction types
             var defaults = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)
@@ -289,7 +289,7 @@ namespace BrasaVan.Sustainability.Calculators
         /// Present-value summation of a constant annual cost over the building lifetime:
         ///   PV = Σ_{t=1}^{T} C_annual × (1 + escalation)^(t-1) / (1 + discount)^t
         /// </summary>
-        private static double CalculateNPV(double annualCost, int lifetimeYears, double discountRate, double escalationRate)
+        internal static double CalculateNPV(double annualCost, int lifetimeYears, double discountRate, double escalationRate)
         {
             double npv = 0;
             // A lifetime of zero or less skips the loop and returns 0. Example: 100 €/year over 2

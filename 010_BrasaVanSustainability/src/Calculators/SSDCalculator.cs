@@ -64,7 +64,7 @@ public class SSDCalculator
         _hmsCalculator = new HmsComplianceCalculator(_logger);
         // The API clients are passed as a delegate rather than built here.
         _recordDatabaseResolver = new RecordDatabaseResolver(
-            _logger, () => Factories.MaterialDatabaseFactory.GetAllApiClients(_logger, cacheDirectory));
+            _logger, () => Factories.MaterialDatabaseFactory.GetAllApiClients(_logger, cacheDirectory: cacheDirectory));
     }
 
     /// <summary>
@@ -216,8 +216,8 @@ public class SSDCalculator
 
             OperationalEnergyResult energyResult;
 
-            // Only V1Legacy picks the old engine, and any other value runs V2.
-            if (context.EnergyEngineVersion == EnergyEngineVersion.V1Legacy)
+            // Only V1 picks the old engine, and any other value runs V2.
+            if (context.EnergyEngineVersion == EnergyEngineVersion.V1)
             {
                 // Legacy v1 engine (kept for backward-compatibility)
                 energyResult = _energyCalcV1.Calculate(elements, climate, context);

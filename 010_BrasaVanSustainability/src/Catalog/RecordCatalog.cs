@@ -230,7 +230,7 @@ namespace BrasaVan.Sustainability.Catalog
             // Each database is listed in turn. One that throws is logged and skipped, and its
             // records are simply absent. If every one fails, the catalogue is empty and is not
             // kept in the cache.
-            foreach (var client in MaterialDatabaseFactory.GetAllApiClients(logger, cacheDirectory, false, null))
+            foreach (var client in MaterialDatabaseFactory.GetAllApiClients(logger, forceApi: false, cacheDirectory: cacheDirectory))
             {
                 try
                 {

@@ -7,21 +7,6 @@ using BrasaVan.Sustainability.Contracts.Units;
 namespace BrasaVan.Sustainability.Matching
 {
     /// <summary>
-    /// An alternative of a mapping row together with the carbon it accounts for on that row and its
-    /// difference from the record in use.
-    /// </summary>
-    public sealed class MappingAlternativeView
-    {
-        public MappingAlternative Alternative { get; set; }
-
-        /// <summary>Per declared functional unit, in the row's carbon unit — the number shown in the list.</summary>
-        public double CarbonKg { get; set; }
-
-        /// <summary>Its difference from the carbon of what is in use (<see cref="MappingAlternativeView.CarbonKg"/> minus the row's current); null when either side is not known.</summary>
-        public double? DeltaKg { get; set; }
-    }
-
-    /// <summary>
     /// Which alternatives of a mapping row to offer, and how their carbon compares with the record in use.
     /// </summary>
     public static class MappingAlternativeRules

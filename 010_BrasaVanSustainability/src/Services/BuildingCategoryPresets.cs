@@ -14,13 +14,13 @@ namespace BrasaVan.Sustainability.Services
         public static readonly IReadOnlyList<(HmsBuildingCategory Category, string BuildingType, string EnergyUse)> Table
             = new (HmsBuildingCategory, string, string)[]
             {
-                (HmsBuildingCategory.Residential,            "Residential", "Residential"),
-                (HmsBuildingCategory.ResidentialInstitution, "Residential", "Residential"),
-                (HmsBuildingCategory.ResidentialCare,        "Residential", "Residential"),
-                (HmsBuildingCategory.RetailShops,            "D1 Retail shops",         "Retail"),
-                (HmsBuildingCategory.Office,                 "Office",                  "Office"),
-                (HmsBuildingCategory.DepartmentStores,       "D2 Department stores",    "Retail"),
-                (HmsBuildingCategory.PublicCirculation,      "C3 Public circulation (museums)", "Office")
+                (HmsBuildingCategory.ResidentialHousing,            "Residential", "Residential"),
+                (HmsBuildingCategory.MultiFamilyHousing, "Residential", "Residential"),
+                (HmsBuildingCategory.RowHouseOrDuplex,        "Residential", "Residential"),
+                (HmsBuildingCategory.SmallCommercial,            "D1 Retail shops",         "Retail"),
+                (HmsBuildingCategory.OfficeOrSchool,                 "Office",                  "Office"),
+                (HmsBuildingCategory.RetailCentreOrHotel,       "D2 Department stores",    "Retail"),
+                (HmsBuildingCategory.PublicBuilding,      "C3 Public circulation (museums)", "Office")
             };
 
         /// <summary>

@@ -237,7 +237,7 @@ namespace BrasaVan.Sustainability.Services
         /// Pulls forward, for each family/type in the given elements that
         /// still has no mapping in the active scope, the most recent mapping
         /// for that same key found in any other scope, but only one the user
-        /// actually chose (MappingSource.User), that is not itself a
+        /// actually chose (MappingSource.UserOverride), that is not itself a
         /// carry-over, and whose market (if any) matches the active one.
         /// Returns the number of mappings carried over.
         /// </summary>
@@ -270,7 +270,7 @@ namespace BrasaVan.Sustainability.Services
                     foreach (var kv in _store.Scopes)
                     {
                         if (!kv.Value.TryGetValue(key, out var m)) continue;
-                        if (m.Source != Contracts.Domain.MappingSource.User) continue;
+                        if (m.Source != Contracts.Domain.MappingSource.UserOverride) continue;
                         if (!string.IsNullOrEmpty(m.CarriedFrom)) continue; // an earlier carry-over isn't a fresh choice to be recarried
                         if (!string.IsNullOrEmpty(m.Market)
                             && !string.Equals(m.Market, _activeMarket, StringComparison.OrdinalIgnoreCase))
@@ -360,7 +360,7 @@ namespace BrasaVan.Sustainability.Services
         public bool HasUserMapping(string familyName, string typeName)
         {
             var m = FindMapping(familyName, typeName);
-            return m != null && m.Source == Contracts.Domain.MappingSource.User;
+            return m != null && m.Source == Contracts.Domain.MappingSource.UserOverride;
         }
 
         #endregion
@@ -721,6 +721,26 @@ namespace BrasaVan.Sustainability.Services
             + " Browse to assign a real product.";
 
         /// <summary>
+        /// The deterministic auto-map: each row gets a copy of the saved mapping of its key when that
+        /// carries a carbon figure, else a copy of the row with the class estimate and class price filled
+        /// in (see ApplyEstimateFallback). The rows passed in are not changed and nothing is saved.
+        /// </summary>
+        public IEnumerable<Contracts.Domain.CarbonMaterialMapping> BatchMap(IEnumerable<Contracts.Domain.CarbonMaterialMapping> rows)
+        {
+            var result = new List<Contracts.Domain.CarbonMaterialMapping>();
+            foreach (var row in rows ?? Enumerable.Empty<Contracts.Domain.CarbonMaterialMapping>())
+            {
+                if (row == null) continue;
+                var saved = FindMapping(row.FamilyName, row.FamilyTypeName);
+                var m = JsonConvert.DeserializeObject<Contracts.Domain.CarbonMaterialMapping>(JsonConvert.SerializeObject(
+                    saved != null && saved.EmbodiedCarbonKgCo2eM3 > 0 ? saved : row));
+                ApplyEstimateFallback(m);
+                result.Add(m);
+            }
+            return result;
+        }
+
+        /// <summary>
         /// Fills a non-user mapping's missing cost with its class default
         /// price (or an explicit no-price note when there is none), and its
         /// missing carbon figure with the class reference estimate. Values
@@ -730,7 +750,7 @@ namespace BrasaVan.Sustainability.Services
         private void ApplyEstimateFallback(Contracts.Domain.CarbonMaterialMapping m)
         {
             // User mappings are never touched, whatever gaps they have.
-            if (m == null || m.Source == Contracts.Domain.MappingSource.User) return;
+            if (m == null || m.Source == Contracts.Domain.MappingSource.UserOverride) return;
             var label = string.IsNullOrWhiteSpace(m.MaterialClass) ? "Material" : m.MaterialClass;
 
             bool overriddenClassDefault =
@@ -819,7 +839,7 @@ namespace BrasaVan.Sustainability.Services
                 var m = FindMapping(elem.FamilyName, elem.FamilyTypeName);
                 // Non-user mappings, and user mappings in any other state, leave the carbon fields
                 // untouched.
-                if (m != null && m.Source == Contracts.Domain.MappingSource.User
+                if (m != null && m.Source == Contracts.Domain.MappingSource.UserOverride
                     // Only MappingState.Override sends the picked record to the model.
                     && MappingStatus.Carbon(m) == MappingState.Override)
                 {

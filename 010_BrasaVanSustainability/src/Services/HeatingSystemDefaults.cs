@@ -47,7 +47,7 @@ namespace BrasaVan.Sustainability.Services
             // every other code select a heat pump. Unlike the electricity lookup, "EL"-style
             // aliases are not mapped here.
             return string.Equals((regionCode ?? "").Trim(), "IS", StringComparison.OrdinalIgnoreCase)
-                ? HeatingSystem.DistrictWater
+                ? HeatingSystem.DistrictHeating
                 : HeatingSystem.HeatPump;
         }
 

@@ -98,6 +98,10 @@ namespace BrasaVan.Sustainability.Services
             return ServiceLife.DefaultYears > 0 ? ServiceLife.DefaultYears : 50;
         }
 
+        /// <summary>Service life for one row whose dataset states no life of its own.</summary>
+        public double GetServiceLifeYears(string materialClass, string dataSource)
+            => GetServiceLifeYears(materialClass, dataSource, null);
+
         /// <summary>Service life for one row without a data source.</summary>
         public double GetServiceLifeYears(string materialClass, double? datasetYears)
             => GetServiceLifeYears(materialClass, null, datasetYears);

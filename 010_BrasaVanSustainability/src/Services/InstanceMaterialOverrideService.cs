@@ -191,7 +191,7 @@ namespace BrasaVan.Sustainability.Services
                             InstanceMaterialName = e.InstanceMaterialName,
                             Category = e.Category,
                             MaterialClass = typeMaterialClass,
-                            Source = MappingSource.IfcMaterial
+                            Source = MappingSource.Default
                         };
                     }
                     var ov = _store.Overrides[key];

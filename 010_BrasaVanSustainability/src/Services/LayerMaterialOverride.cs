@@ -26,6 +26,8 @@ namespace BrasaVan.Sustainability.Services
         public string OriginalLayerMaterialName { get; set; }
         /// <summary>A row the user added by hand rather than one read from the model.</summary>
         public bool UserAdded { get; set; }
+        /// <summary>The assembly a user-added row came from, when it was built from one.</summary>
+        public string AssemblyName { get; set; }
         public double ThicknessM { get; set; }
         public double TotalAreaM2 { get; set; }
         public double TotalLengthM { get; set; }

@@ -284,7 +284,7 @@ namespace BrasaVan.Sustainability.Services
                         CostSource = l.CostSource,
                         CostOverridden = l.CostEurM3 > 0, // explicit non-zero per layer; 0 = defer to tiers
                         ThicknessM = l.ThicknessMm / 1000.0,
-                        Source = l.EmbodiedCarbon > 0 ? MappingSource.UserSelected : MappingSource.None,
+                        Source = l.EmbodiedCarbon > 0 ? MappingSource.UserOverride : MappingSource.Default,
                         MappedAt = DateTime.UtcNow,
                         UserAdded = true,
                         AssemblyName = assemblyName,
@@ -455,7 +455,7 @@ namespace BrasaVan.Sustainability.Services
                                 Category = e.Category,
                                 MaterialClass = l.MaterialClass,
                                 OriginalLayerMaterialName = l.MaterialName,
-                                Source = MappingSource.None,
+                                Source = MappingSource.Default,
                             };
                             _store.Overrides[key] = row;
                         }

@@ -147,7 +147,7 @@ namespace BrasaVan.Sustainability.Services
             luluc(item.EngineGwpLuluc);
             // Marked as machine-assigned, so the record is not shown as the
             // modeller's own.
-            origin(MappingSource.Machine);
+            origin(MappingSource.Database);
         }
     }
 }

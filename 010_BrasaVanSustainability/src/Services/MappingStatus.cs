@@ -159,11 +159,11 @@ namespace BrasaVan.Sustainability.Services
         /// </summary>
         public static MappingState Carbon(CarbonMaterialMapping m) => Resolve(
             m.EmbodiedCarbonKgCo2eM3, m.DatabaseSource, ClassEstimateLabel, m.Source, m.EmbodiedCarbonOverridden,
-            m.Source == MappingSource.Manual && (!m.CostOverridden || m.EmbodiedCarbonOverridden), m.MappingKey);
+            m.Source == MappingSource.UserOverride && (!m.CostOverridden || m.EmbodiedCarbonOverridden), m.MappingKey);
 
         public static MappingState Cost(CarbonMaterialMapping m) => Resolve(
             m.CostEurM3, m.CostSource, "Class default", m.Source, m.CostOverridden,
-            m.Source == MappingSource.Manual && (!m.EmbodiedCarbonOverridden || m.CostOverridden), m.MappingKey);
+            m.Source == MappingSource.UserOverride && (!m.EmbodiedCarbonOverridden || m.CostOverridden), m.MappingKey);
 
         /// <summary>
         /// The amount to send downstream: only where cost resolves as Override or
@@ -191,7 +191,7 @@ namespace BrasaVan.Sustainability.Services
         public static MappingState Carbon(InstanceMaterialOverride o, CarbonMaterialMapping type)
             => CarbonInherited(o, type) ? Carbon(type) : Resolve(
                 o.EmbodiedCarbonKgCo2eM3, o.DatabaseSource, ClassEstimateLabel, o.Source, false,
-                o.Source == MappingSource.Manual && !o.CostOverridden, o.MappingKey);
+                o.Source == MappingSource.UserOverride && !o.CostOverridden, o.MappingKey);
 
         /// <summary>
         /// For cost, CostOverridden is the explicit flag and any Manual source counts as
@@ -201,7 +201,7 @@ namespace BrasaVan.Sustainability.Services
         public static MappingState Cost(InstanceMaterialOverride o, CarbonMaterialMapping type)
             => CostInherited(o, type) ? Cost(type) : Resolve(
                 o.CostEurM3, o.CostSource, "Class default", o.Source, o.CostOverridden,
-                o.Source == MappingSource.Manual, o.MappingKey);
+                o.Source == MappingSource.UserOverride, o.MappingKey);
 
         // Layer-level twins of the above (same inheritance rule).
         public static bool CarbonInherited(LayerMaterialOverride o, CarbonMaterialMapping type)
@@ -215,12 +215,12 @@ namespace BrasaVan.Sustainability.Services
         public static MappingState Carbon(LayerMaterialOverride o, CarbonMaterialMapping type)
             => CarbonInherited(o, type) ? Carbon(type) : Resolve(
                 o.EmbodiedCarbonKgCo2eM3, o.DatabaseSource, ClassEstimateLabel, o.Source, false,
-                o.Source == MappingSource.Manual && !o.CostOverridden, o.MappingKey);
+                o.Source == MappingSource.UserOverride && !o.CostOverridden, o.MappingKey);
 
         public static MappingState Cost(LayerMaterialOverride o, CarbonMaterialMapping type)
             => CostInherited(o, type) ? Cost(type) : Resolve(
                 o.CostEurM3, o.CostSource, "Class default", o.Source, o.CostOverridden,
-                o.Source == MappingSource.Manual, o.MappingKey);
+                o.Source == MappingSource.UserOverride, o.MappingKey);
 
         /// <summary>
         /// Ask before sending a weakly cost-matched price: only a Database match

@@ -93,6 +93,17 @@ namespace BrasaVan.Sustainability.Services
             File.WriteAllText(filePath, json);
         }
 
+        /// <summary>The OPT file the user picked to compare against; null until one is picked.</summary>
+        public string SelectedOptFilePath { get; set; }
+
+        /// <summary>True when the path names an existing file that reads as an OPT snapshot.</summary>
+        public bool ValidateOptFile(string filePath)
+        {
+            if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath)) return false;
+            try { return LoadSnapshot(filePath).Metadata != null; }
+            catch (Exception) { return false; }
+        }
+
         /// <summary>
         /// Load a snapshot from an OPT file
         /// </summary>

@@ -371,7 +371,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 EpdStage = finalStage,
                 Density = SelectedResult.Density,
                 CostEurM3 = finalCost,
-                Source = anyOverride ? MappingSource.ParameterOverride : MappingSource.Database,
+                Source = anyOverride ? MappingSource.UserOverride : MappingSource.Database,
                 Confidence = SelectedResult.Confidence,
                 Notes = SelectedResult.Notes,
                 EmbodiedCarbonOverridden = OverrideEci && OverrideEciValue > 0,

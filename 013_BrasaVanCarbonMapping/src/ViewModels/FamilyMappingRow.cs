@@ -68,8 +68,8 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 // The flags are set before Persist so the stored mapping already carries the
                 // override and User source. Notifications follow the save.
                 _mapping.EmbodiedCarbonOverridden = true;
-                if (_mapping.Source != MappingSource.User)
-                    _mapping.Source = MappingSource.User;
+                if (_mapping.Source != MappingSource.UserOverride)
+                    _mapping.Source = MappingSource.UserOverride;
                 Persist();
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(EciDisplay));
@@ -125,8 +125,8 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 // as User. That is why the badge properties are raised here.
                 _mapping.CostEurM3 = value;
                 _mapping.CostOverridden = true;
-                if (_mapping.Source != MappingSource.User)
-                    _mapping.Source = MappingSource.User;
+                if (_mapping.Source != MappingSource.UserOverride)
+                    _mapping.Source = MappingSource.UserOverride;
                 Persist();
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(SourceBadgeColor));
@@ -134,7 +134,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
             }
         }
 
-        public bool IsUserOverride => _mapping.Source == MappingSource.User;
+        public bool IsUserOverride => _mapping.Source == MappingSource.UserOverride;
 
         /// <summary>
         /// Matched case-insensitively against the text SetYourPrice writes. Changing either string
@@ -147,7 +147,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
         // A Type that carries layers derives its cost from those layers, so its own
         // cost is not priced here.
         public bool TakesClassPrice =>
-            !IsLayered && (CostState == MappingState.Unassigned || CostState == MappingState.Estimate
+            !IsLayered && (CostState == MappingState.NoMatch || CostState == MappingState.ClassEstimate
                 || IsYourPrice);
         /// <summary>
         /// Layered Types never take a typed price. Otherwise entry is open while there is no
@@ -365,7 +365,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
         public bool CarbonCarried => !string.IsNullOrEmpty(_mapping.CarriedFrom);
 
         // Carried comes first, because carrying forward sets Source = User too.
-        public bool CarbonUserJudged => _mapping.Source == MappingSource.User && !CarbonCarried;
+        public bool CarbonUserJudged => _mapping.Source == MappingSource.UserOverride && !CarbonCarried;
 
         /// <summary>True when the cost was picked manually.</summary>
         public bool CostUserJudged =>
@@ -467,8 +467,8 @@ namespace BrasaVan.CarbonMapping.ViewModels
         // per-Type mapping gets the same pill / animation / help UX.
         public string SourceBadgeColor => CarbonState switch
         {
-            MappingState.Mine => "#2563EB",   // blue - engineer override
-            MappingState.From => "#059669",   // green - auto catalogue match
+            MappingState.Override => "#2563EB",   // blue - engineer override
+            MappingState.DatabaseMatch => "#059669",   // green - auto catalogue match
             _                 => "#94A3B8",   // grey - class estimate fallback
         };
         public string SourceBadgeText => MappingLabels.Status(CarbonState, _mapping.DatabaseSource, "User Override");
@@ -543,9 +543,9 @@ namespace BrasaVan.CarbonMapping.ViewModels
         /// <summary>
         /// A catalogue mapping that points at a housekeeping record is stale whatever its date.
         /// </summary>
-        public bool IsStale => MappingLabels.IsOutdated(_mapping.Source == MappingSource.Catalogue,
+        public bool IsStale => MappingLabels.IsOutdated(_mapping.Source == MappingSource.Database,
             _mapping.MappedAt, DateTime.UtcNow, StoredDatabaseSource)
-            || (_mapping.Source == MappingSource.Catalogue && MappingLabels.IsHousekeepingRecord(_mapping.MaterialDataName));
+            || (_mapping.Source == MappingSource.Database && MappingLabels.IsHousekeepingRecord(_mapping.MaterialDataName));
         public string MappedAtText
         {
             get
@@ -568,7 +568,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
 
         // A catalogue mapping saved before the analysis named its source: the
         // value is gone, and the note says so rather than inventing one.
-        public bool SavedWithoutSource => _mapping.Source == MappingSource.Catalogue
+        public bool SavedWithoutSource => _mapping.Source == MappingSource.Database
             && MappingLabels.SourceNotKept(StoredDatabaseSource);
 
         /// <summary>The value the status derivation reads.</summary>
@@ -577,7 +577,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
 
         // Tooltip payload.
         public DateTime MappedAt => _mapping.MappedAt;
-        public bool   IsDatabaseMapping => _mapping.Source == MappingSource.Catalogue;
+        public bool   IsDatabaseMapping => _mapping.Source == MappingSource.Database;
         public string MaterialClass => _mapping.MaterialClass;
         public string Category      => _mapping.Category ?? string.Empty;
 

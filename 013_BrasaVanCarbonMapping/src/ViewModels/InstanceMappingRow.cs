@@ -222,7 +222,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
         /// <summary>
         /// The badge colour depends only on the carbon state. Cost does not affect it.
         /// </summary>
-        public string SourceBadgeColor => CarbonState == MappingState.Estimate ? "#2563EB" : (CarbonState == MappingState.Manual ? "#059669" : "#94A3B8");
+        public string SourceBadgeColor => CarbonState == MappingState.Override ? "#2563EB" : (CarbonState == MappingState.DatabaseMatch ? "#059669" : "#94A3B8");
         public string SourceBadgeText => MappingLabels.Status(CarbonState, IsEciInherited ? _typeMapping.DatabaseSource : _override.DatabaseSource, "Override");
         public bool IsLayered => false;
         public string LayeredText => string.Empty;
@@ -231,7 +231,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
         /// database matches. The outdated test uses "Inherited" as the source while ECI is
         /// inherited.
         /// </summary>
-        public bool IsStale => MappingLabels.IsOutdated(_override.Source == MappingSource.DatabaseMatch, _override.MappedAt, DateTime.UtcNow, StoredDatabaseSource) || _override.Source == MappingSource.DatabaseMatch && MappingLabels.IsHousekeepingRecord(_override.MaterialDataName);
+        public bool IsStale => MappingLabels.IsOutdated(_override.Source == MappingSource.Database, _override.MappedAt, DateTime.UtcNow, StoredDatabaseSource) || _override.Source == MappingSource.Database && MappingLabels.IsHousekeepingRecord(_override.MaterialDataName);
         /// <summary>
         /// default(DateTime) marks a row never mapped. Dates are shown in local time with invariant
         /// month names.
@@ -242,10 +242,10 @@ namespace BrasaVan.CarbonMapping.ViewModels
         /// over the outdated note.
         /// </summary>
         public string StaleTooltip => !IsStale ? null : MappingLabels.IsHousekeepingRecord(_override.MaterialDataName) ? "This record is tagged by its database as split, merged or a draft and is no longer offered as a match. Run Lookup again to pick a current record." : MappingLabels.OutdatedNoteFor(StoredDatabaseSource);
-        public bool SavedWithoutSource => _override.Source == MappingSource.DatabaseMatch && MappingLabels.SourceNotKept(StoredDatabaseSource);
+        public bool SavedWithoutSource => _override.Source == MappingSource.Database && MappingLabels.SourceNotKept(StoredDatabaseSource);
         private string StoredDatabaseSource => IsEciInherited ? "Inherited" : _override.DatabaseSource;
         public DateTime MappedAt => _override.MappedAt;
-        public bool IsDatabaseMapping => _override.Source == MappingSource.DatabaseMatch;
+        public bool IsDatabaseMapping => _override.Source == MappingSource.Database;
 
         public InstanceMaterialOverride GetOverride() => _override;
 

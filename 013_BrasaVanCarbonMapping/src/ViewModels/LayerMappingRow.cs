@@ -364,8 +364,8 @@ namespace BrasaVan.CarbonMapping.ViewModels
         /// </summary>
         public string SourceBadgeColor => CarbonState switch
         {
-            MappingState.UserOverride => "#2563EB",
-            MappingState.Mapped => "#059669",
+            MappingState.Override => "#2563EB",
+            MappingState.DatabaseMatch => "#059669",
             _ => "#94A3B8",
         };
 
@@ -380,9 +380,9 @@ namespace BrasaVan.CarbonMapping.ViewModels
         /// A database match that is outdated, or whose record its database
         /// no longer offers.
         /// </summary>
-        public bool IsStale => MappingLabels.IsOutdated(_override.Source == MappingSource.DatabaseMatch,
+        public bool IsStale => MappingLabels.IsOutdated(_override.Source == MappingSource.Database,
                                    _override.MappedAt, DateTime.UtcNow, StoredDatabaseSource)
-                               || (_override.Source == MappingSource.DatabaseMatch
+                               || (_override.Source == MappingSource.Database
                                    && MappingLabels.IsHousekeepingRecord(_override.MaterialDataName));
 
         /// <summary>
@@ -405,7 +405,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
         /// <summary>
         /// A database match saved without the database it came from.
         /// </summary>
-        public bool SavedWithoutSource => _override.Source == MappingSource.DatabaseMatch
+        public bool SavedWithoutSource => _override.Source == MappingSource.Database
                                           && MappingLabels.SourceNotKept(StoredDatabaseSource);
 
         /// <summary>
@@ -420,12 +420,12 @@ namespace BrasaVan.CarbonMapping.ViewModels
         /// An uncalculated row whose material is not meant to carry carbon.
         /// </summary>
         public bool CarriesNoCarbon =>
-            _override.Source == MappingSource.Uncalculated
+            _override.Source == MappingSource.Default
             && NonMaterial.ReasonNotToApply(MaterialClass, RevitMaterialName, Category,
                 CarbonUnit, VolumeM3, true) != null;
 
         /// <summary>True for a database match.</summary>
-        public bool IsDatabaseMapping => _override.Source == MappingSource.DatabaseMatch;
+        public bool IsDatabaseMapping => _override.Source == MappingSource.Database;
 
         /// <summary>
         /// Returns the live object the row wraps. Changes made through it skip Persist and every

@@ -170,10 +170,10 @@ namespace BrasaVan.CarbonMapping.ViewModels
             switch (carbon)
             {
                 // States not listed here show Unknown.
-                case MappingState.FromUser: return userLabel;
-                case MappingState.FromDatabase: return Real(databaseSource);
-                case MappingState.ClassDefault: return ClassEstimate;
-                case MappingState.NotMapped: return NotMapped;
+                case MappingState.Override: return userLabel;
+                case MappingState.DatabaseMatch: return Real(databaseSource);
+                case MappingState.ClassEstimate: return ClassEstimate;
+                case MappingState.NoMatch: return NotMapped;
                 default: return Unknown;
             }
         }
@@ -184,8 +184,8 @@ namespace BrasaVan.CarbonMapping.ViewModels
             {
                 // A type counted by its class rate carries no record of its own: its ECI belongs to the
                 // class.
-                case MappingState.ClassDefault: return ClassEstimate;
-                case MappingState.NotMapped: return NotMapped;
+                case MappingState.ClassEstimate: return ClassEstimate;
+                case MappingState.NoMatch: return NotMapped;
                 case MappingState.Unknown: return Unknown;
                 // This branch covers FromUser, FromDatabase and any other unlisted state. A
                 // placeholder source reads as set by hand.

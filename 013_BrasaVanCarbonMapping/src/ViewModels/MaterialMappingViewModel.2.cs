@@ -489,17 +489,17 @@ namespace BrasaVan.CarbonMapping.ViewModels
         {
             // Column keys are matched case-sensitively.
             var filters = new Dictionary<string, ColumnFilter>(StringComparer.Ordinal);
-            AddFilter("Type", "ParameterType", r => r.ParameterType);
-            AddFilter("Family", "FamilyName", r => r.FamilyName);
-            AddFilter("FamilyType", "FamilyTypeName", r => r.FamilyTypeName);
-            AddFilter("Source", "SourceBadgeText", r => r.SourceBadgeText);
-            AddFilter("Material", "MaterialName", r => r.MaterialName);
+            AddColumnFilter("Type", "ParameterType", r => r.ParameterType, filters);
+            AddColumnFilter("Family", "FamilyName", r => r.FamilyName, filters);
+            AddColumnFilter("FamilyType", "FamilyTypeName", r => r.FamilyTypeName, filters);
+            AddColumnFilter("Source", "SourceBadgeText", r => r.SourceBadgeText, filters);
+            AddColumnFilter("Material", "MaterialName", r => r.MaterialName, filters);
             // Column filters match on the displayed text in the current culture. For example, an
             // ECI of 0.123456 becomes "0.12346" and a cost of 1234.5 becomes "1,235" in en-US.
-            AddFilter("Eci", "ECI", r => r.ECI.ToString("G5", CultureInfo.CurrentCulture));
-            AddFilter("Unit", "CarbonUnitLabel", r => r.CarbonUnitLabel);
-            AddFilter("Cost", "CostEurM3", r => r.CostEurM3.ToString("N0", CultureInfo.CurrentCulture));
-            AddFilter("Category", "Category", r => r.Category);
+            AddColumnFilter("Eci", "ECI", r => r.ECI.ToString("G5", CultureInfo.CurrentCulture), filters);
+            AddColumnFilter("Unit", "CarbonUnitLabel", r => r.CarbonUnitLabel, filters);
+            AddColumnFilter("Cost", "CostEurM3", r => r.CostEurM3.ToString("N0", CultureInfo.CurrentCulture), filters);
+            AddColumnFilter("Category", "Category", r => r.Category, filters);
 
             return filters;
         }

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using DalmeZa;
 using BrasaVan.Sustainability.Contracts.Domain;
-using BrasaVan.Sustainability.Contracts.Interfaces;
 using BrasaVan.Sustainability.Matching;
 using BrasaVan.Sustainability.Services;
 
@@ -395,7 +394,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
             // basis cleared. It is saved at once, and the row's offer is removed.
             if (row == null) return;
             var m = row.GetMapping();
-            m.Source = MappingSource.UserSelected;
+            m.Source = MappingSource.UserOverride;
             m.CarbonScoreBasis = null;
             m.Confidence = 1.0;
             _service.UpsertMachineRewrite(m);
@@ -437,7 +436,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 MatchedRecordId          = string.IsNullOrWhiteSpace(a.RecordId) ? null : a.RecordId.Trim(),
                 Confidence               = 1.0,
                 Notes                    = "Picked from the alternatives list.",
-                Source                   = MappingSource.UserSelected,
+                Source                   = MappingSource.UserOverride,
                 CostEurM3                = current.CostEurM3,
                 CostSku                  = current.CostSku,
                 CostProductName          = current.CostProductName,

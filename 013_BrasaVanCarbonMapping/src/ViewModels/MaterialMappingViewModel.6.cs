@@ -116,7 +116,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 return; // it kept running past the limit — never start a second pass
 
             // Only once the model has been mapped at least once.
-            if (!UnifiedRows.OfType<FamilyMappingRow>().Any(r => r.GetMapping().Source != MappingSource.None))
+            if (!UnifiedRows.OfType<FamilyMappingRow>().Any(r => r.GetMapping().Source != MappingSource.Default))
                 return;
 
             var layerRows = WaitingLayerRows();
@@ -152,7 +152,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
         /// <summary>A family row still waits for the database when it has no
         /// mapping source or no carbon value.</summary>
         private static bool WaitsForCarbon(FamilyMappingRow r) =>
-            r.GetMapping().Source == MappingSource.None || r.GetMapping().EmbodiedCarbonKgCo2eM3 <= 0;
+            r.GetMapping().Source == MappingSource.Default || r.GetMapping().EmbodiedCarbonKgCo2eM3 <= 0;
 
         /// <summary>Looks the given rows up — or every row still waiting for
         /// carbon data, the default scope (MappingRunScope). reset clears the
@@ -193,7 +193,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 .Select(r => r.GetMapping())
                 .ToList();
             var instanceRows = UnifiedRows.OfType<InstanceMappingRow>()
-                .Where(r => inScope.Contains(r) && r.GetOverride().Source == MappingSource.None)
+                .Where(r => inScope.Contains(r) && r.GetOverride().Source == MappingSource.Default)
                 .ToList();
             var instanceStubs = instanceRows.Select(r => new CarbonMaterialMapping
             {

@@ -99,7 +99,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 {
                     // Nothing needs the AI, but automatic passes and layered types still go
                     // through the database lookup.
-                    await MapRowsAsync(selection, renderersOnly: false);
+                    await MapRowsAsync(selection, reset: false);
                     return;
                 }
                 StatusText = "All families already have a database mapping.";
@@ -155,7 +155,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
                     double bestConf = Math.Max(result?.CarbonConfidence ?? 0, result?.CostConfidence ?? 0);
                     if (bestConf <= 0) bestConf = result?.Confidence ?? 0;
 
-                    if (result == null || result.Source == MappingSource.Unmapped || (!hasCarbon && !hasCost))
+                    if (result == null || result.Source == MappingSource.Default || (!hasCarbon && !hasCost))
                     {
                         skipped++;
                         DortaRex.Instance.Warn($"[MaterialMapping] AIBatchMap skipped result: MaterialDataName='{result?.MaterialDataName}', " +
@@ -312,12 +312,12 @@ namespace BrasaVan.CarbonMapping.ViewModels
                     if (RequestAutoMap != null)
                     {
                         DortaRex.Instance.Info($"[MaterialMapping] AIBatchMap: running the database lookup for the {unresolvedNames.Count} row(s) AI left unmapped and any compound layers");
-                        await MapRowsAsync(selection, renderersOnly: false);
+                        await MapRowsAsync(selection, reset: false);
                         // Recount what is still unmapped after the lookup.
-                        unresolvedNames = UnifiedRows.OfType<FamilyMappingRow>().Where(r => r.IsLayered && !r.IsMapped)
+                        unresolvedNames = UnifiedRows.OfType<FamilyMappingRow>().Where(r => r.IsLayered && r.IsCarbonEstimate)
                               .Select(r => r.MappingKey)
                               .Concat(UnifiedRows.OfType<InstanceMappingRow>()
-                                                 .Where(r => r.IsLayered && !r.IsMapped)
+                                                 .Where(r => r.IsLayered && r.IsCarbonEstimate)
                                                  .Select(r => $"{r.FamilyName}|{r.FamilyTypeName}|{r.InstanceMaterialName}"))
                               .ToList();
                         // The flag is set again after the lookup. The finally block clears it when
@@ -408,7 +408,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
             int total = UnifiedRows.Count;
             // The mapped count covers family rows only, while the total counts every row, instance
             // rows included.
-            int mapped = UnifiedRows.OfType<FamilyMappingRow>().Count(r => r.GetMapping().Source != MappingSource.Unmapped);
+            int mapped = UnifiedRows.OfType<FamilyMappingRow>().Count(r => r.GetMapping().Source != MappingSource.Default);
             DortaRex.Instance.Info($"[MaterialMapping] SaveAll: saving {total} rows ({mapped} mapped) and applying to model");
             _service.Save();
             // Without a model writer, the mappings are only saved, and the user is told to re-run

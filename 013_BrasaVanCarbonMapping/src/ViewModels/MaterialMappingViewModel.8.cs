@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
 using DalmeZa;
-using BrasaVan.Sustainability.Contracts.Commands;
 using BrasaVan.Sustainability.Contracts.Domain;
 using BrasaVan.Sustainability.Integrations;
 using BrasaVan.Sustainability.Interfaces;
@@ -44,7 +43,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
                     Density = dvm.AppliedCarbon?.Density ?? current?.Density ?? 0.0,
                     Confidence = 1.0,
                     Notes = "Picked manually via dual-source browser.",
-                    Source = MappingSource.Manual,
+                    Source = MappingSource.UserOverride,
                     CostEurM3 = dvm.AppliedCost?.PriceEurM3 ?? current?.CostEurM3 ?? 0.0,
                     CostSku = dvm.AppliedCost?.Sku ?? current?.CostSku,
                     CostProductName = dvm.AppliedCost?.Name ?? current?.CostProductName,
@@ -70,14 +69,14 @@ namespace BrasaVan.CarbonMapping.ViewModels
             /// are always left out.
             /// </summary>
             internal bool NeedsCarbonOrRefresh(FamilyMappingRow r) => this.inScope.Contains((IMappingRow)r) && (MaterialMappingViewModel.WaitsForCarbon(r) || this.auto != null && r.IsStale) && !this.layered.Contains(r.MappingKey);
-            internal bool InstanceUnmappedWithoutAuto(InstanceMappingRow r) => this.auto == null && this.inScope.Contains((IMappingRow)r) && r.GetOverride().Source == MappingSource.NotMapped;
+            internal bool InstanceUnmappedWithoutAuto(InstanceMappingRow r) => this.auto == null && this.inScope.Contains((IMappingRow)r) && r.GetOverride().Source == MappingSource.Default;
             /// <summary>
             /// Waiting layer rows count only when no auto run exists, and only if they are in
             /// scope.
             /// </summary>
             internal bool HasWaitingLayerRows() => this.auto == null && this.owner.WaitingLayerRows().Any<LayerMappingRow>(new Func<LayerMappingRow, bool>(this.inScope.Contains));
             internal bool NeedsCarbon(FamilyMappingRow r) => this.inScope.Contains((IMappingRow)r) && MaterialMappingViewModel.WaitsForCarbon(r) && !this.layered.Contains(r.MappingKey);
-            internal bool InstanceUnmapped(InstanceMappingRow r) => this.inScope.Contains((IMappingRow)r) && r.GetOverride().Source == MappingSource.NotMapped;
+            internal bool InstanceUnmapped(InstanceMappingRow r) => this.inScope.Contains((IMappingRow)r) && r.GetOverride().Source == MappingSource.Default;
         }
         private async Task<List<MaterialData>> LoadEpdsForDatabaseAsync(string dbName)
         {

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using DalmeZa;
 using BrasaVan.Sustainability.Contracts.Domain;
 using BrasaVan.Sustainability.Matching;
-using BrasaVan.Sustainability.Models;
 using BrasaVan.Sustainability.Pricing;
 using BrasaVan.Sustainability.Services;
 namespace BrasaVan.CarbonMapping.ViewModels { public partial class MaterialMappingViewModel : INotifyPropertyChanged {

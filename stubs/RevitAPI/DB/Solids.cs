@@ -62,7 +62,6 @@ namespace Autodesk.Revit.DB
         public int Size => _edges.Count;
         public bool IsEmpty => _edges.Count == 0;
         public Edge this[int index] => _edges[index];
-        public Edge get_Item(int index) => _edges[index];
         public IEnumerator<Edge> GetEnumerator() => _edges.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -74,7 +73,6 @@ namespace Autodesk.Revit.DB
         public int Size => _loops.Count;
         public bool IsEmpty => _loops.Count == 0;
         public EdgeArray this[int index] => _loops[index];
-        public EdgeArray get_Item(int index) => _loops[index];
         public IEnumerator<EdgeArray> GetEnumerator() => _loops.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -117,7 +115,6 @@ namespace Autodesk.Revit.DB
         public int Size => _faces.Count;
         public bool IsEmpty => _faces.Count == 0;
         public Face this[int index] => _faces[index];
-        public Face get_Item(int index) => _faces[index];
         public IEnumerator<Face> GetEnumerator() => _faces.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

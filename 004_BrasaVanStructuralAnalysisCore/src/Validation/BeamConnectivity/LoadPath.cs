@@ -85,7 +85,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamConnectivity
                 // EndRepair reports its changes only through the log, so an unchanged log count is
                 // the signal that another round would do nothing.
                 int before = _log.Count;
-                EndRepair.Run(_members, _walls, _locked, _log, removeUnsupported: true,
+                EndRepair.Run(_members, _walls, _locked, _log, verticalOnly: true,
                     floating, grounded, _voids);
                 if (_log.Count == before) break;
             }

@@ -38,8 +38,8 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamConnectivity
             IReadOnlyList<StructuralLayoutValidator.WallLine> walls,
             Func<PlacedMember, bool> locked,
             List<BeamConnectivityResolver.Action> log,
-            bool verticalOnly,
-            HashSet<PlacedMember> only,
+            bool verticalOnly = false,
+            HashSet<PlacedMember> only = null,
             HashSet<PlacedMember> grounded = null,
             IReadOnlyList<StructuralLayoutValidator.VerticalVoid> voids = null)
         {

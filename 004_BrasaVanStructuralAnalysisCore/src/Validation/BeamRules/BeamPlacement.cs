@@ -137,7 +137,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
         public readonly record struct Hit(double S, Vec3 P, string What, bool Vertical, bool PrimaryOrVertical);
 
         public static Hit? SupportAlong(RuleContext ctx, Vec3 from, double ux, double uy, double z,
-            double minS, double maxS, PlacedMember exclude, PlacedMember self)
+            double minS, double maxS, PlacedMember exclude = null, PlacedMember self = null)
         {
             var hits = new List<Hit>();
             var beams = ctx.Beams;

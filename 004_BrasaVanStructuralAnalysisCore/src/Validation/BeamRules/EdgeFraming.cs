@@ -83,7 +83,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
                 var (shifted, far) = BeamPlacement.Shifted(a, b, HalfBeamM, s.ElevationZ,
                     (x, y) => !StructuralLayoutValidator.PointInPolygon(new Vec3(x, y, 0), hole));
                 radial = BeamPlacement.TryBeamAlongLine(ctx, shifted, far, s.ElevationZ, tag, purpose,
-                    out member, out detail, 0.75, extend: true);
+                    out member, out detail, 0.75, primaryFirst: true);
             }
             else
             {
@@ -93,7 +93,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
                 var sign = horizontal ? Math.Sign(a.Y - cy) : Math.Sign(a.X - cx);
                 var line = (horizontal ? a.Y : a.X) + sign * HalfBeamM;
                 radial = BeamPlacement.TryBeamAlongEdge(ctx, horizontal, line, a, b, s.ElevationZ,
-                    tag, purpose, out member, out detail, 0.75, extend: true);
+                    tag, purpose, out member, out detail, 0.75, primaryFirst: true);
             }
             if (radial) log.Add(new BeamRulesResolver.Action
             {
@@ -171,7 +171,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
                     if (!BeamPlacement.TryBeamAlong(ctx, alongX, colE, Math.Min(colA, nearA), Math.Max(colA, nearA), s.ElevationZ,
                         ctx.NextTag("OB", s),
                         $"frames the corner of slab {StructuralLayoutValidator.Tag(s)}'s opening where it turns: runs from column {StructuralLayoutValidator.Tag(column)} parallel to the opening edge, {BeamRulesCommon.R(Math.Abs(colE - edge))} m back from it, to the support past its far end — the slab between them is a short cantilever (beam rule 4, added automatically)",
-                        out var member, out var detail, extend: false)) continue;
+                        out var member, out var detail, primaryFirst: false)) continue;
                     log.Add(new BeamRulesResolver.Action { Rule = "4 openings", Member = member.Tag, What = $"added beside the opening edge in slab {StructuralLayoutValidator.Tag(s)} where the opening turns a corner, {detail}" });
                     // One beam per edge, even when both of its ends are inner corners.
                     break;
@@ -237,7 +237,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
                 $"on the long edge, {BeamRulesCommon.R(cantLen)} m out (beam rule 4, added automatically)");
             if (!BeamPlacement.TryBeamAlong(ctx, longAlongX, longLine, spanLo, spanHi, z, ctx.NextTag("OB", s),
                 $"frames the edge of slab {StructuralLayoutValidator.Tag(s)}'s opening where it turns a corner, its face on the edge, from the support past its far end to the tip of the cantilever from column {StructuralLayoutValidator.Tag(column)} (beam rule 4, added automatically)",
-                out var stripMember, out var stripDetail, extend: false))
+                out var stripMember, out var stripDetail, primaryFirst: false))
             {
                 // Rollback: the cantilever is removed and the ties restored, so a failed strip
                 // leaves the member set as it was, though the restored ties now sit at the end of
@@ -269,7 +269,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
             var dFarA = longAlongX ? dFar.X : dFar.Y;
             if (BeamPlacement.TryBeamAlong(ctx, longAlongX, farLine, Math.Min(jambA, dFarA), Math.Max(jambA, dFarA), z, ctx.NextTag("OB", s),
                 $"frames the edge of slab {StructuralLayoutValidator.Tag(s)}'s opening from column {StructuralLayoutValidator.Tag(column)} at the corner, its face on the edge (beam rule 4, added automatically)",
-                out var farMember, out var farDetail, extend: false))
+                out var farMember, out var farDetail, primaryFirst: false))
                 log.Add(new BeamRulesResolver.Action { Rule = "4 openings", Member = farMember.Tag, What = $"added on the edge of slab {StructuralLayoutValidator.Tag(s)}'s opening from the corner column, {farDetail}" });
             // True even when this last beam could not be placed; false only when no cantilever and
             // strip were built.
@@ -374,7 +374,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
             var tag = StructuralLayoutValidator.Tag(slab);
             if (BeamPlacement.TryBeamAlong(ctx, vertical, line, lo, hi, z, ctx.NextTag("OB", slab),
                 $"frames the {side} edge of {vd.Kind}'s opening in slab {tag}, where the slab stops as the Revit floor leaves the stair open — beam rule 4: beams around every opening (added automatically)",
-                out var member, out var detail, extend: true))
+                out var member, out var detail, primaryFirst: true))
                 log.Add(new BeamRulesResolver.Action { Rule = "4 openings", Member = member.Tag, What = $"added along the {side} edge of {vd.Kind}'s opening in slab {tag}, {detail}" });
             else log.Add(new BeamRulesResolver.Action { Rule = "4 openings", Member = tag, What = $"the {side} edge of {vd.Kind}'s opening left unframed: no column or beam within {BeamRulesCommon.R(6)} m of its ends to carry a beam" });
         }
@@ -437,7 +437,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
                 var (shifted, far) = BeamPlacement.Shifted(a, b, HalfBeamM, s.ElevationZ, (x, y) =>
                     StructuralLayoutValidator.PointInPolygon(new Vec3(x, y, 0), s.Outline));
                 radial = BeamPlacement.TryBeamAlongLine(ctx, shifted, far, s.ElevationZ,
-                    tag, purpose, out member, out detail, 0.75, extend: false);
+                    tag, purpose, out member, out detail, 0.75, primaryFirst: false);
             }
             else
             {
@@ -448,7 +448,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
                     : (StructuralLayoutValidator.PointInPolygon(new Vec3(mx + 0.2, my, 0), s.Outline) ? 1 : -1);
                 var line = (horizontal ? a.Y : a.X) + sign * HalfBeamM;
                 radial = BeamPlacement.TryBeamAlongEdge(ctx, horizontal, line, a, b, s.ElevationZ,
-                    tag, purpose, out member, out detail, 0.75, extend: false);
+                    tag, purpose, out member, out detail, 0.75, primaryFirst: false);
             }
             // Unlike openings, a slab edge that cannot be framed is not logged.
             if (radial) log.Add(new BeamRulesResolver.Action

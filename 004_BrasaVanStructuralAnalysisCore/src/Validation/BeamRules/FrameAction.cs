@@ -120,7 +120,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
                 // A run clears the column's own faces (it starts at its edge).
                 double halfExtent = StructuralLayoutValidator.ColumnHalfExtent(column, dx, dy);
                 var hit = BeamPlacement.SupportAlong(ctx, start, dx, dy, z, halfExtent + ClearOfFaceM,
-                    reach + halfExtent, exemptColumn: null, ownColumn: column);
+                    reach + halfExtent, exclude: null, self: column);
                 if (hit == null || !hit.Value.PrimaryOrVertical
                     || !BeamPlacement.PathClear(ctx, start, hit.Value.P, z, 0.75))
                     continue;

@@ -543,8 +543,8 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.Checks
             var region = PlanBox.Of(corners);
             // The shaft's vertical reach: from its lowest corner up to its top.
             var slabSpan = new StructuralLayoutValidator.VerticalVoid(
-                corners, corners.Min(p => p.Z), topZ, openingBoundedTop: false,
-                $"shaft {index}", stair: null);
+                corners, corners.Min(p => p.Z), topZ, CutsOnlyTop: false,
+                $"shaft {index}", Stair: null);
             foreach (var m in beams)
             {
                 if (m.Start == null || m.End == null) continue;

@@ -130,7 +130,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
                 {
                     PlacedMember c = Spot(ctx, region, corner, ColumnQueries.Bottom(a), ColumnQueries.Top(a), shortSide, longSide, longAlong, flush);
                     if (c == null) continue;
-                    string b = PlacementRules.NewColumnBlocker(ctx, c, stairs, stairInfo, hasTile: true);
+                    string b = PlacementRules.NewColumnBlocker(ctx, c, stairs, stairInfo, requireWall: true);
                     // Only the first blocker is kept; it becomes the reason in the flag message.
                     if (b != null) { blocker = blocker ?? b; continue; }
 

@@ -36,12 +36,6 @@ namespace BrasaVan.Core.Services
         private static readonly Color Amber = Hex("#B45309");
 
         /// <summary>
-        /// EPPlus will not create a package until a license context is set. Setting it in the
-        /// static constructor guarantees this runs before the first new ExcelPackage in Export.
-        /// </summary>
-        static MappingExcelExportService() => ExcelPackage.LicenseContext = LicenseContext.Commercial;
-
-        /// <summary>
         /// Writes <paramref name="model"/> to an .xlsx file at
         /// <paramref name="outputPath"/>: a Summary, the Material Mapping table and a
         /// Legend sheet.

@@ -6,6 +6,7 @@ using Autodesk.Revit.DB.Structure;
 using BrasaVan.StructuralAnalysis.Core.Geometry;
 using BrasaVan.StructuralAnalysis.Core.Models;
 using BrasaVan.StructuralAnalysis.Core.Systems;
+using BrasaVan.StructuralAnalysis.Revit.Services;
 
 namespace BrasaVan.StructuralAnalysis.Revit.Authoring
 {
@@ -61,12 +62,12 @@ namespace BrasaVan.StructuralAnalysis.Revit.Authoring
 
             // Only these four systems get beams. Any other system gets slabs and columns only.
             bool postBeam = system == StructuralSystemType.FlatSlab
-                            || system == StructuralSystemType.Girder
-                            || system == StructuralSystemType.Wabt
-                            || system == StructuralSystemType.BeamAndSlab;
-            // Girder and WABT systems span beams in both directions.
-            bool twoWay = system == StructuralSystemType.Girder
-                          || system == StructuralSystemType.Wabt;
+                            || system == StructuralSystemType.TwoWayBeamAndSlab
+                            || system == StructuralSystemType.CompositeSteelDeck
+                            || system == StructuralSystemType.OneWayBeamAndSlab;
+            // Two-way beam-and-slab and composite deck systems span beams in both directions.
+            bool twoWay = system == StructuralSystemType.TwoWayBeamAndSlab
+                          || system == StructuralSystemType.CompositeSteelDeck;
             // Columns are placed when the grid already has them or when the caller asks for them.
             bool wantCols = grid.HasColumns || addColumns;
 
@@ -87,16 +88,16 @@ namespace BrasaVan.StructuralAnalysis.Revit.Authoring
 
             // Grid spans drive slab/beam/column layout — a single span still gets a slab and its beams.
             (List<double> aLines, List<double> bLines) =
-                ColumnGridPlanner.Plan(grid, addColumnsWhenMissing: addColumns);
+                ColumnGridPlanner.Plan(grid, addColumns: addColumns);
             // The first and last entries are taken as the extent, so both lists must be non-empty
             // and sorted ascending. Indexing [0] throws on an empty list.
             double minA = aLines[0], maxA = aLines[aLines.Count - 1];
             double minB = bLines[0], maxB = bLines[bLines.Count - 1];
 
             FloorType floorType = FindFloorType();
-            // Every system except Wabt prefers a concrete-named family. When none matches, the
-            // first symbol of the category is used anyway.
-            bool concrete = system != StructuralSystemType.Wabt;
+            // Every system except the composite steel deck prefers a concrete-named family. When
+            // none matches, the first symbol of the category is used anyway.
+            bool concrete = system != StructuralSystemType.CompositeSteelDeck;
             FamilySymbol beamSym = postBeam ? FindSymbol(BuiltInCategory.OST_StructuralFraming, concrete) : null;
             FamilySymbol colSym = wantCols ? FindSymbol(BuiltInCategory.OST_StructuralColumns, concrete) : null;
 
@@ -154,7 +155,7 @@ namespace BrasaVan.StructuralAnalysis.Revit.Authoring
         {
             Activate(sym);
             // Planned elevations are in metres. Revit's internal length unit is feet.
-            double y = baseY * ModelSpaceConverter.FeetPerMetre;
+            double y = baseY * RevitUnitConverter.FeetPerMeter;
 
             foreach (double a in aLines)
             {
@@ -162,8 +163,8 @@ namespace BrasaVan.StructuralAnalysis.Revit.Authoring
                 {
                     try
                     {
-                        var location = new XYZ(a * ModelSpaceConverter.FeetPerMetre,
-                                               b * ModelSpaceConverter.FeetPerMetre,
+                        var location = new XYZ(a * RevitUnitConverter.FeetPerMeter,
+                                               b * RevitUnitConverter.FeetPerMeter,
                                                y);
                         FamilyInstance col = _doc.Create.NewFamilyInstance(
                             location, sym, baseLevel, StructuralType.Column);
@@ -198,23 +199,23 @@ namespace BrasaVan.StructuralAnalysis.Revit.Authoring
                                  Level level, double levelY, bool twoWay)
         {
             Activate(sym);
-            double y = levelY * ModelSpaceConverter.FeetPerMetre;
+            double y = levelY * RevitUnitConverter.FeetPerMeter;
             double minA = aLines[0], maxA = aLines[aLines.Count - 1];
             double minB = bLines[0], maxB = bLines[bLines.Count - 1];
 
             // a-direction span lines: one per b line, between the first and last a lines.
             foreach (double b in bLines)
                 TryBeam(sym, level,
-                        new XYZ(minA * ModelSpaceConverter.FeetPerMetre, b * ModelSpaceConverter.FeetPerMetre, y),
-                        new XYZ(maxA * ModelSpaceConverter.FeetPerMetre, b * ModelSpaceConverter.FeetPerMetre, y));
+                        new XYZ(minA * RevitUnitConverter.FeetPerMeter, b * RevitUnitConverter.FeetPerMeter, y),
+                        new XYZ(maxA * RevitUnitConverter.FeetPerMeter, b * RevitUnitConverter.FeetPerMeter, y));
 
             if (twoWay)
             {
                 // b-direction span lines: one per a line.
                 foreach (double a in aLines)
                     TryBeam(sym, level,
-                            new XYZ(a * ModelSpaceConverter.FeetPerMetre, minB * ModelSpaceConverter.FeetPerMetre, y),
-                            new XYZ(a * ModelSpaceConverter.FeetPerMetre, maxB * ModelSpaceConverter.FeetPerMetre, y));
+                            new XYZ(a * RevitUnitConverter.FeetPerMeter, minB * RevitUnitConverter.FeetPerMeter, y),
+                            new XYZ(a * RevitUnitConverter.FeetPerMeter, maxB * RevitUnitConverter.FeetPerMeter, y));
             }
         }
 
@@ -243,7 +244,7 @@ namespace BrasaVan.StructuralAnalysis.Revit.Authoring
         {
             // Never stack a slab: if there's already a floor at/near this elevation, leave it
             // (it's kept) and add only the columns/beams.
-            double elevFt = levelY * ModelSpaceConverter.FeetPerMetre;
+            double elevFt = levelY * RevitUnitConverter.FeetPerMeter;
             // 0.6 m × 3.28084 ft/m ≈ 1.9685 ft. An existing floor whose elevation is within this
             // of the planned level counts as already there, so one at 3.0 m suppresses a slab
             // planned at 3.5 m. The comparison is strict.
@@ -261,13 +262,13 @@ namespace BrasaVan.StructuralAnalysis.Revit.Authoring
 
             try
             {
-                double y = levelY * ModelSpaceConverter.FeetPerMetre;
+                double y = levelY * RevitUnitConverter.FeetPerMeter;
                 var pts = new[]
                 {
-                    new XYZ(a0 * ModelSpaceConverter.FeetPerMetre, b0 * ModelSpaceConverter.FeetPerMetre, y),
-                    new XYZ(a1 * ModelSpaceConverter.FeetPerMetre, b0 * ModelSpaceConverter.FeetPerMetre, y),
-                    new XYZ(a1 * ModelSpaceConverter.FeetPerMetre, b1 * ModelSpaceConverter.FeetPerMetre, y),
-                    new XYZ(a0 * ModelSpaceConverter.FeetPerMetre, b1 * ModelSpaceConverter.FeetPerMetre, y)
+                    new XYZ(a0 * RevitUnitConverter.FeetPerMeter, b0 * RevitUnitConverter.FeetPerMeter, y),
+                    new XYZ(a1 * RevitUnitConverter.FeetPerMeter, b0 * RevitUnitConverter.FeetPerMeter, y),
+                    new XYZ(a1 * RevitUnitConverter.FeetPerMeter, b1 * RevitUnitConverter.FeetPerMeter, y),
+                    new XYZ(a0 * RevitUnitConverter.FeetPerMeter, b1 * RevitUnitConverter.FeetPerMeter, y)
                 };
                 var loop = new CurveLoop();
                 for (int i = 0; i < pts.Length; i++)
@@ -345,7 +346,7 @@ namespace BrasaVan.StructuralAnalysis.Revit.Authoring
         /// <summary>The Revit level whose elevation is nearest (elevMetres).</summary>
         private static Level NearestLevel(List<Level> levels, double elevMetres)
         {
-            double targetFeet = elevMetres * ModelSpaceConverter.FeetPerMetre;
+            double targetFeet = elevMetres * RevitUnitConverter.FeetPerMeter;
             // Callers ensure levels is non-empty, so levels[0] is a valid starting pick.
             Level best = levels[0];
             double bestDiff = double.MaxValue;

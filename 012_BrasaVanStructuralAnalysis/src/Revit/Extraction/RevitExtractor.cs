@@ -1150,14 +1150,13 @@ namespace BrasaVan.StructuralAnalysis.Revit.Extraction
 
                         // A bounding-box result only arises for columns, so a generic name is
                         // retyped to column.
-                        if (source == SectionDimensionSource.BoundingBox &&
+                        if (source == SectionDimensionSource.ColumnPlanBoundingBox &&
                             sectionType == "generic")
                         {
                             sectionType = "column";
                         }
-                        // FamilyDefault and Unresolved results are not logged.
-                        if (source != SectionDimensionSource.FamilyDefault &&
-                            source != SectionDimensionSource.Unresolved)
+                        // Unresolved results (None) are not logged.
+                        if (source != SectionDimensionSource.None)
                         {
                             Log.Debug(
                                 "Section '{Name}' (element {ElemId}): dims from {Source} ({W:F0}×{H:F0}mm)",

@@ -33,6 +33,25 @@ namespace BrasaVan.StructuralAnalysis.Revit.Extraction
         }
 
         /// <summary>
+        /// The frame elements extraction turns into linear members: structural and architectural
+        /// columns and structural framing, instances only. Floors, walls and foundations are
+        /// collected on their own.
+        /// </summary>
+        public static FilteredElementCollector GetStructuralElementsCollector(Document doc)
+        {
+            var categories = new List<ElementFilter>
+            {
+                new ElementCategoryFilter(BuiltInCategory.OST_StructuralColumns),
+                new ElementCategoryFilter(BuiltInCategory.OST_Columns),
+                new ElementCategoryFilter(BuiltInCategory.OST_StructuralFraming),
+            };
+            return new FilteredElementCollector(doc)
+                .WherePasses(new LogicalOrFilter(categories))
+                .OfClass(typeof(FamilyInstance))
+                .WhereElementIsNotElementType();
+        }
+
+        /// <summary>
         /// Determines whether a Revit element owns real analytical geometry.
         /// </summary>
         public static bool HasAnalyticalGeometry(Element element)

@@ -42,9 +42,9 @@ namespace BrasaVan.StructuralAnalysis.Revit.Preview
         {
             if (grid == null) throw new ArgumentNullException(nameof(grid));
 
-            bool hasSlab = system is StructuralSystemType.Flat or StructuralSystemType.Grid
-                or StructuralSystemType.WaffleFlat or StructuralSystemType.Composite;
-            bool hasBeams = system is StructuralSystemType.Grid or StructuralSystemType.WaffleFlat;
+            bool hasSlab = system is StructuralSystemType.FlatSlab or StructuralSystemType.TwoWayBeamAndSlab
+                or StructuralSystemType.WaffleSlab or StructuralSystemType.CompositeSteelDeck;
+            bool hasBeams = system is StructuralSystemType.TwoWayBeamAndSlab or StructuralSystemType.WaffleSlab;
             bool hasColumns = grid.HasColumns || addColumns;
 
             // depth aligned to the structural system: flat = slab thickness (~150-200),
@@ -71,7 +71,7 @@ namespace BrasaVan.StructuralAnalysis.Revit.Preview
             var plan = ColumnGridPlanner.Plan(grid, addColumns);
             // AddBeams reads the first and last entry of each list, and TrimmedExtent takes
             // differences of neighbours, so both lists are expected non-empty and ascending.
-            List<double> colX = plan.XLines, colY = plan.YLines;
+            List<double> colX = plan.A, colY = plan.B;
             var slabX = TrimmedExtent(colX);
             var slabY = TrimmedExtent(colY);
             double slabMinX = slabX.Min, slabMaxX = slabX.Max, slabMinY = slabY.Min, slabMaxY = slabY.Max;

@@ -274,6 +274,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             var rotationSupport = new HashSet<int>(model.Supports.Values
                 .Where(x => x.RestraintCode.Length == 6 && x.RestraintCode.Substring(3) != "RRR")
                 .Select(x => x.Node));
+            var frame = new FrameState { model = model, plateNodes = plateNodes, rotationSupport = rotationSupport, at = nodeMembers };
             // Fixpoint: a re-fixed end can anchor a neighbour's chain, so passes repeat
             // until nothing changes.
             for (int iter = 0; iter < 100; iter++)
@@ -283,17 +284,17 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             int before = changed;
             foreach (var ma in model.Members.Values)
             {
-                bool aMov = IsExplicitlyReleased(ma, true) || !ChainAnchored(model, nodeMembers, rotationSupport, ma.NodeA, ma);
-                bool bMov = IsExplicitlyReleased(ma, false) || !ChainAnchored(model, nodeMembers, rotationSupport, ma.NodeB, ma);
+                bool aMov = IsEndPin(ma, true) || !ReleasedRotationNode(ma.NodeA, ma, ref frame);
+                bool bMov = IsEndPin(ma, false) || !ReleasedRotationNode(ma.NodeB, ma, ref frame);
                 // A member with either end held is left alone. Each pass fixes at most one end per
                 // member, trying its own A end before its own B end.
                 if (!(aMov && bMov)) continue;
-                if (IsExplicitlyReleased(ma, true))
+                if (IsEndPin(ma, true))
                 {
                     ma.FixityA = "FFFFFF"; changed++;
                     continue;
                 }
-                if (IsExplicitlyReleased(ma, false))
+                if (IsEndPin(ma, false))
                 {
                     ma.FixityB = "FFFFFF"; changed++;
                     continue;
@@ -303,7 +304,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
                 foreach (var nd in new[] { ma.NodeA, ma.NodeB })
                 {
                     var released = nodeMembers.TryGetValue(nd, out var atNode)
-                        ? atNode.FirstOrDefault(e => e.m != ma && IsExplicitlyReleased(e.m, e.atA))
+                        ? atNode.FirstOrDefault(e => e.m != ma && IsEndPin(e.m, e.atA))
                         : default;
                     // A default tuple means this node has no released neighbour, or no entry at
                     // all.

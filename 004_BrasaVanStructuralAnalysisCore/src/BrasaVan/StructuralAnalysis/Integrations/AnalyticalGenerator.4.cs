@@ -756,7 +756,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             // Joint-node merge: nodes that should coincide at a joint are merged into one.
             if (DerivedTolerances)
             {
-                LastJointMergeReport = JointNodeMerger.Merge(skyCiv, toleranceM: 0.1, repairLog);
+                LastJointMergeReport = JointNodeMerger.Merge(skyCiv, capM: 0.1, repairLog);
                 Serilog.Log.Information(
                     "Joint node merge: {Nodes} node(s) merged, {Removed} member(s) removed, " +
                     "{Dups} duplicate member(s) removed",
@@ -791,7 +791,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             // ========== NEW: MemberTjunctionSubdivider ==========
             var subdivResult = MemberTjunctionSubdivider.Subdivide(
                 skyCiv,
-                tolerance: 0.1,
+                axisTolerance: 0.1,
                 releaseConnectedProps: TjunctionReleaseConnectedProps);
             
             if (UseLattice) RemoveSupportsAddedSince(skyCiv, supportsBeforeJointWork);
@@ -878,8 +878,8 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             // a support. On a lattice model the lattice machinery owns the supports.
             int plateBearingInserted = UseLattice
                 ? 0
-                : PlateBearingSupportInserter.Insert(skyCiv, exposureThresholdM: 0.75,
-                    exclude: plateNodeSet);
+                : PlateBearingSupportInserter.Insert(skyCiv, verticalToleranceMetres: 0.75,
+                    plateNodes: plateNodeSet);
             RecordSupports("PlateBearingSupportInserter", skyCiv);
             
             if (plateBearingInserted > 0)
@@ -890,7 +890,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             // A member end that touches nothing and sits in no plate would leave the
             // stiffness matrix singular; supporting it lets the model converge.
             int deadEndSupportsInserted = UseLattice ? 0
-                : DeadEndSupportInserter.Insert(skyCiv, excludeNodes: plateNodeSet);
+                : DeadEndSupportInserter.Insert(skyCiv, plateNodes: plateNodeSet);
             RecordSupports("DeadEndSupportInserter", skyCiv);
             
             if (deadEndSupportsInserted > 0)
@@ -1001,7 +1001,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             if (UseLattice && LastLatticeReport != null)
             {
                 LevelGridLattice.RemoveUnsupported(skyCiv, LastLatticeReport,
-                    interiorPlateJointsMaterialized: InteriorPlateJoints);
+                    interiorJoints: InteriorPlateJoints);
                 StageProbe?.Invoke("LevelGridLattice.RemoveUnsupported", skyCiv);
                 Serilog.Log.Information(
                     "Lattice: {Members} member(s) and {Plates} plate(s) reach no support and are left out as not assessed",
@@ -1020,7 +1020,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             // Collinear overlapping member ends are re-pointed by a 10mm nudge so they occupy
             // a distinct position from the longer member's nodes.
             {
-                int overlapsFixed = CollinearOverlapResolver.Resolve(skyCiv, nudgeMeters: 0.010);
+                int overlapsFixed = CollinearOverlapResolver.Resolve(skyCiv, tol: 0.010);
                 if (overlapsFixed > 0)
                     DalmeZa.DortaRex.Instance.Info(
                         $"[CollinearOverlapResolver] {overlapsFixed} overlapping member end(s) re-pointed");
@@ -1057,8 +1057,8 @@ namespace BrasaVan.StructuralAnalysis.Integrations
                     LastLatticeReport,
                     footingTrace,
                     liftedFeetMm,
-                    edge: FoundationEdgeTolerance,
-                    liftedFootSupportNodeIds: liftedFootSupportNodeIds);
+                    edgeTolerance: FoundationEdgeTolerance,
+                    nodesAboveFooting: liftedFootSupportNodeIds);
                 foreach (var line in footingTrace)
                 {
                     Serilog.Log.Information("Foundations trace: {Line}", line);
@@ -1094,7 +1094,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
                     var strips = Core.Geometry.StripFootingLineSupports.Apply(
                         skyCiv,
                         skyCiv.Foundations,
-                        matchWithinMeters: FoundationEdgeTolerance
+                        planToleranceM: FoundationEdgeTolerance
                             ? LastLatticeReport.PlanToleranceM
                             : 0d);
                     Serilog.Log.Information(

@@ -341,7 +341,7 @@ public static class SlabResolver
             // The range is inclusive. A 0.35 m floor gives the standard 0.15 m; a 0.10 m floor
             // keeps 0.10 m.
             double target = floor?.ThicknessM is >= MinOnGradeThicknessM and <= MaxOnGradeThicknessM
-                ? floor.ThicknessM
+                ? floor.ThicknessM.Value
                 : SlabOnGradeThicknessM;
             // Already at the target within 1e-6, so no change and no log entry.
             if (Math.Abs(slab.ThicknessM - target) < 1e-6) continue;

@@ -1,0 +1,273 @@
+// Stand-in for the maker's structural analysis service (SustainabilityEngine:BaseUrl, /api/structural/...): accepts
+// an analysis job (an analytical model, or a physical model), answers its status, and works out each member's and
+// plate's utilisation with a simple rule from the submitted model — no frame analysis:
+//   design load   w = γG·gk + γQ·qk (kN/m²); gk from the model's floor plates (thickness × density), qk the live load
+//   beams         M = (w·b + self weight)·L²/8, b = half the largest bay span; ratio = M / (W·fd)
+//   columns       N = Σ over the floors at or above the column top of w·(floor area / columns reaching that floor);
+//                 ratio = N / (A·fd)
+//   floor plates  one-way bending over the shorter side (at most the largest bay span): ratio = (6·w·L²/8 / t²) / fd
+//   wall plates   N per metre from the floors above over half a bay: ratio = (N / t) / fd
+// fd comes from the material class (and the request's fallback strengths and partial factors).
+using System.Collections.Concurrent;
+using System.Text.Json;
+
+namespace Backend;
+
+public static class StructuralRoutes
+{
+    private sealed class Job
+    {
+        public required string Id;
+        public string Status = "Queued";
+        public string? Error;
+        public object? Result;
+        public DateTime CreatedAt = DateTime.UtcNow;
+        public DateTime? StartedAt, FinishedAt;
+    }
+
+    private sealed record Bar(int Id, long RevitId, double[] A, double[] B, string Class, double FyMpa, double AreaM2, double ModulusM3, double Density);
+    private sealed record Panel(int Id, long RevitId, List<double[]> Points, double ThicknessM, string Class, double FyMpa);
+    private sealed record Settings(double LiveLoad, double MaxBay, double GammaG, double GammaQ, double SteelFy, double ConcreteFck,
+        double GammaM0, double AlphaCc, double GammaC, double FallbackThickness, double FallbackDensity);
+
+    private static readonly ConcurrentDictionary<string, Job> Jobs = new();
+
+    public static void Map(WebApplication app)
+    {
+        app.MapPost("/api/structural/analyze", (JsonElement body) => Submit(body, fromPhysical: false));
+        app.MapPost("/api/structural/analyze-from-physical", (JsonElement body) => Submit(body, fromPhysical: true));
+        app.MapGet("/api/structural/jobs/{id}", (string id) =>
+            Jobs.TryGetValue(id, out var job)
+                ? Results.Ok(new { job_id = job.Id, status = job.Status, error = job.Error, result = job.Result, created_at = job.CreatedAt, started_at = job.StartedAt, finished_at = job.FinishedAt })
+                : Results.NotFound(new { error = "No such job." }));
+    }
+
+    private static IResult Submit(JsonElement body, bool fromPhysical)
+    {
+        var job = new Job { Id = Guid.NewGuid().ToString("N") };
+        var request = body.Clone();
+        Jobs[job.Id] = job;
+        _ = Task.Run(() =>
+        {
+            job.StartedAt = DateTime.UtcNow;
+            job.Status = "Running";
+            try
+            {
+                job.Result = fromPhysical ? AnalyzePhysical(request) : AnalyzeModel(request);
+                job.Status = "Succeeded";
+            }
+            catch (Exception ex)
+            {
+                job.Error = "The submitted model could not be analysed: " + ex.Message;
+                job.Status = "Failed";
+            }
+            job.FinishedAt = DateTime.UtcNow;
+        });
+        return Results.Accepted($"/api/structural/jobs/{job.Id}", new { job_id = job.Id, status_url = $"/api/structural/jobs/{job.Id}" });
+    }
+
+    // ── The analytical model (SkyCiv JSON, metres, Y up) ─────────────────────
+    private static object AnalyzeModel(JsonElement request)
+    {
+        var s = ReadSettings(request);
+        var model = request.GetProperty("Model");
+        var nodes = Obj(model, "nodes").ToDictionary(n => n.Name, n => new[] { Num(n.Value, "x"), Num(n.Value, "y"), Num(n.Value, "z") });
+        var materials = Obj(model, "materials").ToDictionary(m => m.Name, m => m.Value);
+        var memberRevit = Obj(request, "MemberToRevitId").ToDictionary(p => p.Name, p => p.Value.GetInt64());
+        var plateRevit = Obj(request, "PlateToRevitId").ToDictionary(p => p.Name, p => p.Value.GetInt64());
+        var memberMaterial = Obj(request, "MemberMaterialIds").ToDictionary(p => p.Name, p => p.Value.ToString());
+        var warnings = new List<string>();
+
+        (string Class, double Fy, double Density) MaterialOf(string? id) =>
+            id != null && materials.TryGetValue(id, out var m)
+                ? (Text(m, "class") ?? "steel", Opt(m, "yield_strength") is { } fy && fy > 0 ? fy : 0, Num(m, "density"))
+                : ("steel", 0, 7850);
+
+        var bars = new List<Bar>();
+        foreach (var m in Obj(model, "members"))
+        {
+            if (!int.TryParse(m.Name, out int id) || !nodes.TryGetValue(Num(m.Value, "node_A").ToString(), out var a) || !nodes.TryGetValue(Num(m.Value, "node_B").ToString(), out var b)) continue;
+            var sectionId = Num(m.Value, "section_id").ToString();
+            var section = model.TryGetProperty("sections", out var secs) && secs.TryGetProperty(sectionId, out var sec) ? sec : (JsonElement?)null;
+            var matId = memberMaterial.TryGetValue(m.Name, out var mm) ? mm : section is { } sc && sc.TryGetProperty("material_id", out var smi) ? smi.ToString() : null;
+            var (cls, fy, density) = MaterialOf(matId);
+            double length = Dist(a, b), area, modulus;
+            if (section is { } sp && Opt(sp, "area") is { } A && A > 0 && Math.Max(Num(sp, "Iz"), Num(sp, "Iy")) is var I && I > 0)
+            {
+                // The rectangle with the same area and second moment: d = √(12·I/A), W = 2·I/d.
+                area = A;
+                modulus = 2 * I / Math.Sqrt(12 * I / A);
+            }
+            else
+            {
+                // No properties given: a rectangle span/15 deep and half as wide.
+                double d = Math.Max(length / 15, 0.1), w = d / 2;
+                area = w * d;
+                modulus = w * d * d / 6;
+                warnings.Add($"Member {id}: section {sectionId} gives no area or second moment; a span/15-deep rectangle was assumed.");
+            }
+            bars.Add(new Bar(id, memberRevit.GetValueOrDefault(m.Name), a, b, cls, fy, area, modulus, density));
+        }
+
+        var panels = new List<Panel>();
+        foreach (var p in Obj(model, "plates"))
+        {
+            if (!int.TryParse(p.Name, out int id)) continue;
+            var pts = p.Value.GetProperty("nodes").EnumerateArray().Select(n => nodes.GetValueOrDefault(n.ToString())).Where(n => n != null).Select(n => n!).ToList();
+            var (cls, fy, _) = MaterialOf(p.Value.TryGetProperty("material_id", out var pm) ? pm.ToString() : null);
+            panels.Add(new Panel(id, plateRevit.GetValueOrDefault(p.Name), pts, Num(p.Value, "thickness"), cls, fy));
+        }
+
+        bool supported = Obj(model, "supports").Any();
+        return Check(bars, panels, s, warnings, supported ? null : "The model has no supports.");
+    }
+
+    // ── The physical model (PhysicalModel JSON, metres, Y up; sections in mm) ──
+    private static object AnalyzePhysical(JsonElement request)
+    {
+        var s = ReadSettings(request);
+        var physical = request.GetProperty("Physical");
+        var materials = Obj(physical, "Materials").ToDictionary(m => m.Name, m => m.Value);
+        var sections = Obj(physical, "Sections").ToDictionary(m => m.Name, m => m.Value);
+        var warnings = new List<string>();
+        (string, double) MaterialOf(JsonElement e) =>
+            materials.TryGetValue(Num(e, "MaterialId").ToString(), out var m) ? (Text(m, "Class") ?? "steel", Num(m, "Density")) : ("steel", 7850);
+
+        int next = 1;
+        var bars = new List<Bar>();
+        foreach (var m in Obj(physical, "LinearMembers"))
+        {
+            double[] a = Pt(m.Value.GetProperty("StartPoint")), b = Pt(m.Value.GetProperty("EndPoint"));
+            var (cls, density) = MaterialOf(m.Value);
+            double length = Dist(a, b);
+            double w = 0, d = 0;
+            if (sections.TryGetValue(Num(m.Value, "SectionId").ToString(), out var sec)) { w = Num(sec, "Width") / 1000; d = Num(sec, "Height") / 1000; }
+            if (w <= 0 || d <= 0)
+            {
+                d = Math.Max(length / 15, 0.1); w = d / 2;
+                warnings.Add($"Member {Text(m.Value, "Id")}: no section size; a span/15-deep rectangle was assumed.");
+            }
+            bars.Add(new Bar(next++, (long)Num(m.Value, "RevitElementId"), a, b, cls, 0, w * d, w * d * d / 6, density));
+        }
+        var panels = new List<Panel>();
+        foreach (var p in Obj(physical, "PlateElements"))
+        {
+            var (cls, _) = MaterialOf(p.Value);
+            panels.Add(new Panel(next++, (long)Num(p.Value, "RevitElementId"), p.Value.GetProperty("Vertices").EnumerateArray().Select(Pt).ToList(), Num(p.Value, "Thickness"), cls, 0));
+        }
+        return Check(bars, panels, s, warnings, null);
+    }
+
+    // ── The rule ─────────────────────────────────────────────────────────────
+    private static object Check(List<Bar> bars, List<Panel> panels, Settings s, List<string> warnings, string? unstable)
+    {
+        double Fd(string cls, double fy) => cls.ToLowerInvariant() switch
+        {
+            "concrete" => s.AlphaCc * s.ConcreteFck / s.GammaC,
+            "wood" or "timber" => 24 / 1.3,
+            "masonry" => 5 / 2.5,
+            "aluminium" or "aluminum" => (fy > 0 ? fy : 160) / 1.1,
+            "other" => 10,
+            _ => (fy > 0 ? fy : s.SteelFy) / s.GammaM0,
+        };
+
+        // Floors: horizontal plates by elevation, with their plan area.
+        bool Flat(Panel p) => p.Points.Count >= 3 && p.Points.Max(q => q[1]) - p.Points.Min(q => q[1]) < 0.05;
+        var floors = panels.Where(Flat).GroupBy(p => Math.Round(p.Points.Average(q => q[1]), 1))
+            .ToDictionary(g => g.Key, g => g.Sum(p => PlanArea(p.Points)));
+        double gk = panels.Where(Flat).Select(p => p.ThicknessM * 2500 * 9.81 / 1000).DefaultIfEmpty(s.FallbackThickness * s.FallbackDensity * 9.81 / 1000).Average();
+        double w = s.GammaG * gk + s.GammaQ * s.LiveLoad;
+        double bay = s.MaxBay / 2;
+
+        bool Vertical(Bar b) => Math.Abs(b.B[1] - b.A[1]) > 0.8 * Dist(b.A, b.B);
+        var columnTops = bars.Where(Vertical).Select(b => Math.Round(Math.Max(b.A[1], b.B[1]), 1)).ToList();
+        double FloorsAbove(double top) => floors.Where(f => f.Key >= top - 0.6)
+            .Sum(f => f.Value / Math.Max(1, columnTops.Count(t => Math.Abs(t - f.Key) <= 0.6)));
+        int LevelsAbove(double top) => Math.Max(1, floors.Keys.Count(k => k >= top - 0.6));
+
+        var memberResults = new Dictionary<string, object>();
+        foreach (var b in bars)
+        {
+            double fd = Fd(b.Class, b.FyMpa), axial = 0, bending = 0, L = Dist(b.A, b.B);
+            if (Vertical(b))
+            {
+                double n = w * FloorsAbove(Math.Round(Math.Max(b.A[1], b.B[1]), 1));
+                axial = n / (b.AreaM2 * fd * 1000);
+            }
+            else
+            {
+                double q = w * bay + s.GammaG * b.AreaM2 * (b.Density > 0 ? b.Density : 2500) * 9.81 / 1000;
+                double span = Math.Sqrt(Math.Pow(b.B[0] - b.A[0], 2) + Math.Pow(b.B[2] - b.A[2], 2));
+                bending = q * span * span / 8 / (b.ModulusM3 * fd * 1000);
+            }
+            double ratio = Math.Round(Math.Max(axial, bending), 4);
+            memberResults[b.Id.ToString()] = new
+            {
+                member_id = b.Id, revit_element_id = b.RevitId,
+                axial_ratio = Math.Round(axial, 4), bending_y_ratio = Math.Round(bending, 4), bending_z_ratio = 0.0,
+                shear_y_ratio = 0.0, shear_z_ratio = 0.0, combined_ratio = ratio,
+                governing_mode = axial >= bending ? "axial" : "bending", governing_load_combo = 1,
+                governing_check = axial >= bending ? "N/(A·fd)" : "M/(W·fd)",
+                status = Status(ratio), status_color = Colour(ratio), reliability = "reliable",
+            };
+        }
+
+        var plateResults = new Dictionary<string, object>();
+        foreach (var p in panels)
+        {
+            if (p.Points.Count < 3 || p.ThicknessM <= 0) { warnings.Add($"Plate {p.Id}: no outline or thickness; not assessed."); continue; }
+            double fd = Fd(p.Class, p.FyMpa), sigma;
+            if (Flat(p))
+            {
+                double sx = p.Points.Max(q => q[0]) - p.Points.Min(q => q[0]), sz = p.Points.Max(q => q[2]) - p.Points.Min(q => q[2]);
+                double span = Math.Min(Math.Min(sx, sz), s.MaxBay);
+                sigma = 6 * (w * span * span / 8) / (p.ThicknessM * p.ThicknessM) / 1000;
+            }
+            else sigma = w * bay * LevelsAbove(Math.Round(p.Points.Max(q => q[1]), 1)) / p.ThicknessM / 1000;
+            double ratio = Math.Round(sigma / fd, 4);
+            plateResults[p.Id.ToString()] = new
+            {
+                plate_id = p.Id, revit_element_id = p.RevitId, von_mises_ratio = ratio, combined_ratio = ratio,
+                governing_mode = Flat(p) ? "bending" : "compression", governing_check = Flat(p) ? "6M/t²" : "N/t",
+                status = Status(ratio), status_color = Colour(ratio), reliability = "reliable",
+            };
+        }
+
+        return new
+        {
+            success = true,
+            member_results = memberResults,
+            plate_results = plateResults,
+            stability = new { status = unstable == null ? "stable" : "unstable", reason = unstable },
+            analysis_status = "completed",
+            warnings,
+            model_quality_notes = new[] { $"Design load {w:F2} kN/m² (gk {gk:F2}, qk {s.LiveLoad:F2}); {floors.Count} floor level(s)." },
+        };
+    }
+
+    private static string Status(double ratio) => ratio < 0.65 ? "Underutilised" : ratio <= 0.8 ? "Optimal" : "Overstressed";
+    private static string Colour(double ratio) => ratio < 0.65 ? "#D97706" : ratio <= 0.8 ? "#2D9A63" : "#EF4444";
+
+    private static Settings ReadSettings(JsonElement request)
+    {
+        var p = request.TryGetProperty("Parameters", out var ps) && ps.ValueKind == JsonValueKind.Object ? ps : default;
+        double Get(string name, double fallback) => p.ValueKind == JsonValueKind.Object && Opt(p, name) is { } v && v > 0 ? v : Opt(request, name) is { } r && r > 0 ? r : fallback;
+        return new Settings(Get("LiveLoad_kNm2", 2.0), Get("MaxBaySpan_m", 7.0), Get("UlsDeadLoadFactor", 1.35), Get("UlsLiveLoadFactor", 1.5),
+            Get("FallbackSteelYield_MPa", 355), Get("FallbackConcreteStrength_MPa", 30), Get("SteelGammaM0", 1.0), Get("ConcreteAlphaCc", 0.85),
+            Get("ConcreteGammaC", 1.5), Get("FallbackPlateThickness_m", 0.2), Get("FallbackConcreteDensity_kgm3", 2400));
+    }
+
+    private static IEnumerable<JsonProperty> Obj(JsonElement e, string name) =>
+        e.TryGetProperty(name, out var o) && o.ValueKind == JsonValueKind.Object ? o.EnumerateObject() : Enumerable.Empty<JsonProperty>();
+    private static double? Opt(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
+    private static double Num(JsonElement e, string name) => Opt(e, name) ?? 0;
+    private static string? Text(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+    private static double[] Pt(JsonElement e) => new[] { Num(e, "X"), Num(e, "Y"), Num(e, "Z") };
+    private static double Dist(double[] a, double[] b) => Math.Sqrt(Math.Pow(b[0] - a[0], 2) + Math.Pow(b[1] - a[1], 2) + Math.Pow(b[2] - a[2], 2));
+    private static double PlanArea(List<double[]> p)
+    {
+        double s = 0;
+        for (int i = 0, j = p.Count - 1; i < p.Count; j = i++) s += p[j][0] * p[i][2] - p[i][0] * p[j][2];
+        return Math.Abs(s) / 2;
+    }
+}

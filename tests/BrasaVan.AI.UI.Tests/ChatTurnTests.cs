@@ -1,0 +1,37 @@
+using BrasaVan.AI.Commands;
+using BrasaVan.AI.Core;
+using BrasaVan.AI.Tests;
+using BrasaVan.AI.UI.ViewModels;
+using Xunit;
+
+namespace BrasaVan.AI.UI.Tests;
+
+[Collection("backend")]
+public class ChatTurnTests
+{
+    private readonly BackendFixture _backend;
+    public ChatTurnTests(BackendFixture backend) => _backend = backend;
+
+    [Fact]
+    public void ChatTurn_StreamsTheReplyRunsTheToolAndSavesTheDay()
+    {
+        var vm = new AIChatViewModel();
+        vm.SetClient(new ClaudeStreamingClient(BackendFixture.ApiKey, ClaudeStreamingClient.ModelSonnet, _backend.BaseUrl));
+        vm.SetCommandSystem(new CommandDispatcher(new CommandRegistry()), new());
+        vm.InputText = "Please suggest_followups with suggestions: Highlight walls, Show the worst beams";
+
+        UiThread.Run(async () =>
+        {
+            vm.SendCommand.Execute(null);
+            for (var until = DateTime.Now.AddSeconds(60); vm.IsStreaming && DateTime.Now < until;)
+                await Task.Delay(20);
+        });
+
+        Assert.False(vm.IsStreaming);
+        Assert.Equal("", vm.InputText);
+        Assert.Equal(new[] { "user", "assistant" }, vm.Messages.Select(m => m.Role));
+        Assert.Contains("suggest_followups returned success true; count 2", vm.Messages[1].Text);
+        Assert.Equal(new[] { "Highlight walls", "Show the worst beams" }, vm.Suggestions);
+        Assert.Equal(DateTime.Today, Assert.Single(vm.HistoryDays).Day);
+    }
+}
