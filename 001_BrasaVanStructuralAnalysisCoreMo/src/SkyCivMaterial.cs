@@ -34,6 +34,9 @@ namespace BrasaVan.StructuralAnalysis.Core.Models
         /// means "STEEL" and "steel" match alike.
         /// </summary>
         private const RegexOptions Opts = RegexOptions.Compiled | RegexOptions.IgnoreCase;
+
+        /// <summary>The class names FromName returns.</summary>
+        public const string Steel = "steel", Concrete = "concrete", Aluminium = "aluminium", Wood = "wood", Masonry = "masonry", Other = "other";
         /// <summary>
         /// Checked first, so it overrides every structural pattern below. For example, "Steel Stud"
         /// matches "stud" and yields "other", not "steel".
@@ -43,29 +46,29 @@ namespace BrasaVan.StructuralAnalysis.Core.Models
         /// Tested before Steel, so "Precast concrete with steel" yields "concrete". The grade
         /// pattern matches names such as "C30/37".
         /// </summary>
-        private static readonly Regex Concrete = new Regex("concrete|beton|steyp|cast[- ]?in[- ]?(place|situ)|precast|\\bC\\d{2,3}/\\d{2,3}\\b", Opts);
+        private static readonly Regex ConcreteRx = new Regex("concrete|beton|steyp|cast[- ]?in[- ]?(place|situ)|precast|\\bC\\d{2,3}/\\d{2,3}\\b", Opts);
         /// <summary>
         /// "alumin" covers both "aluminium" and "aluminum". It sits before Steel, so a name
         /// mentioning both classes yields "aluminium".
         /// </summary>
-        private static readonly Regex Aluminium = new Regex("alumin", Opts);
+        private static readonly Regex AluminiumRx = new Regex("alumin", Opts);
         /// <summary>
         /// Word boundaries keep grades like S355 from matching inside longer tokens such as S3550.
         /// </summary>
-        private static readonly Regex Steel = new Regex("steel|st[aå]l|\\bS(235|275|355|420|460)\\b|A992|A572|\\bA36\\b", Opts);
-        private static readonly Regex Wood = new Regex("timber|wood|glulam|lumber|\\bCLT\\b|\\bGL\\d{2}", Opts);
-        private static readonly Regex Masonry = new Regex("masonry|brick|block|stone", Opts);
+        private static readonly Regex SteelRx = new Regex("steel|st[aå]l|\\bS(235|275|355|420|460)\\b|A992|A572|\\bA36\\b", Opts);
+        private static readonly Regex WoodRx = new Regex("timber|wood|glulam|lumber|\\bCLT\\b|\\bGL\\d{2}", Opts);
+        private static readonly Regex MasonryRx = new Regex("masonry|brick|block|stone", Opts);
 
         public static string FromName(string name)
         {
             // Null, empty or whitespace-only names fall back to "other" before any regex runs.
             if (String.IsNullOrWhiteSpace(name)) return "other";
             if (NonStructural.IsMatch(name)) return "other";
-            if (Concrete.IsMatch(name)) return "concrete";
-            if (Aluminium.IsMatch(name)) return "aluminium";
-            if (Steel.IsMatch(name)) return "steel";
-            if (Wood.IsMatch(name)) return "wood";
-            if (Masonry.IsMatch(name)) return "masonry";
+            if (ConcreteRx.IsMatch(name)) return "concrete";
+            if (AluminiumRx.IsMatch(name)) return "aluminium";
+            if (SteelRx.IsMatch(name)) return "steel";
+            if (WoodRx.IsMatch(name)) return "wood";
+            if (MasonryRx.IsMatch(name)) return "masonry";
             return "other";
         }
 

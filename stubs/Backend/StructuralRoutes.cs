@@ -98,6 +98,8 @@ public static class StructuralRoutes
                 area = A;
                 modulus = 2 * I / Math.Sqrt(12 * I / A);
             }
+            else if (section is { } st && st.TryGetProperty("info", out var info) && TemplateProperties(info) is { } tp)
+                (area, modulus) = tp;
             else
             {
                 // No properties given: a rectangle span/15 deep and half as wide.
@@ -243,6 +245,30 @@ public static class StructuralRoutes
             warnings,
             model_quality_notes = new[] { $"Design load {w:F2} kN/m² (gk {gk:F2}, qk {s.LiveLoad:F2}); {floors.Count} floor level(s)." },
         };
+    }
+
+    /// <summary>Area (m²) and elastic modulus (m³) of a template section; its dimensions are in mm.</summary>
+    private static (double, double)? TemplateProperties(JsonElement info)
+    {
+        if (!info.TryGetProperty("dimensions", out var d)) return null;
+        double D(string k) => Num(d, k) / 1000;
+        switch (Text(info, "shape"))
+        {
+            case "rectangle" when D("b") > 0 && D("h") > 0:
+                return (D("b") * D("h"), D("b") * D("h") * D("h") / 6);
+            case "circle" when D("D") > 0:
+                return (Math.PI * D("D") * D("D") / 4, Math.PI * Math.Pow(D("D"), 3) / 32);
+            case "ibeam" or "channel" when D("h") > 0 && D("TFw") > 0:
+            {
+                double h = D("h"), bt = D("TFw"), tt = D("TFt"), bb = D("BFw"), tb = D("BFt"), tw = D("Wt"), web = h - tt - tb;
+                double area = bt * tt + bb * tb + web * tw;
+                // Flanges about the mid-depth plus the web.
+                double i = bt * tt * Math.Pow(h / 2 - tt / 2, 2) + bb * tb * Math.Pow(h / 2 - tb / 2, 2) + tw * Math.Pow(web, 3) / 12;
+                return area > 0 && i > 0 ? (area, 2 * i / h) : null;
+            }
+            default:
+                return null;
+        }
     }
 
     private static string Status(double ratio) => ratio < 0.65 ? "Underutilised" : ratio <= 0.8 ? "Optimal" : "Overstressed";

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
 
-        /// <summary>Opens a model file in the stand-in's JSON format (see stubs/RevitHost/README).</summary>
+        /// <summary>Opens a model file in the stand-in's JSON format (described in ModelFile.cs).</summary>
         public Document OpenDocumentFile(string modelPathName)
         {
             var doc = ModelFile.Load(this, modelPathName);

@@ -1,7 +1,19 @@
-// The stand-in's own model file (no Revit counterpart; Revit opens .rvt files): a JSON description of levels,
-// materials, types and elements that Application.OpenDocumentFile turns into a Document. Lengths are metres
-// ("units": "metric", the default) or feet ("units": "imperial"); densities kg/m³. The format is described in
-// stubs/RevitHost/README.md.
+// The stand-in's own model file (no Revit counterpart; Revit opens .rvt files): a JSON description that
+// Application.OpenDocumentFile turns into a Document. Lengths are metres ("units": "metric", the default) or feet
+// ("imperial"); densities kg/m³; points [x, y] or [x, y, z]. Example: stubs/RevitHost/example-frame.json.
+//   levels      [{name, elevation}]
+//   materials   [{name, class (a StructuralAssetClass: Concrete, Metal, Wood…; none = no structural asset), density, color "#RRGGBB"}]
+//   wallTypes   [{name, kind (Basic|Curtain|Stacked), layers: [{function (MaterialFunctionAssignment), width, material}]}]
+//   floorTypes  [{name, layers}]
+//   families    [{name, category (a BuiltInCategory), types: [{name, material, b, h (named parameters),
+//                width, height (structural section parameters), openingWidth, openingHeight, thickness}]}]
+//   elements    [{kind: column {type, at, base, top, baseOffset, topOffset, rotation}
+//                       | beam {type, from, to, level, zJustification, rotation}
+//                       | wall {type, from, to, base, top | height, structural}
+//                       | floor {type, level, outline, holes, structural}
+//                       | footing | instance {type, at, level, host (another element's id)},
+//                 id, comments, parameters: {BuiltInParameter or name: value in internal units}}]
+//   views       ["{3D}", …]  (the first is the active view)
 using System.Globalization;
 using System.Text.Json;
 using Autodesk.Revit.DB.Structure;

@@ -17,9 +17,9 @@ namespace BrasaVan.AI.Tests
                 Table =
                 {
                     Row("r1", "Concrete C30/37", MappingState.NoMatch, null),
-                    Row("r2", "Steel beam", MappingState.Estimate, null),
-                    Row("r3", "Brick", MappingState.ExactOverride, "Clay brick"),
-                    Row("r4", "Timber GL30c", MappingState.Position, "Glulam GL30c", confidence: 0.6),
+                    Row("r2", "Steel beam", MappingState.ClassEstimate, null),
+                    Row("r3", "Brick", MappingState.Override, "Clay brick"),
+                    Row("r4", "Timber GL30c", MappingState.DatabaseMatch, "Glulam GL30c", confidence: 0.6),
                     Row("r5", "Mystery", MappingState.NoMatch, null),
                 },
                 Candidates =
@@ -51,8 +51,8 @@ namespace BrasaVan.AI.Tests
             {
                 Table =
                 {
-                    Row("a", "Concrete C35/45", MappingState.Position, "Concrete C35/45", carbonKg: 1000),
-                    Row("b", "Concrete C40/50", MappingState.Position, "Concrete C40/50", carbonKg: 2000),
+                    Row("a", "Concrete C35/45", MappingState.DatabaseMatch, "Concrete C35/45", carbonKg: 1000),
+                    Row("b", "Concrete C40/50", MappingState.DatabaseMatch, "Concrete C40/50", carbonKg: 2000),
                 },
                 Alternatives =
                 {

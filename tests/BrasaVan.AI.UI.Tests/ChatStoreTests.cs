@@ -9,7 +9,7 @@ public class ChatStoreTests
     public void ChatHistory_SavedSessionsAreListedAndReloadedByDay()
     {
         var store = new ChatHistoryStore();
-        store.SetProject("Tower: A.");
+        store.SetProject("Tower/A.");
         Assert.True(store.SaveSession(new[]
         {
             new ChatHistoryMessage { Role = "user", Text = "What drives the carbon?", Timestamp = DateTime.Now },
@@ -20,12 +20,12 @@ public class ChatStoreTests
         Assert.True(store.SaveSession(new[] { new ChatHistoryMessage { Role = "user", Text = "Second chat" } }));
 
         var reader = new ChatHistoryStore();
-        Assert.Equal(DateTime.Today, Assert.Single(reader.ListDays("Tower: A.")));
-        var sessions = reader.LoadDay("Tower: A.", DateTime.Today);
+        Assert.Equal(DateTime.Today, Assert.Single(reader.ListDays("Tower/A.")));
+        var sessions = reader.LoadDay("Tower/A.", DateTime.Today);
         Assert.Equal(2, sessions.Count);
         Assert.Equal(new[] { "What drives the carbon?", "Concrete slabs." }, sessions[0].Messages.Select(m => m.Text));
         Assert.Equal("Second chat", Assert.Single(sessions[1].Messages).Text);
-        Assert.True(File.Exists(Path.Combine(ChatHistoryStore.RootDirectory, "Tower_ A", DateTime.Today.ToString("yyyy-MM-dd") + ".json")));
+        Assert.True(File.Exists(Path.Combine(ChatHistoryStore.RootDirectory, "Tower_A", DateTime.Today.ToString("yyyy-MM-dd") + ".json")));
     }
 
     [Fact]

@@ -159,8 +159,10 @@ namespace BrasaVan.CarbonMapping.Tests
 
             row.PriceText = "120,5";
 
-            Assert.Equal(120.5, planned);
             Assert.True(row.CanSavePrice);
+            // The typed price is in the chosen currency; the plan gets it in euro.
+            double rate = BrasaVan.Sustainability.Pricing.CurrencyProvider.Instance.ExchangeRate;
+            Assert.Equal(rate > 0 ? 120.5 / rate : 120.5, planned, 9);
             Assert.Equal("Prices 1 row. Left without a price: 2 rows need a density, 1 row needs a volume.", row.PricePreviewText);
             Assert.Equal(string.Empty, new ClassPricePlan().LeftOutText);
         }

@@ -195,8 +195,8 @@ namespace BrasaVan.StructuralAnalysis.Core.Models
         public List<double> LevelElevations { get; set; } = new List<double>();
 
         // Per-level footprint boundaries (plan coordinates of slabs grouped by level)
-        // Key = level elevation Z; Value = list of rectangular footprint tuples (minA, maxA, minB, maxB)
-        public Dictionary<double, List<(double minA, double maxA, double minB, double maxB)>> FloorPlatesByLevel { get; set; }
+        // Key = level elevation Z; Value = list of rectangular footprint tuples (MinX, MinY, MaxX, MaxY), plan X and Y
+        public Dictionary<double, List<(double MinX, double MinY, double MaxX, double MaxY)>> FloorPlatesByLevel { get; set; }
             = new Dictionary<double, List<(double, double, double, double)>>();
 
         // Storey heights derived from level elevations

@@ -146,7 +146,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             // first one that covers it ends the search.
             foreach (var s in members.Where(s =>
                          s.Outline != null && s.Outline.Count >= 3
-                         && Math.Abs(s.Start.Z - z) <= 0.3
+                         && Math.Abs(s.ElevationZ - z) <= 0.3
                          && DistToPoly(p, s.Outline) <= reach))
             {
                 considered = true;

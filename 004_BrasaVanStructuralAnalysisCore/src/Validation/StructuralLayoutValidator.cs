@@ -517,8 +517,8 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
                 pieceCantilever[0] = supported[0] != supported[1];
             else
             {
-                pieceCantilever[0] = supported[0];
-                pieceCantilever[spans.Count - 1] = supported[1];
+                pieceCantilever[0] = !supported[0];
+                pieceCantilever[spans.Count - 1] = !supported[1];
             }
             // A beam counts as continuous only when at least two of its segments are not
             // cantilevers. For example, spans [5, 5] with neither end segment flagged give L/12,

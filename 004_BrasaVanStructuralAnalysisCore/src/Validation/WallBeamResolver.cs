@@ -47,9 +47,9 @@ public static class WallBeamResolver
             {
                 if (Dist2(w.A, w.B) < MinWallM || !WallReachesUpTo(w, level)) continue;
                 if (!double.IsNaN(w.TopZM) && w.TopZM > level + LevelTolM) continue;   // the wall runs on past this level
+                var mid = new Vec3((w.A.X + w.B.X) / 2, (w.A.Y + w.B.Y) / 2, level);
                 bool perimeter = outlines != null && outlines.Any(o => o != null && o.Count >= 3
-                    && DistanceToPolygonEdge(w.A, o) <= w.ThicknessM / 2 + LineTolM
-                    && DistanceToPolygonEdge(w.B, o) <= w.ThicknessM / 2 + LineTolM);
+                    && new[] { w.A, mid, w.B }.All(p => DistanceToPolygonEdge(p, o) <= w.ThicknessM / 2 + LineTolM));
                 if (!w.IsStructural && !perimeter) continue;
                 var from = new Vec3(w.A.X, w.A.Y, level);
                 var to = new Vec3(w.B.X, w.B.Y, level);

@@ -233,14 +233,14 @@ namespace BrasaVan.AI.Mapping
         public static MappingImprovementReason? ReasonFor(MappingRowFacts row)
         {
             // Hand-set rows never get a reason, not even the steel form one.
-            if (row.Carbon == MappingState.ExactOverride) return null;
+            if (row.Carbon == MappingState.Override) return null;
             if (HasWrongSteelForm(row)) return MappingImprovementReason.SteelProductForm;
             switch (row.Carbon)
             {
                 case MappingState.NoMatch: return MappingImprovementReason.NoMatch;
-                case MappingState.Estimate: return MappingImprovementReason.ClassEstimate;
-                case MappingState.UnknownSource: return MappingImprovementReason.UnknownSource;
-                case MappingState.Position:
+                case MappingState.ClassEstimate: return MappingImprovementReason.ClassEstimate;
+                case MappingState.Unknown: return MappingImprovementReason.UnknownSource;
+                case MappingState.DatabaseMatch:
                     // Confidence 0 counts as unscored, not low: 0.75 is flagged, but 0 and 0.8 are
                     // not unless NeedsReview is set.
                     return row.NeedsReview || (row.Confidence > 0 && row.Confidence < 0.8)
@@ -256,7 +256,7 @@ namespace BrasaVan.AI.Mapping
             var steel = string.Equals(row.MaterialClass, "Steel", StringComparison.OrdinalIgnoreCase)
                      || string.Equals(row.MaterialClass, "Metal", StringComparison.OrdinalIgnoreCase);
             // Only a position match that names a record can carry the wrong steel form.
-            if (!steel || row.Carbon != MappingState.Position || string.IsNullOrWhiteSpace(row.Record)) return false;
+            if (!steel || row.Carbon != MappingState.DatabaseMatch || string.IsNullOrWhiteSpace(row.Record)) return false;
 
             // Family and type name fall back to empty, so a missing one does not stop the query
             // name from being built.
@@ -264,7 +264,7 @@ namespace BrasaVan.AI.Mapping
             var material = MaterialAttributeParser.Parse(query);
             var record = MaterialAttributeParser.Parse(row.Record);
             // A hollow-section name on a section-or-plate record is the only pairing flagged.
-            return material.SteelForm == SteelForm.HollowSection && record.SteelForm == SteelForm.SectionOrPlate;
+            return material.SteelForm == SteelForm.Hollow && record.SteelForm is SteelForm.Section or SteelForm.Plate;
         }
 
         public static async Task<MappingProposalSet> BuildAsync(
@@ -274,13 +274,13 @@ namespace BrasaVan.AI.Mapping
 
             var scoped = host.Rows().Where(r => InScope(r, request)).ToList();
             set.RowsChecked = scoped.Count;
-            set.RowsSetByHand = scoped.Count(r => r.Carbon == MappingState.ExactOverride);
+            set.RowsSetByHand = scoped.Count(r => r.Carbon == MappingState.Override);
             // Hand-set layered rows are counted only as set by hand, so no row is counted twice.
-            set.RowsLayered = scoped.Count(r => r.IsLayered && r.Carbon != MappingState.ExactOverride);
+            set.RowsLayered = scoped.Count(r => r.IsLayered && r.Carbon != MappingState.Override);
 
             // Layered types are mapped through their layers, and rows set by hand are left
             // as they are.
-            var workable = scoped.Where(r => !r.IsLayered && r.Carbon != MappingState.ExactOverride).ToList();
+            var workable = scoped.Where(r => !r.IsLayered && r.Carbon != MappingState.Override).ToList();
 
             // FixGaps looks only for gaps. Any other goal looks only for alternatives and may get
             // coverage.

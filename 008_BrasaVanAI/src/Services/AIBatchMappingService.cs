@@ -57,7 +57,8 @@ namespace BrasaVan.AI.Services
             _client = new ClaudeStreamingClient(
                 apiKey: apiKey,
                 model: "claude-sonnet-5-5",
-                baseUrl: "https://matching-service.example"
+                // SustainabilityEngine:BaseUrl from the appsettings beside the add-in, as the EPD proxies read it.
+                baseUrl: BrasaVan.Sustainability.Integrations.Ec3Client.LoadConfig().BaseUrl ?? "https://matching-service.example"
             );
         }
 

@@ -337,7 +337,7 @@ namespace BrasaVan.Sustainability.Integrations
         ///   environment.json:            { "Environment": "Testing" }
         ///   appsettings.Testing.json:    { "SustainabilityEngine": { "BaseUrl": "…", "ApiKey": "…" } }
         /// </summary>
-        internal static (string BaseUrl, string ApiKey) LoadConfig()
+        public static (string BaseUrl, string ApiKey) LoadConfig()
         {
             // Any read or parse error, including one in environment.json, ends the search and
             // returns nulls even if a later file would be valid.

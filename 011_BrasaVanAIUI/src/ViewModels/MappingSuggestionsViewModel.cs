@@ -41,7 +41,7 @@ namespace BrasaVan.AI.UI.ViewModels
             NowText = Describe(row.NowRecord, row.NowDatabase, row.NowCostProduct, row.NowCostSource, row.Proposed.Goal);
             // The match score is only appended for record proposals with a positive score. A score
             // of 0 is treated as "no score" and left off.
-            ProposedText = row.Proposed.Goal == MappingGoal.BuildCostProduct
+            ProposedText = row.Proposed.Goal == MappingGoal.LowerCost
                 ? Describe(null, null, row.Proposed.CostProduct, row.Proposed.CostSource, row.Proposed.Goal)
                 : Describe(row.Proposed.Record, row.Proposed.Database, null, null, row.Proposed.Goal)
                     + (row.Proposed.Score > 0 ? $" · match score {row.Proposed.Score:0.00}" : "");
@@ -72,7 +72,7 @@ namespace BrasaVan.AI.UI.ViewModels
 
         private static string Describe(string record, string database, string product, string productSource, MappingGoal goal)
         {
-            var s = goal == MappingGoal.BuildCostProduct
+            var s = goal == MappingGoal.LowerCost
                 ? string.Join(" · ", new[] { product, productSource }.Where(x => !string.IsNullOrWhiteSpace(x)))
                 : string.Join(" · ", new[] { record, database }.Where(x => !string.IsNullOrWhiteSpace(x)));
             // Blank parts are dropped before joining, so a record with no database reads "Record"

@@ -1,0 +1,107 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BrasaVan.StructuralAnalysis.Core.Config;
+using BrasaVan.StructuralAnalysis.Core.Geometry;
+using BrasaVan.StructuralAnalysis.Core.Layout;
+using BrasaVan.StructuralAnalysis.Core.Models;
+using BrasaVan.StructuralAnalysis.Core.Systems;
+using BrasaVan.StructuralAnalysis.Core.Validation;
+using BrasaVan.StructuralAnalysis.Integrations;
+using Xunit;
+
+namespace BrasaVan.StructuralAnalysis.Core.Tests;
+
+public class CoreJobsTests
+{
+    [Fact]
+    public void LayoutGeneration_PlacesColumnsBeamsSlabsAndFoundations()
+    {
+        var result = LayoutGenerator.Generate(TestBuilding.TwoStoreys(), (4.0, 7.0), "solid_slab");
+
+        var byType = result.Members.GroupBy(m => m.Type).ToDictionary(g => g.Key, g => g.ToList());
+        Assert.All(new[] { PlacedMemberType.Column, PlacedMemberType.Beam, PlacedMemberType.Slab, PlacedMemberType.Foundation },
+            t => Assert.True(byType.ContainsKey(t), t + " missing"));
+        Assert.All(byType[PlacedMemberType.Column], c => Assert.InRange(c.Start!.X, -0.5, 12.5));
+        Assert.Contains(byType[PlacedMemberType.Slab], s => s.ElevationZ == 3.0);
+    }
+
+    [Fact]
+    public void LayoutValidation_FlagsABeamNothingCarries()
+    {
+        var result = LayoutGenerator.Generate(TestBuilding.TwoStoreys(), (4.0, 7.0), "solid_slab");
+        var members = result.Members.ToList();
+        members.Add(new PlacedMember { Type = PlacedMemberType.Beam, Tag = "LOOSE", Start = new Vec3(2, 3, 4.5), End = new Vec3(4, 3, 4.5), Reason = "test" });
+
+        var found = result.Engine.Validate(members);
+
+        Assert.Contains(found, v => v.Code == "unsupported_beam_end" && v.Member == "LOOSE" && v.Severity == "error");
+        Assert.DoesNotContain(result.Engine.Validate(result.Members), v => v.Code == "unsupported_beam_end");
+    }
+
+    [Fact]
+    public void AnalyticalModel_IsBuiltFromTheLayoutsPhysicalModel()
+    {
+        var proposal = LayoutGenerator.Propose(TestBuilding.TwoStoreys(), (4.0, 7.0), "solid_slab");
+        var physical = LayoutPhysicalModel.From(proposal, yUp: true);
+
+        var skyCiv = new AnalyticalGenerator().TransformPhysicalToSkyCiv(physical);
+
+        Assert.NotEmpty(skyCiv.Nodes);
+        Assert.NotEmpty(skyCiv.Members);
+        Assert.NotEmpty(skyCiv.Plates!);
+        Assert.NotEmpty(skyCiv.Supports);
+        Assert.NotEmpty(skyCiv.Sections);
+        Assert.NotEmpty(skyCiv.Materials);
+        Assert.All(skyCiv.Members.Values, m => Assert.True(skyCiv.Nodes.ContainsKey(m.NodeA.ToString()) && skyCiv.Nodes.ContainsKey(m.NodeB.ToString())));
+    }
+
+    [Fact]
+    public void GeometryHealer_JoinsAFrameLeftOpenByAFewMillimetres()
+    {
+        var model = new SkyCivModel();
+        model.Nodes["1"] = new SkyCivNode { X = 0, Y = 0, Z = 0 };
+        model.Nodes["2"] = new SkyCivNode { X = 0, Y = 3, Z = 0 };
+        model.Nodes["3"] = new SkyCivNode { X = 0.01, Y = 3, Z = 0 };   // the beam starts 10 mm off the column top
+        model.Nodes["4"] = new SkyCivNode { X = 5, Y = 3, Z = 0 };
+        model.Members["1"] = new SkyCivMember { NodeA = 1, NodeB = 2 };
+        model.Members["2"] = new SkyCivMember { NodeA = 3, NodeB = 4 };
+
+        var report = new GeometryHealer().Heal(model, HealingTolerances.Default, "test");
+
+        Assert.Equal(2, report.ConnectedComponentsBefore);
+        Assert.Equal(1, report.ConnectedComponentsAfter);
+        Assert.Equal(3, model.Nodes.Count);
+    }
+
+    [Fact]
+    public void ModelReadiness_ReportsAMissingFoundationLevel()
+    {
+        var findings = ModelReadiness.Check(TestBuilding.TwoStoreys());
+
+        Assert.Contains(findings, f => f.Code == "no_foundation_level");
+    }
+
+    [Fact]
+    public void SystemRecommendation_RanksFeasibleSystemsForTheGrid()
+    {
+        var grid = StructuralGridAnalyzer.Analyze(LayoutPhysicalModel.From(
+            LayoutGenerator.Propose(TestBuilding.TwoStoreys(), (4.0, 7.0), "solid_slab"), yUp: true));
+
+        var ranked = SystemRecommender.Rank(grid, MaterialRates.Defaults());
+
+        Assert.NotEmpty(ranked);
+        Assert.True(SystemRecommender.GoverningSpan(grid) > 0);
+        Assert.True(ranked.SkipWhile(r => r.Feasible).All(r => !r.Feasible));   // feasible systems come first
+    }
+
+    [Fact]
+    public void ConfigLoader_WritesAndReadsTheDefaults()
+    {
+        var settings = ConfigLoader.Load();
+
+        Assert.True(File.Exists(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "BrasaVan", "config.json")));
+        Assert.NotNull(settings.StructuralLayout);
+        Assert.NotNull(settings.SkyCiv);
+    }
+}
