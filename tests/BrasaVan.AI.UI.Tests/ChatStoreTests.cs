@@ -29,6 +29,21 @@ public class ChatStoreTests
     }
 
     [Fact]
+    public void ChatHistory_SkipsBlankTranscriptsAndFilesNotNamedByDay()
+    {
+        var store = new ChatHistoryStore();
+        store.SetProject("Blank");
+        Assert.False(store.SaveSession(new[] { new ChatHistoryMessage { Role = "user", Text = " \n " } }));
+        Assert.Empty(store.ListDays("Blank"));
+
+        var folder = Path.Combine(ChatHistoryStore.RootDirectory, "Blank");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "notes.json"), "{}");
+        File.WriteAllText(Path.Combine(folder, "2024-02-30.json"), "{}");
+        Assert.Empty(store.ListDays("Blank"));
+    }
+
+    [Fact]
     public void ZakiMemory_RemembersOnceAndForgetsByText()
     {
         var memory = new ZakiMemoryStore();

@@ -34,4 +34,24 @@ public class ChatTurnTests
         Assert.Equal(new[] { "Highlight walls", "Show the worst beams" }, vm.Suggestions);
         Assert.Equal(DateTime.Today, Assert.Single(vm.HistoryDays).Day);
     }
+
+    [Fact]
+    public void ChatTurn_RefusedByTheProxy_EndsWithTheErrorInTheBubble()
+    {
+        var vm = new AIChatViewModel();
+        vm.SetClient(new ClaudeStreamingClient("", ClaudeStreamingClient.ModelSonnet, _backend.BaseUrl));
+        vm.InputText = "What is the total carbon?";
+
+        UiThread.Run(async () =>
+        {
+            vm.SendCommand.Execute(null);
+            for (var until = DateTime.Now.AddSeconds(60); vm.IsStreaming && DateTime.Now < until;)
+                await Task.Delay(20);
+        });
+
+        Assert.Equal("**Error:** Invalid API key.", vm.Messages[1].Text);
+        Assert.False(vm.Messages[1].IsStreaming);
+        Assert.Equal(BrasaVan.AI.UI.Avatar.AvatarMood.Error, vm.Mood);
+        Assert.True(vm.CanSend);
+    }
 }

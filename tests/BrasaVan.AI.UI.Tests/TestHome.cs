@@ -3,8 +3,9 @@ using System.Runtime.CompilerServices;
 namespace BrasaVan.AI.UI.Tests;
 
 /// <summary>
-/// Points the user's home (Documents on Linux) and the temp folder at a fresh folder for this
-/// run, so chat history, Zaki's memory and the HTML export are written there.
+/// Points the user's home and temp folder at a fresh folder for this run, with the Documents
+/// folder that Linux's MyDocuments needs to exist, so chat history, Zaki's memory and the HTML
+/// export are written there.
 /// </summary>
 internal static class TestHome
 {
@@ -14,7 +15,7 @@ internal static class TestHome
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        Directory.CreateDirectory(Path.Combine(Root, "Documents"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("TMPDIR", Root);
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>

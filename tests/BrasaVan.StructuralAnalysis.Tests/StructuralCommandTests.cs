@@ -1,0 +1,107 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using BrasaVan.StructuralAnalysis.Commands;
+using BrasaVan.StructuralAnalysis.Core.Models;
+using Xunit;
+
+namespace BrasaVan.StructuralAnalysis.Tests
+{
+    /// <summary>The five structural commands, as BrasaVan.addin registers them, on the example two-storey frame.</summary>
+    public class StructuralCommandTests : IClassFixture<BackendFixture>
+    {
+        [Fact]
+        public void ExtractPhysicalModel_PutsMembersAndPlatesInTheSessionCache()
+        {
+            var s = new RevitSession().Extracted();
+            var model = s.Cache.PhysicalModel;
+
+            // Six two-storey columns split at Level 1, fifteen beams; two floors and the concrete wall (the
+            // non-bearing partition is left out).
+            Assert.Equal(27, model.LinearMembers.Count);
+            Assert.Equal(12, model.LinearMembers.Values.Count(m => m.MemberType == "column"));
+            Assert.Equal(new[] { "Floor", "Floor", "Wall" }, model.PlateElements.Values.Select(p => p.Category).OrderBy(c => c));
+            Assert.Equal(1, model.Metadata.NonStructuralExcludedCount);
+            Assert.Contains(model.Materials.Values, m => m.Class == StructuralMaterialClass.Concrete && m.Density == 2500);
+            Assert.Equal(30, s.Cache.CapacityDatabase.Members.Count);
+            Assert.Null(s.Cache.LastError);
+        }
+
+        [Fact]
+        public void GenerateAnalyticalModel_StoresTheSkyCivModelAndConnectivityWarnings()
+        {
+            var s = new RevitSession().Generated();
+
+            Assert.Equal(27, s.Cache.SkyCivModel.Members.Count);
+            Assert.Equal(3, s.Cache.SkyCivModel.Plates.Count);
+            Assert.NotEmpty(s.Cache.SkyCivModel.Supports);
+            // The steel beam framing into mid-span of the Level 2 girders is reported.
+            Assert.Contains(s.Cache.ConnectivityWarnings, w => w.Contains("disconnected"));
+            Assert.False(s.Cache.IsModelDirty);
+        }
+
+        [Fact]
+        public void CreateRevitAnalyticalModel_AddsAnalyticalMembersAndPanelsToTheDocument()
+        {
+            var s = new RevitSession().Generated();
+
+            Assert.Equal(Result.Succeeded, s.Run<CreateRevitAnalyticalModelCommand>());
+
+            var members = new FilteredElementCollector(s.Doc).OfClass(typeof(AnalyticalMember)).Cast<AnalyticalMember>().ToList();
+            Assert.Equal(s.Cache.SkyCivModel.Members.Count, members.Count);
+            // Both storeys are there: member ends reach 7 m (in feet).
+            Assert.Contains(members, m => Math.Abs(m.GetCurve().GetEndPoint(1).Z - 7 / 0.3048) < 1e-6 || Math.Abs(m.GetCurve().GetEndPoint(0).Z - 7 / 0.3048) < 1e-6);
+            Assert.Equal(3, new FilteredElementCollector(s.Doc).OfClass(typeof(AnalyticalPanel)).GetElementCount());
+        }
+
+        [Fact]
+        public void RunAnalysis_KeepsTheCapacityResultsTheServiceComputed()
+        {
+            var s = new RevitSession().Generated();
+
+            Assert.Equal(Result.Succeeded, s.Run<RunSkyCivAnalysisCommand>());
+            RevitSession.Until(() => s.Cache.LastError != null || s.Cache.CapacityResults?.Count > 0);
+
+            Assert.Null(s.Cache.LastError);
+            Assert.Equal(s.Cache.SkyCivModel.Members.Count, s.Cache.CapacityResults.Count);
+            Assert.All(s.Cache.CapacityResults.Values, r => Assert.True(r.CombinedRatio > 0 && s.Doc.GetElement(new ElementId(r.RevitElementId)) != null));
+            Assert.Equal(3, s.Cache.PlateCapacityResults.Count);
+            Assert.Equal("stable", s.Cache.Stability.Status);
+        }
+
+        [Fact]
+        public void VisualizeResults_ColoursElementsByTheirCapacityBand()
+        {
+            var s = new RevitSession().Generated();
+            s.Run<RunSkyCivAnalysisCommand>();
+            RevitSession.Until(() => s.Cache.LastError != null || s.Cache.CapacityResults?.Count > 0);
+
+            Assert.Equal(Result.Succeeded, s.Run<VisualizeResultsCommand>());
+
+            var view = s.Doc.ActiveView;
+            Assert.Equal(DisplayStyle.Shading, view.DisplayStyle);
+            // A column split into two segments has two results; the segment coloured last wins.
+            var lastColour = s.Cache.CapacityResults.Values.GroupBy(r => r.RevitElementId)
+                .ToDictionary(g => g.Key, g => CapacityColorScale.Hex(g.Last().CombinedRatio));
+            foreach (var (id, hex) in lastColour)
+                Assert.Equal(hex, view.GetElementOverrides(new ElementId(id)).ProjectionLineColor.ToString());
+            foreach (var plate in s.Cache.PlateCapacityResults.Values)
+                Assert.Equal(CapacityColorScale.Hex(plate.VonMisesRatio), view.GetElementOverrides(new ElementId(plate.RevitElementId)).SurfaceForegroundPatternColor.ToString());
+        }
+
+        [Fact]
+        public void LaterSteps_RefuseToRunBeforeTheStepTheyNeed()
+        {
+            var s = new RevitSession();
+
+            Assert.Equal(Result.Failed, s.Run<GenerateAnalyticalModelCommand>(out var generate));
+            Assert.Equal("No physical model extracted. Run Extract first.", generate);
+            Assert.Equal(Result.Failed, s.Run<CreateRevitAnalyticalModelCommand>(out var create));
+            Assert.Equal("No analytical model generated. Run Generate first.", create);
+            Assert.Equal(Result.Failed, s.Run<RunSkyCivAnalysisCommand>());
+            Assert.Equal(Result.Failed, s.Run<VisualizeResultsCommand>(out var visualize));
+            Assert.Equal("No capacity results available. Run analysis first.", visualize);
+            Assert.Empty(s.Doc.ActiveView.OverriddenElementIds);
+        }
+    }
+}
