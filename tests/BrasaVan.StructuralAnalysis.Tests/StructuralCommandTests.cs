@@ -64,6 +64,8 @@ namespace BrasaVan.StructuralAnalysis.Tests
 
             Assert.Null(s.Cache.LastError);
             Assert.Equal(s.Cache.SkyCivModel.Members.Count, s.Cache.CapacityResults.Count);
+            foreach (var p in s.Cache.SkyCivModel.Plates) Console.WriteLine($"DBG {p.Key} t={p.Value.Thickness} " + string.Join(" ", p.Value.Nodes.Select(n => { var q = s.Cache.SkyCivModel.Nodes[n.ToString()]; return $"({q.X:F2},{q.Y:F2},{q.Z:F2})"; })));
+            foreach (var m in s.Cache.SkyCivModel.Members.Take(12)) { var a = s.Cache.SkyCivModel.Nodes[m.Value.NodeA.ToString()]; var b = s.Cache.SkyCivModel.Nodes[m.Value.NodeB.ToString()]; Console.WriteLine($"DBG m{m.Key} ({a.X:F2},{a.Y:F2},{a.Z:F2})-({b.X:F2},{b.Y:F2},{b.Z:F2})"); }
             Assert.All(s.Cache.CapacityResults.Values, r => Assert.True(r.CombinedRatio > 0 && s.Doc.GetElement(new ElementId(r.RevitElementId)) != null));
             Assert.Equal(3, s.Cache.PlateCapacityResults.Count);
             Assert.Equal("stable", s.Cache.Stability.Status);
