@@ -174,7 +174,7 @@ public static class StructuralRoutes
         };
 
         // Floors: horizontal plates by elevation, with their plan area.
-        bool Flat(Panel p) => p.Points.Count >= 3 && p.Points.Max(q => q[1]) - p.Points.Min(q => q[1]) < 0.05;
+        bool Flat(Panel p) => p.Points.Count >= 3 && Math.Abs(Normal(p.Points)[1]) > 0.9;
         var floors = panels.Where(Flat).GroupBy(p => Math.Round(p.Points.Average(q => q[1]), 1))
             .ToDictionary(g => g.Key, g => g.Sum(p => PlanArea(p.Points)));
         double gk = panels.Where(Flat).Select(p => p.ThicknessM * 2500 * 9.81 / 1000).DefaultIfEmpty(s.FallbackThickness * s.FallbackDensity * 9.81 / 1000).Average();
@@ -290,6 +290,21 @@ public static class StructuralRoutes
     private static string? Text(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
     private static double[] Pt(JsonElement e) => new[] { Num(e, "X"), Num(e, "Y"), Num(e, "Z") };
     private static double Dist(double[] a, double[] b) => Math.Sqrt(Math.Pow(b[0] - a[0], 2) + Math.Pow(b[1] - a[1], 2) + Math.Pow(b[2] - a[2], 2));
+    /// <summary>The unit normal of a polygon (Newell's method).</summary>
+    private static double[] Normal(List<double[]> p)
+    {
+        double x = 0, y = 0, z = 0;
+        for (int i = 0; i < p.Count; i++)
+        {
+            double[] a = p[i], b = p[(i + 1) % p.Count];
+            x += (a[1] - b[1]) * (a[2] + b[2]);
+            y += (a[2] - b[2]) * (a[0] + b[0]);
+            z += (a[0] - b[0]) * (a[1] + b[1]);
+        }
+        double len = Math.Sqrt(x * x + y * y + z * z);
+        return len < 1e-12 ? new double[3] : new[] { x / len, y / len, z / len };
+    }
+
     private static double PlanArea(List<double[]> p)
     {
         double s = 0;

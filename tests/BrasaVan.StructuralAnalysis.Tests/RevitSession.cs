@@ -1,14 +1,8 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BrasaVan.StructuralAnalysis.Core.Session;
-using Newtonsoft.Json;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BrasaVan.StructuralAnalysis.Tests
 {
@@ -63,51 +57,6 @@ namespace BrasaVan.StructuralAnalysis.Tests
             Extracted();
             Assert.Equal(Result.Succeeded, Run<Commands.GenerateAnalyticalModelCommand>());
             return this;
-        }
-    }
-
-    /// <summary>
-    /// Starts stubs/Backend on a free loopback port and points the add-in's appsettings.json (beside the assemblies)
-    /// at it; stops it afterwards.
-    /// </summary>
-    public sealed class BackendFixture : IDisposable
-    {
-        private readonly Process _backend;
-
-        public BackendFixture()
-        {
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "stubs", "Backend", "Backend.csproj")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))!;
-            var dll = new[] { "Debug", "Release" }
-                .Select(c => Path.Combine(root, "stubs", "Backend", "bin", c, "net8.0", "Backend.dll"))
-                .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).First();
-
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var baseUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-            foreach (var arg in new[] { dll, "--urls", baseUrl }) start.ArgumentList.Add(arg);
-            _backend = Process.Start(start)!;
-            _backend.OutputDataReceived += (_, _) => { };
-            _backend.BeginOutputReadLine();
-            using var http = new HttpClient();
-            for (int i = 0; i < 150; i++)
-            {
-                try { if (http.GetAsync(baseUrl + "/health").Result.IsSuccessStatusCode) break; }
-                catch (AggregateException) { }
-                Thread.Sleep(200);
-            }
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"),
-                JsonConvert.SerializeObject(new { SustainabilityEngine = new { BaseUrl = baseUrl, ApiKey = "test-key" } }));
-        }
-
-        public void Dispose()
-        {
-            _backend.Kill(true);
-            _backend.Dispose();
         }
     }
 }

@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
+using BrasaVan.AI.Tests;
 using BrasaVan.StructuralAnalysis.Commands;
 using BrasaVan.StructuralAnalysis.Core.Models;
 using Xunit;
@@ -22,7 +23,7 @@ namespace BrasaVan.StructuralAnalysis.Tests
             Assert.Equal(12, model.LinearMembers.Values.Count(m => m.MemberType == "column"));
             Assert.Equal(new[] { "Floor", "Floor", "Wall" }, model.PlateElements.Values.Select(p => p.Category).OrderBy(c => c));
             Assert.Equal(1, model.Metadata.NonStructuralExcludedCount);
-            Assert.Contains(model.Materials.Values, m => m.Class == StructuralMaterialClass.Concrete && m.Density == 2500);
+            Assert.Contains(model.Materials.Values, m => m.Class == StructuralMaterialClass.Concrete && Math.Abs(m.Density - 2500) < 1e-6);
             Assert.Equal(30, s.Cache.CapacityDatabase.Members.Count);
             Assert.Null(s.Cache.LastError);
         }
@@ -64,8 +65,6 @@ namespace BrasaVan.StructuralAnalysis.Tests
 
             Assert.Null(s.Cache.LastError);
             Assert.Equal(s.Cache.SkyCivModel.Members.Count, s.Cache.CapacityResults.Count);
-            foreach (var p in s.Cache.SkyCivModel.Plates) Console.WriteLine($"DBG {p.Key} t={p.Value.Thickness} " + string.Join(" ", p.Value.Nodes.Select(n => { var q = s.Cache.SkyCivModel.Nodes[n.ToString()]; return $"({q.X:F2},{q.Y:F2},{q.Z:F2})"; })));
-            foreach (var m in s.Cache.SkyCivModel.Members.Take(12)) { var a = s.Cache.SkyCivModel.Nodes[m.Value.NodeA.ToString()]; var b = s.Cache.SkyCivModel.Nodes[m.Value.NodeB.ToString()]; Console.WriteLine($"DBG m{m.Key} ({a.X:F2},{a.Y:F2},{a.Z:F2})-({b.X:F2},{b.Y:F2},{b.Z:F2})"); }
             Assert.All(s.Cache.CapacityResults.Values, r => Assert.True(r.CombinedRatio > 0 && s.Doc.GetElement(new ElementId(r.RevitElementId)) != null));
             Assert.Equal(3, s.Cache.PlateCapacityResults.Count);
             Assert.Equal("stable", s.Cache.Stability.Status);
