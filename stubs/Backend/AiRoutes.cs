@@ -193,7 +193,7 @@ public static class AiRoutes
             };
 
         var system = SystemText(body);
-        return new List<JsonObject> { Text(MatchReply(system, question) ?? Answer(question, body)) };
+        return new List<JsonObject> { Text(AiTaskReplies.Reply(question) ?? MatchReply(system, question) ?? Answer(question, body)) };
     }
 
     // The name as written, or with its underscores read as spaces, as a whole word.

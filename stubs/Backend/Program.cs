@@ -13,5 +13,8 @@ var app = builder.Build();
 AccountRoutes.Map(app);
 StructuralRoutes.Map(app);
 AiRoutes.Map(app);
+DataServiceRoutes.Map(app);
+PublicServiceRoutes.Map(app);
+EngineRoutes.Map(app);
 
 app.Run();

@@ -7,12 +7,11 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public enum LanguageType { Unknown = -1, English_USA = 0 }
 
-    public class Application
+    public partial class Application
     {
         public string VersionNumber => "2025";
         public string VersionName => "Autodesk Revit 2025 (stand-in)";
         public string VersionBuild => "25.0.0.0";
-        public string SubVersionNumber => "2025.0";
         public LanguageType Language => LanguageType.English_USA;
 
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;

@@ -15,7 +15,7 @@ namespace BrasaVan.Sustainability.Integrations
     public class BoverketClient : IMaterialDatabaseClient
     {
         private static readonly HttpClient _httpClient = new HttpClient();
-        private const string BaseUrl = "https://api.boverket.se/klimatdatabas";
+        private static string BaseUrl => ServiceUrls.Resolve("https://api.boverket.se/klimatdatabas");
         private const string CacheFolderName = "BrasaVan";
 
         private readonly CalculationLogger _logger;

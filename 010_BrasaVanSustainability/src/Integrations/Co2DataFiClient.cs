@@ -18,7 +18,7 @@ namespace BrasaVan.Sustainability.Integrations;
 /// </summary>
 public class Co2DataFiClient : IMaterialDatabaseClient
 {
-    private const string BaseUrl = "https://co2data.fi/api";
+    private static string BaseUrl => ServiceUrls.Resolve("https://co2data.fi/api");
     private const string CacheFolderName = "BrasaVan";
 
     // HttpClient reuse (quick win: avoid socket exhaustion)

@@ -20,7 +20,7 @@ namespace BrasaVan.Sustainability.Integrations
     /// </summary>
     public class Ec3EpdSearchEngine
     {
-        private const string BaseUrl = "https://buildingtransparency.org/api";
+        private static string BaseUrl => ServiceUrls.Resolve("https://buildingtransparency.org/api");
         private readonly CalculationLogger _logger;
         private readonly Func<string, string, int, Task<List<MaterialData>>> _fetch;
         private int _searches;

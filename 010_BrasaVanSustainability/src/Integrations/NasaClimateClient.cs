@@ -113,7 +113,7 @@ namespace BrasaVan.Sustainability.Integrations
         {
             // InvariantCulture keeps the decimal point a dot on every machine; 52.52 would
             // otherwise be written "52,52" under some cultures.
-            string url = $"{BaseUrl}?parameters=HDD18_3&community=RE&latitude={lat.ToString(CultureInfo.InvariantCulture)}&longitude={lon.ToString(CultureInfo.InvariantCulture)}&format=JSON";
+            string url = $"{ServiceUrls.Resolve(BaseUrl)}?parameters=HDD18_3&community=RE&latitude={lat.ToString(CultureInfo.InvariantCulture)}&longitude={lon.ToString(CultureInfo.InvariantCulture)}&format=JSON";
 
             HttpResponseMessage response = await _httpClient.GetAsync(url);
             if (!response.IsSuccessStatusCode)
@@ -137,7 +137,7 @@ namespace BrasaVan.Sustainability.Integrations
             // years, the last chunk would run one year past HourlyLastYear.
             for (int year = HourlyFirstYear; year <= HourlyLastYear; year += 2)
             {
-                string url = $"{HourlyBaseUrl}?parameters={HourlyParameters}" +
+                string url = $"{ServiceUrls.Resolve(HourlyBaseUrl)}?parameters={HourlyParameters}" +
                              $"&community=RE&latitude={lat.ToString(CultureInfo.InvariantCulture)}&longitude={lon.ToString(CultureInfo.InvariantCulture)}" +
                              $"&start={year}0101&end={year + 1}1231&time-standard=UTC&format=JSON";
                 chunks.Add(GetHourlyChunkAsync(url, lat, lon));
@@ -187,7 +187,7 @@ namespace BrasaVan.Sustainability.Integrations
             try
             {
                 // Use Nominatim (OpenStreetMap's free geocoding service)
-                string searchUrl = $"https://nominatim.openstreetmap.org/search?q={Uri.EscapeDataString(cityName)}&format=json&limit=1";
+                string searchUrl = ServiceUrls.Resolve("https://nominatim.openstreetmap.org") + $"/search?q={Uri.EscapeDataString(cityName)}&format=json&limit=1";
 
                 var request = new HttpRequestMessage(HttpMethod.Get, searchUrl);
                 // Nominatim's usage policy asks for an identifying User-Agent, and requests

@@ -48,7 +48,7 @@ namespace BrasaVan.Sustainability.Matching
         /// <summary>Talk to Anthropic directly, with the user's own API key.</summary>
         public static AnthropicMessages Direct(string apiKey, string model, bool thinking = true) =>
             new AnthropicMessages(
-                "https://api.anthropic.com/v1/messages",
+                Integrations.ServiceUrls.Resolve("https://api.anthropic.com/v1/messages"),
                 new Dictionary<string, string>
                 {
                     ["x-api-key"] = apiKey,

@@ -223,7 +223,7 @@ namespace BrasaVan.Sustainability.Pricing
             {
                 // With base=EUR each value is units of that currency per 1 EUR, which is what
                 // ExchangeRate expects.
-                var json = await _http.GetStringAsync("https://api.frankfurter.dev/v1/latest?base=EUR").ConfigureAwait(false);
+                var json = await _http.GetStringAsync(Integrations.ServiceUrls.Resolve("https://api.frankfurter.dev/v1/latest?base=EUR")).ConfigureAwait(false);
                 var parsed = JsonConvert.DeserializeObject<FrankfurterResponse>(json);
                 // A missing or empty rate list counts as failure and leaves _rates untouched.
                 if (parsed?.Rates == null || parsed.Rates.Count == 0) return false;
@@ -244,7 +244,7 @@ namespace BrasaVan.Sustainability.Pricing
         {
             try
             {
-                var json = await _http.GetStringAsync("https://open.er-api.com/v6/latest/EUR").ConfigureAwait(false);
+                var json = await _http.GetStringAsync(Integrations.ServiceUrls.Resolve("https://open.er-api.com/v6/latest/EUR")).ConfigureAwait(false);
                 var parsed = JsonConvert.DeserializeObject<OpenErResponse>(json);
                 if (parsed?.Rates == null || parsed.Rates.Count == 0) return false;
 

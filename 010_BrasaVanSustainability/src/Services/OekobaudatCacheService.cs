@@ -24,7 +24,7 @@ namespace BrasaVan.Sustainability.Services
 
                 private readonly HttpClient _httpClient;
                 private readonly CalculationLogger _logger;
-                private const string BaseUrl = "https://www.oekobaudat.de/OEKOBAU.DAT/resource";
+                private static string BaseUrl => Integrations.ServiceUrls.Resolve("https://www.oekobaudat.de/OEKOBAU.DAT/resource");
                 private const string CacheFolderName = "BrasaVan";
                 private const string CacheFilePrefix = "OekobaudatCache_v7_";
                 /// <summary>

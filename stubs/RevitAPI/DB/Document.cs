@@ -7,7 +7,7 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.DB
 {
-    public class Document
+    public partial class Document
     {
         readonly object _gate = new();
         readonly Dictionary<ElementId, Element> _elements = new();
@@ -113,7 +113,7 @@ namespace Autodesk.Revit.DB
 
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
 
-    public class Transaction : IDisposable
+    public partial class Transaction : IDisposable
     {
         readonly Document _doc;
         readonly List<Action> _undo = new();
@@ -129,7 +129,6 @@ namespace Autodesk.Revit.DB
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
         public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-        public bool IsValidObject => true;
 
         public TransactionStatus Start(string name) { _name = name; return Start(); }
 

@@ -4,7 +4,7 @@
 // time it is asked for (lengths in feet).
 namespace Autodesk.Revit.DB
 {
-    public class Element
+    public partial class Element
     {
         readonly Dictionary<string, Parameter> _params = new();
         string _name = string.Empty;
@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         public string UniqueId { get; internal set; } = string.Empty;
         public Category Category { get; internal set; }
         public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
-        public bool IsValidObject => Document.GetElement(Id) == this;
 
         public virtual string Name
         {
@@ -42,9 +41,7 @@ namespace Autodesk.Revit.DB
 
         public Parameter get_Parameter(BuiltInParameter parameterId) => _params.TryGetValue(parameterId.ToString(), out var p) ? p : null;
 
-        public Parameter LookupParameter(string name) => _params.TryGetValue(name, out var p) ? p : null;
-
-        public IList<Parameter> GetOrderedParameters() => _params.Values.ToList();
+        public Parameter LookupParameter(string name) => _params.TryGetValue(name, out var p) ? p : BoundParameter(name);
 
         internal Parameter SetParam(string name, StorageType storage, object value, bool readOnly = false)
         {
@@ -101,7 +98,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => $"{GetType().Name} {Id} '{Name}'";
     }
 
-    public class ElementType : Element
+    public partial class ElementType : Element
     {
         internal ElementType(Document document, BuiltInCategory category) : base(document, category) { }
 
@@ -119,7 +116,7 @@ namespace Autodesk.Revit.DB
         internal virtual ElementType MemberwiseCloneShallow() => new ElementType(Document, Category?.BuiltInCategory ?? BuiltInCategory.INVALID) { FamilyName = FamilyName };
     }
 
-    public class Level : Element
+    public partial class Level : Element
     {
         internal Level(Document document, double elevation) : base(document, BuiltInCategory.OST_Levels) { Elevation = elevation; }
 
@@ -130,7 +127,7 @@ namespace Autodesk.Revit.DB
 
     public enum StructuralAssetClass { Undefined, Basic, Generic, Metal, Concrete, Wood, Liquid, Gas, Plastic }
 
-    public class StructuralAsset
+    public partial class StructuralAsset
     {
         public StructuralAsset(string name, StructuralAssetClass assetClass) { Name = name; StructuralAssetClass = assetClass; }
         public string Name { get; set; }
@@ -146,7 +143,7 @@ namespace Autodesk.Revit.DB
         public StructuralAsset GetStructuralAsset() => _asset;
     }
 
-    public class Material : Element
+    public partial class Material : Element
     {
         Color _color = new Color(127, 127, 127);
         Color _surface = Color.InvalidColorValue;
@@ -182,7 +179,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Family : Element
+    public partial class Family : Element
     {
         internal Family(Document document, string name, BuiltInCategory category) : base(document, BuiltInCategory.INVALID)
         {
@@ -193,7 +190,7 @@ namespace Autodesk.Revit.DB
         public Category FamilyCategory { get; }
     }
 
-    public class FamilySymbol : ElementType
+    public partial class FamilySymbol : ElementType
     {
         bool _active = true;
 
@@ -226,7 +223,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class FamilyInstance : Element
+    public partial class FamilyInstance : Element
     {
         internal FamilyInstance(Document document, FamilySymbol symbol, Structure.StructuralType structuralType) : base(document, symbol.Category.BuiltInCategory)
         {
@@ -299,7 +296,7 @@ namespace Autodesk.Revit.DB
 
     public enum MaterialFunctionAssignment { None, Structure, Substrate, Insulation, Finish1, Finish2, Membrane, StructuralDeck }
 
-    public class CompoundStructureLayer
+    public partial class CompoundStructureLayer
     {
         public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
         {
@@ -312,7 +309,7 @@ namespace Autodesk.Revit.DB
         public ElementId MaterialId { get; set; }
     }
 
-    public class CompoundStructure
+    public partial class CompoundStructure
     {
         readonly List<CompoundStructureLayer> _layers;
         internal CompoundStructure(IEnumerable<CompoundStructureLayer> layers) { _layers = layers.ToList(); }
@@ -321,7 +318,7 @@ namespace Autodesk.Revit.DB
         public double GetWidth() => _layers.Sum(l => l.Width);
     }
 
-    public class HostObjAttributes : ElementType
+    public partial class HostObjAttributes : ElementType
     {
         internal CompoundStructure Structure;
 
@@ -332,7 +329,7 @@ namespace Autodesk.Revit.DB
 
     public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
 
-    public class WallType : HostObjAttributes
+    public partial class WallType : HostObjAttributes
     {
         internal WallType(Document document) : base(document, BuiltInCategory.OST_Walls) { }
         public WallKind Kind { get; internal set; } = WallKind.Basic;
@@ -340,13 +337,13 @@ namespace Autodesk.Revit.DB
         internal override ElementType MemberwiseCloneShallow() => new WallType(Document) { Kind = Kind, Structure = Structure };
     }
 
-    public class FloorType : HostObjAttributes
+    public partial class FloorType : HostObjAttributes
     {
         internal FloorType(Document document) : base(document, BuiltInCategory.OST_Floors) { }
         internal override ElementType MemberwiseCloneShallow() => new FloorType(Document) { Structure = Structure };
     }
 
-    public class Wall : Element
+    public partial class Wall : HostObject
     {
         internal Wall(Document document) : base(document, BuiltInCategory.OST_Walls) { }
 
@@ -374,7 +371,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Floor : Element
+    public partial class Floor : HostObject
     {
         internal List<List<XYZ>> Sketch = new();
 
@@ -409,7 +406,7 @@ namespace Autodesk.Revit.DB
         internal WallFoundation(Document document) : base(document, BuiltInCategory.OST_StructuralFoundation) { }
     }
 
-    public class Opening : Element
+    public partial class Opening : Element
     {
         internal Opening(Document document) : base(document, BuiltInCategory.INVALID) { }
         public Element Host { get; internal set; }

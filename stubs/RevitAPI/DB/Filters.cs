@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
         readonly bool _inverted;
         public ElementCategoryFilter(BuiltInCategory category) : this(category, false) { }
         public ElementCategoryFilter(BuiltInCategory category, bool inverted) { _category = (long)category; _inverted = inverted; }
-        public ElementCategoryFilter(ElementId categoryId) { _category = categoryId.Value; }
         public override bool PassesFilter(Element element) => (element.Category?.Id.Value == _category) != _inverted;
     }
 
@@ -53,7 +52,7 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => _filters.All(f => f.PassesFilter(element));
     }
 
-    public class FilteredElementCollector : IEnumerable<Element>
+    public partial class FilteredElementCollector : IEnumerable<Element>
     {
         readonly Document _doc;
         readonly List<ElementFilter> _filters = new();
@@ -64,7 +63,6 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector WherePasses(ElementFilter filter) { _filters.Add(filter); return this; }
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => WherePasses(new ElementCategoryFilter(categoryId));
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
         public FilteredElementCollector WhereElementIsElementType() => WherePasses(new ElementIsElementTypeFilter());
@@ -73,7 +71,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
         public int GetElementCount() => this.Count();
         public Element FirstElement() => this.FirstOrDefault();
-        public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
 
         public IEnumerator<Element> GetEnumerator() =>
             _doc.AllElements().Where(e => _filters.All(f => f.PassesFilter(e))).GetEnumerator();

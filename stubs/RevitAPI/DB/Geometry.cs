@@ -4,7 +4,7 @@ using System.Collections;
 
 namespace Autodesk.Revit.DB
 {
-    public class XYZ
+    public partial class XYZ
     {
         public static readonly XYZ Zero = new XYZ(0, 0, 0);
         public static readonly XYZ BasisX = new XYZ(1, 0, 0);
@@ -29,14 +29,8 @@ namespace Autodesk.Revit.DB
         public double DotProduct(XYZ p) => X * p.X + Y * p.Y + Z * p.Z;
         public XYZ CrossProduct(XYZ p) => new XYZ(Y * p.Z - Z * p.Y, Z * p.X - X * p.Z, X * p.Y - Y * p.X);
         public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : Divide(l); }
-        public bool IsZeroLength() => GetLength() < 1e-9;
         public bool IsAlmostEqualTo(XYZ p) => IsAlmostEqualTo(p, 1e-9);
         public bool IsAlmostEqualTo(XYZ p, double tolerance) => DistanceTo(p) <= tolerance;
-        public double AngleTo(XYZ p)
-        {
-            var c = DotProduct(p) / (GetLength() * p.GetLength());
-            return Math.Acos(Math.Max(-1, Math.Min(1, c)));
-        }
 
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
@@ -49,7 +43,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>An affine map: a 3×3 basis and an origin.</summary>
-    public class Transform
+    public partial class Transform
     {
         public Transform(Transform source)
         {
@@ -64,7 +58,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; }
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
         public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
@@ -88,30 +81,9 @@ namespace Autodesk.Revit.DB
             new Transform(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
 
         public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
-
-        public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
-
-        public Transform Inverse
-        {
-            get
-            {
-                double det = Determinant;
-                if (Math.Abs(det) < 1e-12) throw new InvalidOperationException("The transform is not invertible.");
-                // Rows of the inverse of the basis matrix are the cross products of its columns over the determinant.
-                var r0 = BasisY.CrossProduct(BasisZ) / det;
-                var r1 = BasisZ.CrossProduct(BasisX) / det;
-                var r2 = BasisX.CrossProduct(BasisY) / det;
-                var bx = new XYZ(r0.X, r1.X, r2.X);
-                var by = new XYZ(r0.Y, r1.Y, r2.Y);
-                var bz = new XYZ(r0.Z, r1.Z, r2.Z);
-                var inv = new Transform(XYZ.Zero, bx, by, bz);
-                inv.Origin = inv.OfVector(Origin).Negate();
-                return inv;
-            }
-        }
     }
 
-    public class BoundingBoxXYZ
+    public partial class BoundingBoxXYZ
     {
         public BoundingBoxXYZ() { }
 
@@ -135,7 +107,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public abstract class Curve : GeometryObject
+    public abstract partial class Curve : GeometryObject
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
@@ -145,7 +117,7 @@ namespace Autodesk.Revit.DB
         public abstract Curve CreateTransformed(Transform transform);
     }
 
-    public class Line : Curve
+    public partial class Line : Curve
     {
         /// <summary>Revit refuses curves shorter than this (feet).</summary>
         internal const double ShortCurveTolerance = 0.00256;
@@ -170,15 +142,9 @@ namespace Autodesk.Revit.DB
         public override XYZ Evaluate(double parameter, bool normalized) =>
             _a + (_b - _a) * (normalized ? parameter : parameter / Length);
         public override Curve CreateTransformed(Transform transform) => new Line(transform.OfPoint(_a), transform.OfPoint(_b));
-        public XYZ Project(XYZ point)
-        {
-            var d = _b - _a;
-            var t = Math.Max(0, Math.Min(1, (point - _a).DotProduct(d) / d.DotProduct(d)));
-            return _a + d * t;
-        }
     }
 
-    public class CurveLoop : IEnumerable<Curve>
+    public partial class CurveLoop : IEnumerable<Curve>
     {
         readonly List<Curve> _curves = new();
 
@@ -189,16 +155,8 @@ namespace Autodesk.Revit.DB
             _curves.Add(curve);
         }
 
-        public static CurveLoop Create(IList<Curve> curves)
-        {
-            var loop = new CurveLoop();
-            foreach (var c in curves) loop.Append(c);
-            return loop;
-        }
-
         public int NumberOfCurves() => _curves.Count;
         public bool IsOpen() => _curves.Count == 0 || !_curves[^1].GetEndPoint(1).IsAlmostEqualTo(_curves[0].GetEndPoint(0), 1e-6);
-        public double GetExactLength() => _curves.Sum(c => c.Length);
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -212,7 +170,7 @@ namespace Autodesk.Revit.DB
         public abstract bool Rotate(Line axis, double angle);
     }
 
-    public class LocationPoint : Location
+    public partial class LocationPoint : Location
     {
         XYZ _point;
         double _rotation;
@@ -244,7 +202,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class LocationCurve : Location
+    public partial class LocationCurve : Location
     {
         Curve _curve;
 

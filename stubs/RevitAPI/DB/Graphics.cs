@@ -2,7 +2,7 @@
 // DisplayStyle, FillPattern.
 namespace Autodesk.Revit.DB
 {
-    public class Color
+    public partial class Color
     {
         readonly bool _valid;
 
@@ -20,7 +20,7 @@ namespace Autodesk.Revit.DB
 
     public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors }
 
-    public class OverrideGraphicSettings
+    public partial class OverrideGraphicSettings
     {
         public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
         public Color CutLineColor { get; private set; } = Color.InvalidColorValue;
@@ -29,7 +29,6 @@ namespace Autodesk.Revit.DB
         public Color CutForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
         public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public int Transparency { get; private set; }
-        public bool Halftone { get; private set; }
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
         public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
@@ -38,11 +37,10 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
-        public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
 
         /// <summary>True when nothing is overridden (what Revit's default settings are).</summary>
         internal bool IsEmpty => !ProjectionLineColor.IsValid && !CutLineColor.IsValid && !SurfaceForegroundPatternColor.IsValid
-            && !CutForegroundPatternColor.IsValid && SurfaceForegroundPatternId == ElementId.InvalidElementId && Transparency == 0 && !Halftone;
+            && !CutForegroundPatternColor.IsValid && SurfaceForegroundPatternId == ElementId.InvalidElementId && Transparency == 0;
     }
 
     public class FillPattern

@@ -42,9 +42,24 @@ namespace Autodesk.Revit.DB
         OST_StructuralColumns = -2001330,
         OST_AnalyticalMember = -2009657,
         OST_AnalyticalPanel = -2009660,
+        OST_Ceilings = -2000038,
+        OST_Conduit = -2008132,
+        OST_CurtainWallPanels = -2000170,
+        OST_EdgeSlab = -2000154,
+        OST_Fascia = -2000156,
+        OST_FlexDuctCurves = -2008020,
+        OST_Gutter = -2000157,
+        OST_PipeCurves = -2008044,
+        OST_Railings = -2000126,
+        OST_Ramps = -2000180,
+        OST_Roofs = -2000035,
+        OST_Rooms = -2000160,
+        OST_StairsLandings = -2000935,
+        OST_StairsRailing = -2000127,
+        OST_StairsRuns = -2000936,
     }
 
-    public class Category
+    public partial class Category
     {
         static readonly Dictionary<BuiltInCategory, string> Names = new()
         {
@@ -64,6 +79,21 @@ namespace Autodesk.Revit.DB
             [BuiltInCategory.OST_StructuralColumns] = "Structural Columns",
             [BuiltInCategory.OST_AnalyticalMember] = "Analytical Members",
             [BuiltInCategory.OST_AnalyticalPanel] = "Analytical Panels",
+            [BuiltInCategory.OST_Ceilings] = "Ceilings",
+            [BuiltInCategory.OST_Conduit] = "Conduits",
+            [BuiltInCategory.OST_CurtainWallPanels] = "Curtain Panels",
+            [BuiltInCategory.OST_EdgeSlab] = "Slab Edges",
+            [BuiltInCategory.OST_Fascia] = "Fascias",
+            [BuiltInCategory.OST_FlexDuctCurves] = "Flex Ducts",
+            [BuiltInCategory.OST_Gutter] = "Gutters",
+            [BuiltInCategory.OST_PipeCurves] = "Pipes",
+            [BuiltInCategory.OST_Railings] = "Railings",
+            [BuiltInCategory.OST_Ramps] = "Ramps",
+            [BuiltInCategory.OST_Roofs] = "Roofs",
+            [BuiltInCategory.OST_Rooms] = "Rooms",
+            [BuiltInCategory.OST_StairsLandings] = "Landings",
+            [BuiltInCategory.OST_StairsRailing] = "Railings",
+            [BuiltInCategory.OST_StairsRuns] = "Runs",
         };
 
         Category(BuiltInCategory bic) { BuiltInCategory = bic; Id = new ElementId(bic); Name = Names.TryGetValue(bic, out var n) ? n : bic.ToString(); }
@@ -73,8 +103,6 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
-
-        public static Category GetCategory(Document document, BuiltInCategory categoryId) => Of(categoryId);
 
         internal static Category Of(BuiltInCategory bic)
         {
@@ -118,11 +146,36 @@ namespace Autodesk.Revit.DB
         WALL_USER_HEIGHT_PARAM = -1001300 - 100000,
         Y_JUSTIFICATION = -1001370,
         Z_JUSTIFICATION = -1001371,
+        ALL_MODEL_MARK = -1200001,
+        ANALYTICAL_HEAT_TRANSFER_COEFFICIENT = -1200002,
+        ANALYTICAL_THERMAL_RESISTANCE = -1200003,
+        CASEWORK_WIDTH = -1200004,
+        CURVE_ELEM_LENGTH = -1200005,
+        DOOR_HEIGHT = -1200006,
+        DOOR_WIDTH = -1200007,
+        FAMILY_HEIGHT_PARAM = -1200008,
+        FAMILY_WIDTH_PARAM = -1200009,
+        FLOOR_ATTR_THICKNESS_PARAM = -1200010,
+        FUNCTION_PARAM = -1200011,
+        GENERIC_HEIGHT = -1200012,
+        GENERIC_WIDTH = -1200013,
+        GROUP_LEVEL = -1200014,
+        HOST_AREA_COMPUTED = -1200015,
+        HOST_VOLUME_COMPUTED = -1200016,
+        INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM = -1200017,
+        ROOF_ATTR_THICKNESS_PARAM = -1200018,
+        ROOM_AREA = -1200019,
+        ROOM_NAME = -1200020,
+        ROOM_NUMBER = -1200021,
+        WALL_ATTR_WIDTH_PARAM = -1200022,
+        WALL_STRUCTURAL_SIGNIFICANT = -1200023,
+        WINDOW_HEIGHT = -1200024,
+        WINDOW_WIDTH = -1200025,
     }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 
-    public class Definition
+    public partial class Definition
     {
         internal Definition(string name) { Name = name; }
         public string Name { get; }
@@ -132,7 +185,7 @@ namespace Autodesk.Revit.DB
     /// A value on an element. Lengths are in feet, angles in radians, as in Revit. Setting one needs an open
     /// transaction and is recorded by it.
     /// </summary>
-    public class Parameter
+    public partial class Parameter
     {
         object _value;
 

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
 
-    public class Options
+    public partial class Options
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public bool ComputeReferences { get; set; }
@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         public ElementId GraphicsStyleId { get; internal set; } = ElementId.InvalidElementId;
     }
 
-    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    public partial class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
         readonly List<GeometryObject> _objects;
 
@@ -35,18 +35,17 @@ namespace Autodesk.Revit.DB
             new GeometryElement(_objects.Select(o => o is Solid s ? s.Transformed(transform) : o is Curve c ? c.CreateTransformed(transform) : o));
     }
 
-    public class GeometryInstance : GeometryObject
+    public partial class GeometryInstance : GeometryObject
     {
         readonly GeometryElement _symbol;
 
         internal GeometryInstance(GeometryElement symbolGeometry, Transform transform) { _symbol = symbolGeometry; Transform = transform; }
 
         public Transform Transform { get; }
-        public GeometryElement GetSymbolGeometry() => _symbol;
         public GeometryElement GetInstanceGeometry() => _symbol.GetTransformed(Transform);
     }
 
-    public class Edge : GeometryObject
+    public partial class Edge : GeometryObject
     {
         readonly XYZ _a, _b;
         internal Edge(XYZ a, XYZ b) { _a = a; _b = b; }
@@ -77,14 +76,14 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public abstract class Face : GeometryObject
+    public abstract partial class Face : GeometryObject
     {
         public abstract EdgeArrayArray EdgeLoops { get; }
         public abstract double Area { get; }
         public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
     }
 
-    public class PlanarFace : Face
+    public partial class PlanarFace : Face
     {
         readonly List<List<XYZ>> _loops;
 
@@ -96,8 +95,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ FaceNormal { get; }
         public XYZ Origin => _loops[0][0];
-        public XYZ XVector => (_loops[0][1] - _loops[0][0]).Normalize();
-        public XYZ YVector => FaceNormal.CrossProduct(XVector);
 
         public override EdgeArrayArray EdgeLoops =>
             new EdgeArrayArray(_loops.Select(l => new EdgeArray(l.Select((p, i) => new Edge(p, l[(i + 1) % l.Count])))));
@@ -119,7 +116,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Solid : GeometryObject
+    public partial class Solid : GeometryObject
     {
         // The prism this solid is: polygon loops (outer first, then holes) swept along Sweep.
         internal readonly List<List<XYZ>> BaseLoops;
@@ -142,8 +139,6 @@ namespace Autodesk.Revit.DB
                 return Math.Max(0, area * Math.Abs(Sweep.DotProduct(n / len)) - _removed);
             }
         }
-
-        public double SurfaceArea => Faces.Sum(f => f.Area);
 
         public FaceArray Faces
         {
@@ -255,12 +250,6 @@ namespace Autodesk.Revit.DB
         {
             var e = document.GetElement(elementId) ?? throw new ArgumentException("No such element.", nameof(elementId));
             if (e.Location == null || !e.Location.Rotate(axis, angle)) throw new InvalidOperationException("The element cannot be rotated.");
-        }
-
-        public static void MoveElement(Document document, ElementId elementId, XYZ translation)
-        {
-            var e = document.GetElement(elementId) ?? throw new ArgumentException("No such element.", nameof(elementId));
-            if (e.Location == null || !e.Location.Move(translation)) throw new InvalidOperationException("The element cannot be moved.");
         }
     }
 

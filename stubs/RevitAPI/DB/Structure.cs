@@ -15,9 +15,6 @@ namespace Autodesk.Revit.DB.Structure
             var p = familyInstance.LookupParameter(name) ?? familyInstance.SetParam(name, StorageType.Integer, 0);
             p.Set(1);
         }
-
-        public static bool IsJoinAllowedAtEnd(FamilyInstance familyInstance, int end) =>
-            (familyInstance.LookupParameter(end == 0 ? "Start Join Disallowed" : "End Join Disallowed")?.AsInteger() ?? 0) == 0;
     }
 
     public abstract class AnalyticalElement : Element
@@ -42,8 +39,6 @@ namespace Autodesk.Revit.DB.Structure
         }
 
         public Curve GetCurve() => _curve;
-
-        public void SetCurve(Curve curve) { var old = _curve; Document.Touch(this, () => _curve = old); _curve = curve; }
 
         internal override IEnumerable<GeometryObject> Shape() { yield return _curve; }
     }
@@ -79,28 +74,19 @@ namespace Autodesk.Revit.DB.Structure
         internal override IEnumerable<GeometryObject> Shape() => _outer;
     }
 
+    /// <summary>
+    /// Which physical element an analytical element stands for. Analytical elements in the stand-in are made by
+    /// AnalyticalMember/AnalyticalPanel.Create and tied to nothing, so none has a physical element.
+    /// </summary>
     public class AnalyticalToPhysicalAssociationManager
     {
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, AnalyticalToPhysicalAssociationManager> Managers = new();
         readonly Document _doc;
-        readonly Dictionary<ElementId, ElementId> _links = new();
 
         AnalyticalToPhysicalAssociationManager(Document doc) { _doc = doc; }
 
-        public static AnalyticalToPhysicalAssociationManager GetAnalyticalToPhysicalAssociationManager(Document document) =>
-            Managers.GetValue(document, d => new AnalyticalToPhysicalAssociationManager(d));
+        public static AnalyticalToPhysicalAssociationManager GetAnalyticalToPhysicalAssociationManager(Document document) => new(document);
 
-        public void AddAssociation(ElementId analyticalElementId, ElementId physicalElementId)
-        {
-            if (!(_doc.GetElement(analyticalElementId) is AnalyticalElement a)) throw new ArgumentException("Not an analytical element.", nameof(analyticalElementId));
-            var had = _links.TryGetValue(analyticalElementId, out var old);
-            _doc.Touch(a, () => { if (had) _links[analyticalElementId] = old; else _links.Remove(analyticalElementId); });
-            _links[analyticalElementId] = physicalElementId;
-        }
-
-        /// <summary>The physical element an analytical element is tied to, or the invalid id.</summary>
         public ElementId GetAssociatedElementId(ElementId id) =>
-            _links.TryGetValue(id, out var p) ? p
-            : _links.FirstOrDefault(kv => kv.Value == id).Key ?? ElementId.InvalidElementId;
+            _doc.GetElement(id) is AnalyticalElement ? ElementId.InvalidElementId : throw new ArgumentException("Not an analytical element.", nameof(id));
     }
 }

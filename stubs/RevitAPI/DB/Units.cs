@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Feet { get; } = new("autodesk.unit.unit:feet-1.0.1");
         public static ForgeTypeId Inches { get; } = new("autodesk.unit.unit:inches-1.0.1");
         public static ForgeTypeId Meters { get; } = new("autodesk.unit.unit:meters-1.0.1");
-        public static ForgeTypeId Centimeters { get; } = new("autodesk.unit.unit:centimeters-1.0.1");
         public static ForgeTypeId Millimeters { get; } = new("autodesk.unit.unit:millimeters-1.0.1");
         public static ForgeTypeId SquareMeters { get; } = new("autodesk.unit.unit:squareMeters-1.0.1");
         public static ForgeTypeId CubicMeters { get; } = new("autodesk.unit.unit:cubicMeters-1.0.1");
@@ -34,6 +33,9 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Area { get; } = new("autodesk.spec.aec:area-2.0.0");
         public static ForgeTypeId Volume { get; } = new("autodesk.spec.aec:volume-2.0.0");
         public static ForgeTypeId Angle { get; } = new("autodesk.spec.aec:angle-2.0.0");
+        public static ForgeTypeId Number { get; } = new("autodesk.spec.aec:number-2.0.0");
+        public static class String { public static ForgeTypeId Text { get; } = new("autodesk.spec:spec.string-2.0.0"); }
+        public static class Int { public static ForgeTypeId Integer { get; } = new("autodesk.spec:spec.int64-2.0.0"); }
     }
 
     public static class UnitUtils
@@ -44,7 +46,6 @@ namespace Autodesk.Revit.DB
             [UnitTypeId.Feet] = 1.0,
             [UnitTypeId.Inches] = 1.0 / 12.0,
             [UnitTypeId.Meters] = 1.0 / 0.3048,
-            [UnitTypeId.Centimeters] = 1.0 / 30.48,
             [UnitTypeId.Millimeters] = 1.0 / 304.8,
             [UnitTypeId.SquareMeters] = 1.0 / (0.3048 * 0.3048),
             [UnitTypeId.CubicMeters] = 1.0 / (0.3048 * 0.3048 * 0.3048),
@@ -57,8 +58,6 @@ namespace Autodesk.Revit.DB
 
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
-        public static double Convert(double value, ForgeTypeId currentUnitTypeId, ForgeTypeId desiredUnitTypeId) =>
-            ConvertFromInternalUnits(ConvertToInternalUnits(value, currentUnitTypeId), desiredUnitTypeId);
     }
 
     public class FormatOptions

@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType { Undefined, FloorPlan, ThreeD, Section, Elevation }
 
-    public class View : Element
+    public partial class View : Element
     {
         readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new();
         DisplayStyle _style = DisplayStyle.HLR;
@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
         public IReadOnlyCollection<ElementId> OverriddenElementIds => _overrides.Keys.ToList();
     }
 
-    public class View3D : View
+    public partial class View3D : View
     {
         internal View3D(Document document, string name) : base(document, name, ViewType.ThreeD) { }
     }

@@ -15,9 +15,7 @@ namespace Autodesk.Revit.UI
         public string Title { get; set; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
-        public string FooterText { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.Close;
-        public TaskDialogResult DefaultButton { get; set; }
 
         /// <summary>Where dialogs go; the console unless the host points it elsewhere.</summary>
         public static TextWriter Output { get; set; } = Console.Out;
@@ -32,7 +30,6 @@ namespace Autodesk.Revit.UI
         {
             var text = string.IsNullOrEmpty(MainContent) ? MainInstruction : MainInstruction + Environment.NewLine + MainContent;
             lock (Output) Output.WriteLine($"[TaskDialog] {Title}: {text?.Replace("\n", "\n    ")}");
-            if (DefaultButton != TaskDialogResult.None) return DefaultButton;
             foreach (var (flag, result) in new[] { (TaskDialogCommonButtons.Ok, TaskDialogResult.Ok), (TaskDialogCommonButtons.Yes, TaskDialogResult.Yes),
                          (TaskDialogCommonButtons.Close, TaskDialogResult.Close), (TaskDialogCommonButtons.Cancel, TaskDialogResult.Cancel) })
                 if (CommonButtons.HasFlag(flag)) return result;

@@ -36,11 +36,9 @@ namespace Autodesk.Revit.UI
         public ExternalCommandData(UIApplication application) { Application = application; }
 
         public UIApplication Application { get; }
-        public View View => Application.ActiveUIDocument?.ActiveView;
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
     }
 
-    public class UIApplication
+    public partial class UIApplication
     {
         public UIApplication(Application application) { Application = application; }
 
@@ -54,16 +52,15 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public class UIDocument
+    public partial class UIDocument
     {
         public UIDocument(Document document) { Document = document; }
 
         public Document Document { get; }
         public View ActiveView => Document.ActiveView;
-        public View ActiveGraphicalView => Document.ActiveView;
     }
 
-    public class UIControlledApplication
+    public partial class UIControlledApplication
     {
         readonly List<string> _tabs = new();
         readonly List<(string Tab, RibbonPanel Panel)> _panels = new();
@@ -152,7 +149,6 @@ namespace Autodesk.Revit.UI
 
         public string AssemblyName { get; set; }
         public string ClassName { get; set; }
-        public string AvailabilityClassName { get; set; }
     }
 
     public class RibbonItem

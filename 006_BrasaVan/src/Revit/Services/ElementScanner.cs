@@ -7,9 +7,8 @@ using System.Threading.Tasks;
 using BrasaVan.Sustainability.Contracts.Domain;
 using DalmeZa;
 using BrasaVan.Revit.InfoReaders;
-using BrasaVan.Revit.Managers.UBDManager.Controls;
 using Autodesk.Revit.DB;
-using RevitGfaExtractor = BrasaVan.Core.Services.RevitGfaExtractor;
+using RevitGfaExtractor = BrasaVan.Revit.Services.RevitGfaExtractor;
 using BrasaVan.Sustainability.Services;
 
 namespace BrasaVan.Revit.Services

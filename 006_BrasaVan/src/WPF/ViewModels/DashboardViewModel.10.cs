@@ -11,13 +11,10 @@ using DalmeZa;
 using Microsoft.Win32;
 using BrasaVan.Sustainability.Services;
 using BrasaVan.Sustainability.Contracts.Domain;
-using BrasaVan.Sustainability.Contracts.Main;
 using BrasaVan.Sustainability.Contracts.Api.V2; // For unified API models
-using BrasaVan.Reporting.Services;
 using BrasaVan.Sustainability.Factories;
 using BrasaVan.Sustainability.Interfaces; // For IMaterialDatabaseClient
 using BrasaVan.Sustainability.Integrations; // For CompositeMaterialDatabaseClient
-using BrasaVan.Sustainability.Contracts.Main.Services;
 using BrasaVan.Sustainability;
 using BrasaVan.WPF.Services;
 using BrasaVan.WPF.Views;

@@ -11,11 +11,9 @@ using BrasaVan.Revit.Services;
 using BrasaVan.Sustainability.Contracts.Api.V2;
 using BrasaVan.WPF.Services;
 using BrasaVan.Sustainability.Services;
-using BrasaVan.Sustainability.Services.Costs;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using DalmeZa;
-using ElementType = BrasaVan.Sustainability.Services.ElementType;
 
 namespace BrasaVan.WPF.ViewModels
 {

@@ -1,15 +1,11 @@
 using DalmeZa;
 using Autodesk.Revit.UI;
 using BrasaVan.Revit.Events;
-using BrasaVan.Revit.Helpers;
 using BrasaVan.Sustainability.Contracts.Domain;
-using BrasaVan.Sustainability.Services.Services;
 using BrasaVan.StructuralAnalysis.Core.Config;
 using BrasaVan.StructuralAnalysis.Core.Models;
 using BrasaVan.StructuralAnalysis.Core.Session;
 using BrasaVan.StructuralAnalysis.Integrations;
-using BrasaVan.WPF.Commands;
-using BrasaVan.WPF.Infrastructure;
 using Autodesk.Revit.DB;
 using RevitElement = Autodesk.Revit.DB.Element;
 using System;
@@ -19,7 +15,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
-using BrasaVan.WPF.Interfaces;
 using WpfColors = System.Windows.Media.Colors;
 using WpfMediaBrush = System.Windows.Media.Brush;
 

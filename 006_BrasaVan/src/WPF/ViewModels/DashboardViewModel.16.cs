@@ -347,7 +347,6 @@ namespace BrasaVan.WPF.ViewModels
         private bool CanApplyHeatmapCommand(object a) => CanApplyHeatmap;
 
 
-        private void ClearHeatmapCommand(object a) => ClearHeatmap();
 
         private bool CanClearHeatmapCommand(object a) => CanApplyHeatmap;
 

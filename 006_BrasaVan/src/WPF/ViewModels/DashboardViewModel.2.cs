@@ -14,23 +14,11 @@ using Autodesk.Revit.DB;
 using Microsoft.Win32;
 using BrasaVan.AI;
 using BrasaVan.AI.UI;
-using BrasaVan.CarbonMapping.Services;
-using BrasaVan.CarbonMapping.Models;
-using BrasaVan.Data;
 using BrasaVan.Revit.Commands;
 using BrasaVan.Sustainability.Contracts.Domain;
-using BrasaVan.Sustainability.Contracts.Interfaces;
 using BrasaVan.Sustainability.Pricing;
-using BrasaVan.Defaults;
-using BrasaVan.Sustainability.Engines;
 using BrasaVan.Sustainability.Services;
-using BrasaVan.WPF.Models;
-using BrasaVan.Paywall;
-using BrasaVan.Paywall.Actions;
-using BrasaVan.WPF.Paywall;
 using BrasaVan.Revit.Events;
-using BrasaVan.Atlas;
-using ComparisonResult = BrasaVan.Sustainability.Services.ComparisonService.ComparisonResult;
 
 namespace BrasaVan.WPF.ViewModels
 {

@@ -11,24 +11,17 @@ using DalmeZa;
 using Autodesk.Revit.UI;
 using BrasaVan.CarbonMapping.ViewModels;
 using BrasaVan.Revit.Services;
-using BrasaVan.AI.Insights;
-using BrasaVan.AI.Tools;
 using BrasaVan.AI.UI;
-using BrasaVan.Reporting.Generation;
-using BrasaVan.Reporting.Services;
 using BrasaVan.Revit.Commands;
 using BrasaVan.StructuralAnalysis.Core;
-using BrasaVan.StructuralAnalysis.Core.Excel;
 using BrasaVan.StructuralAnalysis.Core.Models;
 using BrasaVan.StructuralAnalysis.Core.Session;
-using BrasaVan.StructuralAnalysis.Contracts;
 using System.Windows.Resources;
 using BrasaVan.Sustainability.Contracts.Api;
 using BrasaVan.Sustainability.Contracts.Api.V1;
 using BrasaVan.Sustainability.Contracts.Api.V2;
 using BrasaVan.Sustainability.Contracts.Domain;
 using BrasaVan.Sustainability.Services;
-using BrasaVan.WPF.Helpers;
 using BrasaVan.WPF.Views;
 
 namespace BrasaVan.WPF.ViewModels

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using WPF = System.Windows;
 using Microsoft.Win32;
 using BrasaVan.Sustainability.Contracts.Domain;
-using BrasaVan.Sustainability.ViewModels;
-using BrasaVan.WPF.Events;
 using BrasaVan.WPF.Services;
 using CategoryRowDto = BrasaVan.Sustainability.Contracts.Api.V1.CategoryBreakdownDto;
 using CategoryBreakdownModel = BrasaVan.Sustainability.Contracts.Domain.CategoryBreakdown;

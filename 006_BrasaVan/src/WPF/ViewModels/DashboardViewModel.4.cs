@@ -8,7 +8,6 @@ using DalmeZa;
 using BrasaVan.StructuralAnalysis.Core.Models;
 using BrasaVan.Sustainability.Contracts.Domain;
 using BrasaVan.Sustainability.Contracts.Domain.Hms;
-using static BrasaVan.CarbonAnalyticsViewModel;
 
 namespace BrasaVan.WPF.ViewModels
 {

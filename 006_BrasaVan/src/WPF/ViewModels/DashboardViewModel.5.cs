@@ -17,26 +17,14 @@ using BrasaVan.Sustainability.Calculators;
 using BrasaVan.Sustainability;
 using BrasaVan.Sustainability.Services;
 using BrasaVan.Sustainability.Contracts;
-using BrasaVan.WPF.Logging;
 using BrasaVan.WPF.Services;
-using BrasaVan.StructuralAnalysis.Core.Calculators;
-using BrasaVan.WPF.Resources;
-using WpfResources = BrasaVan.WPF.Resources;
-using BrasaVan.Sustainability.Contracts.Analysis;
 using BrasaVan.Sustainability.Contracts.Domain;
 using BrasaVan.Sustainability.Contracts.Domain.Hms;
 using BrasaVan.Sustainability.Contracts.Api.V1;
-using BrasaVan.Sustainability.Contracts.Results;
 using BrasaVan.Sustainability.Contracts.Api;
 using BrasaVan.Sustainability.Pricing;
-using BrasaVan.Sustainability.Reporting;
-using BrasaVan.Sustainability.Settings;
-using BrasaVan.WPF.UI.Dialogs;
-using BrasaVan.WPF.ViewModels.Reporting;
 using Newtonsoft.Json;
-using BrasaVan.AI.LLM;
 using BrasaVan.AI.Models;
-using BrasaVan.Sustainability.Pack;
 
 namespace BrasaVan.WPF.ViewModels;
 

@@ -8,29 +8,16 @@ using System.Windows.Input;
 using System.Threading.Tasks;
 using DalmeZa;
 using SoltaTor;
-using BrasaVan.StructuralAnalysis.Extraction;
-using BrasaVan.WPF.Views.Dialogs;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
-using BrasaVan.Sustainability.Contracts.Models;
 using BrasaVan.Revit.Services;
 using System.IO;
 using System.Windows;
 using System.Runtime.InteropServices;
 using BrasaVan.StructuralAnalysis;
-using BrasaVan.MaterialMapping.UI.Services;
 using BrasaVan.Sustainability.Services;
 using BrasaVan.WPF.Services;
-using BrasaVan.Infrastructure.Base;
-using BrasaVan.StructuralAnalysis.Contracts.Models;
-using BrasaVan.StructuralAnalysis.Contracts.Interfaces;
-using BrasaVan.StructuralAnalysis.Services;
-using BrasaVan.StructuralAnalysis.Core.Physics;
-using BrasaVan.WPF.Services.Cad;
-using BrasaVan.StructuralAnalysis.Core.CadParser;
-using BrasaVan.Sustainability.Models;
 
-using BrasaVan.StructuralAnalysis.Core.Extraction;
 
 namespace BrasaVan.WPF.ViewModels
 {

@@ -7,7 +7,6 @@ using BrasaVan.Reporting;
 using BrasaVan.Sustainability.Services;
 using DalmeZa;
 using BrasaVan.AI;
-using BrasaVan.Sustainability.Models;
 using BrasaVan.WPF.Views;
 using BrasaVan.Sustainability;
 using Autodesk.Revit.DB;
@@ -22,21 +21,11 @@ using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using SystemColors = System.Windows.SystemColors;
 using Color = System.Windows.Media.Color;
 using Clipboard = System.Windows.Clipboard;
-using BrasaVan.Comfort;
 using BrasaVan.StructuralAnalysis;
 using BrasaVan.Sustainability.Contracts;
 using BrasaVan.AI.UI;
-using BrasaVan.Models;
-using BrasaVan.Cloud;
-using BrasaVan.Compliance;
 using BrasaVan.StructuralAnalysis.Core.Models;
-using BrasaVan.StructuralAnalysis.Core.Integrations.Cloud;
-using BrasaVan.StructuralAnalysis.Core.Analyzers;
 using BrasaVan.StructuralAnalysis.Core.Config;
-using BrasaVan.StructuralAnalysis.Core.Integrations.Revit;
-using BrasaVan.StructuralAnalysis.Core.Models.Results;
-using BrasaVan.StructuralAnalysis.Core.Integrations.SkyCiv;
-using BrasaVan.WPF.Views.Panels;
 
 namespace BrasaVan.WPF.ViewModels;
 
@@ -44,7 +33,6 @@ public partial class DashboardViewModel : INotifyPropertyChanged
 {
     // ── Report panel bindings (grouped accordion toggles, tri-state group header,
     //    presets, default progress state) ----------------------------------------------
-    private string _reportProgressText;
     public string ReportProgressText
     {
         get => _reportProgressText;

@@ -13,24 +13,18 @@ using System.Xml.Serialization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Microsoft.Win32;
-using BrasaVan.Reporting.Services;
 using BrasaVan.Revit.Commands;
 using BrasaVan.Revit.Events;
 using BrasaVan.Revit.Services;
-using BrasaVan.IO.Services;
 using BrasaVan.Sustainability.Contracts.Api.V1;
 using BrasaVan.Sustainability.Contracts.Domain;
 using BrasaVan.AI.UI.ViewModels;
-using BrasaVan.Sustainability.Helpers;
 using BrasaVan.Sustainability.Services;
 using BrasaVan.CarbonMapping.ViewModels;
 using BrasaVan.WPF.Services;
-using BrasaVan.WPF.Helpers;
 using BrasaVan.StructuralAnalysis.Core.Models;
-using BrasaVan.StructuralAnalysis.Contracts.Api;
 using EPPlus = OfficeOpenXml;
 using RSS = BrasaVan.Sustainability;
-using BrasaVan.Sustainability.Domain;
 using UnifiedAnalysisResponse = BrasaVan.Sustainability.Contracts.Api.V2.UnifiedAnalysisResponse;
 
 namespace BrasaVan.WPF.ViewModels

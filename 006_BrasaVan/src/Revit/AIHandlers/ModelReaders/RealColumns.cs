@@ -1,5 +1,5 @@
 using Autodesk.Revit.DB;
-using BrasaVan.StructuralAnalysis.Core.Layout.ModelSnapshot;
+using static BrasaVan.StructuralAnalysis.Core.Layout.ModelSnapshot;
 
 namespace BrasaVan.Revit.AIHandlers.ModelReaders;
 

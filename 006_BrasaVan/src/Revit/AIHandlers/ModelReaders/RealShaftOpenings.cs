@@ -1,5 +1,5 @@
 using Autodesk.Revit.DB;
-using BrasaVan.StructuralAnalysis.Core.Layout.ModelSnapshot;
+using static BrasaVan.StructuralAnalysis.Core.Layout.ModelSnapshot;
 using BrasaVan.StructuralAnalysis.Core.Models;
 using unit = BrasaVan.StructuralAnalysis.Revit.Services.RevitUnitConverter;
 

@@ -1,4 +1,4 @@
-using BrasaVan.AI.RealWalls;
+using Autodesk.Revit.DB;
 using BrasaVan.StructuralAnalysis.Core.Validation;
 using BrasaVan.StructuralAnalysis.Revit.Services;
 

@@ -1,4 +1,4 @@
-using BrasaVan.AI.RealWalls;
+using Autodesk.Revit.DB;
 
 namespace BrasaVan.Revit.AIHandlers.ModelReaders;
 

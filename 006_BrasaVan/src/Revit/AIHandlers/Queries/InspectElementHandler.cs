@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -63,6 +64,105 @@ namespace BrasaVan.Revit.AIHandlers.Queries
             _targetUniqueId = input["element_id"]?.ToString();
             _context        = context;
             _resultJson     = "{}";
+        }
+
+        public void Execute(UIApplication uiapp)
+        {
+            try
+            {
+                var uiDoc = uiapp.ActiveUIDocument;
+                var doc = uiDoc.Document;
+
+                // The named element, else the first selected one.
+                var elem = !string.IsNullOrWhiteSpace(_targetUniqueId)
+                    ? doc.GetElement(_targetUniqueId)
+                    : uiDoc.Selection.GetElementIds().Select(doc.GetElement).FirstOrDefault(e => e != null);
+                if (elem == null)
+                {
+                    _resultJson = JsonConvert.SerializeObject(new
+                    {
+                        success = false,
+                        error = string.IsNullOrWhiteSpace(_targetUniqueId)
+                            ? "No element_id given and nothing is selected in Revit."
+                            : $"Element '{_targetUniqueId}' was not found in the model."
+                    });
+                    return;
+                }
+
+                var type = doc.GetElement(elem.GetTypeId()) as ElementType;
+                var level = doc.GetElement(elem.LevelId) as Level;
+                var revitParams = new JObject();
+                foreach (var name in new[] { "Volume", "Area", "Length", "Width", "Height", "Thickness" })
+                {
+                    var p = elem.LookupParameter(name);
+                    if (p != null && p.HasValue) revitParams[name] = p.AsValueString() ?? p.AsDouble().ToString("G6");
+                }
+
+                // The calculation inputs come from the analysis, matched by UniqueId.
+                var dto = _context?.Elements?.FirstOrDefault(e => e.ElementId == elem.UniqueId);
+                var m = dto?.Sustainability;
+                var st = dto?.Structural;
+                _resultJson = JsonConvert.SerializeObject(new
+                {
+                    success = true,
+                    element_id = elem.UniqueId,
+                    revit = new
+                    {
+                        name = elem.Name,
+                        category = elem.Category?.Name ?? "Unknown",
+                        family = type?.FamilyName,
+                        type = type?.Name,
+                        level = level?.Name,
+                        parameters = revitParams
+                    },
+                    has_analysis = dto != null,
+                    carbon = dto == null ? null : new
+                    {
+                        volume_m3 = Math.Round(dto.VolumeM3, 3),
+                        carbon_factor = dto.CarbonFactor,
+                        carbon_unit = dto.CarbonUnit ?? CarbonUnits.PerM3,
+                        matched_record = dto.MatchedRecordName,
+                        total_kgco2e = m is null ? (double?)null : Math.Round(m.CarbonKgCo2eq, 1),
+                        density_kg_m3 = dto.DensityUsedKgM3,
+                        density_basis = dto.DensityBasis
+                    },
+                    cost = m == null ? null : new
+                    {
+                        material_cost_eur = Math.Round(m.MaterialCostEur, 2),
+                        cost_rate_eur_m3 = dto.VolumeM3 > 0 ? Math.Round(m.MaterialCostEur / dto.VolumeM3, 2) : (double?)null,
+                        carbon_cost_eur = Math.Round(m.CarbonCostEur, 2),
+                        cost_source = dto.CostSource,
+                        cost_basis = dto.CostBasis
+                    },
+                    structural = st == null ? null : new
+                    {
+                        combined_ratio = st.CombinedRatio,
+                        axial_ratio = st.AxialRatio,
+                        bending_y_ratio = st.BendingYRatio,
+                        bending_z_ratio = st.BendingZRatio,
+                        shear_y_ratio = st.ShearYRatio,
+                        shear_z_ratio = st.ShearZRatio,
+                        governing_check = st.GoverningCheck,
+                        governing_load_combo = st.GoverningLoadCombo,
+                        status = st.Status
+                    },
+                    energy = m?.UValueWM2k == null ? null : new
+                    {
+                        u_value_w_m2k = m.UValueWM2k,
+                        heating_load_kwh_yr = m.HeatingLoadKwhYr,
+                        annual_energy_kwh = m.AnnualEnergyKwh,
+                        energy_cost_eur = m.EnergyCostEur
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                _resultJson = JsonConvert.SerializeObject(new { success = false, error = ex.Message });
+            }
+            finally
+            {
+                _done.Release();
+            }
         }
 
         public string GetResultJson() => _resultJson;

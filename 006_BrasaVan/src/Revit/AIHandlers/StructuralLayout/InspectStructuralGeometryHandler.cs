@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BrasaVan.AI.Commands;
 using BrasaVan.Revit.AIHandlers.ModelReaders;
-using BrasaVan.Revit.AIHandlers.RevitLinks;
 using BrasaVan.StructuralAnalysis.Core.Layout;
 using BrasaVan.StructuralAnalysis.Core.Session;
 using BrasaVan.Sustainability.Contracts.Api.V2;

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BrasaVan.AI.Commands;
 using BrasaVan.Sustainability.Contracts.Api.V2;
-using BrasaVan.UI.ResultSets;
 
 namespace BrasaVan.Revit.AIHandlers.ViewActions;
 
