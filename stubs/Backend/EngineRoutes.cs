@@ -233,12 +233,11 @@ public static class EngineRoutes
             UseAutoMode = false, IncludeOperationalEnergy = false, HmsCompliance = new HmsComplianceConfig { Enabled = false },
         };
         var elements = request.Elements.Select((e, i) => ToElementData(e, i)).ToList();
-        var pool = Records.All();
-        foreach (var e in elements) MatchElement(e, region, pool);
+        var db = Stock(request, region, Records.All());
 
         var costs = new CostDataService(cacheDirectory);
         costs.SwitchRegion(region);
-        var ssd = await new SSDCalculator(new MaterialDatabase(), logger, costs, cacheDirectory: cacheDirectory).CalculateAsync(elements, context);
+        var ssd = await new SSDCalculator(db, logger, costs, cacheDirectory: cacheDirectory).CalculateAsync(elements, context);
 
         if (project.IncludeOperationalEnergy)
         {
@@ -341,49 +340,36 @@ public static class EngineRoutes
                 CostEurM3Override = l.CostEurM3Override,
             }).ToList(),
         };
-        if (d.EciKgCo2eM3Override is double eci)
-        {
-            e.HasInstanceCarbonOverride = true;
-            e.EmbodiedCarbon = eci;
-            e.CarbonUnit = d.EciCarbonUnit ?? "kgCO2e/m3";
-            e.CarbonRecordNameOverride = d.EciRecordName;
-            e.CarbonDatabaseSourceOverride = d.EciDatabaseSource;
-            e.MatchedRecordName = d.EciRecordName;
-            e.DataSource = d.EciDatabaseSource;
-            e.MatchBasis = "override";
-        }
         return e;
     }
 
-    // An element (or each of its layers) without a value of its own takes the best-scoring record.
-    static void MatchElement(ElementData e, string region, List<MaterialData> pool)
+    // The mapping table the calculator reads: for each material name of the request, the value the
+    // element brought (a user's choice) or else the best-scoring record, filed under that name.
+    static MaterialDatabase Stock(UnifiedAnalysisRequest request, string region, List<MaterialData> pool)
     {
-        if (e.Layers is { Count: > 0 })
+        var db = new MaterialDatabase();
+        void File(string? cls, string? name, string? category, ElementDto? own)
         {
-            foreach (var l in e.Layers.Where(l => l.EmbodiedCarbonKgCo2eM3Override == null))
-                if (Match(new MatchQuery { MaterialClass = l.MaterialClass, MaterialName = l.MaterialName, Category = e.Category, Market = region }, pool).Best is { } best)
+            if (string.IsNullOrWhiteSpace(name)) return;
+            MaterialData? record = own?.EciKgCo2eM3Override is double eci
+                ? new MaterialData
                 {
-                    l.EmbodiedCarbonKgCo2eM3Override = best.Candidate.EmbodiedCarbon;
-                    l.CarbonUnitOverride = best.Candidate.CarbonUnit;
-                    l.RecordNameOverride = best.Candidate.Name;
-                    l.DatabaseSourceOverride = best.Candidate.Source;
-                    l.EciRecordDensity = best.Candidate.Density;
-                    l.EciChosenBy = "engine";
+                    Name = own.EciRecordName ?? name, EmbodiedCarbon = eci, CarbonUnit = own.EciCarbonUnit ?? "kgCO2e/m3",
+                    Density = own.EciRecordDensityKgM3 ?? 0, Source = own.EciDatabaseSource ?? "User", Confidence = 1, EpdStage = "Unknown",
                 }
-            return;
+                : Match(new MatchQuery { MaterialClass = cls, MaterialName = name, Category = category, Market = region }, pool).Best?.Candidate;
+            if (record == null) return;
+            var filed = JObject.FromObject(record).ToObject<MaterialData>()!;
+            filed.NormalizedName = MaterialDatabase.NormalizeName(name);
+            db.UpsertMaterial(filed);
         }
-        if (e.HasInstanceCarbonOverride) return;
-        if (Match(new MatchQuery { MaterialClass = e.MaterialClass, MaterialName = e.MaterialName, Category = e.Category, Market = region }, pool).Best is not { } pick) return;
-        e.HasInstanceCarbonOverride = true;
-        e.EmbodiedCarbon = pick.Candidate.EmbodiedCarbon;
-        e.CarbonUnit = pick.Candidate.CarbonUnit;
-        e.EpdStage = pick.Candidate.EpdStage ?? "Unknown";
-        e.EciRecordDensity = pick.Candidate.Density;
-        e.CarbonRecordNameOverride = e.MatchedRecordName = pick.Candidate.Name;
-        e.MatchedRecordId = pick.Candidate.RecordIdentifier;
-        e.CarbonDatabaseSourceOverride = e.DataSource = pick.Candidate.Source;
-        e.Confidence = pick.Candidate.Confidence;
-        e.MatchBasis = "rank-v2";
+        foreach (var e in request.Elements)
+        {
+            if (e.Layers is { Count: > 0 })
+                foreach (var l in e.Layers.Where(l => l.EciKgCo2eM3Override == null)) File(l.MaterialClass, l.MaterialName, e.Category, null);
+            else File(e.MaterialClass, e.MaterialName, e.Category, e);
+        }
+        return db;
     }
 
     static (ScoredCandidate? Best, List<ScoredCandidate> Scored) Match(MatchQuery query, List<MaterialData> pool)

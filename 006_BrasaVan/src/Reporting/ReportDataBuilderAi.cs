@@ -91,8 +91,8 @@ public static class ReportDataBuilderAi
                 // replaced.
                 var prompt = string.Format(diaryPrompt, diary);
                 var systemPrompt = "You are a sustainability advisor. Write a concise, professional narrative summary, grounded only in the facts given, never embellished. Return plain text only.";
-                using var diaryClient = new ClaudeStreamingClient(apiKey, model: "claude-haiku-5-5", baseUrl: "https://analysis-service.example");
-                var summary = await diaryClient.StreamAsync(systemPrompt, new[] { new ClaudeMessage("user", prompt) });
+                using var diaryClient = new ClaudeStreamingClient(apiKey, model: "claude-haiku-5-5", baseUrl: BrasaVan.Revit.Commands.CalculateSSDCommand.LoadEngineBaseUrl());
+                var summary = await diaryClient.StreamAsync(systemPrompt, new[] { new ClaudeMessage("user", prompt) }, onToken: null);
                 // This runs after the narrative swap above, so the summary lands on whichever
                 // narrative survived and is not overwritten by it.
                 if (!string.IsNullOrWhiteSpace(summary))
@@ -217,11 +217,11 @@ public static class ReportDataBuilderAi
             "- Generate 4-5 recommendations ranked by impact-per-effort\r\n" +
             "- All narrative text must be grounded in the numbers provided above, no fabricated figures";
 
-        using var client = new ClaudeStreamingClient(apiKey, model: "claude-sonnet-5-5", baseUrl: "https://analysis-service.example");
+        using var client = new ClaudeStreamingClient(apiKey, model: "claude-sonnet-5-5", baseUrl: BrasaVan.Revit.Commands.CalculateSSDCommand.LoadEngineBaseUrl());
         var messages = new List<ClaudeMessage> { new("user", prompt) };
         var json = await client.StreamAsync(
             "You are Zaki, an expert AI sustainability advisor. Return only valid JSON, no markdown.",
-            messages);
+            messages, onToken: null);
 
         json = json.Trim();
         // Strips a markdown fence. For example, "```json\n{...}\n```" becomes "{...}\n```" here,

@@ -8,6 +8,9 @@ namespace Autodesk.Revit.DB
         internal List<List<Curve>> Boundary = new();
         internal SpatialElement(Document document, BuiltInCategory category) : base(document, category) { }
 
+        /// <summary>Plan area of the outer boundary, square feet.</summary>
+        public double Area => Boundary.Count == 0 ? 0 : Math.Abs(Poly.PlanArea(Boundary[0].Select(c => c.GetEndPoint(0)).ToList()));
+
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) =>
             Boundary.Select(loop => (IList<BoundarySegment>)loop.Select(c => new BoundarySegment(c)).ToList()).ToList();
     }
@@ -34,13 +37,15 @@ namespace Autodesk.Revit.DB.Architecture
     public class Room : SpatialElement
     {
         internal Room(Document document) : base(document, BuiltInCategory.OST_Rooms) { }
-        public double Area => Math.Abs(Boundary.Count == 0 ? 0 : Boundary[0].Sum(c => { var a = c.GetEndPoint(0); var b = c.GetEndPoint(1); return a.X * b.Y - b.X * a.Y; }) / 2);
         public string Number { get; set; } = string.Empty;
     }
 
     public class Stairs : Element
     {
         internal Stairs(Document document) : base(document, BuiltInCategory.OST_Stairs) { }
+        /// <summary>Feet.</summary>
+        public double BaseElevation { get; internal set; }
+        public double TopElevation { get; internal set; }
         public ICollection<ElementId> GetStairsRuns() => Parts<StairsRun>();
         public ICollection<ElementId> GetStairsLandings() => Parts<StairsLanding>();
         public ICollection<ElementId> GetStairsSupports() => new List<ElementId>();
@@ -52,6 +57,12 @@ namespace Autodesk.Revit.DB.Architecture
     {
         internal StairsRun(Document document) : base(document, BuiltInCategory.OST_StairsRuns) { }
         internal ElementId StairsId = ElementId.InvalidElementId;
+        internal List<XYZ> Footprint = new();
+        internal List<XYZ> Path = new();
+        public double BaseElevation { get; internal set; }
+        public double TopElevation { get; internal set; }
+        public CurveLoop GetFootprintBoundary() => CurveLoop.Closed(Footprint);
+        public CurveLoop GetStairsPath() => CurveLoop.Open(Path);
     }
 
     public class StairsLanding : Element
@@ -64,5 +75,7 @@ namespace Autodesk.Revit.DB.Architecture
     public class Railing : Element
     {
         internal Railing(Document document) : base(document, BuiltInCategory.OST_StairsRailing) { }
+        internal List<XYZ> PathPoints = new();
+        public IList<Curve> GetPath() => CurveLoop.Open(PathPoints).ToList();
     }
 }

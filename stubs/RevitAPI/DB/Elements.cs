@@ -136,7 +136,7 @@ namespace Autodesk.Revit.DB
         public double Density { get; set; }
     }
 
-    public class PropertySetElement : Element
+    public partial class PropertySetElement : Element
     {
         readonly StructuralAsset _asset;
         internal PropertySetElement(Document document, StructuralAsset asset) : base(document, BuiltInCategory.INVALID) { _asset = asset; InitName(asset.Name); }

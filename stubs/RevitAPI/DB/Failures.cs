@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         public void ResolveFailure(FailureMessageAccessor failure) => _messages.Remove(failure);
     }
 
-    public class FailureHandlingOptions
+    public partial class FailureHandlingOptions
     {
         internal FailureHandlingOptions() { }
         public IFailuresPreprocessor Preprocessor { get; private set; }

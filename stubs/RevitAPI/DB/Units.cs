@@ -25,6 +25,8 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId CubicMeters { get; } = new("autodesk.unit.unit:cubicMeters-1.0.1");
         public static ForgeTypeId Degrees { get; } = new("autodesk.unit.unit:degrees-1.0.1");
         public static ForgeTypeId Radians { get; } = new("autodesk.unit.unit:radians-1.0.1");
+        public static ForgeTypeId WattsPerSquareMeterKelvin { get; } = new("autodesk.unit.unit:wattsPerSquareMeterKelvin-1.0.1");
+        public static ForgeTypeId SquareMeterKelvinsPerWatt { get; } = new("autodesk.unit.unit:squareMeterKelvinsPerWatt-1.0.1");
     }
 
     public static class SpecTypeId
@@ -51,6 +53,9 @@ namespace Autodesk.Revit.DB
             [UnitTypeId.CubicMeters] = 1.0 / (0.3048 * 0.3048 * 0.3048),
             [UnitTypeId.Degrees] = Math.PI / 180.0,
             [UnitTypeId.Radians] = 1.0,
+            // Revit keeps thermal values in SI-based internal units.
+            [UnitTypeId.WattsPerSquareMeterKelvin] = 1.0,
+            [UnitTypeId.SquareMeterKelvinsPerWatt] = 1.0,
         };
 
         static double Factor(ForgeTypeId unit) =>

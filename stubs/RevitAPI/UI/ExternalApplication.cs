@@ -135,7 +135,7 @@ namespace Autodesk.Revit.UI
         public string LongDescription { get; set; }
     }
 
-    public abstract class ButtonData : RibbonItemData
+    public abstract partial class ButtonData : RibbonItemData
     {
         protected ButtonData(string name, string text) : base(name, text) { }
     }

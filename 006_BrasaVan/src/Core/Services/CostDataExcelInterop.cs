@@ -24,12 +24,6 @@ namespace BrasaVan.Core.Services
         // Category-cost sheet column indices (1-based): A..C
         private const int CColCategory = 1, CColName = 2, CColCost = 3;
 
-        static CostDataExcelInterop()
-        {
-            // EPPlus refuses to open or create a package until a license context is set; the
-            // static constructor runs before any member of this class is used.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
-        }
 
         /// <summary>
         /// Exports all material cost mappings from CarbonMappingService to Excel.

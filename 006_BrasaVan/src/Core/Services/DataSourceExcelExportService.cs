@@ -30,12 +30,6 @@ namespace BrasaVan.Core.Services
             public string OutputPath { get; set; }
         }
 
-        static DataSourceExcelExportService()
-        {
-            // EPPlus needs the license context set before the first ExcelPackage, and the static
-            // constructor runs before any member of this class is used.
-            ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
-        }
 
         /// <summary>
         /// Sources that answer an empty query with nothing are retried with material words covering the

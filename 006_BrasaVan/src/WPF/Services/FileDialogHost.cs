@@ -15,7 +15,7 @@ namespace BrasaVan.WPF.Services
         /// whatever WPF window is otherwise available. Falls back to an unowned show only
         /// when no WPF window exists at all.
         /// </summary>
-        public static bool? ShowOnTop(FileDialog dialog, Window preferredOwner = null)
+        public static bool? ShowOnTop(this FileDialog dialog, Window preferredOwner = null)
         {
             var owner = preferredOwner ?? FindOwner();
             // An owned dialog stacks above its owner. The unowned overload is used only when no

@@ -161,7 +161,7 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
         // A zero or negative factor is no fill. Any other result that is not Suggested is also
         // dropped, which leaves the row out of the answer and out of _gapPicks.
         if (result.EmbodiedCarbonKgCo2eM3 <= 0) return null;
-        if (MappingStatus.Carbon(result) != MappingRowStatus.Suggested) return null;
+        if (MappingStatus.Carbon(result) != MappingState.DatabaseMatch) return null;
 
         return new MappingCandidate
         {
@@ -204,7 +204,7 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
             // A row no longer in the table gets no entry.
             if (mapping == null) continue;
 
-            IReadOnlyList<MappingCandidate> candidates = goal == MappingGoal.Carbon
+            IReadOnlyList<MappingCandidate> candidates = goal == MappingGoal.LowerCarbon
                 ? (await _carbonAlternatives(mapping)).Select(a => CarbonCandidate(facts.RowKey, mapping, a)).ToList()
                 : (await _costAlternatives(mapping)).Select(a => CostCandidate(facts.RowKey, mapping, a)).ToList();
 
@@ -221,7 +221,7 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
         var m = a.Record;
         var candidate = new MappingCandidate
         {
-            Goal = MappingGoal.Carbon,
+            Goal = MappingGoal.LowerCarbon,
             Record = m.Name, RecordId = m.RecordIdentifier, Database = m.Source, Unit = m.CarbonUnit,
             Factor = m.EmbodiedCarbon,
             Score = a.Score,
@@ -251,7 +251,7 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
         var p = a.Product;
         var candidate = new MappingCandidate
         {
-            Goal = MappingGoal.Cost,
+            Goal = MappingGoal.LowerCost,
             CostProduct = p.Name, CostSource = p.Source, CostEurPerM3 = p.PriceEurM3,
             RecordId = p.Sku,
             Score = a.Score,
@@ -334,9 +334,9 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
             // before the live mapping is touched: nothing is upserted, stamped or counted.
             switch (candidate.Goal)
             {
-                case MappingGoal.Carbon: ApplyCarbonRecord(mapping, Pick(_carbonPicks, rowKey, candidate));
+                case MappingGoal.LowerCarbon: ApplyCarbonRecord(mapping, Pick(_carbonPicks, rowKey, candidate));
                     break;
-                case MappingGoal.Cost: ApplyCostProduct(mapping, Pick(_costPicks, rowKey, candidate));
+                case MappingGoal.LowerCost: ApplyCostProduct(mapping, Pick(_costPicks, rowKey, candidate));
                     break;
                 // Any goal other than Carbon or Cost is treated as a gap fill, which must have
                 // been staged by the latest FindCandidatesAsync for this exact row key.
@@ -408,7 +408,7 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
         m.TakeRecordProvenance(rec);
         // A record without density keeps the mapping's.
         if (rec.Density > 0) m.Density = rec.Density;
-        m.Source = MappingSource.MappingFile;
+        m.Source = MappingSource.Database;
         // The factor now comes from the record, so the manual-override flag is cleared.
         m.EmbodiedCarbonOverridden = false;
         m.Confidence = a.Score;
@@ -559,9 +559,9 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
 
         switch (candidate.Goal)
         {
-            case MappingGoal.Carbon: ApplyCarbonRecord(mapping, Pick(_carbonPicks, rowKey, candidate));
+            case MappingGoal.LowerCarbon: ApplyCarbonRecord(mapping, Pick(_carbonPicks, rowKey, candidate));
                 break;
-            case MappingGoal.Cost: ApplyCostProduct(mapping, Pick(_costPicks, rowKey, candidate));
+            case MappingGoal.LowerCost: ApplyCostProduct(mapping, Pick(_costPicks, rowKey, candidate));
                 break;
             default: ApplyGapResult(mapping, GapPick(rowKey));
                 break;

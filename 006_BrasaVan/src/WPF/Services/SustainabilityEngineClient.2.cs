@@ -909,4 +909,50 @@ public class SustainabilityEngineClient
         public CachedComposite(Dictionary<string, CostFeedEntry> data, DateTime loaded, DateTime expires)
         { Data = data; LoadedUtc = loaded; ExpiresUtc = expires; }
     }
+
+    /// <summary>
+    /// The full analysis (<c>POST /api/v2/analyze</c>): the scanned elements with the project, carbon
+    /// pricing, structural results and settings go up; the engine's unified response comes back. The post
+    /// is raced against the deadline and waits out a busy (429) service; a failure throws with the
+    /// sanitized server text.
+    /// </summary>
+    public async Task<UnifiedAnalysisResponse> AnalyzeAsync(
+        List<ElementDto> elements,
+        ProjectSettingsDto project,
+        CarbonPricingDto carbonPricing,
+        StructuralResultDto structuralResults,
+        BrasaVan.Sustainability.Contracts.Domain.StructuralEfficiencyConfig structuralEfficiency,
+        double? structuralAdequacyLiveLoadKnPerM2 = null,
+        HmsComplianceConfig hmsCompliance = null,
+        CancellationToken cancellationToken = default)
+    {
+        var request = new UnifiedAnalysisRequest
+        {
+            Elements = elements ?? new List<ElementDto>(),
+            Project = project,
+            CarbonPricing = carbonPricing,
+            StructuralResults = structuralResults,
+            StructuralEfficiency = structuralEfficiency,
+            HmsCompliance = hmsCompliance,
+            LiveLoadKnPerM2 = structuralAdequacyLiveLoadKnPerM2,
+        };
+        var json = JsonConvert.SerializeObject(request, SnakeCase);
+        var url = _baseUrl + "/api/v2/analyze";
+        DortaRex.Instance.Info($"Calling Sustainability Engine: POST {url} ({request.Elements.Count} elements)");
+
+        using var response = await PostRetryingWhenBusyAsync(() => PostWithDeadlineAsync(url, json, cancellationToken), cancellationToken);
+        var body = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode)
+        {
+            DortaRex.Instance.Error($"Sustainability Engine returned {response.StatusCode}: {body}", null);
+            throw new InvalidOperationException(
+                $"The analysis failed ({response.StatusCode}): {SanitizeErrorBody(body, response.StatusCode)}");
+        }
+
+        var result = JsonConvert.DeserializeObject<UnifiedAnalysisResponse>(body, SnakeCase)
+                     ?? throw new InvalidOperationException("The engine returned an empty analysis.");
+        LogLayerCarbonDiagnostics(result);
+        LogServerCalculationLog(result);
+        return result;
+    }
 }

@@ -26,7 +26,7 @@ namespace BrasaVan.WPF.ViewModels
         // Find AutoMap client that matches the user's selected database and region
         private Sustainability.Interfaces.IMaterialDatabaseClient GetAutoMapClient(string selectedDb, string regionCode, CalculationLogger logger)
         {
-            var clients = MaterialDatabaseFactory.GetAllApiClients(logger, region: regionCode);
+            var clients = MaterialDatabaseFactory.GetAllApiClients(logger, regionCode: regionCode);
 
             // An empty selection or any name starting with "Combined" uses every API client
             // together. The region client is the fallback when there are none.

@@ -317,7 +317,7 @@ namespace BrasaVan.WPF.ViewModels
         {
             // Export needs a live analysis result. Bars built only from snapshot data cannot be
             // exported.
-            if (SelectedComparisonBarItem?.ResultData == null)
+            if (SelectedSnapshot?.ResultData == null)
             {
                 Autodesk.Revit.UI.TaskDialog.Show("Export Report", "No analysis result available for the selected comparison.");
                 return;
@@ -356,7 +356,7 @@ namespace BrasaVan.WPF.ViewModels
         private async Task ExportReportInlineAsync()
         {
             DortaRex.Instance.Info("User clicked EXPORT REPORT");
-
+            await ExportPdfReportAsync();
         }
 
         private void InitializeMaterialSources()

@@ -313,8 +313,8 @@ namespace BrasaVan.WPF.ViewModels
                 // ZoneGrades.
                 var gradeCounts = new Dictionary<CapacityUtilizationGrade, int>
                 {
-                    { CapacityUtilizationGrade.Underutilized, 0 },
-                    { CapacityUtilizationGrade.Critical, 0 },
+                    { CapacityUtilizationGrade.Underutilised, 0 },
+                    { CapacityUtilizationGrade.Optimal, 0 },
                     { CapacityUtilizationGrade.Overstressed, 0 }
                 };
 

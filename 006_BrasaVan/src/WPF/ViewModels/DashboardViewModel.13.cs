@@ -488,7 +488,6 @@ public partial class DashboardViewModel : INotifyPropertyChanged
 
             using (var package = new OfficeOpenXml.ExcelPackage())
             {
-                OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
 
                 // Costs are converted from the base currency to the display currency. Carbon and
                 // volume are written unconverted.
@@ -550,7 +549,7 @@ public partial class DashboardViewModel : INotifyPropertyChanged
         string[] tHeaders = { "Category", "Family", "Type", "Material", "Matched record",
                               "Source", "Count", "Volume (m³)", "Carbon (kgCO₂e)" };
         const int tDataCols = 7;
-        FormatSheetHeader(types, "Types", tHeaders, tDataCols, slateHex, headFill, line, navy);
+        FormatExportSheet(types, "Types", tHeaders, tDataCols, navy, slate, ColorTranslator.FromHtml(headFill), ColorTranslator.FromHtml(line));
 
         // Data starts on row 5. Row 4 is the header row, as the AutoFilter and freeze-pane ranges
         // below assume.
@@ -561,12 +560,12 @@ public partial class DashboardViewModel : INotifyPropertyChanged
             {
                 // Text cells go through CsvSafe, while counts and quantities are written as raw
                 // numbers so Excel keeps them numeric for filtering and formats.
-                types.Cells[tr, 1].Value = CsvSafe(cat.Category);
-                types.Cells[tr, 2].Value = CsvSafe(row.Family);
-                types.Cells[tr, 3].Value = CsvSafe(row.TypeName);
-                types.Cells[tr, 4].Value = CsvSafe(row.Material);
-                types.Cells[tr, 5].Value = CsvSafe(row.MatchedRecord);
-                types.Cells[tr, 6].Value = CsvSafe(row.Source);
+                types.Cells[tr, 1].Value = CsvEscape(cat.Category);
+                types.Cells[tr, 2].Value = CsvEscape(row.Family);
+                types.Cells[tr, 3].Value = CsvEscape(row.TypeName);
+                types.Cells[tr, 4].Value = CsvEscape(row.Material);
+                types.Cells[tr, 5].Value = CsvEscape(row.MatchedRecord);
+                types.Cells[tr, 6].Value = CsvEscape(row.Source);
                 types.Cells[tr, 7].Value = row.Count;
                 types.Cells[tr, 8].Value = row.VolumeM3;
                 types.Cells[tr, 9].Value = row.CarbonKg;
@@ -591,7 +590,7 @@ public partial class DashboardViewModel : INotifyPropertyChanged
         string[] eHeaders = { "Category", "Element", "Family", "Type", "Material",
                               "Matched record", "Source", "Volume (m³)", "Carbon (kgCO₂e)" };
         const int eDataCols = 8;
-        FormatSheetHeader(elements, "Elements", eHeaders, eDataCols, slateHex, headFill, line, navy);
+        FormatExportSheet(elements, "Elements", eHeaders, eDataCols, navy, slate, ColorTranslator.FromHtml(headFill), ColorTranslator.FromHtml(line));
 
         // The element sheet uses the same row-5 start and header-row-4 layout as the Types sheet.
         int er = 5;
@@ -599,13 +598,13 @@ public partial class DashboardViewModel : INotifyPropertyChanged
         {
             foreach (var el in cat.Elements)
             {
-                elements.Cells[er, 1].Value = CsvSafe(cat.Category);
-                elements.Cells[er, 2].Value = CsvSafe(el.Element);
-                elements.Cells[er, 3].Value = CsvSafe(CategoryTypeRow.StripId(el.FamilyName));
-                elements.Cells[er, 4].Value = CsvSafe(CategoryTypeRow.StripId(el.TypeName));
-                elements.Cells[er, 5].Value = CsvSafe(CategoryTypeRow.StripId(el.Material));
-                elements.Cells[er, 6].Value = CsvSafe(CategoryTypeRow.StripId(el.MatchedRecord));
-                elements.Cells[er, 7].Value = CsvSafe(el.Source);
+                elements.Cells[er, 1].Value = CsvEscape(cat.Category);
+                elements.Cells[er, 2].Value = CsvEscape(el.Element);
+                elements.Cells[er, 3].Value = CsvEscape(CategoryTypeRow.StripId(el.FamilyName));
+                elements.Cells[er, 4].Value = CsvEscape(CategoryTypeRow.StripId(el.TypeName));
+                elements.Cells[er, 5].Value = CsvEscape(CategoryTypeRow.StripId(el.Material));
+                elements.Cells[er, 6].Value = CsvEscape(CategoryTypeRow.StripId(el.MatchedRecord));
+                elements.Cells[er, 7].Value = CsvEscape(el.Source);
                 elements.Cells[er, 8].Value = el.VolumeM3;
                 elements.Cells[er, 9].Value = el.CarbonKg;
                 er++;
@@ -627,7 +626,7 @@ public partial class DashboardViewModel : INotifyPropertyChanged
         // Null and empty values both become an empty field.
         if (string.IsNullOrEmpty(value)) return string.Empty;
         // Cleaning runs before the quoting test, so quoting applies to the cleaned text.
-        value = ExportTextGuard.Clean(value); // Excel-formula guard
+        value = ExportTextGuard(value); // Excel-formula guard
         // Embedded quotes are doubled inside an outer pair. For example a"b,c becomes "a""b,c".
         if (value.Contains(',') || value.Contains('"') || value.Contains('\n'))
             return "\"" + value.Replace("\"", "\"\"") + "\"";

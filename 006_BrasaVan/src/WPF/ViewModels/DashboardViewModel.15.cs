@@ -187,7 +187,7 @@ namespace BrasaVan.WPF.ViewModels
                         // transform/solve pipeline runs (loads travel with the model).
                         loadBasis = AnalyticalGenerator.ApplyFloorLoads(
                             cache.SkyCivModel, cache.PhysicalModel.FloorLoadElements, doc, view);
-                    await Services.AsyncAnalysisRunner.RunAsync(cache, doc, view, strToken);
+                    await RunStructuralAnalysisAsync(cache, serverTransform, strToken);
                     // Floor loads are not applied on the server-transform path.
                     if (serverTransform) floorLoadsApplied = false;
                 });

@@ -189,9 +189,9 @@ namespace BrasaVan.WPF.ViewModels
         };
 
         private static readonly CapacityUtilizationGrade[] ZoneGrades = {
-            CapacityUtilizationGrade.A_SubCommon,
-            CapacityUtilizationGrade.D_Standard,
-            CapacityUtilizationGrade.F_Compact,
+            CapacityUtilizationGrade.Underutilised,
+            CapacityUtilizationGrade.Optimal,
+            CapacityUtilizationGrade.Overstressed,
         };
 
         /// <summary>

@@ -309,7 +309,7 @@ namespace BrasaVan.WPF.ViewModels
                         + $"{costCandidates.Count} vendor cost products, {sampleMaterials.Count} EPD candidates");
                     results = await service.BatchMapTwoStageAsync(
                         unmappedList, costCandidates, sampleMaterials, dbClient.DatabaseName,
-                        regionCode: regionCode);
+                        market: regionCode);
                     // Count the rows that came back with vendor attribution.
                     var withCostSrc = results.Count(r => !string.IsNullOrEmpty(r.CostSource));
                     DalmeZa.DortaRex.Instance.Info($"AI batch map (two-stage) complete: {results.Count}/{unmappedList.Count} matched, {withCostSrc} with CostSource (vendor attribution)");
@@ -322,7 +322,7 @@ namespace BrasaVan.WPF.ViewModels
                         + $"feed publishes a snapshot");
                     results = await service.BatchMapMaterialsAsync(
                         unmappedList, sampleMaterials, dbClient.DatabaseName,
-                        regionCode: regionCode);
+                        market: regionCode);
                     DalmeZa.DortaRex.Instance.Info($"AI batch map (single-stage) complete: {results.Count}/{unmappedList.Count} matched");
                 }
 

@@ -313,7 +313,7 @@ namespace BrasaVan.WPF.ViewModels
                     model.GrossFloorAreaM2 = GrossFloorArea > 0 ? GrossFloorArea : (double?)null;
                     model.GfaCountsExternal = CountRoofDecksInGfa;
                     // The workbook write runs off the UI thread.
-                    await System.Threading.Tasks.Task.Run(() => BrasaVan.CarbonMapping.Export.MappingExportWorkbookWriter.WriteExport(path, model));
+                    await System.Threading.Tasks.Task.Run(() => BrasaVan.Core.Services.MappingExcelExportService.Export(model, path));
                 }
                 // Runs only after the busy state is disposed and the write has finished.
                 MappingViewModel.StatusText = $"Exported {model.TotalRows:N0} mappings to {Path.GetFileName(path)}";

@@ -19,7 +19,7 @@ namespace BrasaVan.WPF.ViewModels
 {
     public partial class DashboardViewModel : INotifyPropertyChanged
     {
-    private async Task RunStructuralAnalysisAsync(AnalysisSessionCache cache, bool serverTransform, string strToken)
+    private async Task RunStructuralAnalysisAsync(AnalysisSessionCache cache, bool serverTransform, System.Threading.CancellationToken strToken)
     {
         BrasaVan.StructuralAnalysis.Core.Models.AppSettings settings = ConfigLoader.Load();
         var capParams = RunSkyCivAnalysisCommand.BuildCapacityCheckParameters(

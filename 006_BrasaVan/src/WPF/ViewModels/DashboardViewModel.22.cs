@@ -167,9 +167,9 @@ namespace BrasaVan.WPF.ViewModels
                             }
                             : null,
                         structuralReview,
-                        selectIds: SelectElementsInModel,
-                        mappingReview: autoMappingReview,
-                        quantityRows: QuantityReviewItems.ToList());
+                        selectInModel: SelectElementsInModel,
+                        mapping: autoMappingReview,
+                        quantities: QuantityReviewItems.ToList());
                     var reviewStart = DateTime.Now;
                     // The run goes ahead only when the window returned true and the dialog itself
                     // recorded a confirmation. Closing the window any other way counts as

@@ -588,8 +588,8 @@ namespace BrasaVan.WPF.ViewModels
                     // Price only: keep the density already typed in the figure so the value stays consistent with it.
                     decimal? price = await dialog.SelectedMaterial.GetLatestCostAsync()
                         ?? (dialog.SelectedMaterial is IMaterialDatabaseClient c && c.SupportsBatchCostLookup
-                            ? (await c.GetBatchCostsAsync(new[] { dialog.SelectedMaterial.Name }))
-                                .TryGet(dialog.SelectedMaterial.Name)
+                            ? (decimal?)(await c.GetBatchCostsAsync(new[] { dialog.SelectedMaterial.Name }))
+                                .GetValueOrDefault(dialog.SelectedMaterial.Name)
                             : null);
                     // Goes through the property setter, so a looked-up price within 0.005 of the
                     // class default resets to the default instead of being stored.

@@ -61,14 +61,14 @@ namespace BrasaVan.WPF.ViewModels
                         Code = s.Code,
                         Value = s.AnnualKgCo2ePerM2.ToString("N2"),
                         Share = s.IsIncludedInTotal ? $"{share:N0}%" : "excluded",
-                        Basis = s.Basis == HmsStageBasis.GardHms ? "HMS default"
-                              : s.Basis == HmsStageBasis.Calculated ? "Measured"
-                              : s.Basis == HmsStageBasis.EpdData ? "Derived"
+                        Basis = s.Basis == HmsStageBasis.HmsDefault ? "HMS default"
+                              : s.Basis == HmsStageBasis.Measured ? "Measured"
+                              : s.Basis == HmsStageBasis.Derived ? "Derived"
                               : "No data",
                         // The longest bar fills the whole track; any other
                         // non-empty track keeps a stub of at least 2 px.
                         BarWidth = max > 0 ? Math.Max(2, s.AnnualKgCo2ePerM2 / max * HmsTrackWidth) : 0,
-                        Fill = s.Basis == HmsStageBasis.Calculated ? "#3A86B8" : "#C07C33",
+                        Fill = s.Basis == HmsStageBasis.Measured ? "#3A86B8" : "#C07C33",
                         Opacity = s.IsIncludedInTotal ? 1.0 : 0.45,
                     });
                 }
@@ -86,7 +86,7 @@ namespace BrasaVan.WPF.ViewModels
                 var result = HmsResult;
                 if (result?.Stages == null) return 0;
                 foreach (var s in result.Stages)
-                    if (s.IsIncludedInTotal && s.Basis != HmsStageBasis.GardHms)
+                    if (s.IsIncludedInTotal && s.Basis != HmsStageBasis.HmsDefault)
                         total += s.AnnualKgCo2ePerM2;
                 return total;
             }
@@ -100,7 +100,7 @@ namespace BrasaVan.WPF.ViewModels
                 var result = HmsResult;
                 if (result?.Stages == null) return 0;
                 foreach (var s in result.Stages)
-                    if (s.IsIncludedInTotal && s.Basis == HmsStageBasis.GardHms)
+                    if (s.IsIncludedInTotal && s.Basis == HmsStageBasis.HmsDefault)
                         total += s.AnnualKgCo2ePerM2;
                 return total;
             }
@@ -655,20 +655,20 @@ namespace BrasaVan.WPF.ViewModels
             for (double r = 0.0; r <= xRange + 0.000000001; r += step)
             {
                 double m = cfg.CalculatePenaltyMultiplier(r);
-                points.Add(new System.Windows.Point(XToPx(r, ref bounds), YToPx(m, ref bounds)));
+                points.Add(new System.Windows.Point(PlotX(r, bounds.plotWidth), PlotY(m, bounds.yRange, bounds.plotHeight)));
             }
             _penaltyCurvePoints = points;
 
             // The optimal band between the two optimal ratios.
-            double x0 = XToPx(_optimalCapacityRatioMin, ref bounds);
-            double x1 = XToPx(_optimalCapacityRatio, ref bounds);
+            double x0 = PlotX(_optimalCapacityRatioMin, bounds.plotWidth);
+            double x1 = PlotX(_optimalCapacityRatio, bounds.plotWidth);
             PenaltyCurveOptimalLeft = x0;
             // Clamped to 0 so that a minimum above the optimal ratio draws no band rather than one
             // with a negative width.
             PenaltyCurveOptimalWidth = Math.Max(0, x1 - x0);
 
             // The baseline marks a multiplier of 1.0, meaning no penalty.
-            PenaltyCurveBaselineY = YToPx(1.0, ref bounds);
+            PenaltyCurveBaselineY = PlotY(1.0, bounds.yRange, bounds.plotHeight);
 
             // Y-axis max label tracks the data so the caption matches the grid.
             PenaltyCurveYAxisMaxLabel =
@@ -704,7 +704,7 @@ namespace BrasaVan.WPF.ViewModels
 
             var zoneCount = new System.Collections.Generic.Dictionary<CapacityUtilizationGrade, int>
             {
-                { CapacityUtilizationGrade.Underperforming, 0 },
+                { CapacityUtilizationGrade.Underutilised, 0 },
                 { CapacityUtilizationGrade.Optimal, 0 },
                 { CapacityUtilizationGrade.Overstressed, 0 },
             };

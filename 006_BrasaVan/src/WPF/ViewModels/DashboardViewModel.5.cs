@@ -290,7 +290,7 @@ public partial class DashboardViewModel : INotifyPropertyChanged
         RefreshMetricChart();
 
         void Series(int index, Func<CategoryBreakdownDto, double> pick)
-            => _metricSeries[index] = Build(source, pick);
+            => BuildMetricChart(index, pick, source);
     }
 
     // ---------- Total cost subtitle + score-metric composition ----------
@@ -571,18 +571,18 @@ public partial class DashboardViewModel : INotifyPropertyChanged
     private OccupancyType SelectedOccupancyType =>
         Enum.TryParse<OccupancyType>(_selectedEnergyUse, true, out var occupancyType)
             ? occupancyType
-            : OccupancyType.OfficeLow;
+            : OccupancyType.Office;
 
     public string SelectedVentilation { get => _selectedVentilation; set { if (!string.IsNullOrWhiteSpace(value) && _selectedVentilation != value) { _selectedVentilation = value; OnPropertyChanged(nameof(SelectedVentilation)); } } }
     /// <summary>
     /// The option position decides the strategy. Index 0, or text not found in the list (-1), gives
     /// Natural.
     /// </summary>
-    private VentilationStrategy SelectedVentilationStrategy => VentilationOptions.IndexOf(_selectedVentilation) switch
+    private VentilationStrategy SelectedVentilationStrategy => VentilationOptions.ToList().IndexOf(_selectedVentilation) switch
     {
-        1 => VentilationStrategy.MechanicalExhaustWithSupply,
-        2 => VentilationStrategy.MechanicalHeatRecovery,
-        3 => VentilationStrategy.None,
+        1 => VentilationStrategy.MechanicalExtract,
+        2 => VentilationStrategy.Mvhr,
+        3 => VentilationStrategy.PassiveHouseMvhr,
         _ => VentilationStrategy.Natural,
     };
 

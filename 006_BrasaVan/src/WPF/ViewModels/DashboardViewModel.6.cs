@@ -155,13 +155,13 @@ namespace BrasaVan.WPF.ViewModels
             GfaExclusionSummary g = _gfaExclusions;
             if (g.GeometryBased)
             {
-                Add(g.EnclosedAreaM2, "Enclosed",
+                AddGfaComponent(g.EnclosedAreaM2, "Enclosed",
                     "Enclosed floor area: floor inside the external walls, the enclosing element between inside and outside, under the roof.", "#2A2A6E");
-                Add(g.ShelteredAreaM2, "Sheltered",
+                AddGfaComponent(g.ShelteredAreaM2, "Sheltered",
                     "Sheltered area: covered but not fully enclosed. A permanent structure above gives effective shelter, such as a canopy or colonnade (IPMS D.8).", "#0E7490");
-                Add(g.ExternalAreaM2, "External",
+                AddGfaComponent(g.ExternalAreaM2, "External",
                     "External floor area: a horizontal structure at a floor level with a balustrade on its open sides, such as a balcony, loggia, gallery or rooftop terrace that is part of the building (IPMS D.6).", "#B45309");
-                Add(g.OtherOpenAreaM2, "Not floor area",
+                AddGfaComponent(g.OtherOpenAreaM2, "Not floor area",
                     "Not floor area: open to the sky without a balustrade, such as roof structure, bare decks and open parking. Shown so the total reconciles. This is our term, not an IPMS component.", "#94A3B8");
             }
 

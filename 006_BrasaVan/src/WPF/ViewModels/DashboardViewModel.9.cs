@@ -112,7 +112,7 @@ namespace BrasaVan.WPF.ViewModels
         /// The display names are built once, at construction, from the static ModelLanguages list.
         /// </summary>
         public IReadOnlyList<string> AvailableModelLanguages { get; } =
-            ModelLanguages.Select(l => l.Display).ToList();
+            ModelLanguages.Select(l => l.Label).ToList();
 
         private string _selectedModelLanguage = "Auto (from region)";
 
@@ -181,10 +181,10 @@ namespace BrasaVan.WPF.ViewModels
         private bool _structuralEfficiencyEnabled = false;
 
         // HMS / Hlidrennt v6.5 inputs (ADR-188)
-        private HmsBuildingCategory _hmsBuildingCategory = HmsBuildingCategory.Residential;
+        private HmsBuildingCategory _hmsBuildingCategory = HmsBuildingCategory.ResidentialHousing;
         private HmsScopeClass _hmsScopeClass = HmsScopeClass.Class2;
         private HmsHeatingSource _hmsHeatingSource = HmsHeatingSource.DistrictHeating;
-        private HmsB6Basis _hmsB6Basis = HmsB6Basis.PublishedAverage;
+        private HmsB6Basis _hmsB6Basis = HmsB6Basis.HmsAverages;
         private bool _hmsIncludeTechnicalSystemDefaults = true;
 
         // HMS Hlidrennt inputs. Two dropdowns mirror Hlidrennt's own (building category, Class 1/2/3) so a Class 3 declaration is explicit, not inferred.
@@ -486,7 +486,7 @@ namespace BrasaVan.WPF.ViewModels
             AvailableCategories = new ObservableCollection<string> { AllCategoriesLabel };
             CalcDetailsViewModel = new CalcDetailsViewModel
             {
-                CloseCommand = new RelayCommand(o => CalcDetailsViewModel.IsVisible = false)
+                CloseCommand = new RelayCommand(o => ActiveSidePanel = SidePanelMode.None)
             };
             CostBreakdownPieChart = new ObservableCollection<PieChartItem>();
             AvailableClimates = new ObservableCollection<string>();
@@ -495,37 +495,37 @@ namespace BrasaVan.WPF.ViewModels
 
             // Init commands
             InitReinforcementCommands();
-            DismissSetupBannerCommand = new RelayCommand(o => SetupBannerDismissed = true);
+            DismissSetupBannerCommand = new RelayCommand(o => _setupBannerDismissed = true);
             // Selection sync stays disabled until the UI document has an open document.
-            SyncSelectionCommand = new RelayCommand(p => SynchronizeWithSelection(), p => _uidoc?.Document != null);
+            SyncSelectionCommand = new RelayCommand(p => ApplySyncSelection(), p => _uidoc?.Document != null);
             // Accept the suggested per-element structural capacity ratios (ADR-016/022 write-back).
-            WriteCapacityRatiosCommand = new RelayCommand(p => WriteCapacityRatios(), p => CapacityRatiosStaged);
+            WriteCapacityRatiosCommand = new RelayCommand(p => WriteCapacityRatios(), p => CanWriteCapacityRatios);
             // Only string parameters can drill into a grade; anything else disables the command.
-            DrillIntoGradeCommand = new RelayCommand(p => DrillIntoGrade(p), p => p is string);
-            DrillIntoHeatMapCommand = new RelayCommand(p => DrillIntoHeatMap());
+            DrillIntoGradeCommand = new RelayCommand(p => DrillGrade(p), p => p is string);
+            DrillIntoHeatMapCommand = new RelayCommand(p => GoToCarbon(p));
             // This resets the filter and reapplies it in one step, because setting SafetyFilter
             // alone does not re-filter the rows here.
-            ClearGradeFilterCommand = new RelayCommand(p => { SafetyFilter = SafetyStressFilter.All; ApplySafetyFilter(); });
-            CalculateCommand = new RelayCommand(p => Calculate(), p => CanCalculate());
+            ClearGradeFilterCommand = new RelayCommand(p => { StressFilter = SafetyStressFilter.All; ApplySafetyFilter(); });
+            CalculateCommand = new RelayCommand(p => Calculate(), p => CanCalculate);
             // Cancel is only enabled while a calculation is running, and Export only while none is
             // running and at least one breakdown row exists.
             CancelCommand = new RelayCommand(p => Cancel(), p => _isCalculating);
-            ExportCommand = new RelayCommand(p => ExportToExcel(), p => _isCalculating == false && CategoryBreakdown.Count > 0);
+            ExportCommand = new RelayCommand(p => _ = ExportAsync(), p => _isCalculating == false && CategoryBreakdown.Count > 0);
             // Details slide-in
             CloseBreakdownDetailCommand = new RelayCommand(p => BreakdownDetail.Close(), p => BreakdownDetail.IsOpen);
             // This handler fires on any BreakdownDetail property change, not only row changes, so
             // the export flag and all six heading properties are refreshed on every transition.
             BreakdownDetail.PropertyChanged += (_, _) =>
             {
-                CanExportBreakdown = BreakdownDetail.Rows.Count > 0;
+                CanExportBreakdown = BreakdownDetail.Selected?.Elements.Count > 0;
                 // Subtitle + middle-tile labels are composed from the opened per-category state
                 // (Phase 3); re-fire on every transition so they track the sub-window's selection.
-                RaisePropertyChanged(nameof(BreakdownCategoryHeading));
-                RaisePropertyChanged(nameof(BreakdownCategoryName));
-                RaisePropertyChanged(nameof(BreakdownCategoryCo2));
-                RaisePropertyChanged(nameof(BreakdownCategoryCost));
-                RaisePropertyChanged(nameof(BreakdownCategoryElementCount));
-                RaisePropertyChanged(nameof(BreakdownCategoryGfa));
+                OnPropertyChanged(nameof(BreakdownCategoryHeading));
+                OnPropertyChanged(nameof(BreakdownCategoryName));
+                OnPropertyChanged(nameof(BreakdownCategoryCo2));
+                OnPropertyChanged(nameof(BreakdownCategoryCost));
+                OnPropertyChanged(nameof(BreakdownCategoryElementCount));
+                OnPropertyChanged(nameof(BreakdownCategoryGfa));
             };
             ShowBreakdownElementCommand = new RelayCommand(p =>
             {
@@ -533,18 +533,18 @@ namespace BrasaVan.WPF.ViewModels
                 if (p is string id) ShowBreakdownElementLikeRevitSelection(id);
             });
             // The row-count gate mirrors the CanExportBreakdown flag updated above.
-            ExportBreakdownCsvCommand = new RelayCommand(p => ExportBreakdownCsv(), p => BreakdownDetail.Rows.Count > 0);
+            ExportBreakdownCsvCommand = new RelayCommand(p => ExportBreakdownCsv(), p => BreakdownDetail.Selected?.Elements.Count > 0);
 
             // Hlidrennt v6.5 HMS Excel workbook export
 
-            ExportHmsWorkbookCommand = new RelayCommand(p => _ = ExportHmsWorkbookAsync(), p => CanCalculate());
+            ExportHmsWorkbookCommand = new RelayCommand(p => _ = ExportHmsWorkbookAsync(), p => CanCalculate);
 
             // Heatmap (item 1) — apply / clear the Geometry colour override
-            ApplyHeatmapCommand = new RelayCommand(p => ApplyHeatmap(), p => SelectedHeatmapIndex is 2 or 3 || (SelectedHeatmapIndex == 0 && CategoryBreakdown.Count > 0));
-            ClearHeatmapCommand = new RelayCommand(p => ClearHeatmap(), p => IsHeatmapApplied);
+            ApplyHeatmapCommand = new RelayCommand(p => ApplySelectedHeatmap(), p => SelectedHeatmapIndex is 2 or 3 || (SelectedHeatmapIndex == 0 && CategoryBreakdown.Count > 0));
+            ClearHeatmapCommand = new RelayCommand(p => ClearHeatmap(), p => _isHeatmapApplied);
 
             // Calculation log
-            ViewLogCommand = new RelayCommand(p => ViewLog());
+            ViewLogCommand = new RelayCommand(p => ViewCalculationLog());
             ExportLogCommand = new RelayCommand(p => ExportLog());
 
             // Cost integration
@@ -552,20 +552,20 @@ namespace BrasaVan.WPF.ViewModels
             UploadDatabaseCommand = new RelayCommand(p => UploadDatabase());
             ExportCostTemplateCommand = new RelayCommand(p => ExportCostTemplate());
             ImportCostDataCommand = new RelayCommand(p => ImportCostData());
-            ResetCostsCommand = new RelayCommand(p => ResetCostsToDefault());
-            ResetSsdThresholdsCommand = new RelayCommand(p => ResetSsdThresholds());
+            ResetCostsCommand = new RelayCommand(p => ResetCostsToDefaults());
+            ResetSsdThresholdsCommand = new RelayCommand(p => ResetSsdThresholds(p));
 
             // Comparison (item 6) — chart-display snapshots
             SaveSnapshotCommand = new RelayCommand(p => SaveSnapshot(), p => CategoryBreakdown.Count > 0);
 
             // Comparison (item 6) — .OPT file comparison
             AddSnapshotCommand = new RelayCommand(p => AddSnapshot(), p => _optFileService.ValidateOptFile(_optFileService.SelectedOptFilePath) && _uidoc?.Document != null);
-            ClearComparisonCommand = new RelayCommand(p => ClearSnapshots());
-            ExportComparisonReportCommand = new RelayCommand(p => ExportOptComparisonWord());
-            SetBaselineCommand = new RelayCommand(p => SetBaseline());
+            ClearComparisonCommand = new RelayCommand(p => ClearComparison());
+            ExportComparisonReportCommand = new RelayCommand(p => ExportComparisonReport());
+            SetBaselineCommand = new RelayCommand(p => SetBaselineBar(p));
             NavigateToConfigCommand = new RelayCommand(p => NavigateToConfigRequested?.Invoke());
-            OpenMaterialResultsCommand = new RelayCommand(p => OpenMaterialResults());
-            ExportReportCommand = new RelayCommand(p => ExportReport());
+            OpenMaterialResultsCommand = new RelayCommand(p => ViewFullResults(p));
+            ExportReportCommand = new RelayCommand(p => _ = ExportPdfReportAsync());
             PickReportLogoCommand = new RelayCommand(p => PickReportLogo());
             ToggleAllReportSectionsCommand = new RelayCommand(p => ToggleAllReportSections());
             InitReportPanel();
@@ -596,8 +596,8 @@ namespace BrasaVan.WPF.ViewModels
 
             // Cost price feed refresh
             RefreshPriceFeedCommand = new RelayCommand(
-                p => _ = RefreshPriceFeedAsync(),
-                p => !IsRefreshingPriceFeed);
+                p => _ = LoadPriceFeedAsync(),
+                p => !_isPriceFeedLoading);
 
             // Fetch the live CO₂ EC3/factor stock in the background (status bar shows "Live (updated …)", or "Offline" if unreachable);
             // only the live stock is merged, the fetch never masks an error.
@@ -605,10 +605,10 @@ namespace BrasaVan.WPF.ViewModels
 
             // ── Structural Analysis (STR) commands and state ──
             // Struct extract/generate/analyse state + STR commands (visualize/AM retired: analysis is Revit-native).
-            RunStrAnalysisCommand = new RelayCommand(p => RunStrAnalysis(), p => CanRunStrAnalysis);
+            RunStrAnalysisCommand = new RelayCommand(p => _ = RunStrAnalysisAsync(), p => CanRunStrAnalysis(p));
             // The layer & property dataset is produced by Analyze at no extra cost, so there is
             // no extract step any more. The canvas is exported only on an explicit click.
-            CreateAnalyticalModelCommand = new RelayCommand(p => _ = ExportAnalyticalModelAsync(), p => StrGenerateState == "idle");
+            CreateAnalyticalModelCommand = new RelayCommand(p => _ = CreateAnalyticalModelAsync(), p => StrGenerateState == "idle");
 
             // This flips the cache setting in place; the next analysis run sees the new value.
             ToggleStrCacheCommand = new RelayCommand(_ => StrUseCache = !StrUseCache);
@@ -625,11 +625,11 @@ namespace BrasaVan.WPF.ViewModels
             // The name uses the count before the add, so with two combos the new one is "Combo 3".
             // Names are not checked for uniqueness: remove one of three and the next add is again
             // "Combo 3".
-            AddLoadComboCommand = new RelayCommand(_ => { LoadCombinations.Add(new LoadComboViewModel { Name = $"Combo {LoadCombinations.Count + 1}", DeadFactor = DeadLoadFactor, LiveFactor = LiveLoadFactor, WindFactor = WindLoadFactor }); CalculateStrengthRatios(); });
+            AddLoadComboCommand = new RelayCommand(_ => { LoadCombinations.Add(new LoadComboViewModel { Name = $"Combo {LoadCombinations.Count + 1}", DeadLoadFactor = DeadLoadFactor, LiveLoadFactor = LiveLoadFactor, WindLoadFactor = WindLoadFactor }); CalculateStrengthRatios(); });
             // At least one load combination always remains. Removing the last one is ignored, and
             // non-combo parameters do nothing.
             RemoveLoadComboCommand = new RelayCommand(p => { if (p is LoadComboViewModel c && LoadCombinations.Count > 1) { LoadCombinations.Remove(c); CalculateStrengthRatios(); } });
-            AddAreaLoadCommand = new RelayCommand(_ => AreaLoads.Add(new LoadRowViewModel { Location = "Roof", Case = "Live" }));
+            AddAreaLoadCommand = new RelayCommand(_ => AreaLoads.Add(new LoadRowViewModel { SlabElementName = "Roof", LoadGroup = "Live" }));
             RemoveAreaLoadCommand = new RelayCommand(p => { if (p is LoadRowViewModel r) AreaLoads.Remove(r); });
             // This runs after the load commands exist, so the initial combos and area loads are in
             // place before the view binds.
@@ -637,11 +637,11 @@ namespace BrasaVan.WPF.ViewModels
 
             // Chatbot. Seed a reporter identity so the panel's reporter card is populated as
             // soon as it opens; the opt-in note makes it explicit the user chooses to send.
-            ToggleAiPanelCommand = new RelayCommand(_ => { IsAiPanelOpen = !IsAiPanelOpen; if (IsAiPanelOpen) { ActiveSidePanel = SidePanelMode.None; AiChatViewModel.EnsureReporterIdentity(); } });
+            ToggleAiPanelCommand = new RelayCommand(_ => { AiPanelOpen = !AiPanelOpen; if (AiPanelOpen) { ActiveSidePanel = SidePanelMode.None; AiChatViewModel.EnsureReporterIdentity(); } });
             // Expanding the nav hides the global details, and showing the details (next line)
             // collapses the nav, so the two are kept mutually exclusive from either side.
-            ToggleNavCommand = new RelayCommand(_ => { IsNavCollapsed = !IsNavCollapsed; if (!IsNavCollapsed) { GlobalDetailsVisible = false; AiChatViewModel.ShowMessagesCommand.Execute(null); } });
-            ToggleDashboardCommand = new RelayCommand(_ => { GlobalDetailsVisible = !GlobalDetailsVisible; if (GlobalDetailsVisible) IsNavCollapsed = true; });
+            ToggleNavCommand = new RelayCommand(_ => { IsNavCollapsed = !IsNavCollapsed; if (!IsNavCollapsed) { IsDashboardHidden = false; AiChatViewModel.ShowMessagesCommand.Execute(null); } });
+            ToggleDashboardCommand = new RelayCommand(_ => { IsDashboardHidden = !IsDashboardHidden; if (IsDashboardHidden) IsNavCollapsed = true; });
 
             // Carbon-trio sub-tile view mode (preview switch, no recompute)
             SetCarbonViewModeCommand = new RelayCommand(p => { if (p is string s && int.TryParse(s, out var i)) CarbonViewMode = i; });
@@ -662,7 +662,7 @@ namespace BrasaVan.WPF.ViewModels
                 AiChatViewModel.SetClient(new BrasaVan.AI.Core.ClaudeStreamingClient(
                     apiKey,
                     "claude-sonnet-5-5",
-                    "https://sustainability-api.example"));
+                    _sustainabilityEngineClient?.BaseUrl ?? "https://sustainability-api.example"));
                 // The engine's BaseUrl is preferred, and the fixed URL is used only when that is
                 // null.
                 var ticketBaseUrl = _sustainabilityEngineClient?.BaseUrl ?? "https://sustainability-api.example";
@@ -674,10 +674,10 @@ namespace BrasaVan.WPF.ViewModels
             AiChatViewModel.SetReporterIdentity(prefs.Email, prefs.Name); // may be empty until the survey runs
 
             WatchModelMaterialChanges();
-            AnalysisCompleted += OnAnalysisCompleted;
+            AnalysisCompleted += ForwardAnalysisResultToAi;
             // A static lambda captures nothing from this instance, so the delegate holds no
             // reference back to the view model.
-            AiChatViewModel.RatingThresholds = static () => (IReadOnlyList<double>)RatingTelemetry.DefaultThresholds;
+            AiChatViewModel.RatingThresholds = static () => (IReadOnlyList<double>)SSDResult.DefaultRatingThresholds;
 
             // CarbonMappingService (url → company → built-in) per ADR-036; uploader queues user mapping-choice events
             _carbonMappingService = new CarbonMappingService(null, _costService);
@@ -695,7 +695,7 @@ namespace BrasaVan.WPF.ViewModels
             // check is needed.
             _carbonMappingService.Changed += change =>
             {
-                _materialEventUploader.Enqueue(change);
+                _materialEventUploader.Enqueue(change, ExtractRegionCode(SelectedRegion));
                 if (MappingViewModel is not null) MappingViewModel.PendingChangeCount++;
             };
             // This is not awaited. The constructor carries on while queued events flush.
@@ -718,17 +718,17 @@ namespace BrasaVan.WPF.ViewModels
                 FindCarbonAlternativesAsync, FindCostAlternativesAsync, _layerOverrideService));
 
             // ADR-042: data lives in MaterialMappingPage. Export / Import / Recalculate dispatch here.
-            MappingViewModel.RequestExportDataSources = include => RunMappingDataSourceActionAsync(() => _ = UploadCarbonModelSourceData(include));
-            MappingViewModel.RequestExportMappings = () => RunMappingDataSourceActionAsync(() => _ = ExportCarbonMappingsAsync());
-            MappingViewModel.RequestScanElements = ScanModelElementsForMappingAsync;
-            MappingViewModel.RequestRecalculate = RecalculateFromMappingAsync;
-            MappingViewModel.RequestAlternatives = CollectMappingAlternativesAsync;
+            MappingViewModel.RequestExportDataSources = include => RunMappingDataSourceActionAsync(() => _ = ExportDataSourcesAsync(include));
+            MappingViewModel.RequestExportMappings = () => RunMappingDataSourceActionAsync(() => _ = ExportMappingAsync());
+            MappingViewModel.RequestScanElements = EnsureElementsAsync;
+            MappingViewModel.RequestRecalculate = CalculateAsync;
+            MappingViewModel.RequestAlternatives = ResolveAlternativesAsync;
             // BatchMap runs synchronously on the calling thread; the result is only wrapped in an
             // already-completed task.
             MappingViewModel.RequestAutoMap = (rows) => Task.FromResult(_carbonMappingService.BatchMap(rows));
-            MappingViewModel.RequestCostProducts = FetchCostProductRowsAsync;
+            MappingViewModel.RequestCostProducts = LoadAllCostProductsAsync;
             // #67: AI batch match only; no deterministic fallback on the trigger path.
-            MappingViewModel.RequestAIBatchMap = (rows) => GetAIMappingService().BatchMapAsync(rows);
+            MappingViewModel.RequestAIBatchMap = (rows) => BatchMapWithAiAsync(rows);
         }
 
         /// <summary>

@@ -968,7 +968,7 @@ namespace BrasaVan.WPF.ViewModels
         {
             // Returns null for a missing mapping, an Unmapped source, or a blank material class.
             // The caller must handle null as "no structural material".
-            if (m == null || m.Source == MappingSource.Unmapped || string.IsNullOrWhiteSpace(m.MaterialClass))
+            if (m == null || m.Source == MappingSource.Default || string.IsNullOrWhiteSpace(m.MaterialClass))
                 return null;
             return new BrasaVan.StructuralAnalysis.Core.Models.MappedMaterial
             {

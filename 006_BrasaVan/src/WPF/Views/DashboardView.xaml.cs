@@ -44,12 +44,14 @@ namespace BrasaVan.WPF.Views
                 _vm.StopWatchingUpdate();
                 _vm.PropertyChanged -= Vm_PropertyChanged;
                 _vm.BreakdownDetail.Closed -= OnBreakdownDetailClosed;
+                _vm.NavigateToConfigRequested -= NavigateToConfig;
             }
             _vm = e.NewValue as DashboardViewModel;
             if (_vm != null)
             {
                 _vm.PropertyChanged += Vm_PropertyChanged;
                 _vm.BreakdownDetail.Closed += OnBreakdownDetailClosed;
+                _vm.NavigateToConfigRequested += NavigateToConfig;
                 // Re-run for every new view model, which builds a new custom database and
                 // overwrites that model's two request callbacks.
                 WireCarbonMappingDialog(_vm);
@@ -57,6 +59,9 @@ namespace BrasaVan.WPF.Views
                 _vm.WatchForReadyUpdate();
             }
         }
+
+        // The Configuration tab is index 2 of the tab order.
+        private void NavigateToConfig() { if (_vm != null) _vm.ActiveTabIndex = 2; }
 
         private void OnBreakdownDetailClosed(CategoryBreakdownViewModel item)
         {

@@ -1,3 +1,4 @@
+using System.IO;
 using Autodesk.Revit.DB;
 using BrasaVan.StructuralAnalysis.Core.Layout;
 
@@ -29,7 +30,7 @@ internal static class ModelSnapshotReader
             Stairs             = stairInfos,
             Levels             = RealLevels.Collect(doc),
             // null when no foundation level was found.
-            FoundationLevelZ   = foundation?.Z,
+            FoundationLevelZ   = foundation?.Elevation,
             FoundationLevelName = foundation?.Name,
             ShaftFootprints    = shafts,
             ShaftTops          = shaftTops,

@@ -167,7 +167,7 @@ internal static class RealWallLines
         {
             // The modulo wraps back to the first point, so the closing edge is also measured.
             Vec3 from = pts[i], to = pts[(i + 1) % pts.Count];
-            var ex = to.X - from.X, ey = to.Y - from.Y;
+            double ex = to.X - from.X, ey = to.Y - from.Y;
             var len = Math.Sqrt(ex * ex + ey * ey);
             if (len <= best) continue;
             best = len;

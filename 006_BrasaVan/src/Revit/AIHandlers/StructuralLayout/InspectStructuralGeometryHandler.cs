@@ -154,7 +154,7 @@ namespace BrasaVan.Revit.AIHandlers.StructuralLayout
             try
             {
                 var architecture = ModelSnapshotReader.Read(doc);
-                var findings = ModelReadiness.Check(architecture, StructuralLayoutOptions.Resolve().Recesses)
+                var findings = ModelReadiness.Check(architecture, StructuralLayoutOptions.Resolve(null).Recesses)
                     .ConvertAll(f => new { f.Code, f.Severity, f.Count, f.Message });
                 var structural = architecture.ForStructure();
                 // The slab levels are computed from the structure-only view of the snapshot. The

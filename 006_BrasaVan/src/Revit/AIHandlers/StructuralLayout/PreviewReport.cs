@@ -72,7 +72,7 @@ namespace BrasaVan.Revit.AIHandlers.StructuralLayout
                 foundation_actions = layout.FoundationActions.ConvertAll(
                     a => new { member = a.Member, what = a.What }),
                 pads = scope
-                    .Where(m => m.Type == PlacedMemberType.IsolatedFoundation && m.Start != null)
+                    .Where(m => m.Type == PlacedMemberType.Foundation && m.Start != null)
                     .Select(f => new
                     {
                         tag = f.Tag,
@@ -107,7 +107,7 @@ namespace BrasaVan.Revit.AIHandlers.StructuralLayout
                 columnCount = o.Batch.FindAll(m => m.Type == PlacedMemberType.Column).Count,
                 slabCount = o.Batch.FindAll(m => m.Type == PlacedMemberType.Slab).Count,
                 foundationCount = o.Batch
-                    .FindAll(m => m.Type == PlacedMemberType.IsolatedFoundation).Count;
+                    .FindAll(m => m.Type == PlacedMemberType.Foundation).Count;
 
             // The property names below are the report's field names, and several of its texts
             // refer to others by name ('column_alignment', 'beam_column_trim', 'level_validation',

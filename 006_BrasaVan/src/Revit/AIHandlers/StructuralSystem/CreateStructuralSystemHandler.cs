@@ -84,7 +84,7 @@ public class CreateStructuralSystemHandler : IRevitAICommand, IExternalEventHand
             // PhysicalModel without the wall overlay that read_structural_geometry adds. The 0.3
             // tolerance matches the other handlers.
             if (cache.StructuralGrid == null && cache.PhysicalModel != null)
-                cache.StructuralGrid = StructuralGridAnalyzer.Analyze(cache.PhysicalModel, gridTolerance: 0.3);
+                cache.StructuralGrid = StructuralGridAnalyzer.Analyze(cache.PhysicalModel, clusterToleranceM: 0.3);
             var grid = cache.StructuralGrid;
             if (grid == null) { _resultJson = Err("No structural geometry cached. Call read_structural_geometry first."); return; }
             // Creation requires a preview that is still listed in the cache. A cleared or

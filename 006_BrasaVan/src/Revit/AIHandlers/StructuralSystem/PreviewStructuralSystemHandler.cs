@@ -73,7 +73,7 @@ public class PreviewStructuralSystemHandler : IRevitAICommand, IExternalEventHan
             // Same lazy grid rebuild as create_structural_system, with the same 0.3 tolerance and
             // no wall overlay.
             if (cache.StructuralGrid == null && cache.PhysicalModel != null)
-                cache.StructuralGrid = StructuralGridAnalyzer.Analyze(cache.PhysicalModel, gridTolerance: 0.3);
+                cache.StructuralGrid = StructuralGridAnalyzer.Analyze(cache.PhysicalModel, clusterToleranceM: 0.3);
             var grid = cache.StructuralGrid;
             if (grid == null) { _resultJson = Err("No structural geometry cached. Call read_structural_geometry first."); return; }
 

@@ -102,7 +102,7 @@ public class ReadStructuralGeometryHandler : IRevitAICommand, IExternalEventHand
                 // PhysicalModel is non-null here because it was either cached already or just
                 // assigned above.
                 var gridInput = BuildGridInput(doc, cache.PhysicalModel!);
-                cache.StructuralGrid = StructuralGridAnalyzer.Analyze(gridInput, gridTolerance: 0.3);
+                cache.StructuralGrid = StructuralGridAnalyzer.Analyze(gridInput, clusterToleranceM: 0.3);
             }
 
             // Non-null because the block above assigns the grid whenever it was missing.
