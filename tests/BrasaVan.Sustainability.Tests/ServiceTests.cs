@@ -45,13 +45,16 @@ namespace BrasaVan.Sustainability.Tests
             {
                 new ElementData { ElementId = 1, Category = "Floors", MaterialClass = "Concrete", MaterialName = "Concrete C30/37", Volume = 10 },
                 new ElementData { ElementId = 2, Category = "Floors", MaterialClass = "Concrete", MaterialName = "Concrete C30/37", Volume = 5 },
+                new ElementData { ElementId = 3, Category = "Floors", MaterialClass = "Concrete", MaterialName = "Concrete C30/37", Volume = 2,
+                    EmbodiedCarbon = 150, CarbonUnit = "kgCO2e/m3", HasInstanceCarbonOverride = true },
             };
 
             var result = await service.EnrichElementsAsync(elements, "IS", db, 100);
 
-            Assert.Equal(2, result.ElementsEnriched);
+            Assert.Equal(3, result.ElementsEnriched);
             Assert.Equal(1, result.CacheHits);
-            Assert.All(elements, e => Assert.Equal("Concrete C30/37 (BM Valla)", e.MatchedRecordName));
+            Assert.All(elements.Take(2), e => Assert.Equal("Concrete C30/37 (BM Valla)", e.MatchedRecordName));
+            Assert.Equal(300, elements[2].TotalCarbon, 6); // the instance override's factor, not the record's
             Assert.Equal(2800, elements[0].TotalCarbon, 6);
             Assert.Equal(costs.GetPriceOrZero("Concrete"), elements[0].MaterialCost, 6);
             Assert.Equal(280, elements[0].CarbonCost, 6);

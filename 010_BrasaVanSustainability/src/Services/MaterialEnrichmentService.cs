@@ -103,6 +103,7 @@ namespace BrasaVan.Sustainability.Services
                             : await Find(layer.MaterialClass, layer.MaterialName, e.Category, "layer"));
                 else if (!e.HasInstanceCarbonOverride)
                     ApplyToElement(e, await Find(e.MaterialClass, e.MaterialName, e.Category, "element"));
+                else e.TotalCarbon = ElementCarbon(e, e.EmbodiedCarbon, e.CarbonUnit);
                 Totals(e, carbonTax);
                 result.ElementsEnriched++;
             }
@@ -135,6 +136,7 @@ namespace BrasaVan.Sustainability.Services
                             : Find(layer.MaterialClass, layer.MaterialName, e.Category, "class"));
                 else if (!e.HasInstanceCarbonOverride)
                     ApplyToElement(e, Find(e.MaterialClass, e.MaterialName, e.Category, "class"));
+                else e.TotalCarbon = ElementCarbon(e, e.EmbodiedCarbon, e.CarbonUnit);
                 Totals(e, carbonTax);
                 result.ElementsEnriched++;
             }
@@ -204,8 +206,12 @@ namespace BrasaVan.Sustainability.Services
             e.EciRecordDensity = m.Density;
             e.GwpBiogenic = m.GwpBiogenic;
             if (e.MaterialDensity <= 0 && m.Density > 0) e.MaterialDensity = m.Density;
-            e.TotalCarbon = Carbon(m.EmbodiedCarbon, m.CarbonUnit, e.Volume, e.MaterialDensity, e.AreaM2 ?? e.Area, e.LengthM ?? 0, e.MaterialClass);
+            e.TotalCarbon = ElementCarbon(e, m.EmbodiedCarbon, m.CarbonUnit);
         }
+
+        /// <summary>An element's carbon at a factor: through its volume, density, area or length, as the unit asks.</summary>
+        private static double ElementCarbon(ElementData e, double factor, string unit)
+            => Carbon(factor, unit, e.Volume, e.MaterialDensity, e.AreaM2 ?? e.Area, e.LengthM ?? 0, e.MaterialClass);
 
         private void ApplyToLayer(MaterialLayer layer, ElementData e, CachedMaterialData m)
         {
