@@ -212,6 +212,8 @@ namespace Autodesk.Revit.DB
                 if (views.Count == 0) views.Add("{3D}");
                 foreach (var name in views) doc.AddNew(new View3D(doc, name));
                 doc.ActiveView = doc.AllElements().OfType<View>().First();
+                // Every project carries named line patterns (Solid is built in and no element); added last so ids stay put.
+                doc.AddNew(new LinePatternElement(doc, "Dash"));
             });
             return doc;
         }

@@ -11,9 +11,10 @@ using Xunit;
 namespace BrasaVan.Tests
 {
     /// <summary>The add-in's Revit-side jobs on the stand-in's example model, behind the licence gate (called directly).</summary>
+    [Collection(RevitCollection.Name)]
     public class RevitToolsTests
     {
-        private static UIApplication OpenExample(out Document doc)
+        internal static UIApplication OpenExample(out Document doc)
         {
             var copy = Path.Combine(Directory.CreateTempSubdirectory("brasavan-006").FullName, "example-frame.json");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "example-frame.json"), copy);

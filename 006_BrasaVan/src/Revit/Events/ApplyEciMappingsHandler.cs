@@ -56,7 +56,9 @@ namespace BrasaVan.Revit.Events
                 trans.StartSilent();
                 foreach (var type in new FilteredElementCollector(_doc).WhereElementIsElementType().Cast<ElementType>())
                 {
-                    if (!byKey.TryGetValue(CarbonMaterialMapping.BuildKey(type.FamilyName, type.Name), out var mapping)) continue;
+                    // Keyed as the scanner names elements: a loadable family by its name, a system family by its category.
+                    var family = type is FamilySymbol ? type.FamilyName : type.Category?.Name;
+                    if (!byKey.TryGetValue(CarbonMaterialMapping.BuildKey(family, type.Name), out var mapping)) continue;
                     var mapParam = type.LookupParameter(MappingParameterName);
                     var eciParam = type.LookupParameter(EciParameterName);
                     if (mapParam == null || mapParam.IsReadOnly) continue;

@@ -483,7 +483,7 @@ namespace BrasaVan.WPF.ViewModels
                 if (IsCalculating) return;
                 CalculateAsync();
             };
-            handler.IsLiveModeEnabled = false;
+            handler.IsLiveModeEnabled = _isLiveModeEnabled;
         }
 
         private void PersistPreferences()
