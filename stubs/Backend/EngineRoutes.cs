@@ -453,9 +453,10 @@ public static class EngineRoutes
             return ms.ToArray();
         }
 
-        app.MapGet("/updates/latest.json", (HttpContext ctx, string? channel) =>
+        // The beta channel's manifest is latest-beta.json (the add-in reads "latest-beta" in Updates:ManifestUrl as beta).
+        app.MapGet("/updates/{manifest:regex(^latest(-beta)?\\.json$)}", (HttpContext ctx, string manifest) =>
         {
-            var release = Releases().FirstOrDefault(r => channel == "beta" || Data.Str(r["channel"]) != "beta");
+            var release = Releases().FirstOrDefault(r => manifest == "latest-beta.json" || Data.Str(r["channel"]) != "beta");
             if (release == null) return Results.NotFound();
             var baseUrl = ctx.Request.Scheme + "://" + ctx.Request.Host + "/updates";
             var version = Data.Str(release["version"])!;

@@ -65,7 +65,7 @@ namespace BrasaVan.Services.Tests
                 SustainabilityLetter = s.Metrics.R_SSD_Rating.Split(" - ")[0],
             }).ToList();
             snapshots.OrderBy(s => s.TotalCost).First().IsBest = true;
-            var data = await ReportDataBuilderAi.BuildWithAiRecommendationsAsync(await Analyze(), "Example", 100, snapshots);
+            var data = await ReportDataBuilderAi.BuildWithAiRecommendationsAsync(await Analyze(), "Example", 100, snapshots, apiKey: BackendFixture.ApiKey);
             var html = ReportExporter.RenderHtml(data, new ReportExportOptions { SectionsIncluded = ReportPresets.Map[ReportPreset.DesignOptionsBrief] });
 
             var journey = html.Substring(html.IndexOf("<section id=\"optimization-journey\"", StringComparison.Ordinal));

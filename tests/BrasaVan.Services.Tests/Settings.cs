@@ -9,7 +9,7 @@ namespace BrasaVan.Services.Tests
     /// </summary>
     public static class Settings
     {
-        public static void PointAt(BackendFixture backend, string? manifestUrl = null)
+        public static void PointAt(BackendFixture backend)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("brasavan-appdata").FullName);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("brasavan-localappdata").FullName);
@@ -18,7 +18,6 @@ namespace BrasaVan.Services.Tests
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))!;
             var json = File.ReadAllText(Path.Combine(root, "006_BrasaVan", "appsettings.json"))
                 .Replace("\"ApiKey\": \"\"", "\"ApiKey\": \"" + BackendFixture.ApiKey + "\"");
-            if (manifestUrl != null) json = json.Replace("http://localhost:52843/updates/latest.json", manifestUrl);
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), json.Replace("http://localhost:52843", backend.BaseUrl));
         }
     }

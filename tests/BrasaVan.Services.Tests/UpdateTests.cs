@@ -47,6 +47,9 @@ namespace BrasaVan.Services.Tests
             Assert.Equal(folder, store.ChooseFolderToLoad(new Version(1, 3, 2)));
             Assert.True(File.Exists(Path.Combine(folder, "README.txt")));
             Assert.Equal(manifest.Payloads["net8"].Sha256, File.ReadAllText(Path.Combine(folder, VersionStore.VerifiedMarker)));
+            // Without the loader the prompt shows the release's bullets from the plain notes.
+            Assert.Equal(new[] { "HMS submission workbook from the dashboard.", "Material matching reads EPD classifications.", "Layer thickness read in millimetres on imported walls." },
+                Private<string[]>(typeof(UpdateChecker), "ParseMarkdownBullets", await Http.GetStringAsync(manifest.ReleaseNotesPlainUrl)));
         }
 
         [Fact]
