@@ -185,6 +185,7 @@ namespace Autodesk.Revit.DB
                             wall.SetParam(BuiltInParameter.WALL_TOP_OFFSET, StorageType.Double, Num(e, "topOffset") * ft);
                             wall.SetParam(BuiltInParameter.WALL_USER_HEIGHT_PARAM, StorageType.Double, Num(e, "height") * ft);
                             wall.SetParam(BuiltInParameter.WALL_STRUCTURAL_USAGE_PARAM, StorageType.Integer, Bool(e, "structural") ? 1 : 0);
+                            wall.SetParam(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT, StorageType.Integer, Bool(e, "structural") ? 1 : 0);
                             made = wall;
                             break;
                         }
@@ -196,6 +197,9 @@ namespace Autodesk.Revit.DB
                             var floor = new Floor(doc) { TypeId = TypeNamed<FloorType>(e).Id, LevelId = level.Id, Sketch = loops };
                             floor.SetParam(BuiltInParameter.LEVEL_PARAM, StorageType.ElementId, level.Id);
                             floor.SetParam(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL, StorageType.Integer, Bool(e, "structural") ? 1 : 0);
+                            // Revit's computed area: the outline less its holes (square feet).
+                            double Area(List<XYZ> l) => Math.Abs(l.Select((p, i) => p.X * l[(i + 1) % l.Count].Y - l[(i + 1) % l.Count].X * p.Y).Sum()) / 2;
+                            floor.SetParam(BuiltInParameter.HOST_AREA_COMPUTED, StorageType.Double, Area(loops[0]) - loops.Skip(1).Sum(Area), readOnly: true);
                             made = floor;
                             break;
                         }
@@ -203,6 +207,7 @@ namespace Autodesk.Revit.DB
                             throw new InvalidDataException("Unknown element kind: " + Str(e, "kind", "(none)"));
                     }
                     made.SetParam(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, Str(e, "comments", string.Empty));
+                    made.SetParam(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, string.Empty);
                     Extra(made, e);
                     doc.AddNew(made);
                     if (Str(e, "id", null) is { } key) elementsById[key] = made;

@@ -114,7 +114,7 @@ internal static class StructuralGeometryReader
             top_z_m = R(src.Xf.OfPoint(new XYZ(0, 0, topZ)).Z * Ft),
             thickness_m = R(w.Width * Ft),
             is_curved = !(c is Line),
-            is_structural = cp != 0,
+            structural = cp != 0,
             level_id = w.LevelId == ElementId.InvalidElementId ? null : w.LevelId.Value.ToString(),
             azimuth_deg = R(azDeg),
             cover_faces = coverFaces,
@@ -426,7 +426,7 @@ internal static class StructuralGeometryReader
         {
             id = el.UniqueId,
             position = new { x = R(hp.X * Ft), y = R(hp.Y * Ft), z = R(hp.Z * Ft) },
-            base_z_m = R(hpTop.Z * Ft),
+            top_z_m = R(hpTop.Z * Ft),
             size_x_m = bb != null ? R((bb.Max.X - bb.Min.X) * Ft) : 0.0,
             size_y_m = bb != null ? R((bb.Max.Y - bb.Min.Y) * Ft) : 0.0,
             angle_deg = R(angleDeg * 180.0 / Math.PI),
