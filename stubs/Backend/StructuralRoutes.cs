@@ -7,8 +7,11 @@
 //                 ratio = N / (A·fd)
 //   floor plates  one-way bending over the shorter side (at most the largest bay span): ratio = (6·w·L²/8 / t²) / fd
 //   wall plates   N per metre from the floors above over half a bay: ratio = (N / t) / fd
-// fd comes from the material class (and the request's fallback strengths and partial factors).
+// fd comes from the material class (and the request's fallback strengths and partial factors). Each rated element gets
+// a capacity trace (demand, capacity, the rule's inputs and its working), keyed by Revit element id; an element split
+// into several members keeps its governing one.
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text.Json;
 
 namespace Backend;
@@ -187,22 +190,42 @@ public static class StructuralRoutes
             .Sum(f => f.Value / Math.Max(1, columnTops.Count(t => Math.Abs(t - f.Key) <= 0.6)));
         int LevelsAbove(double top) => Math.Max(1, floors.Keys.Count(k => k >= top - 0.6));
 
+        var traces = new Dictionary<long, (double Ratio, object Trace)>();
+        void Keep(long revitId, double ratio, object trace)
+        {
+            if (!traces.TryGetValue(revitId, out var t) || t.Ratio < ratio) traces[revitId] = (ratio, trace);
+        }
+
         var memberResults = new Dictionary<string, object>();
         foreach (var b in bars)
         {
-            double fd = Fd(b.Class, b.FyMpa), axial = 0, bending = 0, L = Dist(b.A, b.B);
-            if (Vertical(b))
+            double fd = Fd(b.Class, b.FyMpa), axial = 0, bending = 0, L = Dist(b.A, b.B), demand, capacity;
+            (string, double, string)[] inputs;
+            (string, string, string) step;
+            bool column = Vertical(b);
+            if (column)
             {
-                double n = w * FloorsAbove(Math.Round(Math.Max(b.A[1], b.B[1]), 1));
-                axial = n / (b.AreaM2 * fd * 1000);
+                double trib = FloorsAbove(Math.Round(Math.Max(b.A[1], b.B[1]), 1));
+                demand = w * trib;
+                capacity = b.AreaM2 * fd * 1000;
+                axial = demand / capacity;
+                inputs = new[] { ("L", L, "m"), ("A", b.AreaM2, "m²"), ("f_d", fd, "MPa"), ("w", w, "kN/m²"), ("A_trib", trib, "m²") };
+                step = ("N_Ed = w·A_trib", $"{F(w)} × {F(trib)}", $"{F(demand)} kN");
             }
             else
             {
                 double q = w * bay + s.GammaG * b.AreaM2 * (b.Density > 0 ? b.Density : 2500) * 9.81 / 1000;
                 double span = Math.Sqrt(Math.Pow(b.B[0] - b.A[0], 2) + Math.Pow(b.B[2] - b.A[2], 2));
-                bending = q * span * span / 8 / (b.ModulusM3 * fd * 1000);
+                demand = q * span * span / 8;
+                capacity = b.ModulusM3 * fd * 1000;
+                bending = demand / capacity;
+                inputs = new[] { ("L", span, "m"), ("W", b.ModulusM3, "m³"), ("f_d", fd, "MPa"), ("q", q, "kN/m") };
+                step = ("M_Ed = q·L²/8", $"{F(q)} × {F(span)}² / 8", $"{F(demand)} kNm");
             }
             double ratio = Math.Round(Math.Max(axial, bending), 4);
+            Keep(b.RevitId, ratio, column
+                ? Trace(b.RevitId, "column", "Axial", ("N_Ed", demand), ("N_Rd", capacity), "kN", ratio, inputs, step, ("N_Rd = A·f_d", $"{F(b.AreaM2)} × {F(fd)} × 1000", $"{F(capacity)} kN"))
+                : Trace(b.RevitId, "beam", "Bending", ("M_Ed", demand), ("M_Rd", capacity), "kNm", ratio, inputs, step, ("M_Rd = W·f_d", $"{F(b.ModulusM3)} × {F(fd)} × 1000", $"{F(capacity)} kNm")));
             memberResults[b.Id.ToString()] = new
             {
                 member_id = b.Id, revit_element_id = b.RevitId,
@@ -218,15 +241,26 @@ public static class StructuralRoutes
         foreach (var p in panels)
         {
             if (p.Points.Count < 3 || p.ThicknessM <= 0) { warnings.Add($"Plate {p.Id}: no outline or thickness; not assessed."); continue; }
-            double fd = Fd(p.Class, p.FyMpa), sigma;
+            double fd = Fd(p.Class, p.FyMpa), sigma, t = p.ThicknessM;
+            (string, double, string)[] inputs;
+            (string, string, string) step;
             if (Flat(p))
             {
                 double sx = p.Points.Max(q => q[0]) - p.Points.Min(q => q[0]), sz = p.Points.Max(q => q[2]) - p.Points.Min(q => q[2]);
                 double span = Math.Min(Math.Min(sx, sz), s.MaxBay);
-                sigma = 6 * (w * span * span / 8) / (p.ThicknessM * p.ThicknessM) / 1000;
+                sigma = 6 * (w * span * span / 8) / (t * t) / 1000;
+                inputs = new[] { ("L", span, "m"), ("t", t, "m"), ("f_d", fd, "MPa"), ("w", w, "kN/m²") };
+                step = ("σ = 6·(w·L²/8) / t²", $"6 × ({F(w)} × {F(span)}² / 8) / {F(t)}² / 1000", $"{F(sigma)} MPa");
             }
-            else sigma = w * bay * LevelsAbove(Math.Round(p.Points.Max(q => q[1]), 1)) / p.ThicknessM / 1000;
+            else
+            {
+                int levels = LevelsAbove(Math.Round(p.Points.Max(q => q[1]), 1));
+                sigma = w * bay * levels / t / 1000;
+                inputs = new[] { ("t", t, "m"), ("f_d", fd, "MPa"), ("w", w, "kN/m²"), ("b", bay, "m"), ("floors above", levels, "") };
+                step = ("σ = w·b·floors / t", $"{F(w)} × {F(bay)} × {levels} / {F(t)} / 1000", $"{F(sigma)} MPa");
+            }
             double ratio = Math.Round(sigma / fd, 4);
+            Keep(p.RevitId, ratio, Trace(p.RevitId, Flat(p) ? "floor" : "wall", Flat(p) ? "Bending" : "Compression", ("σ_Ed", sigma), ("f_d", fd), "MPa", ratio, inputs, step));
             plateResults[p.Id.ToString()] = new
             {
                 plate_id = p.Id, revit_element_id = p.RevitId, von_mises_ratio = ratio, combined_ratio = ratio,
@@ -240,6 +274,7 @@ public static class StructuralRoutes
             success = true,
             member_results = memberResults,
             plate_results = plateResults,
+            traces = traces.ToDictionary(t => t.Key, t => t.Value.Trace),
             stability = new { status = unstable == null ? "stable" : "unstable", reason = unstable },
             analysis_status = "completed",
             warnings,
@@ -270,6 +305,21 @@ public static class StructuralRoutes
                 return null;
         }
     }
+
+    /// <summary>A rated element's calc sheet as the client reads it (CapacityTrace, snake_case): the demand against the
+    /// capacity, the rule's inputs and its working, ending with the ratio.</summary>
+    private static object Trace(long revitId, string type, string check, (string Label, double Value) demand, (string Label, double Value) capacity,
+        string unit, double ratio, (string Label, double Value, string Unit)[] inputs, params (string Formula, string Substitution, string Result)[] steps) => new
+    {
+        revit_element_id = revitId, element_type = type, check_type = check,
+        demand_label = demand.Label, demand_value = demand.Value, demand_unit = unit,
+        capacity_label = capacity.Label, capacity_value = capacity.Value, capacity_unit = unit, ratio,
+        inputs = inputs.Select(i => new { label = i.Label, value = F(i.Value), unit = i.Unit }),
+        steps = steps.Append((Formula: $"{demand.Label} / {capacity.Label}", Substitution: $"{F(demand.Value)} / {F(capacity.Value)}", Result: F(ratio)))
+            .Select(st => new { formula = st.Formula, substitution = st.Substitution, result = st.Result }),
+        reliability = "reliable",
+    };
+    private static string F(double v) => v.ToString("G4", CultureInfo.InvariantCulture);
 
     private static string Status(double ratio) => ratio < 0.65 ? "Underutilised" : ratio <= 0.8 ? "Optimal" : "Overstressed";
     private static string Colour(double ratio) => ratio < 0.65 ? "#D97706" : ratio <= 0.8 ? "#2D9A63" : "#EF4444";

@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using BrasaVan.AI.Tests;
-using BrasaVan.StructuralAnalysis.Core.Models;
+using BrasaVan.StructuralAnalysis.Commands;
 using Xunit;
 
 namespace BrasaVan.AITools.Tests
@@ -89,30 +90,42 @@ namespace BrasaVan.AITools.Tests
         }
 
         [Fact]
-        public async Task Explain_capacity_calculation_returns_the_trace_and_the_member_geometry()
+        public async Task Explain_capacity_calculation_returns_the_structural_runs_trace_and_the_member_geometry()
         {
             var s = new ToolSession();
-            await s.Run("read_structural_geometry", new { });   // extracts the physical model into the session cache
-            var beam = s.Of(BuiltInCategory.OST_StructuralFraming).First();
-            // The structural engine's trace for the beam, as a structural run leaves it in the session cache.
-            s.Cache.CapacityTraces = new Dictionary<long, CapacityTrace>
+            // The structural run as the ribbon starts it: extract, generate, then the analysis by the stand-in service,
+            // each command waited for until its background work shows in the session cache.
+            var steps = new (IExternalCommand Command, Func<bool> Done)[]
             {
-                [beam.Id.Value] = new CapacityTrace
-                {
-                    RevitElementId = beam.Id.Value, ElementType = "beam", CheckType = "Bending", CodeReference = "EN 1992-1-1 §6.1",
-                    DemandLabel = "M_Ed", DemandValue = 84.2, DemandUnit = "kNm", CapacityLabel = "M_Rd", CapacityValue = 160.4, CapacityUnit = "kNm", Ratio = 0.525,
-                },
+                (new ExtractPhysicalModelCommand(), () => s.Cache.LastExtraction != null && s.Cache.CapacityDatabase != null),
+                (new GenerateAnalyticalModelCommand(), () => true),
+                (new RunSkyCivAnalysisCommand(), () => s.Cache.LastError != null || s.Cache.CapacityResults?.Count > 0),
             };
+            foreach (var (command, done) in steps)
+            {
+                string message = "";
+                Assert.Equal(Result.Succeeded, command.Execute(new ExternalCommandData(s.UiApp), ref message, new ElementSet()));
+                for (var deadline = DateTime.UtcNow.AddSeconds(90); !done(); await Task.Delay(50))
+                    Assert.True(DateTime.UtcNow < deadline, command.GetType().Name + " did not finish.");
+            }
+            Assert.Null(s.Cache.LastError);
+            var beam = s.Of(BuiltInCategory.OST_StructuralFraming).First();
+            var rated = s.Cache.CapacityResults.Values.Single(m => m.RevitElementId == beam.Id.Value);
             s.UiDoc.Selection.SetElementIds(new List<ElementId> { beam.Id });
 
             var r = await s.Run("explain_capacity_calculation", new { });
 
-            Assert.True((bool)r["success"]);
+            Assert.True((bool)r["success"], r.ToString());
             Assert.Equal(beam.UniqueId, (string)r["element_id"]);
-            Assert.Equal(0.525, (double)r["ratio"]);
-            Assert.Equal("M_Rd", (string)r["capacity"]["label"]);
+            Assert.Equal(rated.CombinedRatio, (double)r["ratio"]);
+            Assert.Equal(rated.GoverningMode, ((string)r["check_type"]).ToLowerInvariant());
+            Assert.Equal(("M_Ed", "M_Rd", "kNm"), ((string)r["demand"]["label"], (string)r["capacity"]["label"], (string)r["capacity"]["unit"]));
+            Assert.Equal(rated.CombinedRatio, (double)r["demand"]["value"] / (double)r["capacity"]["value"], 4);
+            Assert.Equal("6", (string)r["inputs"].Single(i => (string)i["label"] == "L")["value"]);
+            Assert.Equal(rated.CombinedRatio.ToString("G4", System.Globalization.CultureInfo.InvariantCulture), (string)r["steps"].Last()["result"]);
             Assert.Equal("member", (string)r["geometry"]["kind"]);
             Assert.Equal(6.0, (double)r["geometry"]["length_m"], 6);
+            Assert.Equal(0.5, (double)r["geometry"]["section"]["height_m"], 6); // the 300 x 500 mm beam
         }
     }
 }

@@ -248,14 +248,15 @@ namespace BrasaVan.Revit.AIHandlers.Queries
                     start = new { x = member.StartPoint.X, y = member.StartPoint.Y, z = member.StartPoint.Z },
                     end   = new { x = member.EndPoint.X,   y = member.EndPoint.Y,   z = member.EndPoint.Z   },
                     length_m          = member.Length,
+                    // The physical model holds section sizes in mm.
                     section           = linSection == null ? null : new
                     {
                         type              = linSection.SectionType,
-                        width_m           = linSection.Width,
-                        height_m          = linSection.Height,
-                        diameter_m        = linSection.Diameter,
-                        thickness_m       = linSection.Thickness,
-                        flange_thickness_m= linSection.FlangeThickness,
+                        width_m           = linSection.Width / 1000.0,
+                        height_m          = linSection.Height / 1000.0,
+                        diameter_m        = linSection.Diameter / 1000.0,
+                        thickness_m       = linSection.Thickness / 1000.0,
+                        flange_thickness_m= linSection.FlangeThickness / 1000.0,
                     },
                     material = linMaterial == null ? null : new
                     {
