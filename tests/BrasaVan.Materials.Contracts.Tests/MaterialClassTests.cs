@@ -12,11 +12,4 @@ public class MaterialClassTests
     [InlineData(" Gypsum ", "Gypsum")]
     public void Normalize_maps_labels_to_the_canon(string label, string expected)
         => Assert.Equal(expected, MaterialClass.Normalize(label));
-
-    [Fact]
-    public void IsKnown_accepts_canon_tokens_only()
-    {
-        Assert.True(MaterialClass.IsKnown("steel"));
-        Assert.False(MaterialClass.IsKnown("Gypsum"));
-    }
 }

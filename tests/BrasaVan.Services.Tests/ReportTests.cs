@@ -1,17 +1,17 @@
 using BrasaVan.AI.Tests;
 using BrasaVan.Reporting;
+using BrasaVan.StructuralAnalysis.Core.Models;
 using BrasaVan.Sustainability.Contracts.Api.V1;
 using BrasaVan.Sustainability.Contracts.Api.V2;
-using BrasaVan.Sustainability.Contracts.Domain;
-using BrasaVan.Sustainability.Services;
 using BrasaVan.WPF.Services;
 using Xunit;
 
 namespace BrasaVan.Services.Tests
 {
     /// <summary>
-    /// The PDF report of an analysis from the engine stand-in, and the snapshot comparison it
-    /// carries. The dashboard's export methods open WPF dialogs; the tests start at the report data.
+    /// The PDF report of an analysis from the engine stand-in, and the snapshot comparison and
+    /// structural calculation notes it carries. The dashboard's export methods open WPF dialogs;
+    /// the tests start at the report data.
     /// </summary>
     [Collection("backend")]
     public class ReportTests
@@ -46,25 +46,14 @@ namespace BrasaVan.Services.Tests
         }
 
         [Fact]
-        public async Task Comparison_report_lists_saved_snapshots_with_baseline_and_best()
+        public async Task Comparison_report_lists_the_snapshots_with_baseline_and_best()
         {
-            var files = new OptFileService();
-            SSDResult Result(double cost, double carbon) => new() { TotalLifecycleCost = cost, MaterialCost = cost, TotalCarbon = carbon, R_SSD = cost / 100, TotalElements = 2, AverageCapacityRatio = 0.7 };
-            var paths = new[] { ("Baseline scheme", Result(250000, 90000)), ("Timber scheme", Result(180000, 40000)) }.Select((s, i) =>
+            // The summaries the dashboard hands the report (DashboardViewModel.23.cs builds them inside its WPF export).
+            var snapshots = new List<SnapshotSummary>
             {
-                var path = Path.Combine(_dir, i + ".opt");
-                files.SaveSnapshot(path, s.Item2, s.Item1, "model.rvt");
-                return path;
-            }).ToList();
-
-            // As the dashboard turns its loaded snapshots into the report's journey (DashboardViewModel.23.cs).
-            var snapshots = paths.Select(files.LoadSnapshot).Select((s, i) => new SnapshotSummary
-            {
-                Name = s.Metadata.ProjectName, Timestamp = s.Metadata.Timestamp, IsBaseline = i == 0,
-                TotalCost = s.Metrics.TotalCost, TotalCarbon = s.Metrics.TotalCarbon, AvgCapacityRatio = s.Metrics.AverageCapacityRatio ?? 0,
-                SustainabilityLetter = s.Metrics.R_SSD_Rating.Split(" - ")[0],
-            }).ToList();
-            snapshots.OrderBy(s => s.TotalCost).First().IsBest = true;
+                new() { Name = "Baseline scheme", Timestamp = new DateTime(2026, 1, 5), IsBaseline = true, TotalCost = 250000, TotalCarbon = 90000, AvgCapacityRatio = 0.7, SustainabilityLetter = "C" },
+                new() { Name = "Timber scheme", Timestamp = new DateTime(2026, 1, 6), IsBest = true, TotalCost = 180000, TotalCarbon = 40000, AvgCapacityRatio = 0.7, SustainabilityLetter = "B" },
+            };
             var data = await ReportDataBuilderAi.BuildWithAiRecommendationsAsync(await Analyze(), "Example", 100, snapshots, apiKey: BackendFixture.ApiKey);
             var html = ReportExporter.RenderHtml(data, new ReportExportOptions { SectionsIncluded = ReportPresets.Map[ReportPreset.DesignOptionsBrief] });
 
@@ -72,6 +61,25 @@ namespace BrasaVan.Services.Tests
             Assert.True(journey.IndexOf("Baseline scheme (baseline)", StringComparison.Ordinal) < journey.IndexOf("Timber scheme (best)", StringComparison.Ordinal));
             Assert.Contains("<td>€180.0k</td><td>40,000</td><td>0.70</td>", journey);
             Assert.DoesNotContain("id=\"embodied-carbon\"", html);
+        }
+
+        [Fact]
+        public void Structural_appendix_notes_each_checked_trace_with_its_section_inputs_and_steps()
+        {
+            var trace = new CapacityTrace
+            {
+                RevitElementId = 7, ElementType = "Beam", CheckType = "Bending", CapacityValue = 10, Ratio = 0.9, Reliability = "indicative", ReliabilityReason = "section assumed",
+                Inputs = new List<TraceInput> { new() { Label = "Section", Value = "IPE 200 (catalog)" }, new() { Label = "W", Value = "194", Unit = "cm3", IsAssumed = true } },
+                Steps = new List<TraceStep> { new() { Formula = "[EN 1993-1-1 6.2.5] M / Mc", Result = "0.9" } },
+            };
+
+            var notes = StructuralCalcNoteMapper.FromTraces(new Dictionary<long, CapacityTrace> { [7] = trace, [8] = new CapacityTrace { RevitElementId = 8, IsNoDemand = true, CapacityValue = 1 } });
+
+            var note = Assert.Single(notes);   // a check without a ratio gets no note
+            Assert.Equal((7L, "IPE 200", "Bending resistance"), (note.ElementId, note.Section, note.Check));
+            Assert.Contains(note.Inputs, i => i.Value == "194 cm³" && i.IsAssumed);
+            Assert.Equal("M / Mc", Assert.Single(note.Steps).Formula);
+            Assert.Equal(new[] { "indicative", "assumed inputs" }, note.Tags);
         }
     }
 }

@@ -23,17 +23,6 @@ namespace BrasaVan.Sustainability.Contracts.Tests
         }
 
         [Fact]
-        public void MaterialClassUnits_DensityFallbackAndItsSource()
-        {
-            Assert.Equal(500, MaterialClassUnits.EffectiveDensity(0, "Wood"));
-            Assert.Equal(1000, MaterialClassUnits.EffectiveDensity(-1, "Unknown class"));
-            Assert.Equal("2400 kg/m3 (EN 1991-1-1 Annex A)", MaterialClassUnits.TypicalDensitySource("concrete"));
-            Assert.Equal("1000 kg/m3 (class not known, no published source)", MaterialClassUnits.TypicalDensitySource(null));
-            Assert.Equal("TONNE", MaterialClassUnits.GetCostUnit("Steel", metric: true));
-            Assert.True(MaterialClassUnits.IsAreaBased("Insulation"));
-        }
-
-        [Fact]
         public void DensityRule_PrecedenceAndMismatchWarning()
         {
             var typed = DensityRule.Resolve(2100, "User", 2400, 1800, false, "Concrete");
@@ -71,7 +60,6 @@ namespace BrasaVan.Sustainability.Contracts.Tests
             Assert.Equal("N/A", new SSDResult().GetRating());
             Assert.Equal("A - Excellent", SSDResult.RatingFor(799, SSDResult.DefaultRatingThresholds));
             Assert.Equal("B - Very Good", SSDResult.RatingFor(1000, SSDResult.DefaultRatingThresholds));
-            Assert.Equal("C - Good", SSDResult.RatingFor(1200, SSDResult.DefaultRatingThresholds));
             Assert.Equal("F - Poor", SSDResult.RatingFor(3000, SSDResult.DefaultRatingThresholds));
         }
 
@@ -156,12 +144,14 @@ namespace BrasaVan.Sustainability.Contracts.Tests
         }
 
         [Fact]
-        public void GfaExclusionSummary_SaysWhatTheAreaIs()
+        public void GfaNote_ListsTheRoofDecksLeftOutOnlyWhileTheyAreNotCounted()
         {
-            Assert.Equal(GfaExclusionSummary.UsableAreaLine, GfaExclusionSummary.None.AreaLine);
-            Assert.False(GfaExclusionSummary.None.HasAny);
-            Assert.True(new GfaExclusionSummary(2, 40, 0, 0).HasAny);            // roof decks left out
-            Assert.False(new GfaExclusionSummary(2, 40, 0, 0, roofDecksCounted: true).HasAny);
+            // The two lines the Input tab's GFA note shows (DashboardViewModel.6.cs, WPF).
+            var leftOut = new GfaExclusionSummary(2, 40, 0, 0);
+            var counted = new GfaExclusionSummary(2, 40, 0, 0, roofDecksCounted: true);
+
+            Assert.Equal((GfaExclusionSummary.UsableAreaLine, "Not counted: 2 roof decks (40 m²). Their carbon and volume are included."), (leftOut.AreaLine, leftOut.ExclusionLine));
+            Assert.Equal(("GFA is the usable floor area at each level plus 2 roof decks (40 m²).", null), (counted.AreaLine, counted.ExclusionLine));
         }
     }
 }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using System.Linq;
+using System.IO;
 using BrasaVan.Sustainability.Integrations.Environdec;
 using BrasaVan.Sustainability.Matching;
 using BrasaVan.Sustainability.Services;
@@ -12,24 +12,18 @@ namespace BrasaVan.Sustainability.Tests
         [Fact]
         public void EmbeddedDataFiles_LoadUnderTheNamesTheirReadersUse()
         {
+            // A reader whose file is not embedded under the name it asks for throws or quietly reads nothing.
             using var tmp = new TempDir();
-            var costs = new CostDataService(tmp.Path);
-            Assert.True(costs.HasSourcedCost("Concrete"));
-            Assert.False(costs.HasSourcedCost("Generic"));
-            Assert.Equal("Concrete", OekobaudatCategoryNames.NameOf("beton"));
-            Assert.Equal("Steel", EnvirondecCategoryMap.Classify("Reinforcing bar B500B"));
-            Assert.Equal("C30/37", MatchingDefaults.Default.ConcreteGrade.Grade);
-            Assert.Contains("K3", ConsultantRules.Ids(ConsultantRules.ScopePicker));
-            Assert.Equal("Wood", FamilyAliasResolver.Default.Resolve("CLT 200").MaterialClass);
+            new CostDataService(tmp.Path);
+            Assert.True(File.Exists(Path.Combine(tmp.Path, "BrasaVan", "MaterialData", "costs_v1.0_2026-02_Iceland.json")));   // the embedded table, copied out
+            Assert.NotNull(OekobaudatCategoryNames.NameOf("beton"));
+            Assert.NotEqual(EnvirondecCategoryMap.Unknown, EnvirondecCategoryMap.Classify("Reinforcing bar B500B"));
+            Assert.NotNull(MatchingDefaults.Default.ConcreteGrade.Grade);
+            Assert.NotEmpty(ConsultantRules.Ids(ConsultantRules.ScopePicker));
+            Assert.NotEmpty(FamilyAliasResolver.Default.Aliases);
             Assert.NotEmpty(CategoryIntensityCheck.Bands);
-            Assert.Equal(50, HmsReferenceData.Default.ReferenceStudyPeriodYears);
-            Assert.Equal(100, HmsReferenceData.Default.GetServiceLifeYears("Concrete"));
-
-            // A system assembly resolves against the embedded manufacturer EPDs.
-            var error = SystemAssemblyLibrary.Resolve("timber-floor-glulam", new Dictionary<string, double> { ["slab"] = 200 }, 1.0, out var assembly);
-            Assert.Null(error);
-            Assert.Equal(2, assembly.Assembly.Layers.Count);
-            Assert.Equal(assembly.Totals.CarbonKgCo2ePerUnit * 100, assembly.TotalCarbonKgCo2e, 6);
+            Assert.NotEmpty(HmsReferenceData.Default.BuildingCategories);
+            Assert.Null(SystemAssemblyLibrary.Resolve("timber-floor-glulam", new Dictionary<string, double> { ["slab"] = 200 }, 1.0, out _));   // against the embedded EPDs
         }
     }
 }

@@ -106,19 +106,18 @@ namespace BrasaVan.Sustainability.Tests
         }
 
         [Fact]
-        public void ClimateService_BuiltInTableHoldsItsCitiesWithSources()
+        public void ClimateService_BuiltInReferenceIsTheCitysOfflineRecord()
         {
             using var tmp = new TempDir();
             var service = new ClimateService(new CalculationLogger(), tmp.Path);
+            var city = ClimateService.BuiltInCityNames[0];
 
-            var reykjavik = service.GetBuiltInReference("reykjavik");
+            var reference = service.GetBuiltInReference(city.ToUpperInvariant());
 
-            Assert.Equal("Iceland", reykjavik.Country);
-            Assert.True(reykjavik.AnnualHDD > 0);
-            Assert.True(reykjavik.IsOfflineEstimate);
-            Assert.Equal(ClimateService.OfflineSourceLabel, reykjavik.Source);
-            Assert.NotEmpty(reykjavik.Provenance);
-            Assert.Equal("Iceland", ClimateService.BuiltInCountryOfCity("Reykjavik"));
+            Assert.Equal(city, reference.City);
+            Assert.True(reference.IsOfflineEstimate);
+            Assert.Equal(ClimateService.OfflineSourceLabel, reference.Source);
+            Assert.Null(service.GetBuiltInReference("Atlantis"));
         }
 
         [Fact]

@@ -74,14 +74,21 @@ public class AccountTests : IClassFixture<BackendFixture>
     }
 
     [Fact]
-    public void Config_is_read_from_the_embedded_soltator_config()
+    public void A_config_file_beside_the_add_in_wins_over_the_embedded_one()
     {
-        AppConfigLoader.Reload();
-        var config = AppConfigLoader.Config;
-
-        Assert.Equal("http://localhost:52843", config.BackendUrl);
-        Assert.False(string.IsNullOrEmpty(config.ProductName));
-        Assert.False(string.IsNullOrEmpty(config.License.LicenseFolder));
+        var file = Path.Combine(Path.GetDirectoryName(typeof(AppConfigLoader).Assembly.Location)!, "soltator.config.json");
+        File.WriteAllText(file, "{\"BackendUrl\":\"" + _backend.Url + "\"}");
+        try
+        {
+            AppConfigLoader.Reload();
+            Assert.Equal(_backend.Url, AppConfigLoader.Config.BackendUrl);
+        }
+        finally
+        {
+            File.Delete(file);
+            AppConfigLoader.Reload();
+        }
+        Assert.NotEqual(_backend.Url, AppConfigLoader.Config.BackendUrl);   // the embedded file again
     }
 
     private sealed class MemoryTokenStore : IRefreshTokenStore

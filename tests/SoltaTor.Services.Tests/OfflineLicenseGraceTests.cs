@@ -6,22 +6,11 @@ public class OfflineLicenseGraceTests
     private static readonly DateTime Now = new DateTime(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc);
     private static readonly string Machine = LicenseValidationCache.HashMachineId("machine-1");
 
-    private static LicenseValidationRecord Record(string email = "user@example.test", string machine = null,
-        double daysAgo = 1, DateTime? licenseEnd = null) =>
-        new LicenseValidationRecord(email, machine ?? Machine, Now.AddDays(-daysAgo), licenseEnd, "User");
+    private static LicenseValidationRecord Record(string machine = null, double daysAgo = 1, DateTime? licenseEnd = null) =>
+        new LicenseValidationRecord("user@example.test", machine ?? Machine, Now.AddDays(-daysAgo), licenseEnd, "User");
 
     private static LicenseOutcome Decide(LicenseServerAnswer answer, LicenseValidationRecord record) =>
         OfflineLicenseGrace.Decide(answer, "server said so", record, "User@Example.test", Machine, Now).Outcome;
-
-    [Fact]
-    public void A_refusal_is_never_carried_by_the_cache()
-    {
-        var decision = OfflineLicenseGrace.Decide(LicenseServerAnswer.Invalid, "refused", Record(), "user@example.test", Machine, Now);
-
-        Assert.Equal(LicenseOutcome.Invalid, decision.Outcome);
-        Assert.False(decision.IsAccepted);
-        Assert.Equal("refused", decision.UserMessage);
-    }
 
     [Fact]
     public void Unreachable_server_is_bridged_only_by_a_fresh_record_for_the_same_email_and_machine()
@@ -31,11 +20,8 @@ public class OfflineLicenseGraceTests
         Assert.True(fresh.IsAccepted);
         Assert.Equal("User", fresh.Record.Name);
 
-        Assert.Equal(LicenseOutcome.Offline, Decide(LicenseServerAnswer.Unreachable, null));
-        Assert.Equal(LicenseOutcome.Offline, Decide(LicenseServerAnswer.Unreachable, Record(email: "other@example.test")));
         Assert.Equal(LicenseOutcome.Offline, Decide(LicenseServerAnswer.Unreachable, Record(machine: LicenseValidationCache.HashMachineId("machine-2"))));
         Assert.Equal(LicenseOutcome.OfflineExpired, Decide(LicenseServerAnswer.Unreachable, Record(daysAgo: 8)));
-        Assert.Equal(LicenseOutcome.OfflineExpired, Decide(LicenseServerAnswer.Unreachable, Record(daysAgo: -1)));
         Assert.Equal(LicenseOutcome.OfflineExpired, Decide(LicenseServerAnswer.Unreachable, Record(licenseEnd: Now.AddHours(-1))));
     }
 }

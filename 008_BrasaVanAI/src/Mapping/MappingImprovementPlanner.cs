@@ -255,7 +255,7 @@ namespace BrasaVan.AI.Mapping
         {
             var steel = string.Equals(row.MaterialClass, "Steel", StringComparison.OrdinalIgnoreCase)
                      || string.Equals(row.MaterialClass, "Metal", StringComparison.OrdinalIgnoreCase);
-            // Only a position match that names a record can carry the wrong steel form.
+            // Only a database match that names a record can carry the wrong steel form.
             if (!steel || row.Carbon != MappingState.DatabaseMatch || string.IsNullOrWhiteSpace(row.Record)) return false;
 
             // Family and type name fall back to empty, so a missing one does not stop the query

@@ -194,7 +194,7 @@ namespace BrasaVan.Sustainability.Services
                 o.Source == MappingSource.UserOverride && !o.CostOverridden, o.MappingKey);
 
         /// <summary>
-        /// For cost, CostOverridden is the explicit flag and any Manual source counts as
+        /// For cost, CostOverridden is the explicit flag and any UserOverride source counts as
         /// mapping-wide. A manual instance's own positive price is therefore Override unless its
         /// source is the class default.
         /// </summary>

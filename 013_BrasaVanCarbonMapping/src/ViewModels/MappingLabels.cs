@@ -187,7 +187,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 case MappingState.ClassEstimate: return ClassEstimate;
                 case MappingState.NoMatch: return NotMapped;
                 case MappingState.Unknown: return Unknown;
-                // This branch covers FromUser, FromDatabase and any other unlisted state. A
+                // This branch covers Override, DatabaseMatch and any other unlisted state. A
                 // placeholder source reads as set by hand.
                 default: return IsPlaceholder(databaseSource) ? "Set by hand" : Real(databaseSource);
             }

@@ -24,7 +24,6 @@ namespace BrasaVan.Core.Services
         // Category-cost sheet column indices (1-based): A..C
         private const int CColCategory = 1, CColName = 2, CColCost = 3;
 
-
         /// <summary>
         /// Exports all material cost mappings from CarbonMappingService to Excel.
         /// </summary>

@@ -30,7 +30,6 @@ namespace BrasaVan.Core.Services
             public string OutputPath { get; set; }
         }
 
-
         /// <summary>
         /// Sources that answer an empty query with nothing are retried with material words covering the
         /// construction materials, and the hits are kept; the status then says the sheet was seeded by keyword, so nobody reads the

@@ -158,7 +158,7 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
     /// are what the found entry has rather than a change over something already there.</summary>
     private static MappingCandidate? GapCandidate(CarbonMaterialMapping result)
     {
-        // A zero or negative factor is no fill. Any other result that is not Suggested is also
+        // A zero or negative factor is no fill. Any other result that is not a DatabaseMatch is also
         // dropped, which leaves the row out of the answer and out of _gapPicks.
         if (result.EmbodiedCarbonKgCo2eM3 <= 0) return null;
         if (MappingStatus.Carbon(result) != MappingState.DatabaseMatch) return null;

@@ -488,7 +488,6 @@ public partial class DashboardViewModel : INotifyPropertyChanged
 
             using (var package = new OfficeOpenXml.ExcelPackage())
             {
-
                 // Costs are converted from the base currency to the display currency. Carbon and
                 // volume are written unconverted.
                 var workRows = new List<BreakdownExportRow>();

@@ -966,7 +966,7 @@ namespace BrasaVan.WPF.ViewModels
         /// </summary>
         internal static BrasaVan.StructuralAnalysis.Core.Models.MappedMaterial StructuralMapping(CarbonMaterialMapping m)
         {
-            // Returns null for a missing mapping, an Unmapped source, or a blank material class.
+            // Returns null for a missing mapping, a Default source, or a blank material class.
             // The caller must handle null as "no structural material".
             if (m == null || m.Source == MappingSource.Default || string.IsNullOrWhiteSpace(m.MaterialClass))
                 return null;
