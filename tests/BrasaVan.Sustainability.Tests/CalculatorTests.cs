@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using BrasaVan.Sustainability.Calculators;
 using BrasaVan.Sustainability.Contracts.Domain;
 using BrasaVan.Sustainability.Contracts.Domain.Hms;
@@ -54,6 +56,86 @@ namespace BrasaVan.Sustainability.Tests
             Assert.Equal(3, result.CategoryBreakdown.Count);
         }
 
+        private static CalculationContext ManualContext() => new CalculationContext
+        {
+            UseAutoMode = false, IncludeOperationalEnergy = false, CarbonTaxEurPerTco2 = 100,
+            Reinforcement = new ReinforcementAllowance { Enabled = false },
+            StructuralEfficiencyConfig = new StructuralEfficiencyConfig { Enabled = false },
+        };
+
+        /// <summary>Answers Icelandic words from a two-word list, and no names.</summary>
+        private sealed class WordBook : ITranslationProvider
+        {
+            public Task<IReadOnlyList<TextTranslation>> TranslateWordsAsync(IReadOnlyList<(string Word, string InName)> words, string marketLanguage, CancellationToken ct)
+                => Task.FromResult<IReadOnlyList<TextTranslation>>(words.Select(w => new TextTranslation
+                {
+                    Alternatives = marketLanguage == "is" && w.Word == "krumpholt" ? new List<string> { "glulam" } : new List<string>(),
+                }).ToList());
+
+            public Task<IReadOnlyList<TextTranslation>> TranslateNamesAsync(IReadOnlyList<string> names, string marketLanguage, CancellationToken ct)
+                => Task.FromResult<IReadOnlyList<TextTranslation>>(names.Select(_ => new TextTranslation()).ToList());
+        }
+
+        [Fact]
+        public async Task SsdCalculator_AutoModeMatchesModelLanguageNamesThroughTheTranslator()
+        {
+            using var tmp = new TempDir();
+            var calc = new SSDCalculator(DatabaseWithRecords(), new CalculationLogger(), new CostDataService(tmp.Path), cacheDirectory: tmp.Path,
+                translator: new TermTranslator(new WordBook(), tmp.Path));
+            var context = ManualContext();
+            context.UseAutoMode = true;
+            context.ModelLanguage = "is";
+            var column = new ElementData { ElementId = 4, Category = "Structural Columns", MaterialName = "Krumpholt", Volume = 2 };
+
+            await calc.CalculateAsync(new List<ElementData> { column }, context, 100);
+
+            Assert.Equal("Glulam GL30c", column.MatchedRecordName);
+            Assert.Equal(120, column.TotalCarbon, 6);
+        }
+
+        [Fact]
+        public void SsdCalculator_UserPriceOnALayeredElementWinsOverTheLayerPrices()
+        {
+            using var tmp = new TempDir();
+            var calc = new SSDCalculator(DatabaseWithRecords(), new CalculationLogger(), new CostDataService(tmp.Path), cacheDirectory: tmp.Path);
+            var wall = new ElementData
+            {
+                ElementId = 5, Category = "Walls", MaterialClass = "Concrete", MaterialName = "Concrete C30/37", Volume = 4, AreaM2 = 20, CostEurM3Override = 500,
+                Layers = new List<MaterialLayer> { new MaterialLayer { MaterialClass = "Concrete", MaterialName = "Concrete C30/37", ThicknessM = 0.2, VolumeM3 = 4 } },
+            };
+
+            var result = calc.Calculate(new List<ElementData> { wall }, ManualContext(), 100);
+
+            Assert.Equal(500, wall.MaterialCost, 6);
+            Assert.Equal(4 * 500, result.MaterialCost, 6);
+        }
+
+        [Fact]
+        public void SsdCalculator_RecordBiogenicCarbonReachesTheHmsCredit()
+        {
+            using var tmp = new TempDir();
+            var db = new MaterialDatabase();
+            db.UpsertMaterial(new MaterialData { Name = "Glulam GL30c", Category = "Wood", EmbodiedCarbon = 60, GwpBiogenic = -700, CarbonUnit = "kgCO2e/m3", Density = 470, Source = "BM Valla", Confidence = 0.9 });
+            var calc = new SSDCalculator(db, new CalculationLogger(), new CostDataService(tmp.Path), cacheDirectory: tmp.Path);
+            var context = ManualContext();
+            context.HmsCompliance = new HmsComplianceConfig { Enabled = true, IncludeTechnicalSystemDefaults = false };
+            var elements = new List<ElementData>
+            {
+                new ElementData { ElementId = 6, Category = "Walls", MaterialClass = "Wood", MaterialName = "Glulam GL30c", Volume = 2 },
+                new ElementData
+                {
+                    ElementId = 7, Category = "Floors", MaterialClass = "Wood", MaterialName = "Glulam GL30c", Volume = 1, AreaM2 = 5,
+                    Layers = new List<MaterialLayer> { new MaterialLayer { MaterialClass = "Wood", MaterialName = "Glulam GL30c", ThicknessM = 0.2, VolumeM3 = 1 } },
+                },
+            };
+
+            var result = calc.Calculate(elements, context, 100);
+
+            // -700 kgCO2e/m3 over 2 m3 of wall and 1 m3 of floor layer, credited at A1-A3.
+            Assert.Equal(-2100, result.HmsCompliance.DataQuality.BiogenicCreditKgCo2e, 6);
+            Assert.Equal(-result.HmsCompliance.DataQuality.BiogenicCreditKgCo2e, result.HmsCompliance.DataQuality.BiogenicReversalKgCo2e, 6);
+        }
+
         private static ClimateData Climate() => new ClimateData
         {
             City = "Testville", Country = "Iceland", ClimateZone = "Test", WinterDesignTemp = -5, HeatingHours = 2000,
@@ -90,6 +172,20 @@ namespace BrasaVan.Sustainability.Tests
             Assert.Equal(tariff, result.HeatPrice, 9);
             Assert.Equal(1920 * tariff, result.TotalLifetimeCost, 6);
             Assert.Equal(result.TotalAnnualEnergy, result.Disclosure.EndUses.Sum(u => u.KwhPerYear), 6);
+        }
+
+        [Fact]
+        public void OperationalEnergyV2_DirectElectricHeatIsBoughtAtTheElectricityPrice()
+        {
+            var wall = new ElementData { ElementId = 7, Category = "Walls", SurfaceType = "exterior_wall", AreaM2 = 100, UValueOverride = 0.2 };
+            var context = new CalculationContext { Region = "IS", HeatingSystem = HeatingSystem.DirectElectric, GrossFloorAreaM2 = 0, ElectricityPriceEurPerKwh = 0.2, BuildingLifetimeYears = 1, DiscountRate = 0, EscalationRate = 0 };
+
+            var result = new OperationalEnergyCalculatorV2(new CalculationLogger()).Calculate(new List<ElementData> { wall }, Climate(), context);
+
+            Assert.Equal(1920, result.TotalHeatingEnergy, 6);
+            Assert.Equal(0, result.HeatPrice);
+            Assert.Equal(1920 * 0.2, result.TotalLifetimeCost, 6);
+            Assert.Equal("Electricity", result.Disclosure.EndUses.Single(u => u.Name == "Space heating").Carrier);
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace BrasaVan.Sustainability.Calculators
     /// <summary>
     /// The V2 operational energy engine: degree-day transmission and ventilation losses, internal and
     /// orientation solar gains offsetting heating, domestic hot water, fan energy and cooling, with the
-    /// region's heating system (heat pump or district water) deciding how delivered heat is bought.
+    /// heating system (heat pump, district water or direct electric) deciding how delivered heat is bought.
     /// </summary>
     public class OperationalEnergyCalculatorV2
     {
@@ -58,7 +58,8 @@ namespace BrasaVan.Sustainability.Calculators
 
             var system = context.HeatingSystem ?? HeatingSystemDefaults.ForRegion(context.Region);
             double divisor = HeatingSystemDefaults.Divisor(system);
-            double heatPrice = system == HeatingSystem.HeatPump ? 0
+            // Only district heat has a heat tariff; a heat pump and direct-electric heating buy electricity.
+            double heatPrice = system != HeatingSystem.DistrictHeating ? 0
                 : context.HeatPriceEurPerKwh ?? HeatingSystemDefaults.PriceEurPerKwh(context.Region) ?? 0;
             double elecPrice = context.ElectricityPriceEurPerKwh;
             double floorArea = context.GrossFloorAreaM2 is > 0 ? context.GrossFloorAreaM2.Value : 0;
@@ -188,14 +189,15 @@ namespace BrasaVan.Sustainability.Calculators
                 HeatingFormula = "(Σ U·A + 0.34·n·V·(1 − recovery)) × HDD × 24 / 1000 − usable gains, ÷ " + r.HeatingDivisor.ToString("0.##", CultureInfo.InvariantCulture),
                 CoolingFormula = "(Σ U·A × (T_summer − 24 °C) + internal gains) × cooling hours / 1000 ÷ " + COOLING_COP.ToString("0.#", CultureInfo.InvariantCulture),
             };
-            d.Assumptions.Add(new EnergyAssumption { Name = "Heating system", Value = system.ToString(), Source = system == HeatingSystem.HeatPump ? "Heat pump COP " + HeatingSystemDefaults.HeatPumpCop.ToString(CultureInfo.InvariantCulture) : HeatingSystemDefaults.IcelandSource });
+            d.Assumptions.Add(new EnergyAssumption { Name = "Heating system", Value = system.ToString(), Source = system == HeatingSystem.HeatPump ? "Heat pump COP " + HeatingSystemDefaults.HeatPumpCop.ToString(CultureInfo.InvariantCulture)
+                : system == HeatingSystem.DirectElectric ? "Direct-electric heating: one kWh of electricity per kWh of heat" : HeatingSystemDefaults.IcelandSource });
             void Use(string name, double kwh, string carrier, double price)
                 => d.EndUses.Add(new EnergyEndUse
                 {
                     Name = name, KwhPerYear = kwh, Carrier = carrier, PriceEurPerKwh = price,
                     SharePercent = r.TotalAnnualEnergy > 0 ? kwh / r.TotalAnnualEnergy * 100.0 : 0,
                 });
-            string heatCarrier = system == HeatingSystem.HeatPump ? "Electricity" : "District heat";
+            string heatCarrier = system == HeatingSystem.DistrictHeating ? "District heat" : "Electricity";
             Use("Space heating", r.TotalHeatingEnergy, heatCarrier, heatingTariff);
             Use("Cooling", r.TotalCoolingEnergy, "Electricity", elecPrice);
             Use("Ventilation fans", r.TotalVentilationEnergy, "Electricity", elecPrice);

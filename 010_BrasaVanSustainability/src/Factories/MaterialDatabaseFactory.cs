@@ -241,7 +241,7 @@ namespace BrasaVan.Sustainability.Factories
         /// <summary>
         /// Creates clients for all available APIs that support web fetching.
         /// Used by board state initialization to ensure all sources are available.
-        /// apiUrl is the engine address the proxy clients use; null reads it from the app settings.
+        /// apiUrl is not read: the proxy clients take the engine address from the app settings.
         /// forceApi adds the engine's EC3 and Environdec searches.
         /// </summary>
         public static List<IMaterialDatabaseClient> GetAllApiClients(CalculationLogger logger, string apiUrl = null, bool forceApi = true, string regionCode = null, string cacheDirectory = null)
@@ -260,9 +260,7 @@ namespace BrasaVan.Sustainability.Factories
             {
                 // EC3 is restricted to known EN 15804 data unless no region is given or the region is North American.
                 bool restrictToKnownEn15804Only = !string.IsNullOrEmpty(regionCode) && !IsNorthAmericaRegion(regionCode.ToUpper());
-                clients.Add(string.IsNullOrWhiteSpace(apiUrl) || _serverEc3Engine != null
-                    ? CreateEc3Client(logger, restrictToKnownEn15804Only)
-                    : new Ec3Client(logger, Ec3Client.LoadConfig().ApiKey, apiUrl, restrictToKnownEn15804Only));
+                clients.Add(CreateEc3Client(logger, restrictToKnownEn15804Only));
             }
 
             // With includeEc3 true and no installed catalog, the Environdec client falls back to

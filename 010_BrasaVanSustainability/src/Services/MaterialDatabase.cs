@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using BrasaVan.Sustainability.Contracts.Domain;
 using BrasaVan.Sustainability.Integrations;
-using BrasaVan.Sustainability.Interfaces;
 
 namespace BrasaVan.Sustainability.Services
 {
@@ -183,25 +182,21 @@ namespace BrasaVan.Sustainability.Services
             return null;
         }
 
-        /// <summary>When the live stock was last merged; null while it never was (offline).</summary>
-        public DateTime? LiveUpdated { get; private set; }
-
         /// <summary>
-        /// Fetches the live stock for every material class from the engine's EC3 search (or the given
-        /// client) and merges the records with a carbon figure into the cache. False, with the cache
-        /// unchanged, when the source is unreachable or returns nothing.
+        /// Fetches the live stock for every material class from the engine's EC3 search and merges the
+        /// records with a carbon figure into the cache. False, with the cache unchanged, when the source
+        /// is unreachable or returns nothing.
         /// </summary>
-        public async Task<bool> TryRefreshLiveAsync(IMaterialDatabaseClient client = null)
+        public async Task<bool> TryRefreshLiveAsync()
         {
             try
             {
-                client ??= Ec3Client.CreateFromAppSettings(new CalculationLogger());
+                var client = Ec3Client.CreateFromAppSettings(new CalculationLogger());
                 var fresh = new List<MaterialData>();
                 foreach (var cls in ClassReferenceValues.All.Select(c => c.MaterialClass).Distinct(StringComparer.OrdinalIgnoreCase))
                     fresh.AddRange((await client.SearchMaterialAsync(cls, null, 10) ?? new List<MaterialData>()).Where(m => m != null && m.EmbodiedCarbon > 0));
                 if (fresh.Count == 0) return false;
                 foreach (var m in fresh) UpsertMaterial(m);
-                LiveUpdated = DateTime.Now;
                 return true;
             }
             catch (Exception ex)

@@ -54,6 +54,10 @@ namespace BrasaVan.Sustainability.Services
             Reset();
             var result = new EnrichmentResult();
             IMaterialDatabaseClient client = null;
+            // The translator teaches the lexicon the names' English readings, which the scoring and SearchTermsFor read.
+            if (Translator != null && !string.IsNullOrWhiteSpace(ModelLanguage))
+                await Translator.PrepareAsync(elements.Where(e => e != null).SelectMany(e => (e.Layers ?? new List<MaterialLayer>())
+                    .Where(l => l != null).Select(l => l.MaterialName).Append(e.MaterialName)), ModelLanguage, _logger, default);
             async Task<CachedMaterialData> Find(string cls, string name, string category, string scope)
             {
                 string key = cls + "|" + name + "|" + region;
@@ -207,6 +211,7 @@ namespace BrasaVan.Sustainability.Services
             e.GwpBiogenic = m.GwpBiogenic;
             if (e.MaterialDensity <= 0 && m.Density > 0) e.MaterialDensity = m.Density;
             e.TotalCarbon = ElementCarbon(e, m.EmbodiedCarbon, m.CarbonUnit);
+            e.BiogenicCarbonKg = double.IsNaN(m.GwpBiogenic) ? double.NaN : ElementCarbon(e, m.GwpBiogenic, m.CarbonUnit);
         }
 
         /// <summary>An element's carbon at a factor: through its volume, density, area or length, as the unit asks.</summary>
@@ -234,9 +239,11 @@ namespace BrasaVan.Sustainability.Services
             else { layer.EmbodiedCarbonFactor = 0; layer.TotalCarbon = 0; return; }
             double area = layer.ThicknessM > 0 ? layer.VolumeM3 / layer.ThicknessM : 0;
             layer.TotalCarbon = Carbon(layer.EmbodiedCarbonFactor, layer.CarbonUnit, layer.VolumeM3, layer.DensityKgM3, area, 0, layer.MaterialClass);
+            layer.BiogenicCarbonKg = m == null || double.IsNaN(m.GwpBiogenic) ? double.NaN
+                : Carbon(m.GwpBiogenic, m.CarbonUnit, layer.VolumeM3, layer.DensityKgM3, area, 0, layer.MaterialClass);
         }
 
-        /// <summary>Element totals: layer carbon summed, price per m3 from the cost service, carbon priced at the tax.</summary>
+        /// <summary>Element totals: layer carbon summed, price per m3 from the user's override or else the cost service, carbon priced at the tax.</summary>
         private void Totals(ElementData e, double carbonTax)
         {
             if (e.Layers is { Count: > 0 })
@@ -244,7 +251,7 @@ namespace BrasaVan.Sustainability.Services
                 e.TotalCarbon = e.Layers.Where(l => l != null).Sum(l => l.TotalCarbon);
                 double volume = e.Layers.Where(l => l != null).Sum(l => l.VolumeM3);
                 double cost = e.Layers.Where(l => l != null).Sum(l => l.VolumeM3 * (l.CostEurM3Override ?? _costService.GetPriceOrZero(l.MaterialClass)));
-                e.MaterialCost = volume > 0 ? cost / volume : 0;
+                e.MaterialCost = e.CostEurM3Override ?? (volume > 0 ? cost / volume : 0);
             }
             else
             {

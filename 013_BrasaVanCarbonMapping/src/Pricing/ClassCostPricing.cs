@@ -6,8 +6,8 @@ using BrasaVan.Sustainability.Services;
 namespace BrasaVan.Sustainability.Pricing
 {
     /// <summary>
-    /// Eurostat's construction cost index for new residential buildings, EU27 (sts_copi_a,
-    /// annual, 2021 = 100). Brings a price quoted in one year's terms to the latest year's.
+    /// A yearly construction cost index (2021 = 100) holding stand-in values written for this build.
+    /// Brings a price quoted in one year's terms to the latest year's.
     /// </summary>
     public static class EurostatConstructionPriceIndex
     {
