@@ -168,6 +168,31 @@ namespace BrasaVan.CarbonMapping.Tests
         }
 
         [Fact]
+        public void A_browser_pick_stamps_its_price_on_the_class_the_row_carries_not_on_the_family_name()
+        {
+            // The pick resolves the row to its class and stamps the class cost table (saved under
+            // the user's application data, here the test folder).
+            string before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
+            try
+            {
+                var row = new FamilyMappingRow(new CarbonMaterialMapping
+                {
+                    FamilyName = "Glulam Column", FamilyTypeName = "GL30c 140x360", Category = "Structural Columns", MaterialClass = "Wood",
+                }, _service);
+
+                var hit = BrasaVan.Sustainability.Pricing.ClassCostMatcher.FindAssignment(row.MaterialClass);
+                Assert.NotNull(hit);
+                TypeCostPricer.SetTypeCostFromEur(row.MaterialClass, 1234, hit.Item.Unit, "Glulam GL30c", "Vendor list", refreshLibrary: true);
+
+                var wood = new CostDataService(_dir).GetAllCosts().Single(c => c.MaterialClass == "Wood");
+                Assert.Equal(1234, wood.UnitCost);
+                Assert.Equal("User", wood.Source);
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); }
+        }
+
+        [Fact]
         public void Layer_edit_session_applies_the_stack_refuses_a_layer_without_thickness_and_resets()
         {
             AssemblyEditResult result = null;

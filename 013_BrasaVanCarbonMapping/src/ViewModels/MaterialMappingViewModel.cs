@@ -305,7 +305,7 @@ namespace BrasaVan.CarbonMapping.ViewModels { public partial class MaterialMappi
                             && !string.IsNullOrWhiteSpace(row?.FamilyName))
                         {
                             ClassCostAssignment hit =
-                                ClassCostMatcher.FindAssignment(row.FamilyName);
+                                ClassCostMatcher.FindAssignment(row.MaterialClass);
                             if (hit != null)
                             {
                                 // The book flag is true for rows outside reporting or matched as
@@ -321,7 +321,7 @@ namespace BrasaVan.CarbonMapping.ViewModels { public partial class MaterialMappi
                                         book: book,
                                         latest: BrasaVan.Sustainability.Pricing.EurostatConstructionPriceIndex.PriceBasisLatest);
                                 BrasaVan.Sustainability.Services.TypeCostPricer.SetTypeCostFromEur(
-                                    row.FamilyName,
+                                    row.MaterialClass,
                                     priceEurBasis,
                                     hit.Item.Unit,
                                     pickedCost.Name ?? hit.Item.Name,
@@ -331,7 +331,7 @@ namespace BrasaVan.CarbonMapping.ViewModels { public partial class MaterialMappi
                                 // reflects the new price.
                                 row.RefreshAll();
                                 DortaRex.Instance.Info("[Pricing] The cost library remains the active source for class '"
-                                    + row.FamilyName + "' — applied the recommended unit cost only to the '"
+                                    + row.MaterialClass + "' — applied the recommended unit cost only to the '"
                                     + pickedCost.Name + "' material and re-stamped the type default.");
                             }
                         }

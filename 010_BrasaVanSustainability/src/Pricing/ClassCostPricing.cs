@@ -51,12 +51,12 @@ namespace BrasaVan.Sustainability.Pricing
     public static class ClassCostMatcher
     {
         /// <summary>
-        /// The family's name resolves to a material class; null when it names none or the
-        /// table has no line for it.
+        /// The family's material class, as its mapping row carries it, resolves to its line;
+        /// null when it names none or the table has no line for it.
         /// </summary>
-        public static ClassCostAssignment FindAssignment(string familyName)
+        public static ClassCostAssignment FindAssignment(string familyClass)
         {
-            string materialClass = MaterialClassLocalizer.Normalize(familyName);
+            string materialClass = MaterialClassLocalizer.Normalize(familyClass);
             if (string.IsNullOrWhiteSpace(materialClass)) return null;
             var entry = TypeCostPricer.Library.GetAllCosts()
                 .FirstOrDefault(c => string.Equals(c.MaterialClass, materialClass, StringComparison.OrdinalIgnoreCase));
@@ -79,15 +79,16 @@ namespace BrasaVan.Sustainability.Services
         internal static CostDataService Library => _library ?? (_library = new CostDataService());
 
         /// <summary>
-        /// Writes the price, in EUR per m³, on the class the family resolves to. With
-        /// refreshLibrary the table is read again first, so edits saved elsewhere are kept.
+        /// Writes the price, in EUR per m³, on the family's material class (as its mapping row
+        /// carries it). With refreshLibrary the table is read again first, so edits saved
+        /// elsewhere are kept.
         /// </summary>
-        public static void SetTypeCostFromEur(string familyName, double priceEur, string unit, string name,
+        public static void SetTypeCostFromEur(string familyClass, double priceEur, string unit, string name,
             string source = null, bool refreshLibrary = false)
         {
             if (refreshLibrary) _library = null;
-            var hit = Pricing.ClassCostMatcher.FindAssignment(familyName);
-            string materialClass = hit?.Item.MaterialClass ?? MaterialClassLocalizer.Normalize(familyName);
+            var hit = Pricing.ClassCostMatcher.FindAssignment(familyClass);
+            string materialClass = hit?.Item.MaterialClass ?? MaterialClassLocalizer.Normalize(familyClass);
             if (string.IsNullOrWhiteSpace(materialClass) || priceEur <= 0) return;
             Library.SetCost(materialClass, priceEur);
             DalmeZa.DortaRex.Instance.Info($"[Pricing] {materialClass}: {priceEur:F0} EUR/{unit} from '{name}' ({source})");
