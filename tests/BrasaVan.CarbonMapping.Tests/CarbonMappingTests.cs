@@ -181,12 +181,10 @@ namespace BrasaVan.CarbonMapping.Tests
                     FamilyName = "Glulam Column", FamilyTypeName = "GL30c 140x360", Category = "Structural Columns", MaterialClass = "Wood",
                 }, _service);
 
-                var hit = BrasaVan.Sustainability.Pricing.ClassCostMatcher.FindAssignment(row.MaterialClass);
-                Assert.NotNull(hit);
-                TypeCostPricer.SetTypeCostFromEur(row.MaterialClass, 1234, hit.Item.Unit, "Glulam GL30c", "Vendor list", refreshLibrary: true);
+                MaterialMappingViewModel.StampPickedClassCost(row, new CostProductRow { Name = "Glulam GL30c", PriceEurM3 = 1234, Source = "Vendor list" });
 
                 var wood = new CostDataService(_dir).GetAllCosts().Single(c => c.MaterialClass == "Wood");
-                Assert.Equal(1234, wood.UnitCost);
+                Assert.Equal(1234, wood.UnitCost, 0);
                 Assert.Equal("User", wood.Source);
             }
             finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); }

@@ -250,7 +250,7 @@ namespace BrasaVan.AI.Mapping
         }
 
         // A "Hollow Section" mapped to a beam or section record: same rule the findings use,
-        // steel basis rather than carbon. A position match satisfies the gap and is not a fault.
+        // steel basis rather than carbon. A database match satisfies the gap and is not a fault.
         private static bool HasWrongSteelForm(MappingRowFacts row)
         {
             var steel = string.Equals(row.MaterialClass, "Steel", StringComparison.OrdinalIgnoreCase)

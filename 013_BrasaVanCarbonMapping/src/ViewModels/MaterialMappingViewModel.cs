@@ -300,41 +300,7 @@ namespace BrasaVan.CarbonMapping.ViewModels { public partial class MaterialMappi
                     // type's stored cost, exactly as a Library-tab edit does.
                     try
                     {
-                        CostProductRow pickedCost = dvm.AppliedCost;
-                        if (pickedCost != null && pickedCost.PriceEurM3 > 0
-                            && !string.IsNullOrWhiteSpace(row?.FamilyName))
-                        {
-                            ClassCostAssignment hit =
-                                ClassCostMatcher.FindAssignment(row.MaterialClass);
-                            if (hit != null)
-                            {
-                                // The book flag is true for rows outside reporting or matched as
-                                // pre-existing. Both spellings are compared ignoring case.
-                                bool book = row.Reporting == ReportingScope.NotReported
-                                    || string.Equals(row.MatchSource, "Pre-existing", StringComparison.OrdinalIgnoreCase)
-                                    || string.Equals(row.MatchSource, "Preexisting", StringComparison.OrdinalIgnoreCase);
-                                // The picked unit value is converted by the price index to its
-                                // latest basis before being stored as the type cost.
-                                double priceEurBasis = BrasaVan.Sustainability.Pricing.EurostatConstructionPriceIndex
-                                    .ConvertPrice(pickedCost.PriceEurM3,
-                                        valueYear: 2024,
-                                        book: book,
-                                        latest: BrasaVan.Sustainability.Pricing.EurostatConstructionPriceIndex.PriceBasisLatest);
-                                BrasaVan.Sustainability.Services.TypeCostPricer.SetTypeCostFromEur(
-                                    row.MaterialClass,
-                                    priceEurBasis,
-                                    hit.Item.Unit,
-                                    pickedCost.Name ?? hit.Item.Name,
-                                    source: pickedCost.Source ?? "Eurostat Europe construction cost, number & index (ESTAT sts_copi_a) Q1 2026",
-                                    refreshLibrary: true);
-                                // Rebuilt after the type cost is stamped, so the row's evidence
-                                // reflects the new price.
-                                row.RefreshAll();
-                                DortaRex.Instance.Info("[Pricing] The cost library remains the active source for class '"
-                                    + row.MaterialClass + "' — applied the recommended unit cost only to the '"
-                                    + pickedCost.Name + "' material and re-stamped the type default.");
-                            }
-                        }
+                        StampPickedClassCost(row, dvm.AppliedCost);
                     }
                     catch (Exception exRefresh)
                     {
@@ -352,6 +318,47 @@ namespace BrasaVan.CarbonMapping.ViewModels { public partial class MaterialMappi
                 IsBrowserOpen = true;
             }
             catch (Exception ex) { DortaRex.Instance.Error("[MaterialMapping] OpenDualBrowserAsync failed: " + ex.Message, ex); StatusText = "Browser failed: " + ex.Message; }
+        }
+        /// <summary>
+        /// After a browser pick, stamps the picked unit price on the class the row carries and
+        /// re-stamps the type default, as a Library-tab edit does.
+        /// </summary>
+        internal static void StampPickedClassCost(IMappingRow row, CostProductRow pickedCost)
+        {
+            if (pickedCost != null && pickedCost.PriceEurM3 > 0
+                && !string.IsNullOrWhiteSpace(row?.FamilyName))
+            {
+                ClassCostAssignment hit =
+                    ClassCostMatcher.FindAssignment(row.MaterialClass);
+                if (hit != null)
+                {
+                    // The book flag is true for rows outside reporting or matched as
+                    // pre-existing. Both spellings are compared ignoring case.
+                    bool book = row.Reporting == ReportingScope.NotReported
+                        || string.Equals(row.MatchSource, "Pre-existing", StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(row.MatchSource, "Preexisting", StringComparison.OrdinalIgnoreCase);
+                    // The picked unit value is converted by the price index to its
+                    // latest basis before being stored as the type cost.
+                    double priceEurBasis = BrasaVan.Sustainability.Pricing.EurostatConstructionPriceIndex
+                        .ConvertPrice(pickedCost.PriceEurM3,
+                            valueYear: 2024,
+                            book: book,
+                            latest: BrasaVan.Sustainability.Pricing.EurostatConstructionPriceIndex.PriceBasisLatest);
+                    BrasaVan.Sustainability.Services.TypeCostPricer.SetTypeCostFromEur(
+                        row.MaterialClass,
+                        priceEurBasis,
+                        hit.Item.Unit,
+                        pickedCost.Name ?? hit.Item.Name,
+                        source: pickedCost.Source ?? "Eurostat Europe construction cost, number & index (ESTAT sts_copi_a) Q1 2026",
+                        refreshLibrary: true);
+                    // Rebuilt after the type cost is stamped, so the row's evidence
+                    // reflects the new price.
+                    row.RefreshAll();
+                    DortaRex.Instance.Info("[Pricing] The cost library remains the active source for class '"
+                        + row.MaterialClass + "' — applied the recommended unit cost only to the '"
+                        + pickedCost.Name + "' material and re-stamped the type default.");
+                }
+            }
         }
         /// <summary>
         /// Builds the database names offered in the browser. It always returns at least one entry.
