@@ -3,20 +3,20 @@ using System.Collections.Generic;
 namespace BrasaVan.Reporting;
 
 /// <summary>
-/// Section presets. The dashboard's report panel offers the first four (then Custom = 5); the export
-/// dialog offers its own four.
+/// Section presets. The first four follow the export dialog's preset combo, which casts its index
+/// (ReportExportDialog); the dashboard's report panel names its own four (then Custom = 5).
 /// </summary>
 public enum ReportPreset
 {
-    QuickSummary = 0,
-    Technical = 1,
-    ClientReady = 2,
-    Everything = 3,
+    ClientFull = 0,
+    DesignOptionsBrief = 1,
+    InternalRnD = 2,
+    ImpactOnly = 3,
     Custom = 5,
-    ClientFull = 6,
-    DesignOptionsBrief = 7,
-    InternalRnD = 8,
-    ImpactOnly = 9
+    QuickSummary = 6,
+    Technical = 7,
+    ClientReady = 8,
+    Everything = 9
 }
 
 public static class ReportPresets

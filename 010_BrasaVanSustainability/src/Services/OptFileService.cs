@@ -91,9 +91,11 @@ namespace BrasaVan.Sustainability.Services
 
             // Write to file
             File.WriteAllText(filePath, json);
+            // The snapshot just written is the one offered for comparison (Add snapshot).
+            SelectedOptFilePath = filePath;
         }
 
-        /// <summary>The OPT file the user picked to compare against; null until one is picked.</summary>
+        /// <summary>The OPT file last saved or picked to compare against; null until then.</summary>
         public string SelectedOptFilePath { get; set; }
 
         /// <summary>True when the path names an existing file that reads as an OPT snapshot.</summary>

@@ -100,12 +100,12 @@ namespace BrasaVan.Core.Services
             {
                 if (string.IsNullOrWhiteSpace(responseJson)) return map;
                 var root = JToken.Parse(responseJson);
-                var elements = root["elements"] ?? root["Elements"];
-                if (elements is not JArray arr) return map;
+                // The engine answers in snake_case (SustainabilityEngineClient.AnalyzeAsync).
+                if (root["elements"] is not JArray arr) return map;
                 foreach (var e in arr)
                 {
-                    var id = (string?)(e["elementId"] ?? e["ElementId"]);
-                    var name = (string?)(e["matchedRecordName"] ?? e["MatchedRecordName"] ?? e["materialName"] ?? e["MaterialName"]);
+                    var id = (string?)e["element_id"];
+                    var name = (string?)(e["matched_record_name"] ?? e["material_name"]);
                     if (!string.IsNullOrEmpty(id) && !string.IsNullOrEmpty(name)) map[id] = name;
                 }
             }

@@ -948,6 +948,8 @@ public class SustainabilityEngineClient
             throw new InvalidOperationException(
                 $"The analysis failed ({response.StatusCode}): {SanitizeErrorBody(body, response.StatusCode)}");
         }
+        // The dump step every run takes: the request and the answer as sent, for tracing and ParityJob.
+        CarbonRunDump.Write(project?.Name, json, body);
 
         var result = JsonConvert.DeserializeObject<UnifiedAnalysisResponse>(body, SnakeCase)
                      ?? throw new InvalidOperationException("The engine returned an empty analysis.");

@@ -345,6 +345,7 @@ namespace BrasaVan.WPF.ViewModels
                             };
                             
                             ComparisonBarChartData.Add(snapshotBarItem);
+                            _optFileService.SelectedOptFilePath = snapshotPath;
                             snapshotsLoaded++;
                         }
                         catch (Exception fileEx)

@@ -558,14 +558,15 @@ public partial class DashboardViewModel : INotifyPropertyChanged
         {
             foreach (var row in cat.TypeRows)
             {
-                // Text cells go through CsvSafe, while counts and quantities are written as raw
+                // Text cells go through the export text guard, as the other Excel exports write
+                // them (no CSV quoting), while counts and quantities are written as raw
                 // numbers so Excel keeps them numeric for filtering and formats.
-                types.Cells[tr, 1].Value = CsvEscape(cat.Category);
-                types.Cells[tr, 2].Value = CsvEscape(row.Family);
-                types.Cells[tr, 3].Value = CsvEscape(row.TypeName);
-                types.Cells[tr, 4].Value = CsvEscape(row.Material);
-                types.Cells[tr, 5].Value = CsvEscape(row.MatchedRecord);
-                types.Cells[tr, 6].Value = CsvEscape(row.Source);
+                types.Cells[tr, 1].Value = ExportTextGuard(cat.Category);
+                types.Cells[tr, 2].Value = ExportTextGuard(row.Family);
+                types.Cells[tr, 3].Value = ExportTextGuard(row.TypeName);
+                types.Cells[tr, 4].Value = ExportTextGuard(row.Material);
+                types.Cells[tr, 5].Value = ExportTextGuard(row.MatchedRecord);
+                types.Cells[tr, 6].Value = ExportTextGuard(row.Source);
                 types.Cells[tr, 7].Value = row.Count;
                 types.Cells[tr, 8].Value = row.VolumeM3;
                 types.Cells[tr, 9].Value = row.CarbonKg;
@@ -598,13 +599,13 @@ public partial class DashboardViewModel : INotifyPropertyChanged
         {
             foreach (var el in cat.Elements)
             {
-                elements.Cells[er, 1].Value = CsvEscape(cat.Category);
-                elements.Cells[er, 2].Value = CsvEscape(el.Element);
-                elements.Cells[er, 3].Value = CsvEscape(CategoryTypeRow.StripId(el.FamilyName));
-                elements.Cells[er, 4].Value = CsvEscape(CategoryTypeRow.StripId(el.TypeName));
-                elements.Cells[er, 5].Value = CsvEscape(CategoryTypeRow.StripId(el.Material));
-                elements.Cells[er, 6].Value = CsvEscape(CategoryTypeRow.StripId(el.MatchedRecord));
-                elements.Cells[er, 7].Value = CsvEscape(el.Source);
+                elements.Cells[er, 1].Value = ExportTextGuard(cat.Category);
+                elements.Cells[er, 2].Value = ExportTextGuard(el.Element);
+                elements.Cells[er, 3].Value = ExportTextGuard(CategoryTypeRow.StripId(el.FamilyName));
+                elements.Cells[er, 4].Value = ExportTextGuard(CategoryTypeRow.StripId(el.TypeName));
+                elements.Cells[er, 5].Value = ExportTextGuard(CategoryTypeRow.StripId(el.Material));
+                elements.Cells[er, 6].Value = ExportTextGuard(CategoryTypeRow.StripId(el.MatchedRecord));
+                elements.Cells[er, 7].Value = ExportTextGuard(el.Source);
                 elements.Cells[er, 8].Value = el.VolumeM3;
                 elements.Cells[er, 9].Value = el.CarbonKg;
                 er++;

@@ -241,9 +241,8 @@ namespace BrasaVan.WPF.ViewModels
                         }
                     }
 
-                    // Index 4 maps to preset value 5; every other index is cast straight to
-                    // ReportPreset. So 0-3 give 0-3, and both 4 and 5 give 5.
-                    var preset = (ReportPreset)(_reportPresetIndex == 4 ? 5 : _reportPresetIndex);
+                    // The panel's own four presets, read as ApplyReportPreset reads them.
+                    var preset = ReportPanelPreset();
                     // 1 gives Letter and 2 gives A3. Everything else, including 0 and out-of-range
                     // values, falls back to A4.
                     var paper = _reportPaperIndex switch

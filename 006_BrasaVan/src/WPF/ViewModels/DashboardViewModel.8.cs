@@ -102,17 +102,19 @@ public partial class DashboardViewModel : INotifyPropertyChanged
         if (_reportPresetIndex != 4) ReportPresetIndex = 4; // manual → Custom
     }
 
+    // Any index outside 0–3, negative values included, is treated as Custom.
+    private ReportPreset ReportPanelPreset() => _reportPresetIndex switch
+    {
+        0 => ReportPreset.QuickSummary,
+        1 => ReportPreset.Technical,
+        2 => ReportPreset.ClientReady,
+        3 => ReportPreset.Everything,
+        _ => ReportPreset.Custom,
+    };
+
     private void ApplyReportPreset()
     {
-        // Any index outside 0–3, negative values included, is treated as Custom.
-        var preset = _reportPresetIndex switch
-        {
-            0 => ReportPreset.QuickSummary,
-            1 => ReportPreset.Technical,
-            2 => ReportPreset.ClientReady,
-            3 => ReportPreset.Everything,
-            _ => ReportPreset.Custom,
-        };
+        var preset = ReportPanelPreset();
         if (preset == ReportPreset.Custom) return; // user keeps the current checks
         var want = new HashSet<string>(ReportPresets.Map[preset]);
         // Sections missing from the preset's list are switched off, not left as they were.

@@ -495,7 +495,7 @@ namespace BrasaVan.WPF.ViewModels
 
             // Init commands
             InitReinforcementCommands();
-            DismissSetupBannerCommand = new RelayCommand(o => _setupBannerDismissed = true);
+            DismissSetupBannerCommand = new RelayCommand(o => DismissSetupBanner(o));
             // Selection sync stays disabled until the UI document has an open document.
             SyncSelectionCommand = new RelayCommand(p => ApplySyncSelection(), p => _uidoc?.Document != null);
             // Accept the suggested per-element structural capacity ratios (ADR-016/022 write-back).
@@ -565,7 +565,7 @@ namespace BrasaVan.WPF.ViewModels
             SetBaselineCommand = new RelayCommand(p => SetBaselineBar(p));
             NavigateToConfigCommand = new RelayCommand(p => NavigateToConfigRequested?.Invoke());
             OpenMaterialResultsCommand = new RelayCommand(p => ViewFullResults(p));
-            ExportReportCommand = new RelayCommand(p => _ = ExportPdfReportAsync());
+            ExportReportCommand = new RelayCommand(p => ShowReportExportDialogAndExportAsync());
             PickReportLogoCommand = new RelayCommand(p => PickReportLogo());
             ToggleAllReportSectionsCommand = new RelayCommand(p => ToggleAllReportSections());
             InitReportPanel();
@@ -637,7 +637,7 @@ namespace BrasaVan.WPF.ViewModels
 
             // Chatbot. Seed a reporter identity so the panel's reporter card is populated as
             // soon as it opens; the opt-in note makes it explicit the user chooses to send.
-            ToggleAiPanelCommand = new RelayCommand(_ => { AiPanelOpen = !AiPanelOpen; if (AiPanelOpen) { ActiveSidePanel = SidePanelMode.None; AiChatViewModel.EnsureReporterIdentity(); } });
+            ToggleAiPanelCommand = new RelayCommand(_ => { AiPanelOpen = !AiPanelOpen; if (AiPanelOpen) AiChatViewModel.EnsureReporterIdentity(); });
             // Expanding the nav hides the global details, and showing the details (next line)
             // collapses the nav, so the two are kept mutually exclusive from either side.
             ToggleNavCommand = new RelayCommand(_ => { IsNavCollapsed = !IsNavCollapsed; if (!IsNavCollapsed) { IsDashboardHidden = false; AiChatViewModel.ShowMessagesCommand.Execute(null); } });
@@ -723,9 +723,11 @@ namespace BrasaVan.WPF.ViewModels
             MappingViewModel.RequestScanElements = EnsureElementsAsync;
             MappingViewModel.RequestRecalculate = CalculateAsync;
             MappingViewModel.RequestAlternatives = ResolveAlternativesAsync;
-            // BatchMap runs synchronously on the calling thread; the result is only wrapped in an
-            // already-completed task.
-            MappingViewModel.RequestAutoMap = (rows) => Task.FromResult(_carbonMappingService.BatchMap(rows));
+            // Auto-map searches the material databases: a row whose own saved mapping is already a
+            // database record keeps it, the rest go to the engine's material match and the cost feed
+            // (ProcessUnmappedMaterialsAsync). A row neither answers comes back empty and keeps what it
+            // had, so no class estimate replaces a record.
+            MappingViewModel.RequestAutoMap = AutoMapRowsAsync;
             MappingViewModel.RequestCostProducts = LoadAllCostProductsAsync;
             // #67: AI batch match only; no deterministic fallback on the trigger path.
             MappingViewModel.RequestAIBatchMap = (rows) => BatchMapWithAiAsync(rows);

@@ -1,0 +1,139 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Autodesk.Revit.ApplicationServices;
+using BrasaVan.AI.Tests;
+using BrasaVan.Revit.Services;
+using BrasaVan.Sustainability.Contracts.Api.V1;
+using BrasaVan.Sustainability.Contracts.Domain;
+using BrasaVan.Sustainability.Services;
+using BrasaVan.WPF.Services;
+using BrasaVan.WPF.ViewModels;
+using Newtonsoft.Json.Linq;
+using OfficeOpenXml;
+using Xunit;
+
+namespace BrasaVan.Services.Tests
+{
+    /// <summary>
+    /// Dashboard jobs behind the licence gate: the snapshot file, the run dump, the breakdown workbook and
+    /// Auto-map. The view model's constructor needs WPF, so its methods are reached on an instance made
+    /// without it, holding only the services those methods use.
+    /// </summary>
+    [Collection("backend")]
+    public class DashboardJobTests
+    {
+        private readonly BackendFixture _backend;
+        private readonly string _dir = Directory.CreateTempSubdirectory("brasavan-dashboard").FullName;
+
+        public DashboardJobTests(BackendFixture backend)
+        {
+            _backend = backend;
+            Settings.PointAt(backend);
+        }
+
+        private static DashboardViewModel ViewModel(params (string Field, object Value)[] fields)
+        {
+            var vm = (DashboardViewModel)RuntimeHelpers.GetUninitializedObject(typeof(DashboardViewModel));
+            foreach (var (field, value) in fields)
+                typeof(DashboardViewModel).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, value);
+            return vm;
+        }
+
+        private static object? Call(DashboardViewModel vm, string method, params object[] args) =>
+            typeof(DashboardViewModel).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(vm, args);
+
+        [Fact]
+        public void Saved_snapshot_is_the_one_add_snapshot_offers()
+        {
+            var files = new OptFileService();
+            var path = Path.Combine(_dir, "scheme.opt");
+
+            files.SaveSnapshot(path, new SSDResult { TotalLifecycleCost = 1000, TotalCarbon = 400, TotalElements = 2 }, "Scheme", "model.rvt");
+
+            // AddSnapshotCommand's CanExecute reads this pair.
+            Assert.True(files.ValidateOptFile(files.SelectedOptFilePath));
+        }
+
+        [Fact]
+        public async Task Analysis_run_is_dumped_with_the_material_each_mixed_element_was_priced_as()
+        {
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Directory.CreateTempSubdirectory("brasavan-documents").FullName);
+            var model = Path.Combine(_dir, "two-layer-wall.json");
+            File.WriteAllText(model, """
+                {"levels": [{"name": "Level 0", "elevation": 0}, {"name": "Level 1", "elevation": 3}],
+                 "materials": [{"name": "Concrete C30/37", "class": "Concrete", "density": 2500}, {"name": "Mineral wool"}],
+                 "wallTypes": [{"name": "Insulated concrete 300", "layers": [
+                    {"function": "Structure", "width": 0.2, "material": "Concrete C30/37"},
+                    {"function": "Insulation", "width": 0.1, "material": "Mineral wool"}]}],
+                 "elements": [{"kind": "wall", "type": "Insulated concrete 300", "from": [0, 0], "to": [5, 0], "base": "Level 0", "top": "Level 1", "structural": true}]}
+                """);
+            var doc = new Application().OpenDocumentFile(model);
+            var wall = (await new ElementScanner(doc).ScanAsync()).Single();
+            var started = DateTime.UtcNow.AddSeconds(-1);
+
+            await new SustainabilityEngineClient(_backend.BaseUrl, BackendFixture.ApiKey).AnalyzeAsync(new List<ElementDto>
+            {
+                new() { ElementId = wall.UniqueId, Category = wall.Category, MaterialClass = "Concrete", MaterialName = wall.MaterialName, VolumeM3 = wall.Volume },
+            }, new ProjectSettingsDto { Name = "Dump test", Region = "IS" }, null, null, null);
+
+            // As ParityJob finds this job's run.
+            var response = new DirectoryInfo(CarbonRunDump.Folder).GetFiles("*_revit.response.json").Single(f => f.LastWriteTimeUtc >= started);
+            var priced = (string?)JObject.Parse(File.ReadAllText(response.FullName))["elements"]![0]!["matched_record_name"];
+            Assert.False(string.IsNullOrEmpty(priced));
+            Assert.True(File.Exists(response.FullName.Replace(".response.json", ".request.json")));
+            var materials = JObject.Parse(File.ReadAllText(response.FullName.Replace(".response.json", ".materials.json")));
+            var element = materials["elements"]!.Single();
+            Assert.Equal(wall.UniqueId, (string?)element["elementId"]);
+            Assert.Equal(priced, (string?)element["pricedAs"]);
+            Assert.Equal(2, element["materials"]!.Count());
+        }
+
+        [Fact]
+        public void Breakdown_workbook_type_and_element_sheets_hold_the_text_without_csv_quotes()
+        {
+            var vm = ViewModel();
+            typeof(DashboardViewModel).GetProperty(nameof(DashboardViewModel.FilteredCategoryBreakdown))!.SetValue(vm,
+                new System.Collections.ObjectModel.ObservableCollection<CategoryBreakdownViewModel>
+                {
+                    new() { Category = "Walls", Elements = { new CategoryElementRow
+                    {
+                        ElementId = 7, Element = "Basic Wall 7", FamilyName = "Basic Wall", TypeName = "Concrete 200",
+                        Material = "Concrete C30/37", MatchedRecord = "Ready-mix concrete, C30/37", Source = "Example \"EPD\" library", VolumeM3 = 2, CarbonKg = 500,
+                    } } },
+                });
+            using var package = new ExcelPackage();
+
+            Call(vm, "AddBreakdownTypeSheets", package);
+
+            Assert.Equal("Ready-mix concrete, C30/37", package.Workbook.Worksheets["Types"].Cells[5, 5].Text);
+            Assert.Equal("Example \"EPD\" library", package.Workbook.Worksheets["Types"].Cells[5, 6].Text);
+            Assert.Equal("Ready-mix concrete, C30/37", package.Workbook.Worksheets["Elements"].Cells[5, 6].Text);
+        }
+
+        [Fact]
+        public async Task Auto_map_takes_records_from_the_engine_and_a_second_run_keeps_them()
+        {
+            var mappings = new CarbonMappingService(Path.Combine(_dir, "mappings.json"), new CostDataService(_dir));
+            var vm = ViewModel(("_sustainabilityEngineClient", new SustainabilityEngineClient(_backend.BaseUrl, BackendFixture.ApiKey)),
+                ("_carbonMappingService", mappings));
+            CarbonMaterialMapping Row() => new()
+            {
+                FamilyName = "Basic Wall", FamilyTypeName = "Concrete 200", OriginalRevitMaterialName = "Concrete, Cast-in-Place C30/37",
+                MaterialClass = "Concrete", Category = "Walls", TotalVolumeM3 = 10,
+            };
+            // The mapping page's RequestAutoMap.
+            Task<IEnumerable<CarbonMaterialMapping>> AutoMap(CarbonMaterialMapping row) =>
+                (Task<IEnumerable<CarbonMaterialMapping>>)Call(vm, "AutoMapRowsAsync", new List<CarbonMaterialMapping> { row })!;
+
+            var first = Assert.Single(await AutoMap(Row()));
+            Assert.Equal(MappingSource.Database, first.Source);
+            Assert.NotEqual("Class estimate", first.DatabaseSource);
+            Assert.True(first.EmbodiedCarbonKgCo2eM3 > 0);
+            mappings.UpsertMapping(first, "auto");
+
+            var second = Assert.Single(await AutoMap(Row()));
+            Assert.Equal((MappingSource.Database, first.MaterialDataName, first.EmbodiedCarbonKgCo2eM3),
+                (second.Source, second.MaterialDataName, second.EmbodiedCarbonKgCo2eM3));
+        }
+    }
+}
