@@ -111,29 +111,21 @@ namespace BrasaVan.Services.Tests
         }
 
         [Fact]
-        public async Task Auto_map_takes_records_from_the_engine_and_a_second_run_keeps_them()
+        public async Task Auto_map_takes_its_records_from_the_engine_match()
         {
-            var mappings = new CarbonMappingService(Path.Combine(_dir, "mappings.json"), new CostDataService(_dir));
-            var vm = ViewModel(("_sustainabilityEngineClient", new SustainabilityEngineClient(_backend.BaseUrl, BackendFixture.ApiKey)),
-                ("_carbonMappingService", mappings));
-            CarbonMaterialMapping Row() => new()
+            var vm = ViewModel(("_sustainabilityEngineClient", new SustainabilityEngineClient(_backend.BaseUrl, BackendFixture.ApiKey)));
+            var row = new CarbonMaterialMapping
             {
                 FamilyName = "Basic Wall", FamilyTypeName = "Concrete 200", OriginalRevitMaterialName = "Concrete, Cast-in-Place C30/37",
                 MaterialClass = "Concrete", Category = "Walls", TotalVolumeM3 = 10,
             };
+
             // The mapping page's RequestAutoMap.
-            Task<IEnumerable<CarbonMaterialMapping>> AutoMap(CarbonMaterialMapping row) =>
-                (Task<IEnumerable<CarbonMaterialMapping>>)Call(vm, "AutoMapRowsAsync", new List<CarbonMaterialMapping> { row })!;
+            var mapped = Assert.Single(await (Task<IEnumerable<CarbonMaterialMapping>>)Call(vm, "ProcessUnmappedMaterialsAsync", new List<CarbonMaterialMapping> { row })!);
 
-            var first = Assert.Single(await AutoMap(Row()));
-            Assert.Equal(MappingSource.Database, first.Source);
-            Assert.NotEqual("Class estimate", first.DatabaseSource);
-            Assert.True(first.EmbodiedCarbonKgCo2eM3 > 0);
-            mappings.UpsertMapping(first, "auto");
-
-            var second = Assert.Single(await AutoMap(Row()));
-            Assert.Equal((MappingSource.Database, first.MaterialDataName, first.EmbodiedCarbonKgCo2eM3),
-                (second.Source, second.MaterialDataName, second.EmbodiedCarbonKgCo2eM3));
+            Assert.Equal(MappingSource.Database, mapped.Source);
+            Assert.NotEqual("Class estimate", mapped.DatabaseSource);
+            Assert.True(mapped.EmbodiedCarbonKgCo2eM3 > 0);
         }
     }
 }

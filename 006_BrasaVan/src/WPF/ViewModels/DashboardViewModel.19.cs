@@ -12,27 +12,6 @@ namespace BrasaVan.WPF.ViewModels
 {
     public partial class DashboardViewModel : INotifyPropertyChanged
     {
-        /// <summary>
-        /// The mapping page's Auto-map. A row whose saved mapping (same family, type and material) is a
-        /// database record with a carbon figure gets that record back; the others are matched by
-        /// ProcessUnmappedMaterialsAsync, which leaves out the rows it could not match.
-        /// </summary>
-        private async Task<IEnumerable<CarbonMaterialMapping>> AutoMapRowsAsync(IEnumerable<CarbonMaterialMapping> rows)
-        {
-            var saved = new List<CarbonMaterialMapping>();
-            var unmapped = new List<CarbonMaterialMapping>();
-            foreach (var row in (rows ?? Enumerable.Empty<CarbonMaterialMapping>()).Where(r => r != null))
-            {
-                var m = _carbonMappingService.FindMapping(row.FamilyName, row.FamilyTypeName);
-                if (m != null && m.Source == MappingSource.Database && m.EmbodiedCarbonKgCo2eM3 > 0
-                    && string.Equals(m.OriginalRevitMaterialName, row.OriginalRevitMaterialName, StringComparison.OrdinalIgnoreCase))
-                    saved.Add(m);
-                else
-                    unmapped.Add(row);
-            }
-            return saved.Concat(await ProcessUnmappedMaterialsAsync(unmapped));
-        }
-
         private async Task<IEnumerable<CarbonMaterialMapping>> ProcessUnmappedMaterialsAsync(
             IEnumerable<CarbonMaterialMapping> unmapped)
         {

@@ -723,11 +723,10 @@ namespace BrasaVan.WPF.ViewModels
             MappingViewModel.RequestScanElements = EnsureElementsAsync;
             MappingViewModel.RequestRecalculate = CalculateAsync;
             MappingViewModel.RequestAlternatives = ResolveAlternativesAsync;
-            // Auto-map searches the material databases: a row whose own saved mapping is already a
-            // database record keeps it, the rest go to the engine's material match and the cost feed
-            // (ProcessUnmappedMaterialsAsync). A row neither answers comes back empty and keeps what it
-            // had, so no class estimate replaces a record.
-            MappingViewModel.RequestAutoMap = AutoMapRowsAsync;
+            // Auto-map searches the material databases: the engine's material match and the cost feed.
+            // A row neither answers comes back empty and keeps what it had, so no class estimate
+            // replaces a record.
+            MappingViewModel.RequestAutoMap = ProcessUnmappedMaterialsAsync;
             MappingViewModel.RequestCostProducts = LoadAllCostProductsAsync;
             // #67: AI batch match only; no deterministic fallback on the trigger path.
             MappingViewModel.RequestAIBatchMap = (rows) => BatchMapWithAiAsync(rows);
