@@ -1,6 +1,7 @@
 // Stand-in for the account backend (BackendUrl in soltator.config.json): health, the licence
-// check, device sign-in (RFC 8628) and token refresh. The licence check always refuses: this
-// stand-in grants no licence. Sign-in state lives in memory for the life of the process.
+// check, the activation page (License.ActivationUrl), device sign-in (RFC 8628) and token refresh.
+// The licence check always refuses: this stand-in grants no licence, signed in or not; without a
+// valid session token it also asks for sign-in. Sign-in state lives in memory for the life of the process.
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -43,9 +44,14 @@ public static class AccountRoutes
                 start_date = (DateTime?)null,
                 end_date = (DateTime?)null,
                 signed_in = signedIn,
-                sign_in_required = false,
+                sign_in_required = !signedIn,
             });
         });
+
+        // The activation page the add-in links to: this stand-in grants no licence.
+        app.MapGet("/activate", () => Results.Content(
+            "<!DOCTYPE html><html><body><h1>BrasaVan activation</h1><p>No licence is granted here: this stand-in " +
+            "licence server refuses every licence.</p></body></html>", "text/html"));
 
         app.MapPost("/api/auth/device/code", (HttpContext ctx, JsonElement body) =>
         {

@@ -108,10 +108,10 @@ public static class AiRoutes
             var stored = new JsonObject { ["TicketNumber"] = number, ["Received"] = DateTime.UtcNow.ToString("o") };
             foreach (var (key, value) in t)
                 if (!key.EndsWith("ContentBase64", StringComparison.OrdinalIgnoreCase)) stored[key] = value?.DeepClone();
-            foreach (var kind in new[] { "LogFile", "ScreenshotFile" })
+            foreach (var (nameKey, dataKey) in new[] { ("LogFileName", "LogFileContentBase64"), ("ScreenshotFileName", "ScreenshotContentBase64") })
             {
-                var name = Str(t[kind + "Name"]);
-                var data = Str(t[kind + "ContentBase64"]);
+                var name = Str(t[nameKey]);
+                var data = Str(t[dataKey]);
                 if (!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(data))
                     File.WriteAllBytes(Path.Combine(dir, Path.GetFileName(name)), Convert.FromBase64String(data));
             }
@@ -297,14 +297,17 @@ public static class AiRoutes
         }
     }
 
-    // Answers from the figures of the analysis context (the system block that is a JSON object)
-    // whose names share a word with the question.
+    // Answers from the figures of the analysis context (the system block that is a JSON object, bare
+    // or fenced under "## Analysis Context (JSON)" as the chat panel sends it) whose names share a
+    // word with the question.
     static string Answer(string question, JsonObject body)
     {
         JsonObject? context = null;
         foreach (var block in body["system"] as JsonArray ?? new JsonArray())
         {
-            try { context = JsonNode.Parse(Str(block?["text"]) ?? "") as JsonObject ?? context; }
+            var text = Str(block?["text"]) ?? "";
+            var fenced = Regex.Match(text, @"```json\s*(\{.*\})\s*```", RegexOptions.Singleline);
+            try { context = JsonNode.Parse(fenced.Success ? fenced.Groups[1].Value : text) as JsonObject ?? context; }
             catch (JsonException) { }
         }
         var shown = question.Trim().Length > 120 ? question.Trim()[..120] + "…" : question.Trim();

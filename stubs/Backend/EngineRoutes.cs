@@ -301,12 +301,18 @@ public static class EngineRoutes
             Elements = elements.Select(e => new UnifiedElementDto
             {
                 ElementId = e.UniqueId, ElementName = e.ElementName, Category = e.Category, MaterialClass = e.MaterialClass, MaterialName = e.MaterialName,
-                CarbonFactor = e.EmbodiedCarbon, CarbonUnit = e.CarbonUnit, MatchedRecordName = e.MatchedRecordName, MatchedRecordId = e.MatchedRecordId,
+                // A layered element is answered from its layers, as its carbon is: carbon over their volume, their records and sources.
+                CarbonFactor = e.Layers is { Count: > 0 } ls ? (ls.Sum(l => l.VolumeM3) > 0 ? ls.Sum(l => l.TotalCarbon) / ls.Sum(l => l.VolumeM3) : 0) : e.EmbodiedCarbon,
+                CarbonUnit = e.Layers is { Count: > 0 } ? "kgCO2e/m3" : e.CarbonUnit,
+                MatchedRecordName = e.Layers is { Count: > 0 } ? MatchedRecordSummary.FromLayers(e.Layers.Select(l => (l.MatchedRecordName, l.TotalCarbon))) : e.MatchedRecordName,
+                MatchedRecordId = e.MatchedRecordId,
                 SourceIsForeign = e.SourceIsForeign, EpdStage = e.EpdStage, FamilyName = e.FamilyName, FamilyTypeName = e.FamilyTypeName,
                 VolumeM3 = e.Volume, RightSizing = e.RightSizing, Confidence = e.Confidence, MatchBasis = e.MatchBasis,
                 DensityUsedKgM3 = e.DensityUsedKgM3 > 0 ? e.DensityUsedKgM3 : null, DensityBasis = e.DensityBasis, DensityWarning = e.DensityWarning,
-                DataSource = e.DataSource, CostBasis = e.CostBasis, CostSource = e.CostSource,
-                Sustainability = new ElementMetricsDto { MaterialCostEur = e.MaterialCost, CarbonKgCo2eq = e.TotalCarbon, CarbonCostEur = e.CarbonCost },
+                DataSource = e.Layers is { Count: > 0 } ? MatchedRecordSummary.FromLayers(e.Layers.Select(l => (l.DataSource, l.TotalCarbon))) : e.DataSource,
+                CostBasis = e.CostBasis, CostSource = e.CostSource,
+                // The element's cost, as the category totals sum it: its €/m³ rate times its volume, plus its reinforcement.
+                Sustainability = new ElementMetricsDto { MaterialCostEur = e.Volume * e.MaterialCost * e.StructuralEfficiencyMultiplier + e.ReinforcementCost, CarbonKgCo2eq = e.TotalCarbon, CarbonCostEur = e.CarbonCost },
                 Layers = e.Layers?.Select(l => new UnifiedMaterialLayerDto
                 {
                     MaterialName = l.MaterialName, MaterialClass = l.MaterialClass, ThicknessM = l.ThicknessM, VolumeM3 = l.VolumeM3,

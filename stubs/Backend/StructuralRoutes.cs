@@ -2,14 +2,15 @@
 // an analysis job (an analytical model, or a physical model), answers its status, and works out each member's and
 // plate's utilisation with a simple rule from the submitted model — no frame analysis:
 //   design load   w = γG·gk + γQ·qk (kN/m²); gk from the model's floor plates (thickness × density), qk the live load
-//   beams         M = (w·b + self weight)·L²/8, b = half the largest bay span; ratio = M / (W·fd)
+//   beams         M = (w·b + self weight)·L²/8, b = half the largest bay span (the longest beam); ratio = M / (W·fd)
 //   columns       N = Σ over the floors at or above the column top of w·(floor area / columns reaching that floor);
 //                 ratio = N / (A·fd)
 //   floor plates  one-way bending over the shorter side (at most the largest bay span): ratio = (6·w·L²/8 / t²) / fd
 //   wall plates   N per metre from the floors above over half a bay: ratio = (N / t) / fd
 // fd comes from the material class (and the request's fallback strengths and partial factors). Each rated element gets
 // a capacity trace (demand, capacity, the rule's inputs and its working), keyed by Revit element id; an element split
-// into several members keeps its governing one.
+// into several members keeps its governing one. A member whose section had to be assumed (span/15) is answered as
+// "assumed_section", with the reason.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
@@ -28,8 +29,8 @@ public static class StructuralRoutes
         public DateTime? StartedAt, FinishedAt;
     }
 
-    private sealed record Bar(int Id, long RevitId, double[] A, double[] B, string Class, double FyMpa, double AreaM2, double ModulusM3, double Density);
-    private sealed record Panel(int Id, long RevitId, List<double[]> Points, double ThicknessM, string Class, double FyMpa);
+    private sealed record Bar(int Id, long RevitId, double[] A, double[] B, string Class, double FyMpa, double AreaM2, double ModulusM3, double Density, string? Assumed);
+    private sealed record Panel(int Id, long RevitId, List<double[]> Points, double ThicknessM, string Class, double FyMpa, double Density);
     private sealed record Settings(double LiveLoad, double MaxBay, double GammaG, double GammaQ, double SteelFy, double ConcreteFck,
         double GammaM0, double AlphaCc, double GammaC, double FallbackThickness, double FallbackDensity);
 
@@ -95,6 +96,7 @@ public static class StructuralRoutes
             var matId = memberMaterial.TryGetValue(m.Name, out var mm) ? mm : section is { } sc && sc.TryGetProperty("material_id", out var smi) ? smi.ToString() : null;
             var (cls, fy, density) = MaterialOf(matId);
             double length = Dist(a, b), area, modulus;
+            string? assumed = null;
             if (section is { } sp && Opt(sp, "area") is { } A && A > 0 && Math.Max(Num(sp, "Iz"), Num(sp, "Iy")) is var I && I > 0)
             {
                 // The rectangle with the same area and second moment: d = √(12·I/A), W = 2·I/d.
@@ -109,9 +111,9 @@ public static class StructuralRoutes
                 double d = Math.Max(length / 15, 0.1), w = d / 2;
                 area = w * d;
                 modulus = w * d * d / 6;
-                warnings.Add($"Member {id}: section {sectionId} gives no area or second moment; a span/15-deep rectangle was assumed.");
+                warnings.Add(assumed = $"Member {id}: section {sectionId} gives no area or second moment; a span/15-deep rectangle was assumed.");
             }
-            bars.Add(new Bar(id, memberRevit.GetValueOrDefault(m.Name), a, b, cls, fy, area, modulus, density));
+            bars.Add(new Bar(id, memberRevit.GetValueOrDefault(m.Name), a, b, cls, fy, area, modulus, density, assumed));
         }
 
         var panels = new List<Panel>();
@@ -119,8 +121,8 @@ public static class StructuralRoutes
         {
             if (!int.TryParse(p.Name, out int id)) continue;
             var pts = p.Value.GetProperty("nodes").EnumerateArray().Select(n => nodes.GetValueOrDefault(n.ToString())).Where(n => n != null).Select(n => n!).ToList();
-            var (cls, fy, _) = MaterialOf(p.Value.TryGetProperty("material_id", out var pm) ? pm.ToString() : null);
-            panels.Add(new Panel(id, plateRevit.GetValueOrDefault(p.Name), pts, Num(p.Value, "thickness"), cls, fy));
+            var (cls, fy, density) = MaterialOf(p.Value.TryGetProperty("material_id", out var pm) ? pm.ToString() : null);
+            panels.Add(new Panel(id, plateRevit.GetValueOrDefault(p.Name), pts, Num(p.Value, "thickness"), cls, fy, density));
         }
 
         bool supported = Obj(model, "supports").Any();
@@ -146,19 +148,20 @@ public static class StructuralRoutes
             var (cls, density) = MaterialOf(m.Value);
             double length = Dist(a, b);
             double w = 0, d = 0;
+            string? assumed = null;
             if (sections.TryGetValue(Num(m.Value, "SectionId").ToString(), out var sec)) { w = Num(sec, "Width") / 1000; d = Num(sec, "Height") / 1000; }
             if (w <= 0 || d <= 0)
             {
                 d = Math.Max(length / 15, 0.1); w = d / 2;
-                warnings.Add($"Member {Text(m.Value, "Id")}: no section size; a span/15-deep rectangle was assumed.");
+                warnings.Add(assumed = $"Member {Text(m.Value, "Id")}: no section size; a span/15-deep rectangle was assumed.");
             }
-            bars.Add(new Bar(next++, (long)Num(m.Value, "RevitElementId"), a, b, cls, 0, w * d, w * d * d / 6, density));
+            bars.Add(new Bar(next++, (long)Num(m.Value, "RevitElementId"), a, b, cls, 0, w * d, w * d * d / 6, density, assumed));
         }
         var panels = new List<Panel>();
         foreach (var p in Obj(physical, "PlateElements"))
         {
-            var (cls, _) = MaterialOf(p.Value);
-            panels.Add(new Panel(next++, (long)Num(p.Value, "RevitElementId"), p.Value.GetProperty("Vertices").EnumerateArray().Select(Pt).ToList(), Num(p.Value, "Thickness"), cls, 0));
+            var (cls, density) = MaterialOf(p.Value);
+            panels.Add(new Panel(next++, (long)Num(p.Value, "RevitElementId"), p.Value.GetProperty("Vertices").EnumerateArray().Select(Pt).ToList(), Num(p.Value, "Thickness"), cls, 0, density));
         }
         return Check(bars, panels, s, warnings, null);
     }
@@ -180,11 +183,11 @@ public static class StructuralRoutes
         bool Flat(Panel p) => p.Points.Count >= 3 && Math.Abs(Normal(p.Points)[1]) > 0.9;
         var floors = panels.Where(Flat).GroupBy(p => Math.Round(p.Points.Average(q => q[1]), 1))
             .ToDictionary(g => g.Key, g => g.Sum(p => PlanArea(p.Points)));
-        double gk = panels.Where(Flat).Select(p => p.ThicknessM * 2500 * 9.81 / 1000).DefaultIfEmpty(s.FallbackThickness * s.FallbackDensity * 9.81 / 1000).Average();
+        double gk = panels.Where(Flat).Select(p => p.ThicknessM * (p.Density > 0 ? p.Density : s.FallbackDensity) * 9.81 / 1000).DefaultIfEmpty(s.FallbackThickness * s.FallbackDensity * 9.81 / 1000).Average();
         double w = s.GammaG * gk + s.GammaQ * s.LiveLoad;
-        double bay = s.MaxBay / 2;
 
         bool Vertical(Bar b) => Math.Abs(b.B[1] - b.A[1]) > 0.8 * Dist(b.A, b.B);
+        double bay = bars.Where(b => !Vertical(b)).Select(b => Dist(b.A, b.B)).DefaultIfEmpty(s.MaxBay).Max() / 2;
         var columnTops = bars.Where(Vertical).Select(b => Math.Round(Math.Max(b.A[1], b.B[1]), 1)).ToList();
         double FloorsAbove(double top) => floors.Where(f => f.Key >= top - 0.6)
             .Sum(f => f.Value / Math.Max(1, columnTops.Count(t => Math.Abs(t - f.Key) <= 0.6)));
@@ -224,8 +227,8 @@ public static class StructuralRoutes
             }
             double ratio = Math.Round(Math.Max(axial, bending), 4);
             Keep(b.RevitId, ratio, column
-                ? Trace(b.RevitId, "column", "Axial", ("N_Ed", demand), ("N_Rd", capacity), "kN", ratio, inputs, step, ("N_Rd = A·f_d", $"{F(b.AreaM2)} × {F(fd)} × 1000", $"{F(capacity)} kN"))
-                : Trace(b.RevitId, "beam", "Bending", ("M_Ed", demand), ("M_Rd", capacity), "kNm", ratio, inputs, step, ("M_Rd = W·f_d", $"{F(b.ModulusM3)} × {F(fd)} × 1000", $"{F(capacity)} kNm")));
+                ? Trace(b.RevitId, "column", "Axial", ("N_Ed", demand), ("N_Rd", capacity), "kN", ratio, inputs, b.Assumed, step, ("N_Rd = A·f_d", $"{F(b.AreaM2)} × {F(fd)} × 1000", $"{F(capacity)} kN"))
+                : Trace(b.RevitId, "beam", "Bending", ("M_Ed", demand), ("M_Rd", capacity), "kNm", ratio, inputs, b.Assumed, step, ("M_Rd = W·f_d", $"{F(b.ModulusM3)} × {F(fd)} × 1000", $"{F(capacity)} kNm")));
             memberResults[b.Id.ToString()] = new
             {
                 member_id = b.Id, revit_element_id = b.RevitId,
@@ -233,7 +236,7 @@ public static class StructuralRoutes
                 shear_y_ratio = 0.0, shear_z_ratio = 0.0, combined_ratio = ratio,
                 governing_mode = axial >= bending ? "axial" : "bending", governing_load_combo = 1,
                 governing_check = axial >= bending ? "N/(A·fd)" : "M/(W·fd)",
-                status = Status(ratio), status_color = Colour(ratio), reliability = "reliable",
+                status = Status(ratio), status_color = Colour(ratio), reliability = b.Assumed == null ? "reliable" : "assumed_section", reliability_reason = b.Assumed,
             };
         }
 
@@ -260,7 +263,7 @@ public static class StructuralRoutes
                 step = ("σ = w·b·floors / t", $"{F(w)} × {F(bay)} × {levels} / {F(t)} / 1000", $"{F(sigma)} MPa");
             }
             double ratio = Math.Round(sigma / fd, 4);
-            Keep(p.RevitId, ratio, Trace(p.RevitId, Flat(p) ? "floor" : "wall", Flat(p) ? "Bending" : "Compression", ("σ_Ed", sigma), ("f_d", fd), "MPa", ratio, inputs, step));
+            Keep(p.RevitId, ratio, Trace(p.RevitId, Flat(p) ? "floor" : "wall", Flat(p) ? "Bending" : "Compression", ("σ_Ed", sigma), ("f_d", fd), "MPa", ratio, inputs, null, step));
             plateResults[p.Id.ToString()] = new
             {
                 plate_id = p.Id, revit_element_id = p.RevitId, von_mises_ratio = ratio, combined_ratio = ratio,
@@ -309,7 +312,7 @@ public static class StructuralRoutes
     /// <summary>A rated element's calc sheet as the client reads it (CapacityTrace, snake_case): the demand against the
     /// capacity, the rule's inputs and its working, ending with the ratio.</summary>
     private static object Trace(long revitId, string type, string check, (string Label, double Value) demand, (string Label, double Value) capacity,
-        string unit, double ratio, (string Label, double Value, string Unit)[] inputs, params (string Formula, string Substitution, string Result)[] steps) => new
+        string unit, double ratio, (string Label, double Value, string Unit)[] inputs, string? assumed, params (string Formula, string Substitution, string Result)[] steps) => new
     {
         revit_element_id = revitId, element_type = type, check_type = check,
         demand_label = demand.Label, demand_value = demand.Value, demand_unit = unit,
@@ -317,7 +320,7 @@ public static class StructuralRoutes
         inputs = inputs.Select(i => new { label = i.Label, value = F(i.Value), unit = i.Unit }),
         steps = steps.Append((Formula: $"{demand.Label} / {capacity.Label}", Substitution: $"{F(demand.Value)} / {F(capacity.Value)}", Result: F(ratio)))
             .Select(st => new { formula = st.Formula, substitution = st.Substitution, result = st.Result }),
-        reliability = "reliable",
+        reliability = assumed == null ? "reliable" : "assumed_section", reliability_reason = assumed,
     };
     private static string F(double v) => v.ToString("G4", CultureInfo.InvariantCulture);
 

@@ -17,7 +17,8 @@ namespace BrasaVan.AI.Tests
         {
             using var client = new ClaudeStreamingClient(BackendFixture.ApiKey, baseUrl: _backend.BaseUrl);
             var tokens = new List<string>();
-            var context = AnalysisContextBuilder.Build(Analyses.Small(), "Demo House");
+            // As the chat panel sends it: a heading and the JSON in a fenced block.
+            var context = "## Analysis Context (JSON)\n```json\n" + AnalysisContextBuilder.Build(Analyses.Small(), "Demo House") + "\n```\n";
 
             var reply = await client.StreamAsync("You are Zaki, answering from the analysis.",
                 new[] { new ClaudeMessage("user", "What is the total carbon?") },

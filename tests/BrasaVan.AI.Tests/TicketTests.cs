@@ -13,11 +13,15 @@ namespace BrasaVan.AI.Tests
         public TicketTests(BackendFixture backend) => _backend = backend;
 
         [Fact]
-        public async Task Ticket_with_the_zipped_session_log_is_stored_and_numbered()
+        public async Task Ticket_with_the_zipped_session_log_and_a_screenshot_is_stored_and_numbered()
         {
             DortaRex.Instance.Info("Ticket test marker line");
             var (log, error) = TicketAttachment.TryZipCurrentSessionLog();
             Assert.Null(error);
+            var png = Path.Combine(Directory.CreateTempSubdirectory("brasavan-shot").FullName, "heatmap.png");
+            File.WriteAllBytes(png, new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 });
+            var (shot, shotError) = TicketAttachment.TryLoadScreenshot(png);
+            Assert.Null(shotError);
             using var client = new TicketApiClient(BackendFixture.ApiKey, _backend.BaseUrl);
 
             var result = await client.SubmitAsync(new TicketSubmitRequestDto
@@ -30,6 +34,8 @@ namespace BrasaVan.AI.Tests
                 Description = "Clearing the heat map leaves the walls red.",
                 LogFileName = log.FileName,
                 LogFileContentBase64 = log.ContentBase64,
+                ScreenshotFileName = shot.FileName,
+                ScreenshotContentBase64 = shot.ContentBase64,
             }, default);
 
             Assert.True(result.Success);
@@ -40,6 +46,7 @@ namespace BrasaVan.AI.Tests
             using var zip = ZipFile.OpenRead(Path.Combine(stored, log.FileName));
             using var reader = new StreamReader(zip.Entries.Single().Open());
             Assert.Contains("Ticket test marker line", reader.ReadToEnd());
+            Assert.Equal(File.ReadAllBytes(png), File.ReadAllBytes(Path.Combine(stored, "heatmap.png")));
         }
 
         [Fact]

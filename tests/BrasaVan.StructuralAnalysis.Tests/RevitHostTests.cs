@@ -30,8 +30,8 @@ namespace BrasaVan.StructuralAnalysis.Tests
             Directory.Delete(host, recursive: true);
 
             Assert.True(run.ExitCode == 0, output);
-            // Until part 006 is installed beside it, the loader finds no BrasaVan.dll and the host goes on.
-            Assert.Contains("OnStartup threw FileNotFoundException: The add-in file is missing.", output);
+            // The loader starts the add-in installed beside it, whose OnStartup needs WPF; the host goes on.
+            Assert.Contains("OnStartup threw FileNotFoundException: Could not load file or assembly 'PresentationCore", output);
             Assert.Equal(5, output.Split("Result: Succeeded").Length - 1);
             Assert.Contains("added    27 Analytical Members, 3 Analytical Panels", output);
             Assert.Contains("element(s) overridden", output);

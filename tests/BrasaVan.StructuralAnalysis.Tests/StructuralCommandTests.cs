@@ -71,6 +71,26 @@ namespace BrasaVan.StructuralAnalysis.Tests
         }
 
         [Fact]
+        public void RunAnalysis_KeepsTheReliabilityOfAnAssumedSection_AndItsReasonTagsTheRow()
+        {
+            var s = new RevitSession().Generated();
+            // One section loses its properties, so the service has to assume one for the members on it.
+            var section = s.Cache.SkyCivModel.Members.Values.First().SectionId;
+            s.Cache.SkyCivModel.Sections[section.ToString()] = new Dictionary<string, object>();
+
+            s.Run<RunSkyCivAnalysisCommand>();
+            RevitSession.Until(() => s.Cache.LastError != null || s.Cache.CapacityResults?.Count > 0);
+
+            var onIt = s.Cache.SkyCivModel.Members.Where(m => m.Value.SectionId == section).Select(m => int.Parse(m.Key)).ToHashSet();
+            Assert.All(s.Cache.CapacityResults, r => Assert.Equal(onIt.Contains(r.Key) ? "assumed_section" : "reliable", r.Value.Reliability));
+            var row = s.Cache.CapacityResults[onIt.First()];
+            var tag = Assert.Single(CalcNoteFormat.RowTags(s.Cache.CapacityTraces[row.RevitElementId], row.Reliability, row.ReliabilityReason, null, row.GoverningCheck),
+                t => t.Label == "assumed section");
+            Assert.Equal("warning", tag.Tone);
+            Assert.Contains("span/15-deep rectangle was assumed", tag.Reason);
+        }
+
+        [Fact]
         public void VisualizeResults_ColoursElementsByTheirCapacityBand()
         {
             var s = new RevitSession().Generated();

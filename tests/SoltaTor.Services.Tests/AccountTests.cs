@@ -17,6 +17,8 @@ public class AccountTests : IClassFixture<BackendFixture>
 
         Assert.Equal(LicenseOutcome.Invalid, check.Decision.Outcome);
         Assert.False(check.Decision.IsAccepted);
+        // Sent without a session token: the answer asks for the browser sign-in.
+        Assert.True(check.Result.SignInRequired);
         Assert.False(string.IsNullOrEmpty(check.Decision.UserMessage));
         Assert.Null(LicenseValidationCache.Load());
     }
