@@ -168,26 +168,24 @@ namespace BrasaVan.CarbonMapping.Tests
         }
 
         [Fact]
-        public void A_browser_pick_stamps_its_price_on_the_class_the_row_carries_not_on_the_family_name()
+        public void A_browser_pick_stamps_its_price_on_the_class_the_row_carries_in_the_dashboards_cost_table()
         {
-            // The pick resolves the row to its class and stamps the class cost table (saved under
-            // the user's application data, here the test folder).
-            string before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
-            try
+            // The dashboard hands in the cost service its Library tab lists and each analysis prices with.
+            var costs = new CostDataService(_dir);
+            TypeCostPricer.Library = costs;
+            var row = new FamilyMappingRow(new CarbonMaterialMapping
             {
-                var row = new FamilyMappingRow(new CarbonMaterialMapping
-                {
-                    FamilyName = "Glulam Column", FamilyTypeName = "GL30c 140x360", Category = "Structural Columns", MaterialClass = "Wood",
-                }, _service);
+                FamilyName = "Glulam Column", FamilyTypeName = "GL30c 140x360", Category = "Structural Columns", MaterialClass = "Wood",
+            }, _service);
 
-                MaterialMappingViewModel.StampPickedClassCost(row, new CostProductRow { Name = "Glulam GL30c", PriceEurM3 = 1234, Source = "Vendor list" });
+            MaterialMappingViewModel.StampPickedClassCost(row, new CostProductRow { Name = "Glulam GL30c", PriceEurM3 = 1234, Source = "Vendor list" });
+            // A Library-tab edit of another class saves the table over the file.
+            costs.SetCost("Concrete", 250);
 
-                var wood = new CostDataService(_dir).GetAllCosts().Single(c => c.MaterialClass == "Wood");
-                Assert.Equal(1234, wood.UnitCost, 0);
-                Assert.Equal("User", wood.Source);
-            }
-            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); }
+            Assert.Equal(1234, costs.GetCost("Wood"), 0);
+            var wood = new CostDataService(_dir).GetAllCosts().Single(c => c.MaterialClass == "Wood");
+            Assert.Equal(1234, wood.UnitCost, 0);
+            Assert.Equal("User", wood.Source);
         }
 
         [Fact]

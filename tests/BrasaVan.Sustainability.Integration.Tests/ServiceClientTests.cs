@@ -59,6 +59,24 @@ namespace BrasaVan.Sustainability.Integration.Tests
         }
 
         [Fact]
+        public async Task MaterialEnrichment_with_the_translator_still_searches_the_class()
+        {
+            var dir = Services.TempDir();
+            var service = new MaterialEnrichmentService(_logger, new CostDataService(dir), dir)
+            {
+                Translator = new TermTranslator(new AzureTranslator("translator-key", "westeurope", _backend.BaseUrl + "/api.cognitive.microsofttranslator.com"), dir),
+                ModelLanguage = TermTranslator.LanguageOf("IS"),
+            };
+            var rebar = new ElementData { ElementId = 1, Category = "Structural Rebar", MaterialClass = "Steel", MaterialName = "Járnbending B500", Volume = 0.46 };
+
+            await service.EnrichElementsAsync(new List<ElementData> { rebar }, "IS", new MaterialDatabase(), 100);
+
+            // The name, its English reading and its English words find no record; the class does.
+            Assert.Equal("rank-v2", rebar.MatchBasis);
+            Assert.Contains("steel", rebar.MatchedRecordName, StringComparison.OrdinalIgnoreCase);
+        }
+
+        [Fact]
         public async Task TermTranslator_learns_words_and_names_from_the_ai_translator()
         {
             var ai = new AiTranslator(AnthropicMessages.ViaProxy(_backend.BaseUrl, BackendFixture.ApiKey, "claude-haiku-4-5", thinking: false));

@@ -74,19 +74,27 @@ namespace BrasaVan.Sustainability.Services
     public static class TypeCostPricer
     {
         private static CostDataService _library;
+        private static bool _handedIn;
 
-        /// <summary>The user's cost table, read from the saved cost settings on first use.</summary>
-        internal static CostDataService Library => _library ?? (_library = new CostDataService());
+        /// <summary>
+        /// The user's cost table: the one the dashboard hands in (its Library tab and analyses read
+        /// it), else one read from the saved cost settings on first use.
+        /// </summary>
+        public static CostDataService Library
+        {
+            get => _library ?? (_library = new CostDataService());
+            set { _library = value; _handedIn = value != null; }
+        }
 
         /// <summary>
         /// Writes the price, in EUR per m³, on the family's material class (as its mapping row
-        /// carries it). With refreshLibrary the table is read again first, so edits saved
-        /// elsewhere are kept.
+        /// carries it). With refreshLibrary a table of its own is read again first, so edits saved
+        /// elsewhere are kept; a handed-in table already holds them and is kept.
         /// </summary>
         public static void SetTypeCostFromEur(string familyClass, double priceEur, string unit, string name,
             string source = null, bool refreshLibrary = false)
         {
-            if (refreshLibrary) _library = null;
+            if (refreshLibrary && !_handedIn) _library = null;
             var hit = Pricing.ClassCostMatcher.FindAssignment(familyClass);
             string materialClass = hit?.Item.MaterialClass ?? MaterialClassLocalizer.Normalize(familyClass);
             if (string.IsNullOrWhiteSpace(materialClass) || priceEur <= 0) return;

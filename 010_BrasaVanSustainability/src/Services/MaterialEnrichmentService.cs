@@ -71,7 +71,7 @@ namespace BrasaVan.Sustainability.Services
                     try
                     {
                         client ??= MaterialDatabaseFactory.GetClientForRegion(region, _logger, _cacheDirectory);
-                        foreach (var term in SearchTermsFor(cls, name, category, region).Take(3))
+                        foreach (var term in SearchTermsFor(cls, name, category, region))
                             pool.AddRange(await client.SearchMaterialAsync(term, null, CandidatesPerTerm) ?? new List<MaterialData>());
                         best = MatchScorer.Best(MatchScorer.ScoreAll(query, AnalysisView(pool, query)));
                         if (best != null) { result.ApiFetched++; db.UpsertMaterial(best.Candidate); }

@@ -681,6 +681,8 @@ namespace BrasaVan.WPF.ViewModels
 
             // CarbonMappingService (url → company → built-in) per ADR-036; uploader queues user mapping-choice events
             _carbonMappingService = new CarbonMappingService(null, _costService);
+            // A browser pick on the mapping page stamps its class price in this same table.
+            BrasaVan.Sustainability.Services.TypeCostPricer.Library = _costService;
             // This is loaded before the Changed handler below is attached, so anything Load might
             // raise reaches neither the uploader nor the pending count.
             _carbonMappingService.Load();
@@ -724,8 +726,8 @@ namespace BrasaVan.WPF.ViewModels
             MappingViewModel.RequestRecalculate = CalculateAsync;
             MappingViewModel.RequestAlternatives = ResolveAlternativesAsync;
             // Auto-map searches the material databases: the engine's material match and the cost feed.
-            // A row neither answers comes back empty and keeps what it had, so no class estimate
-            // replaces a record.
+            // The rows in scope are reset first, so a row neither answers falls back to its class
+            // estimate, even where a record was picked before.
             MappingViewModel.RequestAutoMap = ProcessUnmappedMaterialsAsync;
             MappingViewModel.RequestCostProducts = LoadAllCostProductsAsync;
             // #67: AI batch match only; no deterministic fallback on the trigger path.
