@@ -93,13 +93,22 @@ public sealed class LoaderApp : IExternalApplication
         if (!File.Exists(dll)) throw new FileNotFoundException("The add-in file is missing.", dll);
 
         // This is registered before LoadFrom so that BrasaVan.dll's dependencies resolve from the
-        // same folder. The handler is never removed, so it also answers later requests.
-        AppDomain.CurrentDomain.AssemblyResolve += (_, args) => LoadFromFolder(folder, new AssemblyName(args.Name).Name);
+        // same folder. After a successful creation the handler stays, so it also answers later requests.
+        ResolveEventHandler handler = (_, args) => LoadFromFolder(folder, new AssemblyName(args.Name).Name);
+        AppDomain.CurrentDomain.AssemblyResolve += handler;
 
-        var assembly = Assembly.LoadFrom(dll);
-        // A missing type throws here. For a downloaded folder, that retires the version.
-        var type = assembly.GetType(AppType, throwOnError: true);
-        return (IExternalApplication)Activator.CreateInstance(type);
+        try
+        {
+            var assembly = Assembly.LoadFrom(dll);
+            // A missing type throws here. For a downloaded folder, that retires the version.
+            var type = assembly.GetType(AppType, throwOnError: true);
+            return (IExternalApplication)Activator.CreateInstance(type);
+        }
+        catch
+        {
+            AppDomain.CurrentDomain.AssemblyResolve -= handler;
+            throw;
+        }
     }
 
     static Assembly LoadFromFolder(string folder, string simpleName)
