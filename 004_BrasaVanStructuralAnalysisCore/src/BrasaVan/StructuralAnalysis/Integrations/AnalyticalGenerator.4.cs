@@ -574,7 +574,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
                 {
                     Id = matId,
                     Name = mat.Name,
-                    Density = mat.Density > 0 ? mat.Density : (mat.Class == "concrete" ? 2500 : 7850),
+                    Density = mat.Density > 0 ? mat.Density : StructuralMaterialClass.TypicalDensity(mat.Class),
                     ElasticityModulus = mat.Class == "steel" ? 210000 :
                                         mat.Class == "aluminium" ? 70000 :
                                         mat.Class == "concrete" ? 30000 :
