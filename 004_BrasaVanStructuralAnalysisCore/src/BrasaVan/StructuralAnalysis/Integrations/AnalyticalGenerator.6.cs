@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BrasaVan.StructuralAnalysis.Core.Models;
@@ -339,7 +340,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
 
             // ── CHS / PIPE ──
             var chsMatch = Regex.Match(lookupName, @"^(?:CHS|PIPE)\s*(\d+(?:\.\d+)?)\s*[xX]\s*(\d+(?:\.\d+)?)", RegexOptions.IgnoreCase);
-            if (chsMatch.Success && double.TryParse(chsMatch.Groups[1].Value, out double chsDia) && double.TryParse(chsMatch.Groups[2].Value, out double chsWt))
+            if (chsMatch.Success && double.TryParse(chsMatch.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double chsDia) && double.TryParse(chsMatch.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double chsWt))
             {
                 if (chsDia > 0 && chsWt > 0)
                 {
