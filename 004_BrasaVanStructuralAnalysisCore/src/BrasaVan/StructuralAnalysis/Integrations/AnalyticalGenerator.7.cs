@@ -93,15 +93,15 @@ namespace BrasaVan.StructuralAnalysis.Integrations
 
                 // HSS h x b x t (inches), thin-walled rectangular tube
                 Match hssMatch = Regex.Match(name,
-                    @"^HSS\s*(\d+(?:\.\d+)?)\s*[xX]\s*(\d+(?:\.\d+)?)\s*[xX]\s*(\d+(?:/\d+)?|\d*\.\d+|\d+)",
+                    @"^HSS\s*(\d+(?:\.\d+)?)\s*[xX]\s*(\d+(?:\.\d+)?)\s*[xX]\s*(\d*\.\d+|\d+(?:/\d+)?)",
                     RegexOptions.IgnoreCase);
                 if (hssMatch.Success)
                 {
                     double heightIn = 0;
                     double widthIn = 0;
                     double thicknessIn = 0;
-                    double.TryParse(hssMatch.Groups[1].Value, out heightIn);
-                    double.TryParse(hssMatch.Groups[2].Value, out widthIn);
+                    double.TryParse(hssMatch.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out heightIn);
+                    double.TryParse(hssMatch.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out widthIn);
                     // Thickness may be a fraction such as 3/8 or a decimal such as .375, so it is
                     // parsed separately from height and width.
                     string thicknessText = hssMatch.Groups[3].Value;
@@ -109,8 +109,8 @@ namespace BrasaVan.StructuralAnalysis.Integrations
                     {
                         string[] parts = thicknessText.Split('/');
                         if (parts.Length == 2
-                            && double.TryParse(parts[0], out double numerator)
-                            && double.TryParse(parts[1], out double denominator)
+                            && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double numerator)
+                            && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double denominator)
                             && denominator != 0)
                         {
                             thicknessIn = numerator / denominator;
@@ -118,7 +118,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
                     }
                     else
                     {
-                        double.TryParse(thicknessText, out thicknessIn);
+                        double.TryParse(thicknessText, NumberStyles.Float, CultureInfo.InvariantCulture, out thicknessIn);
                     }
 
                     // If any dimension is unparsed or zero, this branch returns nothing and the
@@ -155,8 +155,8 @@ namespace BrasaVan.StructuralAnalysis.Integrations
                 {
                     string depthText = channelMatch.Groups[1].Success ? channelMatch.Groups[1].Value : channelMatch.Groups[3].Value;
                     string weightText = channelMatch.Groups[2].Success ? channelMatch.Groups[2].Value : channelMatch.Groups[4].Value;
-                    if (double.TryParse(depthText, out double depthIn)
-                        && double.TryParse(weightText, out double weightLbPerFt)
+                    if (double.TryParse(depthText, NumberStyles.Float, CultureInfo.InvariantCulture, out double depthIn)
+                        && double.TryParse(weightText, NumberStyles.Float, CultureInfo.InvariantCulture, out double weightLbPerFt)
                         && depthIn > 0 && weightLbPerFt > 0)
                     {
                         double depth = depthIn * 0.0254;
