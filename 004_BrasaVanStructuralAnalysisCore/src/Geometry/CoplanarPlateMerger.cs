@@ -90,15 +90,24 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
                 // to different plane keys and never merge).
                 if (!IsCanonicalDirection(n)) { n[0] = -n[0]; n[1] = -n[1]; n[2] = -n[2]; }
 
-                // In-plane orthonormal basis. A horizontal plate uses world X and Z directly;
-                // otherwise u is the horizontal direction n × worldY and w = n × u.
+                // In-plane orthonormal basis. A near-horizontal plate uses world X projected onto
+                // the plane and w = u × n with n turned upward (world X and Z when level); otherwise
+                // u is the horizontal direction n × worldY and w = n × u.
                 double[] u, w;
                 // |n.Y| above 0.999 means the plane is within about 2.6° of horizontal, where n ×
                 // worldY would be too short to normalise reliably.
                 if (Math.Abs(n[1]) > 0.999)
                 {
-                    u = new double[] { 1, 0, 0 };
-                    w = new double[] { 0, 0, 1 };
+                    u = new double[] { 1 - n[0] * n[0], -n[0] * n[1], -n[0] * n[2] };
+                    double xl = Math.Sqrt(u[0] * u[0] + u[1] * u[1] + u[2] * u[2]);
+                    u[0] /= xl; u[1] /= xl; u[2] /= xl;
+                    double up = n[1] > 0 ? 1 : -1;
+                    w = new double[]
+                    {
+                        up * (u[1] * n[2] - u[2] * n[1]),
+                        up * (u[2] * n[0] - u[0] * n[2]),
+                        up * (u[0] * n[1] - u[1] * n[0])
+                    };
                 }
                 else
                 {
@@ -154,12 +163,20 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
                 // d is the plane's offset from the world origin along n, so parallel plates at
                 // different heights get different keys.
                 double d = n[0] * origin[0] + n[1] * origin[1] + n[2] * origin[2];
+                // The key's sign follows the first component that survives rounding, so rounding
+                // noise cannot split one plane into two keys.
+                double s = 1;
+                foreach (var c in n)
+                {
+                    double r = Math.Round(c, 3);
+                    if (r != 0) { s = r > 0 ? 1 : -1; break; }
+                }
                 // Values are rounded to three decimals in invariant culture, so the key does not
                 // depend on locale. Thickness, material and category must also match to share a
                 // bucket.
                 string planeKey = string.Join("|", new[]
                 {
-                    Q(Math.Abs(n[0])), Q(Math.Abs(n[1])), Q(Math.Abs(n[2])), Q(Math.Abs(d)),
+                    Q(s * n[0]), Q(s * n[1]), Q(s * n[2]), Q(s * d),
                     Q(plate.Thickness), plate.MaterialId.ToString(), plate.Category ?? ""
                 });
 
@@ -305,7 +322,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
             /// Values that differ by less than about 0.0005 usually share a key, but values
             /// straddling a rounding boundary do not.
             /// </summary>
-            private static string Q(double d) => Math.Round(d, 3).ToString("F3", CultureInfo.InvariantCulture);
+            private static string Q(double d) => (Math.Round(d, 3) + 0.0).ToString("F3", CultureInfo.InvariantCulture);
 
             private static double[] Normal(List<Point3D> p)
             {
