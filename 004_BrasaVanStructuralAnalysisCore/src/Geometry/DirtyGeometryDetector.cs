@@ -60,8 +60,8 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
                 if (reachable.Contains(startNode)) continue;
 
                 var component = new HashSet<int>();
-                // Recursive, so call depth grows with the length of the path walked through the
-                // graph.
+                // Iterative with an explicit stack, so call depth does not grow with the length of
+                // the path walked through the graph.
                 DfsVisit(startNode, graph, reachable, component);
                 components.Add(component);
             }
@@ -104,7 +104,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
         }
 
         /// <summary>
-        /// Recursive depth-first traversal that collects one connected component.
+        /// Iterative depth-first traversal that collects one connected component.
         /// </summary>
         private void DfsVisit(
             int nodeId,
@@ -114,11 +114,18 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
         {
             visited.Add(nodeId);
             component.Add(nodeId);
-            foreach (var neighbor in graph[nodeId])
+            var stack = new Stack<int>();
+            stack.Push(nodeId);
+            while (stack.Count > 0)
             {
-                if (!visited.Contains(neighbor))
+                var current = stack.Pop();
+                foreach (var neighbor in graph[current])
                 {
-                    DfsVisit(neighbor, graph, visited, component);
+                    if (visited.Add(neighbor))
+                    {
+                        component.Add(neighbor);
+                        stack.Push(neighbor);
+                    }
                 }
             }
         }
