@@ -74,11 +74,15 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
             // the endpoints and midpoint; id encodes the member index as (memberIdx*3 + k)
             // so query results map back to distinct member indices.
             var grid = new SpatialHashGrid(0, SegmentIndexRadius);
+            var longMemberIdx = new List<int>();
             for (int m = 0; m < mainMembersWithIds.Count; m++)
             {
                 var seg = mainMembersWithIds[m].Segment;
-                // Only the two endpoints and the midpoint are indexed. A segment becomes a
-                // candidate only when the query returns one of these three points.
+                // Only the two endpoints and the midpoint are indexed. A short segment becomes a
+                // candidate only when the query returns one of these three points; longer
+                // segments are always candidates.
+                double sx = seg.Bx - seg.Ax, sy = seg.By - seg.Ay, sz = seg.Bz - seg.Az;
+                if (sx * sx + sy * sy + sz * sz > 4 * SegmentIndexRadius * SegmentIndexRadius) longMemberIdx.Add(m);
                 int baseId = m * 3;
                 grid.Insert(baseId, seg.Ax, seg.Ay, seg.Az);
                 grid.Insert(baseId + 1, (seg.Ax + seg.Bx) * 0.5, (seg.Ay + seg.By) * 0.5, (seg.Az + seg.Bz) * 0.5);
@@ -124,6 +128,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
                     // The set removes the duplicates.
                     nearbyMemberIdx.Add(gn.Id / 3);
                 }
+                foreach (int li in longMemberIdx) nearbyMemberIdx.Add(li);
 
                 NearestSegmentInfo? nearest = null;
                 // With no query hit, nearest stays null even when the main component has segments.
