@@ -120,7 +120,16 @@ public static class ResidualSidecar
 
         // Capture the path on the calling thread (deterministic: the UTC
         // timestamp is stamped at Dump() call time, not when the task runs).
-        var filePath = BuildPath(projectName);
+        string filePath;
+        try
+        {
+            filePath = BuildPath(projectName);
+        }
+        catch (Exception ex)
+        {
+            DortaRex.Instance.Warn($"[ResidualSidecar] Path setup failed — sidecar not written: {ex.Message}");
+            return;
+        }
 
         // ── Background IO ────────────────────────────────────────────────────
         var capturedPath = filePath;
