@@ -85,7 +85,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
         /// <summary>Node ids of the model's largest connected component (over frames; optionally plates).</summary>
         public static HashSet<int> FindMainComponentNodeIds(SkyCivModel model, bool includePlates = false)
         {
-            if (model.Members.Count == 0)
+            if (model.Members.Count == 0 && !(includePlates && model.Plates != null))
             {
                 return new HashSet<int>();
             }
