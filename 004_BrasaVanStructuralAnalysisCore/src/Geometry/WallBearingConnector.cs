@@ -209,7 +209,12 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
             }
 
             // Without stacked merges, neither node merging nor plate-ring cleanup runs.
-            if (merge.Count == 0) return report;
+            if (merge.Count == 0)
+            {
+                foreach (var (upperKey, lowerKey) in stackPairs)
+                    report.EdgeNodesInserted += MakeSharedEdgeConforming(model, upperKey, lowerKey, Pos);
+                return report;
+            }
 
             // ---- 合并重复节点 ----
             // 先把每个合并目标沿链解析到最终节点;同一板件内多个节点并到同一目标时只保留第一个,
@@ -285,6 +290,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
             (double Y, List<int> Nodes) PlateEdgeNodes(SkyCivPlate plate, bool bottom)
             {
                 var ys = plate.Nodes.Select(n => Y(n)).ToList();
+                if (ys.Count == 0) return (double.NaN, new List<int>());
                 double t = bottom ? ys.Min() : ys.Max();
                 // Nodes within EdgeBandM of the extreme height form the edge. Duplicates are
                 // removed because a ring may list a node twice.
