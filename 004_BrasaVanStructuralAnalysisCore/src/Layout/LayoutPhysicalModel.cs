@@ -60,6 +60,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
                 AnalysisEnds(proposal);
             Dictionary<string, (Vec3 A, Vec3 B)> beamEnds = Ends;
             Dictionary<string, List<Vec3>> splits = Splits;
+            var beamKeys = BeamKeys(proposal);
 
             foreach (LayoutProposal.ProposedMember m in proposal.Storeys.SelectMany(s => s.Members))
             {
@@ -86,9 +87,10 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
                         if (m.Start == null || m.End == null) continue;
                         // Between its analysis ends, so an end on a column sits on the column
                         // axis — see AnalysisEnds.
+                        string key = beamKeys[m];
                         AddPieces(model, id, elementId, source,
-                            new Vec3(beamEnds[m.Tag].A.X, beamEnds[m.Tag].A.Y, m.Start.Z),
-                            new Vec3(beamEnds[m.Tag].B.X, beamEnds[m.Tag].B.Y, m.End.Z), splits, m.Tag, "beam",
+                            new Vec3(beamEnds[key].A.X, beamEnds[key].A.Y, m.Start.Z),
+                            new Vec3(beamEnds[key].B.X, beamEnds[key].B.Y, m.End.Z), splits, key, "beam",
                             SectionId(m.WidthM, m.DepthM), 0, "Structural Framing", (x, y, z) => P(x, y, z));
                         break;
 
@@ -222,19 +224,19 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
             var members = proposal.Storeys.SelectMany(s => s.Members).ToList();
             var columns = members
                 .Where(m => m.Type == "column" && m.Start != null && m.End != null).ToList();
-            // Only the first beam of each tag gets analysis ends and joints.
+            // Each beam gets its own analysis ends and joints, under its key from BeamKeys.
+            var keyOf = BeamKeys(proposal);
             var beams = members
-                .Where(m => m.Type == "beam" && m.Start != null && m.End != null)
-                .GroupBy(m => m.Tag).Select(g => g.First()).ToList();
-            var ends = beams.ToDictionary(b => b.Tag, b => (A: b.Start, B: b.End));
+                .Where(m => m.Type == "beam" && m.Start != null && m.End != null).ToList();
+            var ends = beams.ToDictionary(b => keyOf[b], b => (A: b.Start, B: b.End));
 
             foreach (LayoutProposal.ProposedMember beam in beams)
             {
-                (Vec3 a, Vec3 b) = ends[beam.Tag];
+                (Vec3 a, Vec3 b) = ends[keyOf[beam]];
                 var aColumn = Touching(a, columns);
                 var bColumn = Touching(b, columns);
                 // An end is moved to the column's start point in plan and keeps its own level.
-                ends[beam.Tag] = (aColumn != null ? new Vec3(aColumn.Start.X, aColumn.Start.Y, a.Z) : a,
+                ends[keyOf[beam]] = (aColumn != null ? new Vec3(aColumn.Start.X, aColumn.Start.Y, a.Z) : a,
                                   bColumn != null ? new Vec3(bColumn.Start.X, bColumn.Start.Y, b.Z) : b);
             }
 
@@ -248,15 +250,15 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
                 changed = false;
                 foreach (LayoutProposal.ProposedMember beam in beams)
                 {
-                    (Vec3 a, Vec3 b) = ends[beam.Tag];
+                    (Vec3 a, Vec3 b) = ends[keyOf[beam]];
                     // The supporting beam is looked up from the layout's own end, not the moved
                     // one, so an end that has already moved keeps finding the same support.
-                    Vec3 na = Along(beam.Start, a, beam.Tag), nb = Along(beam.End, b, beam.Tag);
+                    Vec3 na = Along(beam.Start, a, keyOf[beam]), nb = Along(beam.End, b, keyOf[beam]);
                     // The sum of the plan moves of both ends has to pass 1e-9 to count as a
                     // change, so passes stop once the ends settle.
                     if (Math.Abs(na.X - a.X) + Math.Abs(na.Y - a.Y) + Math.Abs(nb.X - b.X) + Math.Abs(nb.Y - b.Y) > 1e-9)
                     {
-                        ends[beam.Tag] = (na, nb);
+                        ends[keyOf[beam]] = (na, nb);
                         changed = true;
                     }
                 }
@@ -268,7 +270,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
             // one of its ends.
             var splits = new Dictionary<string, List<Vec3>>();
             foreach (LayoutProposal.ProposedMember beam in beams)
-                foreach ((Vec3 a, Vec3 b) in new[] { (beam.Start, ends[beam.Tag].A), (beam.End, ends[beam.Tag].B) })
+                foreach ((Vec3 a, Vec3 b) in new[] { (beam.Start, ends[keyOf[beam]].A), (beam.End, ends[keyOf[beam]].B) })
                 {
                     LayoutProposal.ProposedMember inColumn = Touching(a, columns);
                     if (inColumn != null)
@@ -286,15 +288,15 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
                         // A beam counts as carrying this end only if its mid level is within 1 of
                         // the end's level and the end lies within the tolerance of its layout
                         // line.
-                        if (crossing.Tag == beam.Tag || Math.Abs((crossing.Start.Z + crossing.End.Z) / 2 - a.Z) > 1) continue;
+                        if (keyOf[crossing] == keyOf[beam] || Math.Abs((crossing.Start.Z + crossing.End.Z) / 2 - a.Z) > 1) continue;
                         if (StructuralLayoutValidator.DistanceToSegment(a, crossing.Start, crossing.End) > ColumnFaceToleranceM) continue;
-                        (Vec3 cs, Vec3 ce) = ends[crossing.Tag];
+                        (Vec3 cs, Vec3 ce) = ends[keyOf[crossing]];
                         // No split is needed where this end lands within the tolerance of one of
                         // the carrying beam's analysis ends. The split takes the carrying beam's
                         // mid level.
                         if (Math.Sqrt(Math.Pow(b.X - cs.X, 2) + Math.Pow(b.Y - cs.Y, 2)) > ColumnFaceToleranceM
                          && Math.Sqrt(Math.Pow(b.X - ce.X, 2) + Math.Pow(b.Y - ce.Y, 2)) > ColumnFaceToleranceM)
-                            Split(crossing.Tag, new Vec3(b.X, b.Y, (cs.Z + ce.Z) / 2));
+                            Split(keyOf[crossing], new Vec3(b.X, b.Y, (cs.Z + ce.Z) / 2));
                         // Only the first carrying beam is split; an end is never split onto two
                         // beams.
                         break;
@@ -303,7 +305,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
 
             foreach (LayoutProposal.ProposedMember beam in beams)
             {
-                (Vec3 a, Vec3 b) = ends[beam.Tag];
+                (Vec3 a, Vec3 b) = ends[keyOf[beam]];
                 double width = Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2));
                 // A beam with no plan length has no direction to test columns along.
                 if (width < 1e-6) continue;
@@ -323,7 +325,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
                     double across = Math.Abs((column.Start.X - a.X) * -uy + (column.Start.Y - a.Y) * ux);
                     if (along <= ColumnFaceToleranceM || along >= width - ColumnFaceToleranceM
                         || across > half + ColumnFaceToleranceM) continue;
-                    Split(beam.Tag, new Vec3(column.Start.X, column.Start.Y, z));
+                    Split(keyOf[beam], new Vec3(column.Start.X, column.Start.Y, z));
                     // The beam is always split over the column, but the column only when the
                     // beam's level is more than the tolerance inside its height. A column ending
                     // under the beam stays whole.
@@ -345,11 +347,11 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
                 {
                     // The level and distance tests here must stay the same as the ones in the
                     // joints loop, so that both pick the same first supporting beam in list order.
-                    if (other.Tag == beamTag || Math.Abs((other.Start.Z + other.End.Z) / 2 - original.Z) > 1) continue;
+                    if (keyOf[other] == beamTag || Math.Abs((other.Start.Z + other.End.Z) / 2 - original.Z) > 1) continue;
                     if (StructuralLayoutValidator.DistanceToSegment(original, other.Start, other.End) > ColumnFaceToleranceM)
                         continue;
 
-                    (Vec3 a, Vec3 b) = ends[other.Tag];
+                    (Vec3 a, Vec3 b) = ends[keyOf[other]];
                     double dx = b.X - a.X, dy = b.Y - a.Y, den = dx * dx + dy * dy;
                     // u is clamped to [0, 1], so the end lands on the supporting line itself and
                     // not on its extension. A zero-length line puts it on that line's start.
@@ -411,6 +413,22 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
                     P(points[i].X, points[i].Y, points[i].Z),
                     P(points[i + 1].X, points[i + 1].Y, points[i + 1].Z), type, sectionId, rotation, category);
             }
+        }
+
+        // A key for each beam with both ends: its tag for the first beam with that tag, and the
+        // tag with "#2", "#3" for later ones, so beams sharing a tag keep their own ends.
+        private static Dictionary<LayoutProposal.ProposedMember, string> BeamKeys(LayoutProposal proposal)
+        {
+            var keys = new Dictionary<LayoutProposal.ProposedMember, string>();
+            var count = new Dictionary<string, int>();
+            foreach (LayoutProposal.ProposedMember m in proposal.Storeys.SelectMany(s => s.Members)
+                .Where(b => b.Type == "beam" && b.Start != null && b.End != null))
+            {
+                count.TryGetValue(m.Tag, out int n);
+                count[m.Tag] = n + 1;
+                keys[m] = n == 0 ? m.Tag : m.Tag + "#" + (n + 1).ToString(CultureInfo.InvariantCulture);
+            }
+            return keys;
         }
 
         private static LinearMember Linear(string id, long elementId, string guid, Point3D a, Point3D b,
