@@ -257,7 +257,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
                     var ox = m.Start?.X ?? 0; var oy = m.Start?.Y ?? 0;
                     var servicedTop = m.Start == null ? 0 : StructuralLayoutValidator.ColumnTopZ(m);
                     if (!Move(m, r)) { report.Add($"move {tag}: a column is [tag, x, y] or [tag, x, y, base_z, top_z]; a beam [tag, x1, y1, x2, y2] or [tag, x1, y1, x2, y2, z]; a slab [tag, elevation_z]"); continue; }
-                    var dx = m.Start.X - ox; var dy = m.Start.Y - oy;
+                    var dx = (m.Start?.X ?? ox) - ox; var dy = (m.Start?.Y ?? oy) - oy;
                     // A column lifted or lowered takes the beam ends on its top with it.
                     var dz = m.Type == PlacedMemberType.Column
                         ? StructuralLayoutValidator.ColumnTopZ(m) - servicedTop : 0;
@@ -635,7 +635,9 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
         {
             // NumberStyles.Any with the invariant culture accepts "1.5" and also "1,000", which
             // reads as 1000. Anything unparsable, including a null token, gives the fallback.
-            if (t != null && double.TryParse(t.ToString(), System.Globalization.NumberStyles.Any,
+            if (t != null && double.TryParse(t is JValue v && v.Value is IFormattable f
+                    ? f.ToString(null, System.Globalization.CultureInfo.InvariantCulture) : t.ToString(),
+                System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out var d)) return d;
             return fallback;
         }
