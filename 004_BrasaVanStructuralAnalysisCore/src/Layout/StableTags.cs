@@ -282,7 +282,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Layout
             // new start point.
             if (a.Start != null && b.Start != null && (Plan(a.Start, b.Start) > MovedM || (a.End != null && b.End != null && Plan(a.End, b.End) > MovedM)))
                 parts.Add(a.Type == PlacedMemberType.Beam ? "now " + Line(b) : "moved " + F(Plan(a.Start, b.Start)) + " m to (" + F(b.Start.X) + ", " + F(b.Start.Y) + ")");
-            if (a.Type == PlacedMemberType.Column && (Math.Abs(Bottom(a) - Bottom(b)) > MovedM || Math.Abs(Top(a) - Top(b)) > MovedM))
+            if (a.Type == PlacedMemberType.Column && a.Start != null && b.Start != null && (Math.Abs(Bottom(a) - Bottom(b)) > MovedM || Math.Abs(Top(a) - Top(b)) > MovedM))
                 parts.Add("z " + F(Bottom(b)) + ".." + F(Top(b)));
             if (Math.Abs(a.WidthM - b.WidthM) > 0.001 || Math.Abs(a.DepthM - b.DepthM) > 0.001)
                 parts.Add("section " + F(a.WidthM) + " x " + F(a.DepthM) + " -> " + F(b.WidthM) + " x " + F(b.DepthM) + " m");
