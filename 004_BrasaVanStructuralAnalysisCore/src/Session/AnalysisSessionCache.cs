@@ -403,6 +403,10 @@ namespace BrasaVan.StructuralAnalysis.Core.Session
                 PreviewElementIds.Clear();
                 PreviewMembers.Clear();
                 PreviewSelection = null;
+                LastDryRunSelection = null;
+                LastDryRunSlabSystem = null;
+                LastDryRunFoundations = null;
+                SuppressedMembers.Clear();
                 CreatedMembers.Clear();
                 LastDryRunMembers.Clear();
                 // Keeps a preview computed before the reset from being served for a matching
