@@ -137,9 +137,8 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
                 TryLevel(beam, corrections);
 
             var columns = members.Where(m => m.Type == PlacedMemberType.Column && m.Start != null).ToList();
-            // Only slabs with at least one hole are passed on, and every later slab test sees just
-            // these.
-            var slabs = members.Where(m => m.Type == PlacedMemberType.Slab && m.Holes?.Count > 0).ToList();
+            // Every slab is passed on; the hole tests below skip slabs that have no holes.
+            var slabs = members.Where(m => m.Type == PlacedMemberType.Slab).ToList();
             var frames = WallFrames(members, walls, realFloorOutlines);
             AlignAcross(beams, columns, slabs, frames, voids, corrections);
             SnapEndsToColumnFaces(beams, columns, corrections);
@@ -501,7 +500,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             double side = Math.Max(beam.WidthM, 0.12) * 0.5 - OpeningSampleInsetM;
             double lo = alongX ? Math.Min(beam.Start.X, beam.End.X) : Math.Min(beam.Start.Y, beam.End.Y);
             double hi = alongX ? Math.Max(beam.Start.X, beam.End.X) : Math.Max(beam.Start.Y, beam.End.Y);
-            var holes = slabs.Where(s => Math.Abs(s.ElevationZ - z) <= 0.3)
+            var holes = slabs.Where(s => s.Holes != null && Math.Abs(s.ElevationZ - z) <= 0.3)
                              .SelectMany(s => s.Holes)
                              .Where(h => h != null && h.Count >= 3)
                              .ToList();
@@ -533,7 +532,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             double half = Math.Max(beam.WidthM, 0.12) * 0.5;
             double lo = alongX ? Math.Min(beam.Start.X, beam.End.X) : Math.Min(beam.Start.Y, beam.End.Y);
             double hi = alongX ? Math.Max(beam.Start.X, beam.End.X) : Math.Max(beam.Start.Y, beam.End.Y);
-            var holes = slabs.Where(s => Math.Abs(s.ElevationZ - z) <= 0.3)
+            var holes = slabs.Where(s => s.Holes != null && Math.Abs(s.ElevationZ - z) <= 0.3)
                              .SelectMany(s => s.Holes)
                              .Where(h => h != null && h.Count >= 3);
             foreach (var hole in holes)
