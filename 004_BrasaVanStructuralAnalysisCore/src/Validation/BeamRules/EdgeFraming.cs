@@ -54,16 +54,12 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
         }
 
         /// <summary>
-        /// Frames one opening edge with a beam half a beam width off the edge, on the side away from the
-        /// opening's centre (a sheared edge gets a beam on its shifted line). An edge that cannot be
+        /// Frames one opening edge with a beam half a beam width off the edge, on the slab side of the
+        /// edge (a sheared edge gets a beam on its shifted line). An edge that cannot be
         /// framed is logged on the last round only.
         /// </summary>
         static void FrameOpeningEdge(RuleContext ctx, PlacedMember s, Vec3 a, Vec3 b, List<Vec3> hole, bool lastRound, List<BeamRulesResolver.Action> log)
         {
-            // A plain average of the vertices, used only to pick which side of the edge the beam
-            // goes on.
-            var cx = hole.Average(p => p.X);
-            var cy = hole.Average(p => p.Y);
             var horizontal = Math.Abs(b.Y - a.Y) < 0.001; // the edge runs along X
             // Despite its name, this is true only for a sheared edge, one that runs along neither
             // X nor Y; edges along Y fall to the else branch with horizontal false.
@@ -87,10 +83,10 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
             }
             else
             {
-                // Pushes the beam away from the vertex mean of the opening. For example, with the
-                // mean at y = 5 and the edge at y = 8, sign = +1 and line = 8.125. An edge level
-                // with the mean gets sign 0, so the beam sits on the edge itself.
-                var sign = horizontal ? Math.Sign(a.Y - cy) : Math.Sign(a.X - cx);
+                // Pushes the beam onto the slab side of the edge, found by probing just off the
+                // edge's midpoint. For example, with the opening below an edge at y = 8, sign = +1
+                // and line = 8.125.
+                var sign = SlabSide(hole, a, b, horizontal);
                 var line = (horizontal ? a.Y : a.X) + sign * HalfBeamM;
                 radial = BeamPlacement.TryBeamAlongEdge(ctx, horizontal, line, a, b, s.ElevationZ,
                     tag, purpose, out member, out detail, 0.75, primaryFirst: true);
