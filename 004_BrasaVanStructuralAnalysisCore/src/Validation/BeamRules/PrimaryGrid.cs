@@ -41,8 +41,13 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.BeamRules
             // distinct; a level survives only within SlabReachM of a slab that is not on grade.
             var levels = columns.Select(c => Math.Round(StructuralLayoutValidator.ColumnTopZ(c), 2))
                 .Where(z => ctx.Slabs.Any(s => !s.OnGrade && Math.Abs(s.ElevationZ - z) <= SlabReachM)).Distinct();
-            foreach (var z in levels)
+            var framed = new List<double>();
+            foreach (var z in levels.OrderBy(l => l))
             {
+                // A level within SlabReachM of one already framed belongs to that storey.
+                if (framed.Any(f => Math.Abs(f - z) <= SlabReachM))
+                    continue;
+                framed.Add(z);
                 // The storey takes every column whose top is within SlabReachM of the level, not
                 // only those exactly at it.
                 var storey = columns.Where(c => Math.Abs(StructuralLayoutValidator.ColumnTopZ(c) - z) <= SlabReachM).ToList();
