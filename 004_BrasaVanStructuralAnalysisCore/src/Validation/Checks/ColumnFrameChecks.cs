@@ -217,7 +217,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.Checks
                 // Only the beam's start height is compared with the column base, and the base must
                 // lie within 0.3 m of the beam's line.
                 var carrier = beams.FirstOrDefault(b => b.Start != null && b.End != null
-                    && b.Start.Z <= c.Start.Z + 0.1
+                    && b.Start.Z <= c.Start.Z + 0.1 && b.Start.Z >= c.Start.Z - 1.0
                     && DistanceToSegment(c.Start, b.Start, b.End) <= 0.3);
                 // First() cannot throw, because the caller always passes a list holding the
                 // non-empty storey below.
