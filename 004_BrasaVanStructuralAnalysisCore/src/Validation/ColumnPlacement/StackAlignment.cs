@@ -252,7 +252,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.ColumnPlacement
             // Only unrotated columns are flushed, and only when there are wall frames.
             if (!StructuralLayoutValidator.IsRotated(c) && ctx.Frames.Count > 0)
             {
-                var probe = ColumnQueries.Probe(c, c.Start.X, c.Start.Y);
+                var probe = ColumnQueries.Probe(c, below.Start.X, below.Start.Y);
                 ColumnMover.FlushOntoWalls(probe, ctx.Frames, ctx.Outlines, ctx.Walls, null, null);
                 // The flushed spot is used only while its Dist2 from the column below stays within
                 // 0.3.
