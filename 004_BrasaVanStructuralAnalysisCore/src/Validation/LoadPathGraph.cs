@@ -70,9 +70,9 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
         private bool ColumnGrounded(PlacedMember c)
         {
             var baseZ = Base(c);
-            // Anything within 1.0 of the higher ground counts as foundation. With a lowest level
+            // Anything within 1.0 of the level ground counts as foundation. With a lowest level
             // of 0.0 and a lowest column base of -0.5, a base at 0.9 is grounded.
-            if (baseZ <= Math.Max(_columnGround, _levelGround) + 1.0) return true;
+            if (baseZ <= _levelGround + 1.0) return true;
 
             var below = ColumnPlacementResolver.ColumnBelow(c, _columns);
             if (below != null && Columns.Contains(below)) return true;
