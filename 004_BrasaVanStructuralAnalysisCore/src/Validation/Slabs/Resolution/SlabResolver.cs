@@ -96,7 +96,7 @@ public static class SlabResolver
         IReadOnlyList<double>? modelSlabLevels)
     {
         var added = new List<PlacedMember>();
-        if (members is null) return added;
+        if (members is null || modelSlabLevels is null) return added;
         foreach (var z in modelSlabLevels)
             if (!members.Any(m => m.Type == PlacedMemberType.Slab && Math.Abs(m.ElevationZ - z) <= MaxLevelSnapM + 1e-6))
             {
