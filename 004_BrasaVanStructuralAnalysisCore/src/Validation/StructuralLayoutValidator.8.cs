@@ -231,7 +231,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             var q1 = new Vec3(a.X + dx * 0.25, a.Y + dy * 0.25, a.Z);
             // Both sample points must lie within reach of the same wall, or the same beam, for the
             // edge to count as carried.
-            var q3 = new Vec3(a.X + dx * SideBySideBeamsM, a.Y + dy * SideBySideBeamsM, a.Z);
+            var q3 = new Vec3(a.X + dx * 0.75, a.Y + dy * 0.75, a.Z);
             // Walls are matched without regard to level or whether they are structural.
             if (walls != null && walls.Any(w =>
                 DistanceFromPointToWall(q1, w) <= w.ThicknessM / 2 + reachM
