@@ -101,8 +101,8 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.WallSnap
         }
 
         /// <summary>
-        /// Picks the nearest axis strictly under 1 m away and ignores axes within 0.1 mm. On a tie
-        /// the first axis wins. Without a match, axis keeps value.
+        /// Picks the nearest axis strictly under 1 m away, including one the value already lies on.
+        /// On a tie the first axis wins. Without a match, axis keeps value.
         /// </summary>
         private static bool TryNearestAxis(List<double> axes, double value, out double axis)
         {
@@ -112,7 +112,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation.WallSnap
             foreach (double a in axes)
             {
                 double d = Math.Abs(a - value);
-                if (d < best && d > 1e-4) { best = d; axis = a; found = true; }
+                if (d < best) { best = d; axis = a; found = true; }
             }
             return found;
         }
