@@ -46,13 +46,13 @@ namespace BrasaVan.Sustainability.Contracts.Localization
             (Word("innihurð"), "internal door"),
             (Word("útihurð"), "external door"),
             (Word("hurð"), "door"),
-            (Word("útigluggi"), "external window"),
-            (Word("gluggi"), "window"),
+            (Word("útiglugg"), "external window"),
+            (Word("glugg"), "window"),
             (Word("sökkull"), "foundation"),
             (Word("botnplata"), "base slab"),
             (Word("verönd"), "veranda/balcony"),
             (Word("þak"), "roof"),
-            (Word("veggur"), "wall"),
+            (Word("vegg"), "wall"),
         };
     }
 }
