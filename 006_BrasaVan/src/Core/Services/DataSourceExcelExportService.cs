@@ -421,7 +421,7 @@ namespace BrasaVan.Core.Services
         {
             if (string.IsNullOrWhiteSpace(name)) return "Source";
             // Excel forbids these characters in sheet names and allows at most 31 characters.
-            string cleaned = new string(name.Where(c => "\\/?*[]".IndexOf(c) < 0).ToArray());
+            string cleaned = new string(name.Where(c => "\\/?*[]:".IndexOf(c) < 0).ToArray());
             return cleaned.Length > 31 ? cleaned.Substring(0, 31) : cleaned;
         }
 
