@@ -26,7 +26,7 @@ namespace BrasaVan.Revit.AIHandlers.LogsHandlers
     public class ReadSessionLogHandler : IRevitAICommand, IExternalEventHandler
     {
         private const int InitialTailReadBytes = 65536;       // start with 64 KB — handles most cases
-        private const int MaxTailReadBytes = 2 * 1024 * 1024; // grow up to 2 MB if matches are sparse
+        private const int MaxTailReadBytes = 2 * 1024 * 1024; // grow up to 2 MB
         private const int DefaultMaxChars = 50_000;
         private const int HardMaxChars = 150_000;
         private const int DefaultLastNEntries = 30;
@@ -303,8 +303,8 @@ namespace BrasaVan.Revit.AIHandlers.LogsHandlers
         /// <summary>
         /// Tail-reads a Markdown log file and returns the entry blocks (each block a list of
         /// Markdown lines starting with the '## timestamp --' marker) in file order, together
-        /// with the number of bytes read. The tail window doubles until enough entries are
-        /// found, the whole file is read, or the maximum tail size is reached.
+        /// with the number of bytes read. The tail window doubles until the whole file is read
+        /// or the maximum tail size is reached.
         /// </summary>
         private static (List<List<string>> entries, long bytesRead) ReadTailEntries(string path, int maxTail)
         {
@@ -351,7 +351,9 @@ namespace BrasaVan.Revit.AIHandlers.LogsHandlers
                 // reads. Each pass re-reads from the new start, and the returned byte count is
                 // only the final window.
                 bool got = tryBytes >= length;
-                bool enough = blocks.Count >= 50;
+                // Filters are applied by the caller, so a raw block count cannot tell whether
+                // this window holds enough matching entries.
+                bool enough = false;
                 if (got || enough || tryBytes >= maxTail)
                     return (blocks, totalRead);
 
