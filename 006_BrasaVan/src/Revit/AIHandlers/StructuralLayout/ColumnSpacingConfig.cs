@@ -89,7 +89,7 @@ namespace BrasaVan.Revit.AIHandlers.StructuralLayout
         private static double? Positive(JToken token)
             => token != null && (token.Type == JTokenType.Float || token.Type == JTokenType.Integer
                                  || token.Type == JTokenType.String)
-               && double.TryParse(token.ToString(), NumberStyles.Float,
+               && double.TryParse(((JValue)token).ToString(CultureInfo.InvariantCulture), NumberStyles.Float,
                    CultureInfo.InvariantCulture, out double value) && value > 0
                ? value
                : (double?)null;
