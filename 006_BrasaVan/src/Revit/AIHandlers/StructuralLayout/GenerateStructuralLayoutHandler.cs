@@ -36,6 +36,7 @@ namespace BrasaVan.Revit.AIHandlers.StructuralLayout
 
         public void Prepare(JObject input, UnifiedAnalysisResponse context)
         {
+            _done.Wait(0);
             _resultJson = "{}";
             _slabSystem = input["slab_system"]?.Value<string>();
             _modeText = input["layout_mode"]?.Value<string>();
@@ -107,8 +108,8 @@ namespace BrasaVan.Revit.AIHandlers.StructuralLayout
         private static string Err(string msg) => JsonConvert.SerializeObject(new { success = false, error = msg });
 
         /// <summary>
-        /// The semaphore allows a count of one, and Execute releases it once per run. A second run
-        /// that finishes before anyone waits would throw on Release.
+        /// The semaphore allows a count of one, and Execute releases it once per run. Prepare takes
+        /// back a release that no wait consumed, so the next run's Release cannot overflow it.
         /// </summary>
         private readonly SemaphoreSlim _done = new SemaphoreSlim(0, 1);
         private string _resultJson = "{}";
