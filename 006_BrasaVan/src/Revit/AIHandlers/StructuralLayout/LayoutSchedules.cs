@@ -197,8 +197,10 @@ namespace BrasaVan.Revit.AIHandlers.StructuralLayout
 
                     // A beam counts as carried when either end lies within half the column's
                     // larger section dimension plus 0.05 of the column's start. For a 0.4 x 0.6
-                    // column that radius is 0.35 m. The distance is measured in plan only.
+                    // column that radius is 0.35 m. The distance is measured in plan, and the beam
+                    // must start within 1.0 m of the column's top.
                     var carried = scope.Where(b => b.Type == PlacedMemberType.Beam && b.Start != null && b.End != null
+                                                   && Math.Abs(b.Start.Z - topZ) <= 1.0
                                                    && (Near(b.Start, c.Start, c) || Near(b.End, c.Start, c)))
                                        .Select(b => string.IsNullOrWhiteSpace(b.Tag) ? "beam" : b.Tag)
                                        .Distinct().ToList();
@@ -206,7 +208,7 @@ namespace BrasaVan.Revit.AIHandlers.StructuralLayout
                     // The column below must have its top within 1.0 m of this base and stand
                     // within 0.3 m in plan. The first such column is taken.
                     var below = scope.FirstOrDefault(o => o.Type == PlacedMemberType.Column && !ReferenceEquals(o, c)
-                                                          && o.End != null && Math.Abs(o.End.Z - baseZ) <= 1.0
+                                                          && o.Start != null && o.End != null && Math.Abs(o.End.Z - baseZ) <= 1.0
                                                           && Dist2(o.Start, c.Start) <= 0.3);
                     // Supports are tried in order: a column below, then a base at or under 0.01 m
                     // read as foundation, then a beam starting no higher than 0.1 above the base
