@@ -105,7 +105,8 @@ public class CreateStructuralSystemHandler : IRevitAICommand, IExternalEventHand
                 txn.Start();
                 writer = new PhysicalSystemWriter(doc);
                 writer.Write(grid, system, span, _addColumns, cache.PreviewElementIds);
-                txn.Commit();
+                if (txn.Commit() != TransactionStatus.Committed)
+                { _resultJson = Err("Revit rolled back the creation; no elements were created and the preview is unchanged."); return; }
             }
 
             // Cleared only after a successful commit. On an exception the ids stay cached, so the
