@@ -23,8 +23,8 @@ namespace BrasaVan.Revit.AIHandlers.StructuralSystem
     {
         /// <summary>
         /// Starts at zero so WaitAsync blocks until Execute releases it in its finally block. The
-        /// maximum of 1 means a second Release with no wait in between throws
-        /// SemaphoreFullException.
+        /// maximum of 1 holds because Prepare takes back a release that no wait consumed and
+        /// Execute releases only when none is left.
         /// </summary>
         private readonly SemaphoreSlim _done = new SemaphoreSlim(0, 1);
         private string _resultJson = "{}";
@@ -76,6 +76,8 @@ namespace BrasaVan.Revit.AIHandlers.StructuralSystem
             // Cleared so GetResultJson returns "{}" rather than the previous run's result until
             // Execute finishes.
             _resultJson = "{}";
+            // Takes back a permit left by an earlier call whose wait ended first, so the next wait blocks.
+            _done.Wait(0);
         }
 
         public string GetResultJson() => _resultJson;
@@ -130,7 +132,7 @@ namespace BrasaVan.Revit.AIHandlers.StructuralSystem
                 // waiter on this path and on the early returns.
                 _resultJson = JsonConvert.SerializeObject(new { success = false, error = ex.Message });
             }
-            finally { _done.Release(); }
+            finally { if (_done.CurrentCount == 0) _done.Release(); }
         }
 
         private static object ToDto(SystemRecommendation r) => new
