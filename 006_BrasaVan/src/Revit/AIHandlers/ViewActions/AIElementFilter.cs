@@ -520,6 +520,7 @@ namespace BrasaVan.Revit.AIHandlers.ViewActions
             {
                 foreach (JToken fp in fps)
                 {
+                    if (fp is not JObject) continue;
                     string? pName = fp["parameterName"]?.ToString();
                     if (pName != null)
                         parts.Add($"{pName} {fp["comparisonOperator"] ?? "equals"} {fp["parameterValue"] ?? ""}");
