@@ -36,6 +36,7 @@ namespace BrasaVan.Revit.AIHandlers.ViewActions
         public void Prepare(JObject input, UnifiedAnalysisResponse? context)
         {
             _resultJson = "{}";
+            _done.Wait(0);
         }
 
         public string GetResultJson() => _resultJson;
@@ -93,13 +94,13 @@ namespace BrasaVan.Revit.AIHandlers.ViewActions
             }
             finally
             {
-                _done.Release();
+                if (_done.CurrentCount == 0) _done.Release();
             }
         }
 
         /// <summary>
-        /// The maximum count is 1. Each Execute releases once, and a second release without an
-        /// intervening wait throws.
+        /// The maximum count is 1. Each Execute releases once unless a release is still left, and
+        /// Prepare takes back a release that no wait consumed.
         /// </summary>
         private readonly SemaphoreSlim _done = new SemaphoreSlim(0, 1);
         private string _resultJson = "{}";
