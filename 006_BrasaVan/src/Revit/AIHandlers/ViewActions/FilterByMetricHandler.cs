@@ -46,6 +46,8 @@ public class FilterByMetricHandler : IRevitAICommand, IExternalEventHandler
         _context = context;
         // Reset so a caller never reads the previous run's result before Execute finishes.
         _resultJson = "{}";
+        // Clear a release left by a run whose wait ended early, so this run waits for its own Execute.
+        _done.Wait(0);
     }
 
     public string GetResultJson() => _resultJson;
@@ -134,7 +136,7 @@ public class FilterByMetricHandler : IRevitAICommand, IExternalEventHandler
             // Failures go back to the caller as JSON instead of propagating into Revit.
             _resultJson = JsonConvert.SerializeObject(new { success = false, message = ex.Message });
         }
-        finally { _done.Release(); }
+        finally { if (_done.CurrentCount == 0) _done.Release(); }
     }
 
     private static int CountCategoryInView(Document doc, View view, string categoryName)
