@@ -73,7 +73,12 @@ namespace BrasaVan.Revit.Events
         {
             try
             {
-                if (_uidoc == null) return;
+                if (_uidoc == null)
+                {
+                    // Show requests still report, so the requester is not left waiting.
+                    try { _completed?.Invoke(ShowInModelOutcome.Failed); } catch { /* notification only */ }
+                    return;
+                }
 
                 if (_showInView)
                 {
