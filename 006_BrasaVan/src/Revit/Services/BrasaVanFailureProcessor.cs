@@ -20,6 +20,7 @@ namespace BrasaVan.Revit.Services
                 if (failures == null || failures.Count == 0)
                     return FailureProcessingResult.Continue;
 
+                bool unresolvedError = false;
                 foreach (FailureMessageAccessor msg in failures)
                 {
                     FailureSeverity sev = msg.GetSeverity();
@@ -42,11 +43,18 @@ namespace BrasaVan.Revit.Services
                             // When resolving throws, the error stays in place and only the
                             // warnings are cleared.
                             accessor.DeleteAllWarnings();
+                            unresolvedError = true;
                         }
                     }
                 }
 
-                // The transaction is committed once every failure has been dismissed or attempted.
+                // The transaction is committed once every failure has been dismissed or resolved;
+                // an error that could not be resolved rolls the transaction back.
+                if (unresolvedError)
+                {
+                    DortaRex.Instance.Warn("[FailureProcessor] Unresolvable error, rolling back transaction.");
+                    return FailureProcessingResult.ProceedWithRollBack;
+                }
                 return FailureProcessingResult.ProceedWithCommit;
             }
             catch (Exception ex)
