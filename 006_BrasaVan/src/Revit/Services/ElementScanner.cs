@@ -159,16 +159,15 @@ namespace BrasaVan.Revit.Services
             
             _cancellationToken = cancellationToken;
             
-            List<ElementData> results = await Task.Run(() =>
-            {
-                List<Element> elements = CollectElements();
-                ReportProgress(0.2, $"Collected {elements.Count:N0} elements");
-                
-                // Elements are processed one at a time: a floor is judged against
-                // the bounding boxes of the others, and the Revit API is not
-                // thread-safe.
-                return ProcessElementsSingleThreaded(elements);
-            }, cancellationToken);
+            cancellationToken.ThrowIfCancellationRequested();
+            await Task.CompletedTask;
+            List<Element> elements = CollectElements();
+            ReportProgress(0.2, $"Collected {elements.Count:N0} elements");
+
+            // Elements are processed one at a time: a floor is judged against
+            // the bounding boxes of the others, and the Revit API is not
+            // thread-safe.
+            List<ElementData> results = ProcessElementsSingleThreaded(elements);
 
             sw.Stop();
             ReportProgress(1.0, $"Scan complete: {results.Count:N0} elements in {sw.ElapsedMilliseconds}ms");
