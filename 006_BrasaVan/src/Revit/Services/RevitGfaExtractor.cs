@@ -282,10 +282,11 @@ namespace BrasaVan.Revit.Services
                         .OfCategory(BuiltInCategory.OST_Floors)
                         .WhereElementIsNotElementType()
                         .OfType<Floor>()
+                        .Where(f => !IsExteriorHardscape(f, doc, out _) && (countRoofDecks || !IsRoofDeck(f, doc)))
                         .FirstOrDefault();
 
-                    // This picks whatever floor the collector returns first. The exterior and
-                    // roof-deck rules are not applied to it.
+                    // This picks the first floor the collector returns that passes the exterior
+                    // and roof-deck rules.
                     if (floor != null)
                     {
                         var areaParam = floor.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED);
