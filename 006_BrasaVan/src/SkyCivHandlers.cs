@@ -147,10 +147,10 @@ public class StrVisualizeHandler : IExternalEventHandler
             }
 
             var visualizer = new RevitVisualizer();
-            var memberResults = analysisData.CapacityResults
+            var memberResults = OrEmpty(analysisData.CapacityResults)
                 .Where(kv => !IsFoundation(_doc, kv.Value.RevitElementId) && kv.Value.IsReliable())
                 .ToDictionary(kv => kv.Key, kv => kv.Value);
-            var plateResults = analysisData.PlateCapacityResults
+            var plateResults = OrEmpty(analysisData.PlateCapacityResults)
                 .Where(kv => !IsFoundation(_doc, kv.Value.RevitElementId) && kv.Value.IsReliable())
                 .ToDictionary(kv => kv.Key, kv => kv.Value);
             // Both flags are taken before the band filter, so a filter that matches nothing still
@@ -170,13 +170,13 @@ public class StrVisualizeHandler : IExternalEventHandler
                     memberResults.Values.Select(r => r.RevitElementId)
                     .Concat(plateResults.Values.Select(r => r.RevitElementId)));
 
-                foreach (var kv in analysisData.CapacityResults)
+                foreach (var kv in OrEmpty(analysisData.CapacityResults))
                 {
                     // Ids of zero or below carry no Revit element, so they are never touched.
                     if (!keepIds.Contains(kv.Value.RevitElementId) && kv.Value.RevitElementId > 0)
                         ClearOrGreyExcludedElement(visualizer, kv.Value.RevitElementId);
                 }
-                foreach (var kv in analysisData.PlateCapacityResults)
+                foreach (var kv in OrEmpty(analysisData.PlateCapacityResults))
                 {
                     if (!keepIds.Contains(kv.Value.RevitElementId) && kv.Value.RevitElementId > 0)
                         ClearOrGreyExcludedElement(visualizer, kv.Value.RevitElementId);
@@ -204,13 +204,15 @@ public class StrVisualizeHandler : IExternalEventHandler
             }
 
             // Apply band filter if specified
+            var reliableMembers = memberResults;
+            var reliablePlates = plateResults;
             if (!string.IsNullOrEmpty(GradeFilter))
             {
                 // Members are banded by CombinedRatio and plates by VonMisesRatio.
                 if (hasMembers)
-                    memberResults = analysisData.CapacityResults.Where(kv => MatchesZoneFilter(BrasaVan.StructuralAnalysis.Core.Models.CapacityColorScale.BandIndex(kv.Value.CombinedRatio))).ToDictionary(kv => kv.Key, kv => kv.Value);
+                    memberResults = memberResults.Where(kv => MatchesZoneFilter(BrasaVan.StructuralAnalysis.Core.Models.CapacityColorScale.BandIndex(kv.Value.CombinedRatio))).ToDictionary(kv => kv.Key, kv => kv.Value);
                 if (hasPlates)
-                    plateResults = analysisData.PlateCapacityResults.Where(kv => MatchesZoneFilter(BrasaVan.StructuralAnalysis.Core.Models.CapacityColorScale.BandIndex(kv.Value.VonMisesRatio))).ToDictionary(kv => kv.Key, kv => kv.Value);
+                    plateResults = plateResults.Where(kv => MatchesZoneFilter(BrasaVan.StructuralAnalysis.Core.Models.CapacityColorScale.BandIndex(kv.Value.VonMisesRatio))).ToDictionary(kv => kv.Key, kv => kv.Value);
             }
 
             using (var t = new Transaction(_doc, "Apply STR Capacity Heatmap"))
@@ -218,10 +220,10 @@ public class StrVisualizeHandler : IExternalEventHandler
                 t.Start();
                 if (hasMembers)
                 {
-                        // With a filter, the full result set goes in along with the keys to
+                        // With a filter, the kept result set goes in along with the keys to
                         // colour, and the count is the number of keys that matched the band.
                         if (!string.IsNullOrEmpty(GradeFilter))
-                            visualizer.ApplyHeatmap(_doc, _view, analysisData.CapacityResults, memberResults.Keys.ToHashSet());
+                            visualizer.ApplyHeatmap(_doc, _view, reliableMembers, memberResults.Keys.ToHashSet());
                         else
                             visualizer.ApplyHeatmap(_doc, _view, memberResults);
 
@@ -230,7 +232,7 @@ public class StrVisualizeHandler : IExternalEventHandler
                 if (hasPlates)
                 {
                     if (!string.IsNullOrEmpty(GradeFilter))
-                        visualizer.ApplyPlateHeatmap(_doc, _view, analysisData.PlateCapacityResults, plateResults.Keys.ToHashSet());
+                        visualizer.ApplyPlateHeatmap(_doc, _view, reliablePlates, plateResults.Keys.ToHashSet());
                     else
                         visualizer.ApplyPlateHeatmap(_doc, _view, plateResults);
                     PlateCount = plateResults.Count;
@@ -277,6 +279,9 @@ public class StrVisualizeHandler : IExternalEventHandler
         var bic = (BuiltInCategory)el.Category.Id.Value;
         return bic == BuiltInCategory.OST_StructuralFoundation;
     }
+
+    private static System.Collections.Generic.IEnumerable<T> OrEmpty<T>(System.Collections.Generic.IEnumerable<T> source)
+        => source ?? Enumerable.Empty<T>();
 
     /// <summary>
     /// This writes view overrides, so the caller must have a transaction open. Elements no longer
