@@ -33,7 +33,7 @@ namespace BrasaVan.WPF.Services
         /// </summary>
         private static readonly TimeSpan Quiet = TimeSpan.FromSeconds(5);
         /// <summary>
-        /// After a failed post, flushes are skipped for this long.
+        /// After a failed post, or a queue write that did not take, flushes are skipped for this long.
         /// </summary>
         private static readonly TimeSpan Backoff = TimeSpan.FromMinutes(2);
 
@@ -136,6 +136,13 @@ namespace BrasaVan.WPF.Services
                             batch.Select(b => b.Change), ChangeIdentity.Instance);
                         queue.RemoveAll(q => sentSet.Contains(q.Change));
                         WriteQueue(queue);
+                        // If the sent events are still on disk the write did not take; stop
+                        // rather than post the same batch again.
+                        if (ReadQueue().Any(q => sentSet.Contains(q.Change)))
+                        {
+                            _notBeforeUtc = DateTime.UtcNow + Backoff;
+                            break;
+                        }
                     }
                 }
             }
