@@ -528,6 +528,16 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
             CostSku = ov.CostSku,
             CostConfidence = ov.CostConfidence,
             CarbonConfidence = ov.CarbonConfidence,
+            GwpFossil = ov.GwpFossil,
+            GwpBiogenic = ov.GwpBiogenic,
+            GwpLuluc = ov.GwpLuluc,
+            MatchedRecordId = ov.MatchedRecordId,
+            CarbonScoreBasis = ov.CarbonScoreBasis,
+            CarbonNeedsReview = ov.CarbonNeedsReview,
+            CarbonReviewReason = ov.CarbonReviewReason,
+            CarbonReasoning = ov.CarbonReasoning,
+            CostReasoning = ov.CostReasoning,
+            CostOverridden = ov.CostOverridden,
             Source = ov.Source,
             InstanceCount = ov.InstanceCount,
             TotalVolumeM3 = ov.TotalVolumeM3,
@@ -586,10 +596,10 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
         ov.CarbonReviewReason = mapping.CarbonReviewReason;
         ov.CarbonReasoning = mapping.CarbonReasoning;
 
-        // A layer whose cost the user overrode keeps that cost, even on a cost pick, because
-        // ApplyCostProduct clears CostOverridden only on the copy; the save is still stamped and
-        // counted. A zero cost in the result never clears the layer's cost.
-        if (!ov.CostOverridden && mapping.CostEurM3 > 0)
+        // A layer whose cost the user overrode keeps that cost on a gap fill or carbon pick; a cost
+        // pick clears CostOverridden on the copy, so it is applied and the flag carried back.
+        // A zero cost in the result never clears the layer's cost.
+        if (!mapping.CostOverridden && mapping.CostEurM3 > 0)
         {
             ov.CostEurM3 = mapping.CostEurM3;
             ov.CostSource = mapping.CostSource;
@@ -597,6 +607,7 @@ public sealed class RevitMappingImprovementHost : IMappingImprovementHost
             ov.CostProductName = mapping.CostProductName;
             ov.CostConfidence = mapping.CostConfidence;
             ov.CostReasoning = mapping.CostReasoning;
+            ov.CostOverridden = mapping.CostOverridden;
         }
 
         ov.Source = mapping.Source;
