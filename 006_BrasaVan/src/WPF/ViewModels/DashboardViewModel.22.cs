@@ -445,7 +445,9 @@ namespace BrasaVan.WPF.ViewModels
                 // point, in which case its ratios go out with phase 1.
                 if (StructuralEfficiencyEnabled && strAnalysisTask.IsCompleted)
                 {
-                    // STR already finished, so its ratios are final for this run.
+                    // STR already finished, so its ratios are final for this run. An exception
+                    // from STR surfaces here and ends the run through the general error handler.
+                    await strAnalysisTask;
                     var ratios = _currentElements?
                         .Where(e => e.CapacityRatio.HasValue && e.CapacityRatio.Value >= 0 && e.CapacityRatio.Value <= 50)
                         .Select(e => e.CapacityRatio!.Value)
