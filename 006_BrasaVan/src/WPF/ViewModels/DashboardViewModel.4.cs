@@ -151,17 +151,17 @@ namespace BrasaVan.WPF.ViewModels
         public double HmsEpdBarWidth => HmsTrackWidth - HmsGenericBarWidth;
 
         public string HmsGenericLabel
-            => HmsResult == null
+            => HmsResult?.DataQuality == null
                 ? "-"
                 : $"Generic data  {HmsResult.DataQuality.GenericSharePercent:N0}%";
 
         public string HmsEpdLabel
-            => HmsResult == null
+            => HmsResult?.DataQuality == null
                 ? "-"
                 : $"Product EPDs  {100.0 - HmsResult.DataQuality.GenericSharePercent:N0}%";
 
         public string HmsTopUpLabel
-            => HmsResult == null
+            => HmsResult?.DataQuality == null
                 ? "-"
                 : $"The +25% surcharge added {HmsResult.DataQuality.TopUpKgCo2e:N0} kgCO2e to the product stage.";
 
