@@ -532,9 +532,10 @@ public partial class DashboardViewModel : INotifyPropertyChanged
         get => _electricityPrice.ToString("F2", CultureInfo.InvariantCulture);
         set
         {
-            // Only text that parses under the invariant culture is taken; anything else is
-            // ignored, and the user-edited flag stays as it was.
-            if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var result))
+            // A comma is read as the decimal separator. Only text that then parses under the
+            // invariant culture is taken; anything else is ignored, and the user-edited flag
+            // stays as it was.
+            if (double.TryParse(value?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var result))
             {
                 // Set only on a successful parse, so a programmatic ElectricityPrice assignment
                 // never marks the price as user-edited.
