@@ -204,6 +204,8 @@ namespace BrasaVan.WPF.ViewModels
                     OnPropertyChanged(nameof(TotalCarbonKgFormatted));
                     OnPropertyChanged(nameof(TotalCarbonTonnesFormatted));
                     OnPropertyChanged(nameof(TotalCarbonTonnesValueFormatted));
+                    OnPropertyChanged(nameof(TotalCarbonDisplayFormatted));
+                    OnPropertyChanged(nameof(TotalCarbonDisplayUnit));
                     OnPropertyChanged(nameof(CarbonIntensityPerM2Formatted));
                 }
             }
