@@ -199,6 +199,7 @@ namespace BrasaVan.AI.Core
                             ? $"\n\n_[Output limit reached before this reply finished, so the tool call still being written was not run. The best layout of this turn ({bestErrors} error(s)) has been drawn as the preview.]_\n"
                             : "\n\n_[Output limit reached before this reply finished. A tool call that was still being written was NOT executed, so nothing was drawn. Ask me to continue and I'll send the layout in smaller batches.]_\n");
                     }
+                    AnswerUnrunTools(messages, assistantContent);
                     break;
                 }
 
@@ -208,6 +209,7 @@ namespace BrasaVan.AI.Core
                 if (toolRounds > maxToolRounds)
                 {
                     onToken?.Report($"\n\n_[Stopped after {maxToolRounds} rounds of tool calls without a final answer. Ask me to continue if you want me to go on.]_\n");
+                    AnswerUnrunTools(messages, assistantContent);
                     break;
                 }
 
@@ -297,6 +299,21 @@ namespace BrasaVan.AI.Core
                 // All results of the round go back in one user turn, in request order.
                 messages.Add(new { role = "user", content = toolResults.ToArray() });
             }
+        }
+
+        // Closes every tool_use block of the last assistant turn with a tool_result, so the
+        // caller's list can be continued.
+        private static void AnswerUnrunTools(List<object> messages, List<object> assistantContent)
+        {
+            var unrun = assistantContent.OfType<ToolUseRequest>().Select(r => new JObject
+            {
+                ["type"] = "tool_result",
+                ["tool_use_id"] = r.Id,
+                ["content"] = "Not run: the turn ended before this tool call was executed.",
+                ["is_error"] = true
+            }).ToArray();
+            if (unrun.Length > 0)
+                messages.Add(new { role = "user", content = unrun });
         }
 
         private async Task<string> DoStreamAsync(
