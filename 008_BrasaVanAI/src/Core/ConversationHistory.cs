@@ -36,6 +36,8 @@ namespace BrasaVan.AI.Core
             // messages is dropped oldest-first, one at a time.
             while (_messages.Count > max)
                 _messages.RemoveAt(0);
+            while (_messages.Count > 0 && _messages[0].Role == "assistant")
+                _messages.RemoveAt(0);
         }
     }
 }
