@@ -70,9 +70,14 @@ namespace BrasaVan.AI.Services
             foreach (var r in results)
             {
                 // The lookup matches on family and type names because results are new objects, not
-                // the representatives themselves. If two representatives share both names,
-                // whichever key is found first takes the result.
+                // the representatives themselves. A representative whose material class and original
+                // material name also match is preferred; otherwise whichever key is found first takes the result.
                 var rep = groups.Keys.FirstOrDefault(k =>
+                    string.Equals((k.FamilyName ?? "").Trim(), (r.FamilyName ?? "").Trim(), StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals((k.FamilyTypeName ?? "").Trim(), (r.FamilyTypeName ?? "").Trim(), StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals((k.MaterialClass ?? "").Trim(), (r.MaterialClass ?? "").Trim(), StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals((k.OriginalRevitMaterialName ?? "").Trim(), (r.OriginalRevitMaterialName ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
+                    ?? groups.Keys.FirstOrDefault(k =>
                     string.Equals((k.FamilyName ?? "").Trim(), (r.FamilyName ?? "").Trim(), StringComparison.OrdinalIgnoreCase) &&
                     string.Equals((k.FamilyTypeName ?? "").Trim(), (r.FamilyTypeName ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
                 // A result with no matching representative passes through unchanged and is not
