@@ -92,7 +92,10 @@ namespace SoltaTor.Services
                     // Retry only when the vault holds a different token; the one just used was
                     // already rejected.
                     if (current != null && current.RefreshToken != stored.RefreshToken)
+                    {
+                        stored = current;
                         result = await _refresher.RefreshAsync(current.RefreshToken).ConfigureAwait(false);
+                    }
                 }
 
                 switch (result.Outcome)
