@@ -61,7 +61,8 @@ namespace SoltaTor.Services
 
             try
             {
-                Process.Start(startInfo);
+                var process = Process.Start(startInfo);
+                process?.BeginOutputReadLine();
                 return true;
             }
             catch
