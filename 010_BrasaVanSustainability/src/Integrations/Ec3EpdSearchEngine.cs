@@ -26,6 +26,8 @@ namespace BrasaVan.Sustainability.Integrations
         private int _searches;
         private int _fetches;
         private int _cacheHits;
+        // Set by FetchFromApiAsync when a page request fails; read and reset only while _lock is held.
+        private bool _lastFetchFailed;
 
         public int Searches => Volatile.Read(ref _searches);
         public int Fetches => Volatile.Read(ref _fetches);
@@ -131,13 +133,17 @@ internal Ec3EpdSearchEngine(CalculationLogger logger, Func<string, string, int, 
                 }
 
                 Interlocked.Increment(ref _fetches);
-                // Whatever the fetcher returns is cached for the full TTL, including an empty or
-                // partial list from a failed request.
+                // What the fetcher returns is cached for the full TTL, except an empty or partial
+                // list from a failed request, which is returned but not cached.
+                _lastFetchFailed = false;
                 var results = await _fetch(apiToken, query, maxResults);
 
-                lock (_responseCache)
+                if (!_lastFetchFailed)
                 {
-                    _responseCache[cacheKey] = (DateTime.UtcNow, results, maxResults);
+                    lock (_responseCache)
+                    {
+                        _responseCache[cacheKey] = (DateTime.UtcNow, results, maxResults);
+                    }
                 }
 
                 _logger.LogInfo($"[EC3] Fetched '{query}' from EC3 ({Counts()})");
@@ -228,6 +234,7 @@ internal Ec3EpdSearchEngine(CalculationLogger logger, Func<string, string, int, 
                         _logger.LogWarning($"[EC3] HTTP {(int)response.StatusCode} for query '{query}' (page {page})");
                         // A failed page ends the loop, but rows from earlier pages are still
                         // returned.
+                        _lastFetchFailed = true;
                         break;
                     }
 
@@ -237,6 +244,7 @@ internal Ec3EpdSearchEngine(CalculationLogger logger, Func<string, string, int, 
                 catch (Exception ex)
                 {
                     _logger.LogError($"[EC3] Search failed for '{query}' (page {page}): {ex.Message}");
+                    _lastFetchFailed = true;
                     break;
                 }
 
