@@ -116,7 +116,7 @@ public static class DataServiceRoutes
 
     static readonly Dictionary<string, (string Uuid, string Name)> FlowProperties = new()
     {
-        ["kg"] = ("93a60a56-a3c8-11da-a746-0800200b9a66", "Mass"),
+        ["kg"] = ("93a60a56-a3c8-10da-a746-0800200b9a66", "Mass"),
         ["m2"] = ("93a60a56-a3c8-19da-a746-0800200c9a66", "Area"),
         ["m3"] = ("93a60a56-a3c8-22da-a746-0800200c9a66", "Volume"),
     };

@@ -526,7 +526,7 @@ public static class IlcdEpdBundleReader
     // ILCD reference flow property UUIDs.
     private static readonly Dictionary<string, string> UnitByFlowPropertyUuid = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
     {
-        ["93a60a56-a3c8-11da-a746-0800200b9a66"] = "kg",
+        ["93a60a56-a3c8-10da-a746-0800200b9a66"] = "kg",
         ["93a60a56-a3c8-19da-a746-0800200c9a66"] = "m2",
         ["93a60a56-a3c8-22da-a746-0800200c9a66"] = "m3",
     };
