@@ -78,7 +78,7 @@ namespace BrasaVan.Sustainability.Matching
 
 		// Structural and reinforcing steel grade patterns.
 		private static readonly Regex SteelGradeRx = new Regex(
-			@"(?<![A-Za-z])(S\s?(?:235|275|355|420|460)|B\s?500\s?[ABC]?)(?![0-9])",
+			@"(?<![A-Za-z])(S\s?(?:235|275|355|420|460)|B\s?500(?:\s?[ABC](?![A-Za-z]))?)(?![0-9])",
 			RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 		/// <summary>ASTM grade names ("ASTM A572", "A992").  The bare form matches the
 		/// listed grades only.  Group 1 = the "ASTM A..." form, group 2 = the bare form.</summary>
@@ -111,7 +111,7 @@ namespace BrasaVan.Sustainability.Matching
 		// Timber strength classes: GL glulam classes and solid timber classes C14..C30
 		// (Eurocode 5).  A C-class followed by "/" or a digit is not read as timber.
 		private static readonly Regex TimberClassRx = new Regex(
-			@"(?<![A-Za-z])(GL\s?\d{2}\s?[hc]|C(?:14|16|18|20|22|24|27|30)(?![/\d]))",
+			@"(?<![A-Za-z])(GL\s?\d{2}\s?[hc](?![A-Za-z])|C(?:14|16|18|20|22|24|27|30)(?![/\d]))",
 			RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 		/// <summary>Stated thermal conductivity ("λD=0.036", "λD 0.035", German
 		/// "λD=0,036", bare "λ = 0.034").  Group 1 = the number.</summary>
