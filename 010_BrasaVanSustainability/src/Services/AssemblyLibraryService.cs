@@ -39,7 +39,9 @@ namespace BrasaVan.Sustainability.Services
 
             lock (_gate)
             {
-                var all = Read();
+                List<MaterialAssembly> all;
+                try { all = ReadStrict(); }
+                catch (Exception ex) { return "The assembly library could not be read: " + ex.Message; }
                 // Replace-by-name ignores case and runs under the same lock as the read and the
                 // write. Two saves of one name therefore always leave a single entry.
                 all.RemoveAll(a => string.Equals(a.Name, assembly.Name, StringComparison.OrdinalIgnoreCase));
@@ -64,10 +66,15 @@ namespace BrasaVan.Sustainability.Services
 
         private List<MaterialAssembly> Read()
         {
-            // A missing, unreadable or malformed file reads as an empty library. The next Save
-            // then overwrites that file with just the new assembly.
-            try { return File.Exists(_path) ? JsonConvert.DeserializeObject<List<MaterialAssembly>>(File.ReadAllText(_path)) ?? new List<MaterialAssembly>() : new List<MaterialAssembly>(); }
+            // A missing, unreadable or malformed file reads as an empty library. Save reads
+            // through ReadStrict instead, so it does not overwrite a file it could not read.
+            try { return ReadStrict(); }
             catch { return new List<MaterialAssembly>(); }
+        }
+
+        private List<MaterialAssembly> ReadStrict()
+        {
+            return File.Exists(_path) ? JsonConvert.DeserializeObject<List<MaterialAssembly>>(File.ReadAllText(_path)) ?? new List<MaterialAssembly>() : new List<MaterialAssembly>();
         }
 
         private void Write(List<MaterialAssembly> all)
