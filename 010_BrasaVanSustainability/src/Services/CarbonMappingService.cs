@@ -119,20 +119,25 @@ namespace BrasaVan.Sustainability.Services
             }
             catch
             {
-                // Missing or corrupt file — start fresh; don't crash the plugin.
+                // Missing or corrupt file — start fresh; don't crash the plugin. The unreadable
+                // file is copied aside first so a later Save does not destroy the saved mappings.
+                try { File.Copy(_filePath, _filePath + ".bak", true); }
+                catch { }
             }
         }
 
         public void Save()
         {
-            _lock.EnterReadLock();
+            _lock.EnterWriteLock();
             CarbonMappingStore snapshot;
             // This takes the live store instance, not a copy, so LastSaved below is set on the
             // store itself.
-            try { snapshot = _store; }
-            finally { _lock.ExitReadLock(); }
-
-            snapshot.LastSaved = DateTime.UtcNow;
+            try
+            {
+                snapshot = _store;
+                snapshot.LastSaved = DateTime.UtcNow;
+            }
+            finally { _lock.ExitWriteLock(); }
 
             try
             {
@@ -141,7 +146,10 @@ namespace BrasaVan.Sustainability.Services
                 if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
 
-                var json = JsonConvert.SerializeObject(snapshot, Formatting.Indented);
+                string json;
+                _lock.EnterReadLock();
+                try { json = JsonConvert.SerializeObject(snapshot, Formatting.Indented); }
+                finally { _lock.ExitReadLock(); }
                 File.WriteAllText(_filePath, json);
             }
             catch
