@@ -50,20 +50,25 @@ namespace BrasaVan.Sustainability.Services
 
         public void Save()
         {
-            _lock.EnterReadLock();
             InstanceMaterialOverrideStore snapshot;
-            try { snapshot = _store; }
-            finally { _lock.ExitReadLock(); }
-
-            // The snapshot is the live store object, not a copy, so this timestamp also shows in
-            // memory.
-            snapshot.LastSaved = DateTime.UtcNow;
             // Write failures are swallowed, so callers get no signal that nothing was saved.
             try
             {
+                string json;
+                _lock.EnterWriteLock();
+                try
+                {
+                    snapshot = _store;
+                    // The snapshot is the live store object, not a copy, so this timestamp also shows in
+                    // memory.
+                    snapshot.LastSaved = DateTime.UtcNow;
+                    json = JsonConvert.SerializeObject(snapshot, Formatting.Indented);
+                }
+                finally { _lock.ExitWriteLock(); }
+
                 var dir = Path.GetDirectoryName(_filePath);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(_filePath, JsonConvert.SerializeObject(snapshot, Formatting.Indented));
+                File.WriteAllText(_filePath, json);
             }
             catch { }
         }
