@@ -68,7 +68,10 @@ namespace BrasaVan.Sustainability.Services
             }
             catch
             {
-                // corrupt/unreadable file => keep the current store
+                // corrupt/unreadable file => keep the current store, and keep a copy of the
+                // file beside it so a later Save does not erase its contents
+                try { File.Copy(_filePath, _filePath + ".corrupt", true); }
+                catch { }
             }
         }
 
