@@ -125,7 +125,7 @@ namespace BrasaVan.Sustainability.Services
         /// <returns>The best-matching material, or null when none is found.</returns>
         public MaterialData FindMaterial(string materialClass, string name, string category)
         {
-            if (!string.IsNullOrEmpty(name))
+            if (!string.IsNullOrEmpty(NormalizeName(name)))
             {
                 string normalizedName = NormalizeName(name);
 
