@@ -158,12 +158,21 @@ namespace BrasaVan.Sustainability.Services
                                 _logger.LogStep("Ökobaudat Cache Initialization");
 
                                 // Try to load from disk first
+                                bool loadedFromDisk = false;
                                 if (File.Exists(_currentCacheFile))
                                 {
                                         _logger.LogInfo($"Loading cache from disk: {Path.GetFileName(_currentCacheFile)}");
-                                        await LoadCacheFromDiskAsync(_currentCacheFile);
+                                        try
+                                        {
+                                                await LoadCacheFromDiskAsync(_currentCacheFile);
+                                                loadedFromDisk = true;
+                                        }
+                                        catch (Exception)
+                                        {
+                                                // An unreadable current file is handled like a missing one below.
+                                        }
                                 }
-                                else
+                                if (!loadedFromDisk)
                                 {
                                         // Retry no sooner than RetryInterval after the last failure.
                                         long lastFailure = System.Threading.Interlocked.Read(ref _shared.LastFailureTicks);
@@ -359,7 +368,8 @@ namespace BrasaVan.Sustainability.Services
                                 
                                 results = results.Where(m => 
                                         m.Category.ToLower().Contains(categoryLower.ToLower()) ||
-                                        m.ClassificationId.StartsWith(GetCategoryPrefix(category), StringComparison.OrdinalIgnoreCase));
+                                        (GetCategoryPrefix(category).Length > 0 &&
+                                         m.ClassificationId.StartsWith(GetCategoryPrefix(category), StringComparison.OrdinalIgnoreCase)));
                         }
                         
                         // Sort by relevance (exact matches first)
@@ -1354,7 +1364,7 @@ namespace BrasaVan.Sustainability.Services
                                 // Pattern 1: "declared unit is X"
                                 var declaredUnitMatch = System.Text.RegularExpressions.Regex.Match(
                                 description, 
-                                @"(?:declared unit|refers to|unit)\s+(?:is|:)?\s*(?:the\s+)?(?:production\s+of\s+)?(\d+(?:\.\d+)?)\s*(m[²³23]|kg|t|ton(?:ne?)?s?)\b",
+                                @"(?:declared unit|refers to|unit)\s+(?:is|:)?\s*(?:the\s+)?(?:production\s+of\s+)?(\d+(?:\.\d+)?)\s*(m[²³23]|kg|t|ton(?:ne?)?s?)(?!\w)",
                                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                             string unit = "unknown";
