@@ -70,7 +70,7 @@ internal static class InlineWidgetDetector
     /// prefixes so "kg CO2e" is taken whole.
     /// </summary>
     private static readonly Regex QuantityUnitRegex = new(
-        @"(?<![\d.,])(\d[\d,]*(?:\.\d+)?)\s(kg CO2e|kg CO₂e|kg|m²|m2|m³|m3|kWh/yr|kWh|EUR/m²|€/m²)\b",
+        @"(?<![\d.,])(\d[\d,]*(?:\.\d+)?)\s(kg CO2e|kg CO₂e|kg|m²|m2|m³|m3|kWh/yr|kWh|EUR/m²|€/m²)(?!\w)",
         RegexOptions.Compiled);
 
     /// <summary>
