@@ -181,7 +181,7 @@ namespace BrasaVan.AI.UI.Services
         }
 
         private static string FilePathFor(string project, DateTime day)
-            => Path.Combine(RootDirectory, SanitizeForPath(project), day.ToString("yyyy-MM-dd") + ".json");
+            => Path.Combine(RootDirectory, SanitizeForPath(project), day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".json");
 
         private static ChatHistoryDay ReadDayFile(string path)
         {
