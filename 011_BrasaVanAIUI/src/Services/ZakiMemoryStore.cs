@@ -20,6 +20,7 @@ namespace BrasaVan.AI.UI.Services
         public const int MaxEntryLength = 200;
 
         private readonly string _path;
+        private bool _lastLoadFailed;
 
         public ZakiMemoryStore() : this(DefaultPath) { }
 
@@ -34,6 +35,7 @@ namespace BrasaVan.AI.UI.Services
         {
             try
             {
+                _lastLoadFailed = false;
                 if (!File.Exists(_path)) return new List<string>();
                 // Only lines starting with "- " after trimming count as entries, so the heading,
                 // blank lines and any other hand-written text are ignored. Clean also applies the
@@ -48,6 +50,7 @@ namespace BrasaVan.AI.UI.Services
             catch (Exception ex)
             {
                 DortaRex.Instance.Warn("[ZakiMemoryStore] Could not load memory: " + ex.Message);
+                _lastLoadFailed = true;
                 return new List<string>();
             }
         }
@@ -60,6 +63,7 @@ namespace BrasaVan.AI.UI.Services
             var clean = Clean(note);
             if (clean.Length == 0) return false;
             var entries = Load().ToList();
+            if (_lastLoadFailed) return false;
             // The duplicate check ignores case. A repeat counts as success and the file is not
             // rewritten.
             if (entries.Any(e => string.Equals(e, clean, StringComparison.OrdinalIgnoreCase))) return true;
