@@ -865,7 +865,7 @@ namespace BrasaVan.AI.UI.ViewModels
         {
             // A single request keeps ExecuteToolAsync's running indicator, and its exceptions
             // propagate. With several requests, each exception becomes that entry's result
-            // instead.
+            // instead, except the user's cancellation, which ends the batch.
             if (reqs.Count == 1)
             {
                 var single = await ExecuteToolAsync(reqs[0], assistantMsg, ct);
@@ -879,12 +879,17 @@ namespace BrasaVan.AI.UI.ViewModels
             var results = new string[reqs.Count];
             var badges = new List<string>();
             // Requests run one at a time in order. One request failing does not stop the later
-            // ones, and results stay aligned with reqs.
+            // ones, and results stay aligned with reqs; cancelling the turn stops the rest.
             for (int i = 0; i < reqs.Count; i++)
             {
                 try
                 {
                     results[i] = await ExecuteToolCoreAsync(reqs[i], ct);
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    assistantMsg.Text = originalText;
+                    throw;
                 }
                 catch (Exception ex)
                 {
@@ -1838,9 +1843,11 @@ namespace BrasaVan.AI.UI.ViewModels
 
             // Cancels a running turn first, since its bubble is about to be removed from the list.
             _streamCts?.Cancel();
-            // Only the visible list is replaced. The model history and the store's current session
-            // are left as they were, so the next question is still sent with the earlier context.
+            // Only the visible list is replaced, and the store starts a new session so today's saved
+            // one is kept. The model history is left as it was, so the next question is still sent
+            // with the earlier context.
             Messages.Clear();
+            _historyStore.StartNewSession();
 
             for (int i = 0; i < sessions.Count; i++)
             {
