@@ -41,8 +41,11 @@ public partial class AIChatPanel : UserControl
             MainTabs.SelectedIndex = 1;
             return;
         }
+        // A repeated Loaded (the panel re-added to the visual tree) keeps the renderer set up
+        // the first time.
+        if (_fallbackScroller != null) return;
         // Until this runs, _useWebView is false and _fallbackPanel is null, so AppendToFallback
-        // skips any message added before the panel loads.
+        // skips any message added before the panel loads; InitFallback then shows them all.
         _useWebView = TryInitWebView();
         if (!_useWebView)
             InitFallback();
@@ -109,6 +112,9 @@ public partial class AIChatPanel : UserControl
             Background = System.Windows.Media.Brushes.Transparent
         };
         ChatHost.Children.Add(_fallbackScroller);
+        if (DataContext is ViewModels.AIChatViewModel vm)
+            foreach (ViewModels.ChatMessage m in vm.Messages)
+                AppendToFallback(m);
     }
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
