@@ -21,6 +21,8 @@ namespace BrasaVan.StructuralAnalysis.Commands
     [Regeneration(RegenerationOption.Manual)]
     public class RunSkyCivAnalysisCommand : IExternalCommand
     {
+        private static readonly object CacheWriteLock = new object();
+
         /// <summary>
         /// Only validates and queues the backend call. Succeeded is returned before any reply, and
         /// no dialog follows, so the outcome shows only in the log and the cache.
@@ -73,17 +75,19 @@ namespace BrasaVan.StructuralAnalysis.Commands
         /// <summary>
         /// On success every result field in the cache is replaced. On any failure, member results,
         /// plate results and traces become empty, so Visualize finds nothing rather than old
-        /// results. Stability and the other fields keep their previous values.
+        /// results. Stability and the other fields keep their previous values. A run whose analytical
+        /// model was replaced meanwhile writes nothing.
         /// </summary>
         private async Task RunAnalysisAsync(AnalysisSessionCache cache, CapacityCheckParameters parameters)
         {
             StrAnalysisClient? client = null;
+            var model = cache.SkyCivModel;
             try
             {
                 DortaRex.Instance.Info("Calling BrasaVan backend for SkyCiv + capacity analysis");
 
                 client = StrAnalysisClient.CreateFromAppSettings();
-                var response = await client.AnalyzeAsync(cache.SkyCivModel, parameters);
+                var response = await client.AnalyzeAsync(model, parameters);
 
                 if (!response.Success)
                 {
@@ -93,21 +97,30 @@ namespace BrasaVan.StructuralAnalysis.Commands
                         response.Error ?? "Backend analysis returned failure with no message.");
                 }
 
-                cache.CapacityResults      = response.MemberResults;
-                cache.PlateCapacityResults = response.PlateResults;
-                // Only Traces is replaced when null. The other response fields are stored exactly
-                // as returned.
-                cache.CapacityTraces       = response.Traces ?? new Dictionary<long, CapacityTrace>();
-                cache.Stability            = response.Stability;
-                cache.NotAssessedElements  = response.NotAssessedElements;
-                cache.NonStructuralElements = response.NonStructuralElements;
-                cache.ArchitecturalModel   = response.ArchitecturalModel;
-                cache.StairCount           = response.StairCount;
-                cache.ModelQualityNotes    = response.ModelQualityNotes;
+                lock (CacheWriteLock)
+                {
+                    if (!ReferenceEquals(model, cache.SkyCivModel))
+                    {
+                        DortaRex.Instance.Warn("Analysis results discarded: the analytical model changed during the run");
+                        return;
+                    }
 
-                cache.LastError    = null;
-                // LastAnalysis moves only on success.
-                cache.LastAnalysis = DateTime.UtcNow;
+                    cache.CapacityResults      = response.MemberResults;
+                    cache.PlateCapacityResults = response.PlateResults;
+                    // Only Traces is replaced when null. The other response fields are stored exactly
+                    // as returned.
+                    cache.CapacityTraces       = response.Traces ?? new Dictionary<long, CapacityTrace>();
+                    cache.Stability            = response.Stability;
+                    cache.NotAssessedElements  = response.NotAssessedElements;
+                    cache.NonStructuralElements = response.NonStructuralElements;
+                    cache.ArchitecturalModel   = response.ArchitecturalModel;
+                    cache.StairCount           = response.StairCount;
+                    cache.ModelQualityNotes    = response.ModelQualityNotes;
+
+                    cache.LastError    = null;
+                    // LastAnalysis moves only on success.
+                    cache.LastAnalysis = DateTime.UtcNow;
+                }
 
                 foreach (var warning in response.Warnings)
                     DortaRex.Instance.Warn("[Backend] " + warning);
@@ -119,10 +132,14 @@ namespace BrasaVan.StructuralAnalysis.Commands
             catch (Exception ex)
             {
                 DortaRex.Instance.Error("Analysis task failed", ex);
-                cache.LastError            = ex.Message;
-                cache.CapacityResults      = new Dictionary<int, MemberCapacityResult>();
-                cache.PlateCapacityResults = new Dictionary<int, PlateCapacityResult>();
-                cache.CapacityTraces       = new Dictionary<long, CapacityTrace>();
+                lock (CacheWriteLock)
+                {
+                    if (!ReferenceEquals(model, cache.SkyCivModel)) return;
+                    cache.LastError            = ex.Message;
+                    cache.CapacityResults      = new Dictionary<int, MemberCapacityResult>();
+                    cache.PlateCapacityResults = new Dictionary<int, PlateCapacityResult>();
+                    cache.CapacityTraces       = new Dictionary<long, CapacityTrace>();
+                }
             }
             finally
             {
