@@ -33,7 +33,7 @@ namespace BrasaVan.StructuralAnalysis.Tests
             // The loader starts the add-in installed beside it, whose OnStartup needs WPF; the host goes on.
             Assert.Contains("OnStartup threw FileNotFoundException: Could not load file or assembly 'PresentationCore", output);
             Assert.Equal(5, output.Split("Result: Succeeded").Length - 1);
-            Assert.Contains("added    27 Analytical Members, 3 Analytical Panels", output);
+            Assert.Contains("added    29 Analytical Members, 3 Analytical Panels", output);
             Assert.Contains("element(s) overridden", output);
         }
     }

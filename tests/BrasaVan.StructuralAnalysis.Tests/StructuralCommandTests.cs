@@ -33,11 +33,12 @@ namespace BrasaVan.StructuralAnalysis.Tests
         {
             var s = new RevitSession().Generated();
 
-            Assert.Equal(27, s.Cache.SkyCivModel.Members.Count);
+            // Beams snap to their level, so the steel beam framing into mid-span of the Level 2 girders
+            // meets them and splits each in two.
+            Assert.Equal(29, s.Cache.SkyCivModel.Members.Count);
             Assert.Equal(3, s.Cache.SkyCivModel.Plates.Count);
             Assert.NotEmpty(s.Cache.SkyCivModel.Supports);
-            // The steel beam framing into mid-span of the Level 2 girders is reported.
-            Assert.Contains(s.Cache.ConnectivityWarnings, w => w.Contains("disconnected"));
+            Assert.DoesNotContain(s.Cache.ConnectivityWarnings, w => w.Contains("disconnected"));
             Assert.False(s.Cache.IsModelDirty);
         }
 

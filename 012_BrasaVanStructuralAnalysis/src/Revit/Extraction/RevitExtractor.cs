@@ -474,14 +474,14 @@ namespace BrasaVan.StructuralAnalysis.Revit.Extraction
                 if (horiz < 1e-6) continue;
                 // Horizontal test: the rise must be under 20 % of the length. Anything steeper
                 // is genuinely raked (a pitched rafter or bracing) and is left alone.
-                if (Math.Abs(dz) / horiz > 0.20) continue;
+                if (Math.Abs(dy) / horiz > 0.20) continue;
 
                 // The nearest level is chosen by the beam's midpoint. For example, a midpoint at
                 // 3.45 m with levels 0, 3.5 and 7 snaps to 3.5, a shift of 0.05. On a tie the
                 // lower level is kept, because the comparison is strict and the levels are sorted.
                 // Only the midpoint is tested, so the ends of a sloped beam can move further than
                 // tolMetres.
-                double memberZ = 0.5 * (s.Z + e.Z);
+                double memberZ = 0.5 * (s.Y + e.Y);
                 double best = _levelElevationsY[0];
                 double bestDelta = Math.Abs(memberZ - best);
                 for (int i = 1; i < _levelElevationsY.Count; i++)
@@ -491,10 +491,10 @@ namespace BrasaVan.StructuralAnalysis.Revit.Extraction
                 }
                 if (bestDelta > tolMetres) continue;
 
-                m.StartPoint = new Point3D(s.X, s.Y, best);
-                m.EndPoint = new Point3D(e.X, e.Y, best);
+                m.StartPoint = new Point3D(s.X, best, s.Z);
+                m.EndPoint = new Point3D(e.X, best, e.Z);
                 // Both ends now share one elevation, so the length becomes the plan length.
-                m.Length = Math.Sqrt(dx * dx + dy * dy);
+                m.Length = Math.Sqrt(dx * dx + dz * dz);
                 if (bestDelta > maxShift) maxShift = bestDelta;
                 touched.Add(m.RevitElementId);
                 snapped++;
@@ -517,9 +517,9 @@ namespace BrasaVan.StructuralAnalysis.Revit.Extraction
                 {
                     if (!byElem.TryGetValue(ac.RevitMemberId, out var ep)) continue;
                     var node = ac.End == 0 ? ep.S : ep.E;
-                    // X and Y of the analytical point are kept. Only Z follows the snapped member
+                    // X and Z of the analytical point are kept. Only Y follows the snapped member
                     // end.
-                    ac.AnalyticalPoint = new Point3D(ac.AnalyticalPoint.X, ac.AnalyticalPoint.Y, node.Z);
+                    ac.AnalyticalPoint = new Point3D(ac.AnalyticalPoint.X, node.Y, ac.AnalyticalPoint.Z);
                 }
             }
 
@@ -1578,7 +1578,7 @@ namespace BrasaVan.StructuralAnalysis.Revit.Extraction
         /// shifts the axis by half the instance's bounding-box depth (feet).
         ///
         ///   z_just == 0 → shift DOWN by H/2
-        ///   z_just == 2 → shift UP by H/2
+        ///   z_just == 3 → shift UP by H/2
         ///   z_just == 1 → no change
         ///
         /// Not applied to analytical curves, which Revit has already justified.
@@ -1597,7 +1597,7 @@ namespace BrasaVan.StructuralAnalysis.Revit.Extraction
                 var zJustParam = fi.get_Parameter(BuiltInParameter.Z_JUSTIFICATION);
                 if (zJustParam == null || zJustParam.StorageType != StorageType.Integer) return;
                 int zJust = zJustParam.AsInteger();
-                // Centre justification needs no shift. Values other than 0, 1 and 2 give a zero
+                // Centre justification needs no shift. Values other than 0, 1 and 3 give a zero
                 // shift and return below.
                 if (zJust == 1) return;
 
@@ -1613,7 +1613,7 @@ namespace BrasaVan.StructuralAnalysis.Revit.Extraction
                 double shiftFt = zJust switch
                 {
                     0 => -hFt / 2.0,
-                    2 => +hFt / 2.0,
+                    3 => +hFt / 2.0,
                     _ => 0.0
                 };
                 if (Math.Abs(shiftFt) < 1e-4) return;
