@@ -87,6 +87,7 @@ namespace Autodesk.Revit.DB
     {
         internal List<XYZ> Boundary = new();
         public bool IsRectBoundary => Boundary.Count == 0;
+        public IList<XYZ> BoundaryRect => IsRectBoundary && get_BoundingBox(null) is { } box ? new List<XYZ> { box.Min, box.Max } : null;
         public IList<Curve> BoundaryCurves => CurveLoop.Closed(Boundary).ToList();
     }
 

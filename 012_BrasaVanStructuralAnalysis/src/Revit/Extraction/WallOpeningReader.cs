@@ -123,13 +123,25 @@ namespace BrasaVan.StructuralAnalysis.Revit.Extraction
                     };
 
                     // u, v 좌표로 변환
-                    var uvs = corners
-                        .Select(c => (c.X - p0.X) * ux + (c.Y - p0.Y) * uy)
-                        .ToList();
+                    var uvs = new List<double>();
+                    var geom = elem.get_Geometry(new Options());
+                    if (geom != null)
+                        CollectU(geom, p0, ux, uy, uvs);
+                    if (uvs.Count == 0 && elem is Opening op && op.IsRectBoundary && op.BoundaryRect != null)
+                    {
+                        foreach (var pt in op.BoundaryRect)
+                            uvs.Add((pt.X - p0.X) * ux + (pt.Y - p0.Y) * uy);
+                    }
+                    if (uvs.Count == 0)
+                    {
+                        uvs = corners
+                            .Select(c => (c.X - p0.X) * ux + (c.Y - p0.Y) * uy)
+                            .ToList();
+                    }
 
-                    // The bounding box is axis-aligned, so all four plan corners are projected
-                    // onto the wall direction. On a 45° wall, a 1×1 box spans √2 along u, wider
-                    // than the opening itself.
+                    // The element's geometry vertices are projected onto the wall direction. The
+                    // axis-aligned box corners are used only when no geometry is found; on a 45°
+                    // wall, a 1×1 box spans √2 along u, wider than the opening itself.
                     double u_min = uvs.Min();
                     double u_max = uvs.Max();
 
@@ -167,6 +179,25 @@ namespace BrasaVan.StructuralAnalysis.Revit.Extraction
             }
 
             return openings;
+        }
+
+        private static void CollectU(GeometryElement geom, XYZ p0, double ux, double uy, List<double> us)
+        {
+            foreach (var obj in geom)
+            {
+                if (obj is Solid solid)
+                {
+                    foreach (Edge edge in solid.Edges)
+                        foreach (var pt in edge.Tessellate())
+                            us.Add((pt.X - p0.X) * ux + (pt.Y - p0.Y) * uy);
+                }
+                else if (obj is GeometryInstance gi)
+                {
+                    var inst = gi.GetInstanceGeometry();
+                    if (inst != null)
+                        CollectU(inst, p0, ux, uy, us);
+                }
+            }
         }
     }
 }
