@@ -130,7 +130,8 @@ namespace BrasaVan.StructuralAnalysis.Revit.Preview
 
                     // Beams hang below the slab underside. Without hasBeams they run in one
                     // direction only, one per Y line.
-                    if (hasSlab) AddBeams(colX, colY, levelY - slabThk, beamDepth, beamWidth, hasBeams, beamOpt);
+                    if (hasSlab && system != StructuralSystemType.FlatSlab)
+                        AddBeams(colX, colY, levelY - slabThk, beamDepth, beamWidth, hasBeams, beamOpt);
                 }
 
                 // The column base is the level below and its height is the storey difference. With
