@@ -28,6 +28,7 @@ namespace BrasaVan.CarbonMapping.ViewModels
         private string _searchText;
         private bool _isBusy;
         private MaterialData _selectedResult;
+        private int _searchVersion;
 
         /// <summary>
         /// Any client or the custom DB may be null; searching that source then yields no results
@@ -297,6 +298,8 @@ namespace BrasaVan.CarbonMapping.ViewModels
         /// </summary>
         private async Task SearchAsync()
         {
+            int version = ++_searchVersion;
+            string database = SelectedDatabase;
             IsBusy = true;
             Results.Clear();
             SelectedResult = null;
@@ -331,10 +334,13 @@ namespace BrasaVan.CarbonMapping.ViewModels
                         break;
                 }
 
+                // A newer search has started meanwhile, or the source has changed; the rows
+                // are dropped.
+                if (version != _searchVersion || database != _selectedDatabase) return;
                 // Items are added one at a time, so the flags handler runs once per item.
                 foreach (var m in found) Results.Add(m);
             }
-            finally { IsBusy = false; }
+            finally { if (version == _searchVersion) IsBusy = false; }
         }
 
         private void SelectCurrent()
