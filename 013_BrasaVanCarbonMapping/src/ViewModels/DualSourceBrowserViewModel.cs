@@ -119,6 +119,8 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 DalmeZa.DortaRex.Instance.Info("Dual-source browser: carbon database → " + dbName);
                 // A null list from the loader is treated as an empty database.
                 var epds = await RequestCarbonDb(dbName) ?? Enumerable.Empty<MaterialData>();
+                // A load for a database that is no longer selected is discarded.
+                if (!string.Equals(dbName, _selectedCarbonDatabase)) return;
                 // With no prefilter, the current carbon search is kept and applied to the new
                 // list.
                 LoadCarbonEpds(epds, null);
