@@ -76,6 +76,13 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 OnPropertyChanged("EciDisplay");
                 OnPropertyChanged("SourceBadgeColor");
                 OnPropertyChanged("SourceBadgeText");
+                RefreshAll();
+                OnPropertyChanged("CarbonConfidenceValue");
+                OnPropertyChanged("CarbonUserJudged");
+                OnPropertyChanged("MatchedRecordId");
+                OnPropertyChanged("GwpFossil");
+                OnPropertyChanged("GwpBiogenic");
+                OnPropertyChanged("GwpLuluc");
             }
         }
 
