@@ -236,11 +236,12 @@ namespace BrasaVan.CarbonMapping.ViewModels
 
                 matched += await MapLayersAsync(layerRows, layerStubs);
 
-                // Instance keys must be unique ignoring case; a duplicate makes ToDictionary
-                // throw, and the whole run ends in the catch below.
-                var instanceRowByKey = instanceRows.ToDictionary(
+                // Instance rows sharing a key, ignoring case, are queued, and each result fills
+                // the next row of its key.
+                var instanceRowByKey = instanceRows.GroupBy(
                     r => r.FamilyName + "|" + r.FamilyTypeName + "|" + r.InstanceMaterialName,
-                    StringComparer.OrdinalIgnoreCase);
+                    StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => new Queue<InstanceMappingRow>(g), StringComparer.OrdinalIgnoreCase);
 
                 foreach (var result in enriched)
                 {
@@ -255,8 +256,9 @@ namespace BrasaVan.CarbonMapping.ViewModels
                     // An instance row is tried first; a result with no material name or no
                     // matching instance key falls back to a family row by MappingKey.
                     if (!string.IsNullOrEmpty(result.OriginalRevitMaterialName) &&
-                        instanceRowByKey.TryGetValue(instanceKey, out var instanceRow))
+                        instanceRowByKey.TryGetValue(instanceKey, out var instanceQueue) && instanceQueue.Count > 0)
                     {
+                        var instanceRow = instanceQueue.Dequeue();
                         var ov = instanceRow.GetOverride();
                         ov.MaterialDataName = result.MaterialDataName;
                         ov.DatabaseSource = result.DatabaseSource;
