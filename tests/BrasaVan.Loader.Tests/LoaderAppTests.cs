@@ -82,6 +82,18 @@ public sealed class LoaderAppTests : IDisposable
     }
 
     [Fact]
+    public void Startup_ResolvesNoDependencyFromADownloadThatFailedToLoad()
+    {
+        Download("1.2.0", loadable: false);
+        File.WriteAllText(Path.Combine(_store.PathFor("1.2.0"), "BrasaVan.Dependency.dll"), "not an assembly");
+
+        new LoaderApp().OnStartup(_revit);
+
+        // Only the installed folder is asked, and it has no such file.
+        Assert.Throws<FileNotFoundException>(() => System.Reflection.Assembly.Load("BrasaVan.Dependency"));
+    }
+
+    [Fact]
     public void Startup_RetiresAVersionAfterTwoUnfinishedStarts()
     {
         Download("1.1.0");
