@@ -76,6 +76,25 @@ public class AccountTests : IClassFixture<BackendFixture>
     }
 
     [Fact]
+    public async Task A_session_signed_in_elsewhere_keeps_its_own_email_after_the_refresh()
+    {
+        const string other = "other@example.test";
+        var client = new DeviceSignInClient(_backend.Url);
+        var code = await client.RequestCodeAsync("other-pc");
+        using (var browser = new HttpClient())
+            (await browser.GetAsync(code.VerificationUriComplete + "&email=" + other)).EnsureSuccessStatusCode();
+        var session = (await client.WaitForApprovalAsync(code, CancellationToken.None)).Session;
+
+        var store = new MemoryTokenStore();
+        store.Save(Email, "not-issued-by-the-server");
+        // Another process signs the other account in while this one refreshes with the old token.
+        var sessions = new AccountSessionManager(store, new SignInElsewhere(client, () => store.Save(other, session.RefreshToken)));
+
+        Assert.False(string.IsNullOrEmpty(await sessions.GetAccessTokenAsync()));
+        Assert.Equal(other, sessions.SignedInEmail);
+    }
+
+    [Fact]
     public void A_config_file_beside_the_add_in_wins_over_the_embedded_one()
     {
         var file = Path.Combine(Path.GetDirectoryName(typeof(AppConfigLoader).Assembly.Location)!, "soltator.config.json");
@@ -91,6 +110,19 @@ public class AccountTests : IClassFixture<BackendFixture>
             AppConfigLoader.Reload();
         }
         Assert.NotEqual(_backend.Url, AppConfigLoader.Config.BackendUrl);   // the embedded file again
+    }
+
+    private sealed class SignInElsewhere : ISessionRefresher
+    {
+        private readonly ISessionRefresher _inner;
+        private Action? _before;
+        public SignInElsewhere(ISessionRefresher inner, Action before) { _inner = inner; _before = before; }
+        public Task<RefreshResult> RefreshAsync(string refreshToken)
+        {
+            _before?.Invoke();
+            _before = null;
+            return _inner.RefreshAsync(refreshToken);
+        }
     }
 
     private sealed class MemoryTokenStore : IRefreshTokenStore
