@@ -45,7 +45,13 @@ namespace BrasaVan.Sustainability.Services
                 try { _store = loaded ?? new InstanceMaterialOverrideStore(); }
                 finally { _lock.ExitWriteLock(); }
             }
-            catch { }
+            catch
+            {
+                // An unreadable file keeps the current store; a copy of it is kept beside it so
+                // a later Save does not erase its contents.
+                try { File.Copy(_filePath, _filePath + ".corrupt", true); }
+                catch { }
+            }
         }
 
         public void Save()
