@@ -77,21 +77,23 @@ namespace BrasaVan.Sustainability.Services
 
         public void Save()
         {
-            LayerMaterialOverrideStore store;
-            _lock.EnterReadLock();
-            // Only the reference is read under the lock; the stamp and serialization below act on
-            // the live store object.
-            try { store = _store; }
-            finally { _lock.ExitReadLock(); }
-
-            store.LastSaved = DateTime.UtcNow;
             try
             {
+                string json;
+                _lock.EnterWriteLock();
+                // The stamp and serialization act on the live store object, so both run under
+                // the lock.
+                try
+                {
+                    _store.LastSaved = DateTime.UtcNow;
+                    json = JsonConvert.SerializeObject(_store, Formatting.Indented);
+                }
+                finally { _lock.ExitWriteLock(); }
+
                 string dir = Path.GetDirectoryName(_filePath);
                 // Failures here and in the write are swallowed, and the caller gets no error.
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(_filePath,
-                    JsonConvert.SerializeObject(store, Formatting.Indented));
+                File.WriteAllText(_filePath, json);
             }
             catch
             {
@@ -295,7 +297,7 @@ namespace BrasaVan.Sustainability.Services
                     _store.Overrides[row.MappingKey] = row; // packing position == i
                 }
                 // No Save() here: the write lock is not reentrant and Save()
-                // takes the read lock; callers save after this returns.
+                // takes the write lock; callers save after this returns.
             }
             finally { _lock.ExitWriteLock(); }
         }
