@@ -31,7 +31,7 @@ namespace BrasaVan.Sustainability.Matching
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
         private static readonly Regex WindowRx = new Regex(@"\bwindows?\b|\bfenster\b|\bglugg\w*|\bfönster\b|\bikkuna\w*",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
-        private static readonly Regex NameUnitRx = new Regex(@"(?:per|/|1)\s*(m2|m²|m3|m³|kg|tonne|ton|t)\b",
+        private static readonly Regex NameUnitRx = new Regex(@"(?:per|/|1)\s*(m2|m²|m3|m³|kg|tonne|ton|t)(?!\w)",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
         /// <summary>The rung of a record for a material; 5 for a null record.</summary>
