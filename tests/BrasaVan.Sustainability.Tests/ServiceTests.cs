@@ -87,6 +87,50 @@ namespace BrasaVan.Sustainability.Tests
         }
 
         [Fact]
+        public void CarbonMappingService_KeepsAnUnreadableMappingsFileThroughTheNextSave()
+        {
+            using var tmp = new TempDir();
+            var file = Path.Combine(tmp.Path, "carbon_mappings.json");
+            const string truncated = "{\"Mappings\": {\"Floor|Slab 250\": {\"FamilyName\": \"Floor\"";
+            File.WriteAllText(file, truncated);
+            var service = new CarbonMappingService(file);
+
+            service.Load();
+            service.Save();
+
+            Assert.Equal(truncated, File.ReadAllText(file + ".bak"));
+        }
+
+        [Fact]
+        public void AssemblyLibraryService_SaveLeavesAnUnreadableLibraryAsItIs()
+        {
+            using var tmp = new TempDir();
+            var file = Path.Combine(tmp.Path, "assembly_library.json");
+            const string truncated = "[{\"Name\": \"Wall A\", \"Layers\": [";
+            File.WriteAllText(file, truncated);
+
+            var error = new AssemblyLibraryService(file).Save("Wall B", new[] { new AssemblyLayer { MaterialName = "Concrete", ThicknessMm = 200 } });
+
+            Assert.NotNull(error);
+            Assert.Equal(truncated, File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void MaterialDatabase_BlankNameFallsBackToTheClass()
+        {
+            var found = new MaterialDatabase().FindMaterial("Steel", " - ", null);
+
+            Assert.Equal("Steel", found.Category);
+        }
+
+        [Fact]
+        public void MaterialAttributeParser_TakesNoSuffixFromTheNextWord()
+        {
+            Assert.Equal("B500", MaterialAttributeParser.Parse("Reinforcing steel B500 bars").SteelGrade);
+            Assert.Null(MaterialAttributeParser.Parse("Glulam GL24 columns").TimberClass);
+        }
+
+        [Fact]
         public void MarkdownReporter_ReportCarriesTheTotals()
         {
             var result = new SSDResult
