@@ -119,6 +119,17 @@ namespace BrasaVan.Sustainability.Integration.Tests
         }
 
         [Fact]
+        public async Task OekobaudatClient_downloads_again_over_a_truncated_cache_of_this_month()
+        {
+            var dir = Services.TempDir();
+            File.WriteAllText(Path.Combine(dir, $"OekobaudatCache_v7_{DateTime.Now:yyyy-MM}.json"), "{\"Materials\": [{\"EnglishName\": \"Ready");
+
+            var rows = await new OekobaudatClient(_logger, dir).SearchMaterialAsync("concrete");
+
+            Assert.Equal("Ready-mixed concrete C30/37", Assert.Single(rows).Name);
+        }
+
+        [Fact]
         public async Task Co2DataFiClient_downloads_the_database_and_searches_it()
         {
             var rows = await new Co2DataFiClient(_logger, Services.TempDir()).SearchMaterialAsync("concrete");
