@@ -88,14 +88,16 @@ public class Co2DataFiClient : IMaterialDatabaseClient
             _logger.LogStep("CO2data.fi Cache Initialization");
             
             // Check if we have cached data for this month
+            bool loadedFromDisk = false;
             if (File.Exists(_currentCacheFile))
             {
                 _logger.LogInfo($"Loading cache from disk: {Path.GetFileName(_currentCacheFile)}");
-                // An empty or unreadable file for the current month throws here. This branch does
-                // not fall back to downloading or to earlier files.
-                await LoadCacheFromDiskAsync();
+                // An empty or unreadable file for the current month is handled like a missing one
+                // below.
+                try { await LoadCacheFromDiskAsync(); loadedFromDisk = true; }
+                catch (Exception) { }
             }
-            else
+            if (!loadedFromDisk)
             {
                 _logger.LogInfo("No valid cache found - downloading database...");
                 await DownloadAndCacheDatabaseAsync();
