@@ -57,14 +57,15 @@ namespace BrasaVan.Sustainability.Integrations
                 if (_isInitialized) return;
 
                 // An existing file for the month is used without any download. If it fails to
-                // parse, the exception propagates, and neither a download nor an earlier file is
-                // tried.
+                // parse, it is handled like a missing one below.
+                bool loadedFromDisk = false;
                 if (File.Exists(_currentCacheFile))
                 {
                     _logger.LogInfo("[Boverket] Loading cache from disk: " + Path.GetFileName(_currentCacheFile));
-                    await LoadCacheFromDiskAsync();
+                    try { await LoadCacheFromDiskAsync(); loadedFromDisk = true; }
+                    catch (Exception ex) { _logger.LogWarning("[Boverket] Failed to load cache: " + ex.Message); }
                 }
-                else
+                if (!loadedFromDisk)
                 {
                     _logger.LogInfo("[Boverket] No valid cache found - downloading database...");
                     try
