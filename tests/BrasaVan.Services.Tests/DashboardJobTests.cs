@@ -111,6 +111,16 @@ namespace BrasaVan.Services.Tests
         }
 
         [Fact]
+        public void Electricity_price_typed_with_a_decimal_comma_is_taken_as_typed()
+        {
+            var vm = ViewModel();
+
+            vm.ElectricityPriceText = "0,25";
+
+            Assert.Equal(0.25, vm.ElectricityPrice, 9);
+        }
+
+        [Fact]
         public async Task Auto_map_takes_its_records_from_the_engine_match()
         {
             var vm = ViewModel(("_sustainabilityEngineClient", new SustainabilityEngineClient(_backend.BaseUrl, BackendFixture.ApiKey)));
