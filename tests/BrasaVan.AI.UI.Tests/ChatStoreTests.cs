@@ -44,6 +44,26 @@ public class ChatStoreTests
     }
 
     [Fact]
+    public void ChatHistory_SavedDayReloadsUnderANonGregorianCalendar()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try
+        {
+            var store = new ChatHistoryStore();
+            store.SetProject("Thai Tower");
+            Assert.True(store.SaveSession(new[] { new ChatHistoryMessage { Role = "user", Text = "What drives the carbon?" } }));
+
+            var day = Assert.Single(store.ListDays("Thai Tower"));
+            Assert.Single(store.LoadDay("Thai Tower", day));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void ZakiMemory_RemembersOnceAndForgetsByText()
     {
         var memory = new ZakiMemoryStore();
