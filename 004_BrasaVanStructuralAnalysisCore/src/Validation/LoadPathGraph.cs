@@ -82,7 +82,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
 
         /// <summary>A wall under does not supply it -- something must already carry it down.</summary>
         private bool WallGrounded(StructuralLayoutValidator.WallLine w)
-            => (double.IsNaN(w.BaseZM) || w.BaseZM <= Math.Max(_columnGround, _levelGround) + 1.0)
+            => (double.IsNaN(w.BaseZM) || w.BaseZM <= _levelGround + 1.0)
                || StructuralLayoutValidator.WallAboveIsCarried(w, w.BaseZM, Beams, Walls);
 
         private bool EndGrounded(PlacedMember b, Vec3 pt)
