@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BrasaVan.StructuralAnalysis.Core.Config;
@@ -8,6 +9,7 @@ using BrasaVan.StructuralAnalysis.Core.Models;
 using BrasaVan.StructuralAnalysis.Core.Systems;
 using BrasaVan.StructuralAnalysis.Core.Validation;
 using BrasaVan.StructuralAnalysis.Integrations;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrasaVan.StructuralAnalysis.Core.Tests;
@@ -54,6 +56,44 @@ public class CoreJobsTests
         Assert.NotEmpty(skyCiv.Sections);
         Assert.NotEmpty(skyCiv.Materials);
         Assert.All(skyCiv.Members.Values, m => Assert.True(skyCiv.Nodes.ContainsKey(m.NodeA.ToString()) && skyCiv.Nodes.ContainsKey(m.NodeB.ToString())));
+    }
+
+    [Fact]
+    public void AnalyticalModel_KeepsEachBeamOfASharedTagOnItsOwnLine()
+    {
+        LayoutProposal.ProposedMember Beam(double y, double z) => new()
+            { Type = "beam", Tag = "B1", Start = new Vec3(0, y, z), End = new Vec3(5, y, z), WidthM = 0.3, DepthM = 0.5 };
+        var proposal = new LayoutProposal();
+        proposal.Storeys.Add(new LayoutProposal.Storey { LevelZ = 3, Members = { Beam(0, 3) } });
+        proposal.Storeys.Add(new LayoutProposal.Storey { LevelZ = 6, Members = { Beam(4, 6) } });
+
+        var physical = LayoutPhysicalModel.From(proposal, yUp: false);
+
+        Assert.Contains(physical.LinearMembers.Values, l => l.StartPoint.Y == 4 && l.EndPoint.Y == 4 && l.StartPoint.Z == 6);
+    }
+
+    [Fact]
+    public void LayoutEdit_MovesASlabToItsNewLevel()
+    {
+        var slab = new PlacedMember { Type = PlacedMemberType.Slab, Tag = "S1", ElevationZ = 3, ThicknessM = 0.2, Reason = "floor" };
+
+        var edited = MemberInput.ApplyEdits(new[] { slab }, JObject.Parse("{\"edits\": {\"move\": [[\"S1\", 3.2]]}}"), new List<string>(), out _);
+
+        Assert.Equal(3.2, edited.Single(m => m.Tag == "S1").ElevationZ);
+    }
+
+    [Fact]
+    public void LayoutInput_ReadsDecimalsAlikeUnderACommaCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var members = MemberInput.ParseInput(JObject.Parse("{\"columns\": [[1.5, 2, 0, 3]]}"), out _);
+
+            Assert.Equal(1.5, members[0].Start!.X);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
