@@ -38,6 +38,16 @@ public class LayoutRuleTests
     }
 
     [Fact]
+    public void LoadPath_ColumnsStandingOnNothingAboveTheLowestLevelAreReported()
+    {
+        // A basement level at -3 with no column in it: the ground-floor frame stands on nothing.
+        var found = StructuralLayoutValidator.Validate(new[] { Column(0, "C1"), Column(5, "C2"), Beam(0, 5) },
+            levelElevationsM: new List<double> { -3, 0, 3 });
+
+        Assert.Contains(found, v => v.Code == "load_path_broken");
+    }
+
+    [Fact]
     public void NodeMerging_JoinsPointsWithinTheToleranceOnly()
     {
         var grid = new SpatialHashGrid(0.025);
