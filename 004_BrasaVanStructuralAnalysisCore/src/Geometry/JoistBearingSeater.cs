@@ -214,7 +214,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
                 var sec = raw as JObject ?? JObject.FromObject(raw);
                 var hDims = sec["info"]?["dimensions"]?["h"];
                 // The declared h is in millimetres, so 406 becomes 0.406 m.
-                if (hDims != null && double.TryParse(hDims.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out double dimsMm) && dimsMm > 0)
+                if (hDims != null && double.TryParse((hDims as JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out double dimsMm) && dimsMm > 0)
                     return dimsMm / 1000.0;
                 string nm = sec["name"]?.ToString();
                 var mat = nm == null ? null : SjiJoistDesignation.Pattern.Match(nm);
