@@ -228,7 +228,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
             // 450 gives 0.45.
             foreach (var key in new[] { "h", "D" })
             {
-                if (dims[key] != null && double.TryParse(dims[key].ToString(),
+                if (dims[key] != null && double.TryParse((dims[key] as Newtonsoft.Json.Linq.JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out double v) && v > 0)
                     return v / 1000.0;
