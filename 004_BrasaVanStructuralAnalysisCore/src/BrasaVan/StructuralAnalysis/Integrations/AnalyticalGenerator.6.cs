@@ -306,8 +306,8 @@ namespace BrasaVan.StructuralAnalysis.Integrations
             if (hssMatch.Success)
             {
                 double hssH = 0, hssB = 0, hssT = 0;
-                double.TryParse(hssMatch.Groups[1].Value, out hssH);
-                double.TryParse(hssMatch.Groups[2].Value, out hssB);
+                double.TryParse(hssMatch.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out hssH);
+                double.TryParse(hssMatch.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out hssB);
                 string tStr = hssMatch.Groups[3].Value;
                 if (tStr.Contains("/"))
                 {
@@ -317,7 +317,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
                 }
                 else
                 {
-                    double.TryParse(tStr, out hssT);
+                    double.TryParse(tStr, NumberStyles.Float, CultureInfo.InvariantCulture, out hssT);
                 }
 
                 // A fractional wall thickness means inches; otherwise the designation
