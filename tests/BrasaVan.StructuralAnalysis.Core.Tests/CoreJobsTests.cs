@@ -115,6 +115,61 @@ public class CoreJobsTests
     }
 
     [Fact]
+    public void AnalyticalModel_GivesATimberFrameWithoutDensityTheTimberDensity()
+    {
+        var physical = LayoutPhysicalModel.From(LayoutGenerator.Propose(TestBuilding.TwoStoreys(), (4.0, 7.0), "solid_slab"), yUp: true);
+        foreach (var material in physical.Materials.Values) { material.Class = "wood"; material.Density = 0; }
+
+        var skyCiv = new AnalyticalGenerator().TransformPhysicalToSkyCiv(physical);
+
+        Assert.All(skyCiv.Materials.Values, m => Assert.Equal(500, m.Density));
+    }
+
+    [Fact]
+    public void CoplanarPlateMerger_KeepsTheSlopeOfTwoAbuttingSlopedSlabs()
+    {
+        // Two 4 m x 5 m slabs side by side at 3 m, falling 2 % along X.
+        Point3D P(double x, double z) => new Point3D(x, 3 - 0.02 * x, z);
+        var plates = new Dictionary<string, PlateElement>
+        {
+            ["1"] = new PlateElement { Id = "1", Thickness = 0.2, Vertices = new List<Point3D> { P(0, 0), P(4, 0), P(4, 5), P(0, 5) } },
+            ["2"] = new PlateElement { Id = "2", Thickness = 0.2, Vertices = new List<Point3D> { P(4, 0), P(8, 0), P(8, 5), P(4, 5) } },
+        };
+
+        var merged = Assert.Single(CoplanarPlateMerger.Merge(plates).Plates.Values);
+
+        Assert.Equal(8, merged.Vertices.Max(v => v.X) - merged.Vertices.Min(v => v.X), 6);
+        Assert.All(merged.Vertices, v => Assert.Equal(3 - 0.02 * v.X, v.Y, 6));
+    }
+
+    [Fact]
+    public void CoplanarPlateMerger_LeavesSlabsOnDifferentLevelsApart()
+    {
+        // A basement slab 3 m below ground beside a floor slab 3 m above it.
+        var plates = new Dictionary<string, PlateElement>
+        {
+            ["1"] = new PlateElement { Id = "1", Thickness = 0.2, Vertices = new List<Point3D> { new(0, -3, 0), new(4, -3, 0), new(4, -3, 5), new(0, -3, 5) } },
+            ["2"] = new PlateElement { Id = "2", Thickness = 0.2, Vertices = new List<Point3D> { new(4, 3, 0), new(8, 3, 0), new(8, 3, 5), new(4, 3, 5) } },
+        };
+
+        var result = CoplanarPlateMerger.Merge(plates);
+
+        Assert.Equal(0, result.MergedAwayCount);
+        Assert.Equal(2, result.Plates.Count);
+    }
+
+    [Fact]
+    public void DirtyGeometryDetector_WalksAFinelyMeshedBeamLine()
+    {
+        // One beam line cut into 100 000 short members.
+        var model = new SkyCivModel();
+        for (int i = 1; i <= 100_000; i++)
+            model.Members[i.ToString()] = new SkyCivMember { NodeA = i, NodeB = i + 1 };
+
+        Assert.Empty(new DirtyGeometryDetector().DetectIssues(model));
+    }
+
+    [Fact]
     public void ModelReadiness_ReportsAMissingFoundationLevel()
     {
         var findings = ModelReadiness.Check(TestBuilding.TwoStoreys());
