@@ -98,6 +98,13 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 OnPropertyChanged(nameof(EciDisplay));
                 OnPropertyChanged(nameof(SourceBadgeColor));
                 OnPropertyChanged(nameof(SourceBadgeText));
+                RefreshAll();
+                OnPropertyChanged(nameof(CarbonConfidenceValue));
+                OnPropertyChanged(nameof(CarbonUserJudged));
+                OnPropertyChanged(nameof(MatchedRecordId));
+                OnPropertyChanged(nameof(GwpFossil));
+                OnPropertyChanged(nameof(GwpBiogenic));
+                OnPropertyChanged(nameof(GwpLuluc));
             }
         }
 
