@@ -76,6 +76,9 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 OnPropertyChanged(nameof(SourceBadgeColor));
                 OnPropertyChanged(nameof(SourceBadgeText));
                 OnPropertyChanged(nameof(IsUserOverride));
+                RefreshAll();
+                OnPropertyChanged(nameof(CarbonConfidenceValue));
+                OnPropertyChanged(nameof(CarbonUserJudged));
             }
         }
 
