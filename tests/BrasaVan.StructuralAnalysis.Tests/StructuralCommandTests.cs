@@ -4,6 +4,7 @@ using Autodesk.Revit.UI;
 using BrasaVan.AI.Tests;
 using BrasaVan.StructuralAnalysis.Commands;
 using BrasaVan.StructuralAnalysis.Core.Models;
+using BrasaVan.StructuralAnalysis.Revit.Extraction;
 using Xunit;
 
 namespace BrasaVan.StructuralAnalysis.Tests
@@ -26,6 +27,27 @@ namespace BrasaVan.StructuralAnalysis.Tests
             Assert.Contains(model.Materials.Values, m => m.Class == StructuralMaterialClass.Concrete && Math.Abs(m.Density - 2500) < 1e-6);
             Assert.Equal(30, s.Cache.CapacityDatabase.Members.Count);
             Assert.Null(s.Cache.LastError);
+        }
+
+        [Fact]
+        public void ExtractPhysicalModel_CutsAWindowOfItsOwnWidthFromAWallAt45Degrees()
+        {
+            var path = Path.Combine(Directory.CreateTempSubdirectory("brasavan-model").FullName, "wall-45.json");
+            File.WriteAllText(path, """
+                {"levels": [{"name": "Level 0", "elevation": 0}, {"name": "Level 1", "elevation": 3.5}],
+                 "materials": [{"name": "Concrete", "class": "Concrete", "density": 2500}],
+                 "wallTypes": [{"name": "Concrete 200mm", "layers": [{"function": "Structure", "width": 0.2, "material": "Concrete"}]}],
+                 "families": [{"name": "Window", "category": "OST_Windows", "types": [{"name": "1000 x 1200mm", "openingWidth": 1.0, "openingHeight": 1.2}]}],
+                 "elements": [
+                  {"kind": "wall", "id": "w", "type": "Concrete 200mm", "from": [0, 0], "to": [4, 4], "base": "Level 0", "top": "Level 1", "structural": true},
+                  {"kind": "instance", "type": "1000 x 1200mm", "at": [2, 2, 1.0], "level": "Level 0", "host": "w"}]}
+                """);
+
+            var model = new RevitExtractor().Extract(new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(path));
+
+            // Distance along the wall of the plate corners: the window's edges lie 0.5 m each side of its centre.
+            var along = model.PlateElements.Values.SelectMany(p => p.Vertices).Select(v => Math.Round((v.X + v.Z) / Math.Sqrt(2), 3)).Distinct().OrderBy(u => u);
+            Assert.Equal(new[] { 0, 2.328, 3.328, 5.657 }, along);
         }
 
         [Fact]
