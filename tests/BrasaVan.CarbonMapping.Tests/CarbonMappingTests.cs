@@ -188,6 +188,29 @@ namespace BrasaVan.CarbonMapping.Tests
             Assert.Equal("User", wood.Source);
         }
 
+        // A database whose search answers only when the test says so.
+        private sealed class PendingClient : BrasaVan.Sustainability.Interfaces.IMaterialDatabaseClient
+        {
+            public readonly System.Threading.Tasks.TaskCompletionSource<List<MaterialData>> Answer = new();
+            public string DatabaseName => "Pending";
+            public string[] SupportedRegions => new string[0];
+            public System.Threading.Tasks.Task<List<MaterialData>> SearchMaterialAsync(string name = null, string category = null, int maxResults = 10) => Answer.Task;
+        }
+
+        [Fact]
+        public void Browser_drops_a_late_answer_from_the_source_it_left()
+        {
+            var co2 = new PendingClient();
+            var browser = new CarbonDatabaseBrowserViewModel("Basic Wall", "Concrete 200", co2, new PendingClient(), _service);
+            browser.Activate("Basic Wall", "Concrete 200", "CO2data.fi Nordic");
+
+            browser.SelectedDatabase = "Ökobaudat DE/AT/CH";
+            co2.Answer.SetResult(new List<MaterialData> { new MaterialData { Name = "Nordic concrete" } });
+
+            Assert.Empty(browser.Results);
+            Assert.False(browser.IsBusy);
+        }
+
         [Fact]
         public void Layer_edit_session_applies_the_stack_refuses_a_layer_without_thickness_and_resets()
         {
