@@ -60,9 +60,8 @@ namespace BrasaVan.StructuralAnalysis.Revit.Authoring
             // missing-levels return below places nothing.
             DeletePreview(previewElementIds);
 
-            // Only these four systems get beams. Any other system gets slabs and columns only.
-            bool postBeam = system == StructuralSystemType.FlatSlab
-                            || system == StructuralSystemType.TwoWayBeamAndSlab
+            // Only these three systems get beams. Any other system gets slabs and columns only.
+            bool postBeam = system == StructuralSystemType.TwoWayBeamAndSlab
                             || system == StructuralSystemType.CompositeSteelDeck
                             || system == StructuralSystemType.OneWayBeamAndSlab;
             // Two-way beam-and-slab and composite deck systems span beams in both directions.
