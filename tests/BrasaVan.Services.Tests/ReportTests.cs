@@ -48,7 +48,7 @@ namespace BrasaVan.Services.Tests
         [Fact]
         public async Task Comparison_report_lists_the_snapshots_with_baseline_and_best()
         {
-            // The summaries the dashboard hands the report (DashboardViewModel.23.cs builds them inside its WPF export).
+            // The summaries the dashboard hands the report (DashboardViewModel.ReportExport.cs builds them inside its WPF export).
             var snapshots = new List<SnapshotSummary>
             {
                 new() { Name = "Baseline scheme", Timestamp = new DateTime(2026, 1, 5), IsBaseline = true, TotalCost = 250000, TotalCarbon = 90000, AvgCapacityRatio = 0.7, SustainabilityLetter = "C" },

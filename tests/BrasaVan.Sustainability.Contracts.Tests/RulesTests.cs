@@ -146,7 +146,7 @@ namespace BrasaVan.Sustainability.Contracts.Tests
         [Fact]
         public void GfaNote_ListsTheRoofDecksLeftOutOnlyWhileTheyAreNotCounted()
         {
-            // The two lines the Input tab's GFA note shows (DashboardViewModel.6.cs, WPF).
+            // The two lines the Input tab's GFA note shows (DashboardViewModel.ResultTotals.cs, WPF).
             var leftOut = new GfaExclusionSummary(2, 40, 0, 0);
             var counted = new GfaExclusionSummary(2, 40, 0, 0, roofDecksCounted: true);
 
