@@ -1,8 +1,0 @@
-using System.ComponentModel;
-
-namespace BrasaVan.WPF.ViewModels
-{
-    public partial class DashboardViewModel : INotifyPropertyChanged
-    {
-    }
-}
