@@ -1,69 +1,173 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using DalmeZa;
 using Newtonsoft.Json;
 
 namespace SoltaTor.Services
 {
-    /// <summary><c>device_code</c> begins a sign-in. RFC 8628.</summary>
-    public class DeviceCodeInfo
-    {
-        [JsonProperty("device_code")] public string DeviceCode { get; set; }
-        [JsonProperty("user_code")] public string UserCode { get; set; }
-        [JsonProperty("verification_uri")] public string VerificationUri { get; set; }
-        [JsonProperty("verification_uri_complete")] public string VerificationUriComplete { get; set; }
-        /// <summary>
-        /// Seconds the device code stays valid; Interval is the minimum gap in seconds between
-        /// polls.
-        /// </summary>
-        [JsonProperty("expires_in")] public int ExpiresIn { get; set; }
-        [JsonProperty("interval")] public int Interval { get; set; }
-    }
-
-    /// <summary>The session a completed sign-in yields.</summary>
-    public class AccountSession
-    {
-        [JsonProperty("access_token")] public string AccessToken { get; set; }
-        [JsonProperty("refresh_token")] public string RefreshToken { get; set; }
-        /// <summary>
-        /// Zero or negative here makes AccountSessionManager assume 900 seconds.
-        /// </summary>
-        [JsonProperty("expires_in_seconds")] public int ExpiresInSeconds { get; set; }
-        [JsonProperty("user")] public AccountUser User { get; set; }
-    }
-
-    public class AccountUser
-    {
-        [JsonProperty("email")] public string Email { get; set; }
-        [JsonProperty("first_name")] public string FirstName { get; set; }
-        [JsonProperty("last_name")] public string LastName { get; set; }
-    }
-
-    public class DeviceSignInResult
-    {
-        public DeviceSignInOutcome Outcome { get; private set; }
-        public string Message { get; private set; }
-        public AccountSession Session { get; private set; }
-
-        /// <summary>
-        /// The factories keep Session set only on success and Message only on failure.
-        /// </summary>
-        public static DeviceSignInResult Succeeded(AccountSession session) =>
-            new DeviceSignInResult { Outcome = DeviceSignInOutcome.Approved, Session = session };
-
-        public static DeviceSignInResult Failed(DeviceSignInOutcome outcome, string message) =>
-            new DeviceSignInResult { Outcome = outcome, Message = message };
-    }
-
     /// <summary>
-    /// Session is read only when Outcome is Refreshed.
+    /// Talks to the device-code endpoints on the BrasaVan backend and refreshes
+    /// the resulting session.
     /// </summary>
-    public class RefreshResult
+    public class DeviceSignInClient : ISessionRefresher
     {
-        public RefreshResult(RefreshOutcome outcome, AccountSession session)
+        private const string ClientId = "revit";
+
+        private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+
+        private readonly string _backendUrl;
+
+        public DeviceSignInClient(string backendUrl)
         {
-            Outcome = outcome;
-            Session = session;
+            _backendUrl = backendUrl.TrimEnd('/');
         }
 
-        public RefreshOutcome Outcome { get; }
-        public AccountSession Session { get; }
+        /// <summary>
+        /// Returns null when the backend is unreachable or refuses the request.
+        /// </summary>
+        public async Task<DeviceCodeInfo> RequestCodeAsync(string deviceName)
+        {
+            try
+            {
+                var response = await PostAsync("api/auth/device/code", new
+                {
+                    client = ClientId,
+                    deviceName,
+                }, CancellationToken.None).ConfigureAwait(false);
+
+                if (!response.IsSuccessStatusCode) return null;
+
+                string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                return JsonConvert.DeserializeObject<DeviceCodeInfo>(body);
+            }
+            catch (Exception ex)
+            {
+                DortaRex.Instance?.Warn("[DeviceSignIn] Could not start browser sign-in: " + ex.Message);
+                return null;
+            }
+        }
+
+        public async Task<DeviceSignInResult> WaitForApprovalAsync(DeviceCodeInfo code, CancellationToken ct)
+        {
+            int intervalSeconds = Math.Max(1, code.Interval);
+            var deadline = DateTime.UtcNow.AddSeconds(code.ExpiresIn > 0 ? code.ExpiresIn : 600);
+
+            while (DateTime.UtcNow < deadline)
+            {
+                try
+                {
+                    // Delay before the first poll too — the code can't be approved that fast.
+                    await Task.Delay(TimeSpan.FromSeconds(intervalSeconds), ct).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                    return DeviceSignInResult.Failed(DeviceSignInOutcome.Cancelled, "Sign-in cancelled.");
+                }
+
+                HttpResponseMessage response;
+                string body;
+                try
+                {
+                    response = await PostAsync("api/auth/device/token", new { deviceCode = code.DeviceCode }, ct)
+                        .ConfigureAwait(false);
+                    body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                    return DeviceSignInResult.Failed(DeviceSignInOutcome.Cancelled, "Sign-in cancelled.");
+                }
+                catch (Exception ex)
+                {
+                    DortaRex.Instance?.Warn("[DeviceSignIn] Poll failed, will retry: " + ex.Message);
+                    continue; // a dropped connection must not end the wait
+                }
+
+                if (response.IsSuccessStatusCode)
+                {
+                    var session = JsonConvert.DeserializeObject<AccountSession>(body);
+                    return session != null && !string.IsNullOrEmpty(session.RefreshToken)
+                        ? DeviceSignInResult.Succeeded(session)
+                        : DeviceSignInResult.Failed(DeviceSignInOutcome.Error, "The server sent an unexpected answer.");
+                }
+
+                string error = ReadError(body);
+                switch (error)
+                {
+                    case "authorization_pending":
+                        continue; // not approved yet — keep waiting
+                    case "slow_down":
+                        intervalSeconds += 5; // RFC 8628: back off when asked
+                        continue;
+                    case "access_denied":
+                        return DeviceSignInResult.Failed(DeviceSignInOutcome.Refused, "The sign-in was refused in the browser.");
+                    case "expired_token":
+                        return DeviceSignInResult.Failed(DeviceSignInOutcome.Expired, "The sign-in code expired. Please try again.");
+                }
+
+                int status = (int)response.StatusCode;
+                if (status >= 500 || status == 429 || status == 408) continue; // transient — keep waiting
+                return DeviceSignInResult.Failed(DeviceSignInOutcome.Error, "Sign-in failed.");
+            }
+
+            return DeviceSignInResult.Failed(DeviceSignInOutcome.Expired, "The sign-in code expired. Please try again.");
+        }
+
+        public async Task<RefreshResult> RefreshAsync(string refreshToken)
+        {
+            try
+            {
+                var response = await PostAsync("api/auth/refresh", new { refreshToken }, CancellationToken.None)
+                    .ConfigureAwait(false);
+                string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+
+                if (response.IsSuccessStatusCode)
+                {
+                    var session = JsonConvert.DeserializeObject<AccountSession>(body);
+                    if (session != null && !string.IsNullOrEmpty(session.AccessToken) && !string.IsNullOrEmpty(session.RefreshToken))
+                        return new RefreshResult(RefreshOutcome.Refreshed, session);
+
+                    return new RefreshResult(RefreshOutcome.Unreachable, null);
+                }
+
+                // Only a definite rejection means the user must sign in again. Any other
+                // status just means the backend is unreachable right now.
+                int status = (int)response.StatusCode;
+                return status == 400 || status == 401 || status == 403
+                    ? new RefreshResult(RefreshOutcome.Rejected, null)
+                    : new RefreshResult(RefreshOutcome.Unreachable, null);
+            }
+            catch (Exception ex)
+            {
+                DortaRex.Instance?.Warn("[DeviceSignIn] Refresh failed: " + ex.Message);
+                return new RefreshResult(RefreshOutcome.Unreachable, null);
+            }
+        }
+
+        private Task<HttpResponseMessage> PostAsync(string path, object payload, CancellationToken ct)
+        {
+            var content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
+            return _http.PostAsync(_backendUrl + "/" + path, content, ct);
+        }
+
+        private static string ReadError(string body)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<ErrorBody>(body)?.Error;
+            }
+            catch
+            {
+                return null; // not the JSON shape we expect
+            }
+        }
+
+        private class ErrorBody
+        {
+            [JsonProperty("error")]
+            public string Error { get; set; }
+        }
     }
 }
