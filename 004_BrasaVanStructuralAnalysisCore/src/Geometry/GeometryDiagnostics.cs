@@ -139,9 +139,7 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
                     foreach (int idx in nearbyMemberIdx)
                     {
                         if (idx < 0 || idx >= mainMembersWithIds.Count) continue;
-                        // memberKey and segmentNodeA hold the member's NodeA and NodeB node ids,
-                        // as filled in by CollectMainComponentMembersWithIds.
-                        var (memberKey, segmentNodeA, seg) = mainMembersWithIds[idx];
+                        var (nodeA, nodeB, seg) = mainMembersWithIds[idx];
                         var detail = PointToSegmentDetails(node.X, node.Y, node.Z, seg);
                         double d2 = detail.Dist * detail.Dist;
                         // Strict less-than keeps the first segment found on a tie, in hash-set
@@ -150,8 +148,8 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
                         {
                             bestD2 = d2;
                             nearest = new NearestSegmentInfo(
-                                memberKey,
-                                segmentNodeA,
+                                nodeA,
+                                nodeB,
                                 detail.Dist,
                                 detail.HDist,
                                 detail.VDist,
@@ -357,11 +355,11 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
         }
 
         /// <summary>Segments whose endpoints both belong to the main component, paired with their two endpoint node ids.</summary>
-        internal static List<(int MemberId, int SegmentNodeA, Segment Segment)> CollectMainComponentMembersWithIds(
+        internal static List<(int NodeA, int NodeB, Segment Segment)> CollectMainComponentMembersWithIds(
             SkyCivModel model,
             HashSet<int> mainNodeIds)
         {
-            var list = new List<(int MemberId, int SegmentNodeA, Segment Segment)>(model.Members.Count);
+            var list = new List<(int NodeA, int NodeB, Segment Segment)>(model.Members.Count);
             foreach (var m in model.Members.Values)
             {
                 if (!mainNodeIds.Contains(m.NodeA) || !mainNodeIds.Contains(m.NodeB)) continue;
@@ -369,7 +367,6 @@ namespace BrasaVan.StructuralAnalysis.Core.Geometry
                 // yield no segments.
                 if (!model.Nodes.TryGetValue(IdKey(m.NodeA), out var na)) continue;
                 if (!model.Nodes.TryGetValue(IdKey(m.NodeB), out var nb)) continue;
-                // The first two fields get the NodeA and NodeB node ids, not the member key.
                 list.Add((m.NodeA, m.NodeB, new Segment(na.X, na.Y, na.Z, nb.X, nb.Y, nb.Z)));
             }
             return list;

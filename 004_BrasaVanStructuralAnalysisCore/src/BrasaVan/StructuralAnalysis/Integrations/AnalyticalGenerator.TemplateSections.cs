@@ -502,7 +502,7 @@ namespace BrasaVan.StructuralAnalysis.Integrations
         /// Rough section property estimates for SJI joists, scaled from the
         /// series weight and the section depth.
         /// </summary>
-        private static (double sw, double i, double s, double z) EstimateJoistProperties(int depthInches, string series)
+        private static (double area, double iy, double iz, double j) EstimateJoistProperties(int depthInches, string series)
         {
             // Any series other than LH or DLH uses the base weight of 1.0.
             double wtPerFt = series switch
