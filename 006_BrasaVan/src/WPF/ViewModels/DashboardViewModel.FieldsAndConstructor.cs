@@ -53,12 +53,12 @@ namespace BrasaVan.WPF.ViewModels
 
         /// <summary>
         /// Whether a confirmed material mapping is also added to the shared pool that improves
-        /// automatic matching for other models (ADR-041). On by default; turning it off keeps the
+        /// automatic matching for other models. On by default; turning it off keeps the
         /// mapping privately for this model. Data-use, not analytics-consent, which is separate.
         /// </summary>
         private bool _shareMappingCorrections = true;
 
-        /// <summary>AI assistant chat surface (ADR-044).</summary>
+        /// <summary>AI assistant chat surface.</summary>
         public BrasaVan.AI.UI.ViewModels.AIChatViewModel AiChatViewModel { get; } = new();
 
         // ─── Active browser side panel ───────────────────────────────────────
@@ -99,8 +99,8 @@ namespace BrasaVan.WPF.ViewModels
         /// grouped by country of origin. Rebuilt at the end of every calculation from the
         /// current material data (<see cref="UpdateManufacturerBreakdown"/>) — never empty
         /// after a calc with detail level Detailed. This is the real feature the earlier
-        /// "invented per-manufacturer quantification" removal point (ADR-031) was reserved for,
-        /// built on the data pipeline ADR-032 later established (data is read one-to-one
+        /// "invented per-manufacturer quantification" removal point was reserved for,
+        /// built on the data pipeline established later (data is read one-to-one
         /// from the sources, never altered).
         /// </summary>
         private IReadOnlyList<ManufacturerCountryGroup> _manufacturerGroups =
@@ -159,10 +159,10 @@ namespace BrasaVan.WPF.ViewModels
 
         private bool _includeMaterialCost = true;
 
-        // Rebar material config (ADR-116, ADR-123; single-material-fixed since ADR-123)
+        // Rebar material config (single material, fixed)
         private RebarMaterial _rebarMaterial = RebarMaterial.CreateDefault();
 
-        // ─── Per-concrete-category standard (ADR-134 step 2; shape corrected in step 2.x from signed convention) ───
+        // ─── Per-concrete-category standard ───
         // One ObservableCollection backs the "Reinforcement by Category" panel; keeping the
         // single-material fields above unchanged means every existing "what gets sent to the
         // server" path (CloneRebarMaterial, BuildAnalyzeHeaders, .OPT export) still works
@@ -180,7 +180,7 @@ namespace BrasaVan.WPF.ViewModels
         // element's Structural section, not on these OPT files.
         private bool _structuralEfficiencyEnabled = false;
 
-        // HMS / Hlidrennt v6.5 inputs (ADR-188)
+        // HMS / Hlidrennt v6.5 inputs
         private HmsBuildingCategory _hmsBuildingCategory = HmsBuildingCategory.ResidentialHousing;
         private HmsScopeClass _hmsScopeClass = HmsScopeClass.Class2;
         private HmsHeatingSource _hmsHeatingSource = HmsHeatingSource.DistrictHeating;
@@ -216,7 +216,7 @@ namespace BrasaVan.WPF.ViewModels
             "Energy computed from this model"
         };
 
-        // ─── Life cycle: B8 on top of A-C, four options (ADR-168; B1-B5 layer on further) ───
+        // ─── Life cycle: B8 on top of A-C, four options (B1-B5 layer on further) ───
         // One checkable row per standardised life-cycle stage. Items in physical construction
         // order: the raw-material stage A0, product stage A1-A3, then the remaining B and C
         // stages. They are real <see cref="LifecycleStageRow"/> objects rather than bare
@@ -311,10 +311,10 @@ namespace BrasaVan.WPF.ViewModels
         private int _reportClassificationIndex = 0; // 0 none,1 Internal,2 Confidential,3 Restricted,4 Public
         private string _reportProgressText = string.Empty;
 
-        // ─── Report grouping (ADR-142 step 2): section toggles partitioned by Group ───
+        // ─── Report grouping: section toggles partitioned by Group ───
         // Mirrors BrasaVan.Reporting.Contracts.ReportSectionGroup. Recomputed in
         // RebuildReportSectionPreviewText. Tabs use Data + Lifecycle: Lifecycle bundles
-        // the user-selectable per-phase sections AND the per-phase charts (ADR-150/151 single preview model).
+        // the user-selectable per-phase sections AND the per-phase charts (single preview model).
 
         public ObservableCollection<ReportSectionGroup> ReportSectionGroups { get; } = new();
 
@@ -336,7 +336,7 @@ namespace BrasaVan.WPF.ViewModels
         /// </summary>
         private double _steelGammaM0 = 1.0;
 
-        // User act of choice, persisted in app settings (ADR-137): Auto/IS-annex recommends
+        // User act of choice, persisted in app settings: Auto/IS-annex recommends
         // EN 1990 NDP values plus annex for the project location, EN mode uses EN 1990 NDP values with EN annex,
         // DEFAULT records actual Eurocode NDP values (α_cc 0.85) with IS annex, EN for reference.
         // "DEFAULT (α_cc 0.85, otherwise EN)" is Eurocode reality, not a project punishment.
@@ -498,7 +498,7 @@ namespace BrasaVan.WPF.ViewModels
             DismissSetupBannerCommand = new RelayCommand(o => DismissSetupBanner(o));
             // Selection sync stays disabled until the UI document has an open document.
             SyncSelectionCommand = new RelayCommand(p => ApplySyncSelection(), p => _uidoc?.Document != null);
-            // Accept the suggested per-element structural capacity ratios (ADR-016/022 write-back).
+            // Accept the suggested per-element structural capacity ratios (write-back).
             WriteCapacityRatiosCommand = new RelayCommand(p => WriteCapacityRatios(), p => CanWriteCapacityRatios);
             // Only string parameters can drill into a grade; anything else disables the command.
             DrillIntoGradeCommand = new RelayCommand(p => DrillGrade(p), p => p is string);
@@ -679,7 +679,7 @@ namespace BrasaVan.WPF.ViewModels
             // reference back to the view model.
             AiChatViewModel.RatingThresholds = static () => (IReadOnlyList<double>)SSDResult.DefaultRatingThresholds;
 
-            // CarbonMappingService (url → company → built-in) per ADR-036; uploader queues user mapping-choice events
+            // CarbonMappingService (url → company → built-in); uploader queues user mapping-choice events
             _carbonMappingService = new CarbonMappingService(null, _costService);
             // A browser pick on the mapping page stamps its class price in this same table.
             BrasaVan.Sustainability.Services.TypeCostPricer.Library = _costService;
@@ -719,7 +719,7 @@ namespace BrasaVan.WPF.ViewModels
                 MappingViewModel, _carbonMappingService,
                 FindCarbonAlternativesAsync, FindCostAlternativesAsync, _layerOverrideService));
 
-            // ADR-042: data lives in MaterialMappingPage. Export / Import / Recalculate dispatch here.
+            // Data lives in MaterialMappingPage. Export / Import / Recalculate dispatch here.
             MappingViewModel.RequestExportDataSources = include => RunMappingDataSourceActionAsync(() => _ = ExportDataSourcesAsync(include));
             MappingViewModel.RequestExportMappings = () => RunMappingDataSourceActionAsync(() => _ = ExportMappingAsync());
             MappingViewModel.RequestScanElements = EnsureElementsAsync;
