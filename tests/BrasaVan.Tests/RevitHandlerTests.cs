@@ -333,6 +333,33 @@ namespace BrasaVan.Tests
         }
 
         [Fact]
+        public void Structural_visualize_with_a_band_filter_and_no_plate_results_leaves_foundations_and_unreliable_results_out()
+        {
+            var uiApp = RevitToolsTests.OpenExample(out var doc);
+            var beam = Beam(doc);
+            var steel = Beam(doc, "IPE 300");
+            var footing = OfCategory(doc, BuiltInCategory.OST_StructuralFoundation);
+            var cache = AnalysisSessionCache.ForDocument(doc.PathName);
+            cache.CapacityResults = new Dictionary<int, MemberCapacityResult>
+            {
+                [1] = new() { RevitElementId = beam.Id.Value, CombinedRatio = 0.7 },
+                [2] = new() { RevitElementId = steel.Id.Value, CombinedRatio = 0.2, Reliability = "unreliable" },
+                [3] = new() { RevitElementId = footing.Id.Value, CombinedRatio = 0.4 },
+            };
+            cache.PlateCapacityResults = null;
+
+            var handler = new StrVisualizeHandler { GradeFilter = "Underutilised" };
+            handler.SetData(doc, doc.ActiveView);
+            Run(uiApp, handler);
+
+            Assert.Null(handler.Error);
+            Assert.Equal(0, handler.MemberCount);
+            Color Shown(Element e) => doc.ActiveView.GetElementOverrides(e.Id).ProjectionLineColor;
+            Assert.Equal("#A0A0A0", Shown(steel).ToString());
+            Assert.False(Shown(footing).IsValid);
+        }
+
+        [Fact]
         public async Task Structural_create_analytical_model_writes_the_generated_model_into_the_document()
         {
             var uiApp = RevitToolsTests.OpenExample(out var doc);
