@@ -242,7 +242,8 @@ public class CreateStructuralMembersHandler : IRevitAICommand, IExternalEventHan
         t.Start();
         var writer = new ExplicitMemberWriter(doc);
         writer.Write(_members!, ghost);
-        t.Commit();
+        if (t.Commit() != TransactionStatus.Committed)
+            throw new InvalidOperationException("Revit rolled back the creation; no elements were created and the preview is unchanged.");
         return writer;
     }
 
