@@ -71,5 +71,20 @@ namespace BrasaVan.Tests
             // The definitions went into the shared parameter file the session points at.
             Assert.Contains("BrasaVan_Cost", File.ReadAllText(doc.Application.SharedParametersFilename));
         }
+
+        [Fact]
+        public void Gfa_of_a_model_whose_only_floor_is_a_roof_deck_and_has_no_rooms_is_zero()
+        {
+            var model = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "example-frame.json")))!;
+            var elements = model["elements"]!.AsArray();
+            elements.Remove(elements.First(e => (string?)e!["kind"] == "floor"));
+            model["floorTypes"]![0]!["name"] = "Roof deck 200mm";
+            elements.Single(e => (string?)e!["kind"] == "floor")!["type"] = "Roof deck 200mm";
+            var copy = Path.Combine(Directory.CreateTempSubdirectory("brasavan-006").FullName, "roof-deck.json");
+            File.WriteAllText(copy, model.ToJsonString());
+            var doc = new UIApplication(new Application()).OpenAndActivateDocument(copy).Document;
+
+            Assert.Equal(0, BrasaVan.Revit.Services.RevitGfaExtractor.Extract(doc));
+        }
     }
 }
