@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using BrasaVan.AI.Tests;
@@ -142,6 +143,22 @@ namespace BrasaVan.AITools.Tests
             Assert.NotEmpty(s.Cache.PreviewMembers);
             Assert.NotEmpty(s.Cache.PreviewElementIds);
             Assert.Equal(before + s.Cache.PreviewElementIds.Count, Elements(s));
+        }
+
+        [Fact]
+        public async Task Generate_structural_layout_keeps_the_users_spacing_under_a_decimal_comma_culture()
+        {
+            var s = new ToolSession();
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var r = await s.Run("generate_structural_layout", new { max_column_spacing_m = 7.5 });
+
+                Assert.True((bool)r["success"], r.ToString());
+                Assert.Equal(7.5, s.Cache.MaxColumnSpacingM);
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]
