@@ -14,9 +14,9 @@ namespace BrasaVan.Services.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("brasavan-appdata").FullName);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("brasavan-localappdata").FullName);
             var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "006_BrasaVan", "appsettings.json")))
+            while (!File.Exists(Path.Combine(root, "BrasaVan", "appsettings.json")))
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))!;
-            var json = File.ReadAllText(Path.Combine(root, "006_BrasaVan", "appsettings.json"))
+            var json = File.ReadAllText(Path.Combine(root, "BrasaVan", "appsettings.json"))
                 .Replace("\"ApiKey\": \"\"", "\"ApiKey\": \"" + BackendFixture.ApiKey + "\"");
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), json.Replace("http://localhost:52843", backend.BaseUrl));
         }
