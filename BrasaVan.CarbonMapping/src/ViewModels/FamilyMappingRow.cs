@@ -71,11 +71,6 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 if (_mapping.Source != MappingSource.UserOverride)
                     _mapping.Source = MappingSource.UserOverride;
                 Persist();
-                OnPropertyChanged();
-                OnPropertyChanged(nameof(EciDisplay));
-                OnPropertyChanged(nameof(SourceBadgeColor));
-                OnPropertyChanged(nameof(SourceBadgeText));
-                OnPropertyChanged(nameof(IsUserOverride));
                 RefreshAll();
                 OnPropertyChanged(nameof(CarbonConfidenceValue));
                 OnPropertyChanged(nameof(CarbonUserJudged));

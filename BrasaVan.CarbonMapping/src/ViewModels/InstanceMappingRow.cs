@@ -69,13 +69,6 @@ namespace BrasaVan.CarbonMapping.ViewModels
                 Persist();
                 // Every property derived from ECI or Source must be raised here, or bound cells
                 // keep stale text.
-                OnPropertyChanged("ECI");
-                OnPropertyChanged("IsEciInherited");
-                OnPropertyChanged("CarbonUnit");
-                OnPropertyChanged("CarbonUnitLabel");
-                OnPropertyChanged("EciDisplay");
-                OnPropertyChanged("SourceBadgeColor");
-                OnPropertyChanged("SourceBadgeText");
                 RefreshAll();
                 OnPropertyChanged("CarbonConfidenceValue");
                 OnPropertyChanged("CarbonUserJudged");

@@ -91,13 +91,6 @@ namespace BrasaVan.CarbonMapping.ViewModels
                     _override.Source = MappingSource.UserOverride;
                 }
                 Persist();
-                OnPropertyChanged(nameof(ECI));
-                OnPropertyChanged(nameof(IsEciInherited));
-                OnPropertyChanged(nameof(CarbonUnit));
-                OnPropertyChanged(nameof(CarbonUnitLabel));
-                OnPropertyChanged(nameof(EciDisplay));
-                OnPropertyChanged(nameof(SourceBadgeColor));
-                OnPropertyChanged(nameof(SourceBadgeText));
                 RefreshAll();
                 OnPropertyChanged(nameof(CarbonConfidenceValue));
                 OnPropertyChanged(nameof(CarbonUserJudged));
