@@ -350,11 +350,11 @@ namespace BrasaVan.Revit.AIHandlers.LogsHandlers
                 // The window grows 64 KB → 128 KB → 256 KB → 512 KB → 1 MB → 2 MB, at most six
                 // reads. Each pass re-reads from the new start, and the returned byte count is
                 // only the final window.
-                bool got = tryBytes >= length;
                 // Filters are applied by the caller, so a raw block count cannot tell whether
-                // this window holds enough matching entries.
-                bool enough = false;
-                if (got || enough || tryBytes >= maxTail)
+                // this window holds enough matching entries; only the whole file or the maximum
+                // window ends the growth.
+                bool got = tryBytes >= length;
+                if (got || tryBytes >= maxTail)
                     return (blocks, totalRead);
 
                 // Doubling in long avoids int overflow. Bounding by maxTail keeps the result
