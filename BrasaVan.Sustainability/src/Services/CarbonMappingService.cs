@@ -128,28 +128,24 @@ namespace BrasaVan.Sustainability.Services
 
         public void Save()
         {
-            _lock.EnterWriteLock();
-            CarbonMappingStore snapshot;
-            // This takes the live store instance, not a copy, so LastSaved below is set on the
-            // store itself.
             try
             {
-                snapshot = _store;
-                snapshot.LastSaved = DateTime.UtcNow;
-            }
-            finally { _lock.ExitWriteLock(); }
+                string json;
+                _lock.EnterWriteLock();
+                // This takes the live store instance, not a copy, so LastSaved is set on the store
+                // itself; the stamp and the serialization both run under the lock.
+                try
+                {
+                    _store.LastSaved = DateTime.UtcNow;
+                    json = JsonConvert.SerializeObject(_store, Formatting.Indented);
+                }
+                finally { _lock.ExitWriteLock(); }
 
-            try
-            {
                 var dir = Path.GetDirectoryName(_filePath);
                 // A bare file name gives an empty directory, and no directory is created then.
                 if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
 
-                string json;
-                _lock.EnterReadLock();
-                try { json = JsonConvert.SerializeObject(snapshot, Formatting.Indented); }
-                finally { _lock.ExitReadLock(); }
                 File.WriteAllText(_filePath, json);
             }
             catch
