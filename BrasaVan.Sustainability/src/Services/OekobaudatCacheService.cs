@@ -365,11 +365,12 @@ namespace BrasaVan.Sustainability.Services
                         if (!string.IsNullOrEmpty(category))
                         {
                                 string categoryLower = category.ToLower();
+                                string categoryPrefix = GetCategoryPrefix(category);
                                 
                                 results = results.Where(m => 
                                         m.Category.ToLower().Contains(categoryLower.ToLower()) ||
-                                        (GetCategoryPrefix(category).Length > 0 &&
-                                         m.ClassificationId.StartsWith(GetCategoryPrefix(category), StringComparison.OrdinalIgnoreCase)));
+                                        (categoryPrefix.Length > 0 &&
+                                         m.ClassificationId.StartsWith(categoryPrefix, StringComparison.OrdinalIgnoreCase)));
                         }
                         
                         // Sort by relevance (exact matches first)
