@@ -125,9 +125,9 @@ namespace BrasaVan.Sustainability.Services
         /// <returns>The best-matching material, or null when none is found.</returns>
         public MaterialData FindMaterial(string materialClass, string name, string category)
         {
-            if (!string.IsNullOrEmpty(NormalizeName(name)))
+            string normalizedName = NormalizeName(name);
+            if (!string.IsNullOrEmpty(normalizedName))
             {
-                string normalizedName = NormalizeName(name);
 
                 // Example: "Ready-Mix Concrete" normalises to "readymixconcrete". There is no
                 // exact key, but the partial step finds the "concrete" default because the query
