@@ -72,14 +72,13 @@ namespace BrasaVan.AI.Services
                 // The lookup matches on family and type names because results are new objects, not
                 // the representatives themselves. A representative whose material class and original
                 // material name also match is preferred; otherwise whichever key is found first takes the result.
-                var rep = groups.Keys.FirstOrDefault(k =>
+                var sameType = groups.Keys.Where(k =>
                     string.Equals((k.FamilyName ?? "").Trim(), (r.FamilyName ?? "").Trim(), StringComparison.OrdinalIgnoreCase) &&
-                    string.Equals((k.FamilyTypeName ?? "").Trim(), (r.FamilyTypeName ?? "").Trim(), StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals((k.FamilyTypeName ?? "").Trim(), (r.FamilyTypeName ?? "").Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
+                var rep = sameType.FirstOrDefault(k =>
                     string.Equals((k.MaterialClass ?? "").Trim(), (r.MaterialClass ?? "").Trim(), StringComparison.OrdinalIgnoreCase) &&
                     string.Equals((k.OriginalRevitMaterialName ?? "").Trim(), (r.OriginalRevitMaterialName ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
-                    ?? groups.Keys.FirstOrDefault(k =>
-                    string.Equals((k.FamilyName ?? "").Trim(), (r.FamilyName ?? "").Trim(), StringComparison.OrdinalIgnoreCase) &&
-                    string.Equals((k.FamilyTypeName ?? "").Trim(), (r.FamilyTypeName ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
+                    ?? sameType.FirstOrDefault();
                 // A result with no matching representative passes through unchanged and is not
                 // fanned out.
                 if (rep == null || !groups.TryGetValue(rep, out var group))
