@@ -56,7 +56,6 @@ namespace BrasaVan.Sustainability.Services
 
         public void Save()
         {
-            InstanceMaterialOverrideStore snapshot;
             // Write failures are swallowed, so callers get no signal that nothing was saved.
             try
             {
@@ -64,11 +63,10 @@ namespace BrasaVan.Sustainability.Services
                 _lock.EnterWriteLock();
                 try
                 {
-                    snapshot = _store;
-                    // The snapshot is the live store object, not a copy, so this timestamp also shows in
+                    // The live store object is stamped, not a copy, so this timestamp also shows in
                     // memory.
-                    snapshot.LastSaved = DateTime.UtcNow;
-                    json = JsonConvert.SerializeObject(snapshot, Formatting.Indented);
+                    _store.LastSaved = DateTime.UtcNow;
+                    json = JsonConvert.SerializeObject(_store, Formatting.Indented);
                 }
                 finally { _lock.ExitWriteLock(); }
 
