@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BrasaVan.Sustainability.Contracts.Domain;
+using BrasaVan.Sustainability.Evaluation;
 using BrasaVan.Sustainability.Integrations;
 using BrasaVan.Sustainability.Interfaces;
 using BrasaVan.Sustainability.Matching;
@@ -31,6 +32,23 @@ namespace BrasaVan.Sustainability.Tests
             var best = MatchScorer.Best(MatchScorer.ScoreAll(query, pool));
 
             Assert.Equal("Concrete C30/37 (BM Valla)", best.Candidate.Name);
+        }
+
+        [Fact]
+        public void MatchingEvaluator_RatesAreSharesOfThePooledEntries()
+        {
+            var gold = Enumerable.Range(1, 5).Select(i => new GoldEntry { Id = "g" + i, AcceptAny = new List<string> { "C30" } }).ToList();
+            var pools = new PoolFile { Pools = Enumerable.Range(1, 4).Select(i => new CapturedPool
+            {
+                GoldId = "g" + i, Candidates = new List<MaterialData> { Record(i < 4 ? "Concrete C30/37" : "Concrete C25/30", 280) },
+            }).ToList() };
+
+            var summary = MatchingEvaluator.Evaluate("first", gold, pools, (entry, pool) => pool.Select(m => (m, 1.0)).ToList());
+
+            Assert.Equal(4, summary.WithPool);
+            Assert.Equal(0.75, summary.RetrievalRecall, 9);
+            Assert.Equal(0.75, summary.Top1, 9);
+            Assert.Equal(0.75, summary.Top3, 9);
         }
 
         [Fact]

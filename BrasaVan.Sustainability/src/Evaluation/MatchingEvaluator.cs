@@ -21,8 +21,8 @@ namespace BrasaVan.Sustainability.Evaluation
             var results = new List<EntryResult>();
             foreach (var entry in gold)
             {
-                // An entry with no captured pool gets an empty pool. It stays in the results and
-                // lowers every rate.
+                // An entry with no captured pool gets an empty pool. It stays in the results but
+                // not in the rates.
                 poolByGold.TryGetValue(entry.Id, out var cap);
                 var pool = cap?.Candidates ?? new List<MaterialData>();
                 // The ranker is never called on an empty pool. Its output is re-sorted by score;
@@ -65,15 +65,15 @@ namespace BrasaVan.Sustainability.Evaluation
             // Only entries with a positive reference carbon enter the carbon-weighted error.
             var comparables = results.Where(x => x.CarbonErrorKg.HasValue && x.ReferenceCarbonKg.HasValue && x.ReferenceCarbonKg.Value > 0).ToList();
             double total = comparables.Sum(x => x.ReferenceCarbonKg.Value);
-            // Rates divide by all entries, including those without a pool. Carbon-weighted error
+            // Rates divide by the entries with a pool. Carbon-weighted error
             // is total error over total reference: errors 100 and 50 over references 500 and 1000
             // give 10%. It is 0 when no entry is comparable.
             return new EvaluationSummary
             {
                 Ranker = rankerName, Entries = results.Count, WithPool = withPool.Count,
-                RetrievalRecall = Rate(results, x => x.PoolHasAcceptable),
-                Top1 = Rate(results, x => x.ChosenAcceptable),
-                Top3 = Rate(results, x => x.FirstAcceptableRank.HasValue && x.FirstAcceptableRank.Value <= 3),
+                RetrievalRecall = Rate(withPool, x => x.PoolHasAcceptable),
+                Top1 = Rate(withPool, x => x.ChosenAcceptable),
+                Top3 = Rate(withPool, x => x.FirstAcceptableRank.HasValue && x.FirstAcceptableRank.Value <= 3),
                 CarbonWeightedError = total > 0 ? comparables.Sum(x => x.CarbonErrorKg.Value) / total : 0,
                 ComparableForCarbon = comparables.Count,
                 ReviewedEntries = results.Count(x => x.Reviewed),
