@@ -89,6 +89,24 @@ namespace BrasaVan.Services.Tests
         }
 
         [Fact]
+        public void Comparison_summary_sets_the_loaded_baseline_snapshot_against_the_current_design()
+        {
+            var vm = ViewModel(("_currentResult", new SSDResult { TotalCarbon = 400 }));
+            typeof(DashboardViewModel).GetProperty(nameof(DashboardViewModel.ComparisonCostChartData))!.SetValue(vm, new System.Collections.ObjectModel.ObservableCollection<CategoryComparisonItem>());
+            typeof(DashboardViewModel).GetProperty(nameof(DashboardViewModel.ComparisonBarChartData))!.SetValue(vm, new System.Collections.ObjectModel.ObservableCollection<SnapshotBarItem>
+            {
+                new() { Name = "Scheme A", SnapshotData = new OptSnapshot { Metrics = new MetricsModel { TotalCarbon = 900 }, Breakdown = new BreakdownModel() } },
+                new() { Name = "Current Design", IsCurrent = true, TotalCarbon = 400 },
+            });
+
+            // As adding snapshots does, with the first bar the baseline.
+            Call(vm, "RegenerateComparisonBars");
+
+            Assert.Equal(900, vm.ComparisonResult.Baseline.Metrics.TotalCarbon);
+            Assert.Equal(400, vm.ComparisonResult.Current.Metrics.TotalCarbon);
+        }
+
+        [Fact]
         public void Breakdown_workbook_type_and_element_sheets_hold_the_text_without_csv_quotes()
         {
             var vm = ViewModel();

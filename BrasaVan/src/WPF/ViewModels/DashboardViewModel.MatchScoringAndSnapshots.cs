@@ -436,12 +436,14 @@ namespace BrasaVan.WPF.ViewModels
                 HoveredSnapshot = ComparisonBarChartData.FirstOrDefault();
             }
 
-            // Populate ComparisonResult for summary block and category comparison
+            // Populate ComparisonResult for summary block and category comparison; the baseline is
+            // the chosen baseline bar, read from its saved snapshot when it is one.
             if (_currentResult != null)
             {
+                var baselineBar = ComparisonBarChartData.ElementAtOrDefault(_baselineBarIndex);
                 ComparisonResult = new ComparisonResult
                 {
-                    Baseline = BuildComparisonSnapshot(_currentResult),
+                    Baseline = baselineBar?.SnapshotData != null ? BuildComparisonSnapshot(baselineBar.SnapshotData) : BuildComparisonSnapshot(_currentResult),
                     Current = BuildComparisonSnapshot(_currentResult)
                 };
             }
