@@ -203,7 +203,10 @@ public partial class DashboardViewModel : INotifyPropertyChanged
                     _logger.LogError("STR visualize failed", _strVisualizeHandler.Error);
                     return;
                 }
-                UpdateHeatmapLegend();
+                // The capacity colours are the fixed capacity-ratio bands, not the last cost heatmap's legend.
+                HeatmapLegend.Clear();
+                foreach (var item in new HeatmapService(_uidoc.Document, _uidoc.ActiveView).GetLegend(null, selectedType, false))
+                    HeatmapLegend.Add(item);
                 // Members and plates are counted separately by this handler, so the total is their
                 // sum rather than ColoredCount.
                 int coloured = _strVisualizeHandler.MemberCount + _strVisualizeHandler.PlateCount;
