@@ -126,6 +126,15 @@ public class CoreJobsTests
     }
 
     [Fact]
+    public void GeometryRepairLog_LabelsTheBinsWithTheEdgesMeasured()
+    {
+        var log = new GeometryRepairLog();
+        log.MeasureNearestNeighbours(new List<(double, double, double)> { (0, 0, 0), (0.2, 0, 0), (5, 0, 0) }, new[] { 0.5, 1.0 });
+
+        Assert.EndsWith("(mm): <500:2 <1000:0 >=1000:1", log.Format());
+    }
+
+    [Fact]
     public void CoplanarPlateMerger_KeepsTheSlopeOfTwoAbuttingSlopedSlabs()
     {
         // Two 4 m x 5 m slabs side by side at 3 m, falling 2 % along X.
