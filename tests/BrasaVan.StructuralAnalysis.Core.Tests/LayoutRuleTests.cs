@@ -37,6 +37,23 @@ public class LayoutRuleTests
         Assert.Equal(flagged, codes.Contains("unsupported_beam_end"));
     }
 
+    [Theory]
+    [InlineData(4.8, 3.0, false)]  // 0.8 m back from the edge, at the slab's level: the slab rests on it as a ledge
+    [InlineData(7.0, 3.0, true)]   // 3 m back: too far to carry the edge
+    [InlineData(4.8, 6.0, true)]   // a storey up
+    public void OpeningEdge_RestsAsALedgeOnlyOnABeamCloseAlongItAtTheSlabsLevel(double x, double z, bool flagged)
+    {
+        // An L-shaped opening whose edge x = 4 (y 4..6) starts at the inner corner (4, 4).
+        List<Vec3> P(params double[] xy) => Enumerable.Range(0, xy.Length / 2).Select(i => new Vec3(xy[2 * i], xy[2 * i + 1], 3)).ToList();
+        var slab = new PlacedMember { Type = PlacedMemberType.Slab, Tag = "S1", ElevationZ = 3, ThicknessM = 0.2, Reason = "test",
+            Outline = P(0, 0, 10, 0, 10, 10, 0, 10), Holes = { P(2, 2, 6, 2, 6, 4, 4, 4, 4, 6, 2, 6) } };
+        var beam = new PlacedMember { Type = PlacedMemberType.Beam, Tag = "B1", Start = new Vec3(x, 3.5, z), End = new Vec3(x, 6.5, z), WidthM = 0.3, DepthM = 0.5, Reason = "test" };
+
+        var found = StructuralLayoutValidator.Validate(new[] { slab, beam });
+
+        Assert.Equal(flagged, found.Any(v => v.Code == "opening_edge_unframed" && v.Message.Contains("from (4, 4) to (4, 6)")));
+    }
+
     [Fact]
     public void LoadPath_ColumnsStandingOnNothingAboveTheLowestLevelAreReported()
     {

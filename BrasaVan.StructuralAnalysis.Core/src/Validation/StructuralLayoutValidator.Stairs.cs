@@ -277,9 +277,12 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             // rectangle has no inner corners, so Any is false and the method returns false.
             if (!OpeningInnerCorners(hole).Any(k => OnSlabSideOfCorner(a, k))) return false;
             double edge = alongX ? a.Y : a.X;
-            // 沿该边的承重梁与承重柱
-            var longM = beams.Where(m => Math.Abs(Math.Abs(m.Start.Y - edge) - Math.Abs(m.End.Y - edge)) <= 0.2 &&
-                Math.Abs(Math.Abs(m.Start.X - edge) - Math.Abs(m.End.X - edge)) >= 0.1).ToList();
+            double Across(Vec3 p) => (alongX ? p.Y : p.X) - edge;
+            double Along(Vec3 p) => alongX ? p.X : p.Y;
+            // 沿该边的承重梁与承重柱: beams at the slab's level, parallel to the edge and at most
+            // MaxOpeningLedgeM off its line
+            var longM = beams.Where(m => Math.Abs(m.Start.Z - s.ElevationZ) <= FloorLevelToleranceM && Math.Abs(Across(m.Start)) <= MaxOpeningLedgeM &&
+                Math.Abs(Across(m.Start) - Across(m.End)) <= 0.2 && Math.Abs(Along(m.Start) - Along(m.End)) >= 0.1).ToList();
             // Only structural members whose ends lie within 0.2 m of each other in plan count as
             // columns.
             var colM = (columns ?? new List<PlacedMember>()).Where(m => m.Start != null && m.End != null && Dist2(m.Start, m.End) <= 0.2 &&
@@ -288,10 +291,10 @@ namespace BrasaVan.StructuralAnalysis.Core.Validation
             for (int i = 0; i < N; i++)
             {
                 // Samples sit at 0.1, 0.3, 0.5, 0.7 and 0.9 of the edge, never on its ends. Every
-                // sample needs a beam or column start within 0.12 m along the edge.
+                // sample needs a beam running past it, or a column start, within 0.12 m along the edge.
                 double t = (i + 0.5) / N;
                 double at = alongX ? a.X + (b.X - a.X) * t : a.Y + (b.Y - a.Y) * t;
-                bool supported = longM.Any(m => Math.Abs(alongX ? m.Start.X - at : m.Start.Y - at) <= 0.12) ||
+                bool supported = longM.Any(m => Math.Min(Along(m.Start), Along(m.End)) - 0.12 <= at && at <= Math.Max(Along(m.Start), Along(m.End)) + 0.12) ||
                     colM.Any(m => Math.Abs((alongX ? m.Start.X - at : m.Start.Y - at)) <= 0.12);
                 if (!supported) return false; // 该采样点下无梁/柱支承
             }
