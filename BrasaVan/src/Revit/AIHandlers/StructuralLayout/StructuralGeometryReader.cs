@@ -96,7 +96,7 @@ internal static class StructuralGeometryReader
         var end = src.Xf.OfPoint(c.GetEndPoint(1));
         // The wall's plan azimuth along its location line, and its per-face
         // cover read from the wall type's cover settings.
-        var dir = c.GetEndPoint(1) - c.GetEndPoint(0);
+        var dir = end - start;
         // Atan2(X, Y) measures clockwise from +Y. The +360 then %360 brings negatives into [0,
         // 360): direction (1,0) gives 90°, and (-1,0) gives -90° + 360 = 270°.
         double azRad = Math.Atan2(dir.X, dir.Y);
