@@ -111,6 +111,22 @@ namespace BrasaVan.Tests
         }
 
         [Fact]
+        public void Opening_a_document_clears_a_stale_heatmap_and_keeps_the_users_own_overrides()
+        {
+            RevitToolsTests.OpenExample(out var doc);
+            var (view, beam, wall) = (doc.ActiveView, Beam(doc), OfCategory(doc, BuiltInCategory.OST_Walls));
+            new HeatmapService(doc, view).ApplyHeatmap(new List<ElementData> { new() { ElementId = beam.Id.Value, CapacityRatio = 0.7 } }, HeatmapType.CapacityUtilization, false);
+            using (var t = new Transaction(doc, "User override")) { t.Start(); view.SetElementOverrides(wall.Id, new OverrideGraphicSettings().SetProjectionLineColor(new Color(255, 0, 0))); t.Commit(); }
+
+            // Revit raises DocumentOpened with the document as it was saved, overrides and all.
+            var opened = Activator.CreateInstance(typeof(Autodesk.Revit.DB.Events.DocumentOpenedEventArgs), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { doc }, null);
+            typeof(BrasaVan.Revit.App).GetMethod("OnDocumentOpened", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, new[] { null, opened });
+
+            Assert.False(view.GetElementOverrides(beam.Id).SurfaceForegroundPatternColor.IsValid);
+            Assert.Equal("#FF0000", view.GetElementOverrides(wall.Id).ProjectionLineColor.ToString());
+        }
+
+        [Fact]
         public void Total_cost_heatmap_adds_carbon_cost_only_when_asked_and_with_nothing_analysed_changes_no_element()
         {
             RevitToolsTests.OpenExample(out var doc);

@@ -199,15 +199,22 @@ public class App : IExternalApplication
             // is never reached, disposing the transaction rolls it back.
             using var txn = new Transaction(doc, "BrasaVan: Clear Stale Heatmap");
             txn.Start();
-            // A default OverrideGraphicSettings removes every per-element override in each view,
-            // whatever set it.
+            // A default OverrideGraphicSettings removes the override. Only an override in a
+            // heatmap's own form (projection lines and a solid surface fill in one colour, as the
+            // heatmaps paint them) is removed; any other is the user's own and stays.
             var plain = new OverrideGraphicSettings();
             foreach (var view in views)
             {
                 var elems = new FilteredElementCollector(doc, view.Id)
                     .WhereElementIsNotElementType();
                 foreach (var el in elems)
-                    view.SetElementOverrides(el.Id, plain);
+                {
+                    var ov = view.GetElementOverrides(el.Id);
+                    Color line = ov.ProjectionLineColor, fill = ov.SurfaceForegroundPatternColor;
+                    if (line.IsValid && fill.IsValid && line.Red == fill.Red && line.Green == fill.Green && line.Blue == fill.Blue
+                        && doc.GetElement(ov.SurfaceForegroundPatternId) is FillPatternElement fp && fp.GetFillPattern().IsSolidFill)
+                        view.SetElementOverrides(el.Id, plain);
+                }
             }
             txn.Commit();
         }
