@@ -356,7 +356,7 @@ namespace BrasaVan.Revit.Services
         /// Capacity Ratio bands. Independent of analysed values because the
         /// scale is fixed by the 1.5 ceiling.
         /// </summary>
-        private static List<HeatmapLegendItem> GetCapacityUtilizationLegend()
+        internal static List<HeatmapLegendItem> GetCapacityUtilizationLegend()
         {
             var legend = new List<HeatmapLegendItem>();
             foreach (var band in ViewFilterHeatmapService.CapacityRatioBands)

@@ -204,9 +204,7 @@ public partial class DashboardViewModel : INotifyPropertyChanged
                     return;
                 }
                 // The capacity colours are the fixed capacity-ratio bands, not the last cost heatmap's legend.
-                HeatmapLegend.Clear();
-                foreach (var item in new HeatmapService(_uidoc.Document, _uidoc.ActiveView).GetLegend(null, selectedType, false))
-                    HeatmapLegend.Add(item);
+                UpdateHeatmapLegend(HeatmapService.GetCapacityUtilizationLegend());
                 // Members and plates are counted separately by this handler, so the total is their
                 // sum rather than ColoredCount.
                 int coloured = _strVisualizeHandler.MemberCount + _strVisualizeHandler.PlateCount;
@@ -380,14 +378,14 @@ public partial class DashboardViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Update heatmap legend based on handler data
+    /// Update heatmap legend from the given items, or else from the heatmap handler's data
     /// </summary>
-    private void UpdateHeatmapLegend()
+    private void UpdateHeatmapLegend(List<HeatmapLegendItem>? legend = null)
     {
         HeatmapLegend.Clear();
 
         // A null legend leaves the legend empty after the clear above.
-        var legend = _heatmapHandler.Legend;
+        legend ??= _heatmapHandler.Legend;
         if (legend != null)
         {
             foreach (var item in legend)
